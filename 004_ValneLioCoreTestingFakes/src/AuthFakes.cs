@@ -50,14 +50,14 @@ public sealed class FakeAuthApi : IAuthApi
 
         Providers = new Scripted<ProvidersResponse>(
             _ => Task.FromResult(new ProvidersResponse(
-                [AuthProvider.Local, AuthProvider.Google, AuthProvider.Microsoft],
+                [AuthProvider.Github, AuthProvider.Google, AuthProvider.Facebook],
                 SignupMode.Open)));
         CheckInvite = new Scripted<bool>(_ => Task.FromResult(true));
         // These factories read the clock and other properties when they run, not at construction.
         // Advancing the clock or changing User afterwards shows up in later answers.
         Transaction = new Scripted<TransactionResponse>(_ => Task.FromResult(new TransactionResponse(
-            Transaction: "transaction-1",
-            AuthUrl: new Uri(origin, "v1/auth/oauth/start?t=transaction-1"),
+            TransactionId: "transaction-1",
+            AuthorizationUrl: new Uri(origin, "v1/auth/oauth/start?t=transaction-1"),
             ExpiresAt: clock.UtcNow.AddMinutes(10))));
         // Tokens reads AccessLifetime, RefreshLifetime and User at call time. With the clock at T,
         // access expires at T+15 min and refresh at T+30 days.
@@ -86,7 +86,7 @@ public sealed class FakeAuthApi : IAuthApi
 
     /// <summary>The user that tokens and profile reads report.</summary>
     public UserSummary User { get; set; } =
-        new("Ada Lovelace", "ada@example.test", [AuthProvider.Microsoft], Handle: "ada", HandleIsCustom: true, true);
+        new("Ada Lovelace", "ada@example.test", [AuthProvider.Facebook], Handle: "ada", CanChangeHandle: true, CanChangeDisplayName: true);
 
     /// <summary>When set, only this code activates an invite (TS-004).</summary>
     public string? ValidInviteCode { get; set; }
@@ -141,9 +141,9 @@ public sealed class FakeAuthApi : IAuthApi
         => new(
             Ticket: ticket,
             ExpiresAt: _clock.UtcNow + (validFor ?? TimeSpan.FromMinutes(5)),
-            CurrentDevice: new CurrentDevice(
-                DisplayName: "Studio PC", Form: "desktop",
-                OsFamilyVersion: "Windows 11 (26100)",
+            Device: new CurrentDevice(
+                Name: "Studio PC", Kind: "desktop",
+                OsVersion: "Windows 11 (26100)",
                 LastSeenAt: _clock.UtcNow.AddHours(-1)));
 
     // ---- IAuthApi ------------------------------------------------------

@@ -14,17 +14,17 @@ public sealed class FakeAnalysisService : IAnalysisService
     // MARK: Scripted replies
 
     public HealthResponse Health { get; set; } =
-        new("ok", "1.0.0", Gemini: true, OpenAi: null, ReasoningModel: null, CheckedAtUtc: null);
+        new("ok", "1.0.0", LeetcodeReady: true, AnalysisPaused: null, MaintenanceMessage: null, MaintenanceScheduledAt: null);
 
     /// <summary>
     /// A fixed ResetsAt keeps the default reply independent of the current time.
     /// </summary>
-    public DailyUsage Usage { get; set; } = new(FreeUsedToday: 0, Unlimited: false,
+    public DailyUsage Usage { get; set; } = new(PercentUsed: 0, Limited: false,
         ResetsAt: new DateTimeOffset(2026, 1, 2, 0, 0, 0, TimeSpan.Zero),
-        Window: UsageWindow.UtcDay);
+        Window: UsageWindow.Day);
 
     public AnalysisOutcome Outcome { get; set; } = new(new AnalysisResult(
-        "req-1", "A", ResultKind.MultipleChoice, Explanation: null, Answers: null), wasAnalysed: false);
+        "req-1", "A", ResultKind.McAnswer, QuestionTitle: null, AnswerStatus: null), StreamedAlready: false);
 
     /// <summary>Every analysis request sent, in order, paired with the bearer it used (<c>null</c> when signed out).</summary>
     public List<(AnalyzeRequest Request, string? AccessToken)> AnalyzeCalls { get; } = new();

@@ -14,9 +14,9 @@ public sealed class FakeMonitorLocator : IMonitorLocator
         Id: new MonitorId(1),
         Bounds: new RectI(0, 0, 1920, 1080),
         WorkArea: new RectI(0, 0, 1920, 1040),
-        DpiScale: 1.0,
+        Scale: 1.0,
         IsPrimary: true,
-        PhysicalSize: null);
+        PhysicalSizeMm: null);
 
     public List<MonitorGeometry> Monitors { get; }
 

@@ -96,7 +96,7 @@ public sealed class FakeOverlayPresenter : IOverlayPresenter
         if (startedAt is null && !WorkingSlow) { CloseWorking(); return; }
         WorkingWarmUpStartedAt = startedAt;
         // Kind follows the anchor: set means TextReading, null means QuestionProcessing.
-        WorkingKind = startedAt is null ? OverlayKind.QuestionProcessing : OverlayKind.TextReading;
+        WorkingKind = startedAt is null ? OverlayKind.Working : OverlayKind.WarmingUp;
     }
 
     public void ClearWorking()
@@ -109,7 +109,7 @@ public sealed class FakeOverlayPresenter : IOverlayPresenter
     {
         // Counts every open, so a card closed and reopened gives 2.
         WorkingCardsOpened++;
-        WorkingKind = warmUpStartedAt is null ? OverlayKind.QuestionProcessing : OverlayKind.TextReading;
+        WorkingKind = warmUpStartedAt is null ? OverlayKind.Working : OverlayKind.WarmingUp;
         WorkingWarmUpStartedAt = warmUpStartedAt;
         WorkingSlow = slow;
     }

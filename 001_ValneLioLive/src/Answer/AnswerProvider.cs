@@ -8,7 +8,7 @@ public sealed record AnswerRequest(
     string System,
     string UserText,
     int MaxTokens,
-    string Effort,
+    string? Effort = null,
     bool CacheSystem = false,
     string? CaptureSystem = null)
 {

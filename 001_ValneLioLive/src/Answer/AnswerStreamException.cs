@@ -10,13 +10,13 @@ public sealed class AnswerStreamException : Exception
     public AnswerStreamException(StreamErrorKind kind, int? status = null,
                                  double? retryAfterSeconds = null,
                                  AnswerFailure? failure = null,
-                                 string? serviceCode = null) : base("The answer stream failed.")
+                                 string? code = null) : base("The answer stream failed.")
     {
         Kind = kind; Status = status; RetryAfterSeconds = retryAfterSeconds;
         _failure = failure;
         // A service code that fails IsCode is dropped to null rather than kept, so only short
         // lowercase codes are ever exposed.
-        ServiceCode = serviceCode is not null && IsCode(serviceCode) ? serviceCode : null;
+        ServiceCode = code is not null && IsCode(code) ? code : null;
     }
 
     public string? ServiceCode { get; }

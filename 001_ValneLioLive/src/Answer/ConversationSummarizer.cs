@@ -67,6 +67,9 @@ public sealed class ConversationSummarizer
     /// <summary>Whether a request is out right now.</summary>
     public bool IsRunning { get { lock (_gate) return _inFlight is not null; } }
 
+    /// <summary>Whether a request is out or anything is still kept (a wipe leaves neither).</summary>
+    public bool IsActive => IsRunning || RetainedCount > 0;
+
     /// <summary>The lines, notes and summaries being kept; bounded, so this stays small.</summary>
     public int RetainedCount
     {
@@ -328,7 +331,7 @@ public sealed class ConversationSummarizer
 
     /// <summary>One line for the prompt and the word count: who said it and what.</summary>
     private static string Label(Line l) =>
-        (l.Source == SourceId.MicLocal ? "Me" : "Colleague") + ": " + l.Text;
+        (l.Source == SourceId.You ? "Me" : "Colleague") + ": " + l.Text;
 
     /// <summary>
     /// Counts a line's whitespace words, and its CJK characters counted one to a word:
@@ -832,7 +835,11 @@ public sealed class ConversationSummarizer
         ulong StartedNs,
         ulong? FirstTokenNs,
         ulong EndedNs,
-        TokenUsage Usage);
+        TokenUsage Usage)
+    {
+        /// <summary>A run succeeded when it produced a summary, which is what gives it an index.</summary>
+        public bool Ok => Index is not null;
+    }
 
     /// <summary>
     /// One line of the conversation, heard or spoken, aligned to its tick.

@@ -44,8 +44,7 @@ public static class PreparedAnswersGenerator
         new(PointsSystemPrompt,
             ProfileNotes.UserText(sources, maxUserChars),
             MaxTokens,
-            ReasoningEffort: "low",
-            WebSearch: false) { Purpose = RelayPurpose.Prepare };
+            Effort: "low") { Purpose = RelayPurpose.Prepare };
 
     public static AnswerRequest QaRequest(string header, string detail, string? notes)
     {
@@ -54,8 +53,7 @@ public static class PreparedAnswersGenerator
         // Blank or whitespace-only notes add no notes section.
         if (!string.IsNullOrEmpty(trimmed)) user += "\n\nBackground notes:\n" + trimmed;
         return new AnswerRequest(QaSystemPrompt, user, MaxTokens,
-                                 ReasoningEffort: "low",
-                                 WebSearch: false) { Purpose = RelayPurpose.Prepare };
+                                 Effort: "low") { Purpose = RelayPurpose.Prepare };
     }
 
     // The first { ... last } of the reply parsed as JSON, null outside a JSON object. The

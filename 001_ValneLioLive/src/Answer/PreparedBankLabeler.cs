@@ -130,10 +130,10 @@ public static class PreparedBankLabeler
             {
                 Category = q.Category ?? label.Category,
                 Tags = q.Tags ?? (label.Tags.Count == 0 ? null : label.Tags),
+                // Falls back to the original question text, so every labelled question ends up
+                // with a practice question.
+                PracticeQuestion = HasPracticeQuestion(q) ? q.PracticeQuestion : label.PracticeQuestion ?? q.Question,
             };
-            // Falls back to the original question text, so every labelled question ends up with a
-            // practice question.
-            updated.PracticeQuestion = HasPracticeQuestion(q) ? q.PracticeQuestion : label.PracticeQuestion ?? q.Question;
             return updated;
         }
 

@@ -87,7 +87,7 @@ public sealed class AudioOutputMonitor : INotifyPropertyChanged, IDisposable
         // Kind starts as Unknown, so an Unknown first reading raises no change.
         if (current == Kind) { return; }
         Kind = current;
-        _log?.Log(LogCategory.Audio, LogLevel.Info, $"Audio output: {current.ToString().ToLowerInvariant()}");
+        _log?.Log(LogCategory.Audio, LogLevel.Information, $"Audio output: {current.ToString().ToLowerInvariant()}");
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Kind)));
     }
 

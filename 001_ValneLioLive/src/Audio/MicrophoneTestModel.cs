@@ -281,13 +281,13 @@ public sealed class MicrophoneTestModel : ObservableObject, IDisposable
     private void Deny()
     {
         Phase = MicrophoneTestPhase.Denied;
-        _log?.Log(LogCategory.System, LogLevel.Warn, "Microphone test: no microphone access");
+        _log?.Log(LogCategory.System, LogLevel.Warning, "Microphone test: no microphone access");
     }
 
     private void Fail()
     {
         Phase = MicrophoneTestPhase.Failed;
-        _log?.Log(LogCategory.System, LogLevel.Warn, "Microphone test: the microphone could not be opened");
+        _log?.Log(LogCategory.System, LogLevel.Warning, "Microphone test: the microphone could not be opened");
     }
 
     // ---- meter -----------------------------------------------------------------------------------------------
@@ -377,7 +377,7 @@ public sealed class MicrophoneTestModel : ObservableObject, IDisposable
         Level = 0;
         Result = result;
         Phase = MicrophoneTestPhase.Result;
-        _log?.Log(LogCategory.System, LogLevel.Warn,
+        _log?.Log(LogCategory.System, LogLevel.Warning,
             $"Microphone test finished: rating={MicrophoneTestRatings.Word(result.Overall)} heardSound={(result.HeardSound ? "true" : "false")}");
         StopTickingIfIdle();
     }

@@ -323,7 +323,7 @@ public sealed class CompanionLiveForwarder : ILiveCompanionSink
         // state.
         _send(new LiveForwardEvent.Started(id, Topic, _computerName(), _wallClock()));
 
-        _send(new LiveForwardEvent.State(id, Paused: false));
+        _send(new LiveForwardEvent.State(id, Ended: false));
     }
 
     private void EndSession(bool notifyPhone = true)
@@ -334,7 +334,7 @@ public sealed class CompanionLiveForwarder : ILiveCompanionSink
         _sessionEnded();
         if (id is not null && notifyPhone)
         {
-            _send(new LiveForwardEvent.State(id, Paused: true));
+            _send(new LiveForwardEvent.State(id, Ended: true));
         }
 
         _sessionId = null;

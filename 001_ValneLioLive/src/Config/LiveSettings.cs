@@ -161,7 +161,7 @@ public sealed record LiveSettings
     /// <summary>The five teleprompter playback/display settings, bundled into one value.</summary>
     public TeleprompterSettings Teleprompter => new()
     {
-        Display = ShowTeleprompter ? TeleprompterDisplayMode.AudioVisual : TeleprompterDisplayMode.Audio,
+        Display = ShowTeleprompter ? TeleprompterDisplayMode.Teleprompter : TeleprompterDisplayMode.Verbose,
         Advance = Advance,
         Size = PhraseSize,
         ContextLines = ContextLines,

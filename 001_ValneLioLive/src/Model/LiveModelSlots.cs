@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using ValneLio.Live.Config;
-using ValneLio.Live.Engine;
 
 namespace ValneLio.Live.Model;
 

@@ -177,9 +177,9 @@ public sealed class LiveModelStore : ILiveModelSource
     /// <summary>Returns the installed model, reusing or resuming an identical partial file.</summary>
     public async Task<string> EnsureModelAsync()
     {
+        Task<string> task;
         while (true)
         {
-            Task<string> task;
             Task<string>? draining = null;
             lock (_gate)
             {

@@ -128,7 +128,7 @@ public sealed partial class SessionCoordinator
     /// <summary>The Coding lane's card. Sourced from the trigger because the Answer lane may never have seen it
     /// — <c>FinishTrigger</c> only calls in when Answers is on, so with Answers off the gate fires but the lane
     /// still owes a card. IsRefire stands the reader down for a card that is already on screen.</summary>
-    private AnswerCard LaneCard(Trigger tr, TriggerKind kind) => new(tr.Id, tr.Text, tr.Source, kind) with
+    private AnswerCard LaneCard(Trigger tr, TriggerKind kind) => new AnswerCard(tr.Id, tr.Text, tr.Source, kind) with
     {
         CardKind = AnswerCardKind.Coding, Language = Settings.Answer.ReplyLanguage == null ? null : Settings.Answer.ResponseLanguage,
         ExtendsCardId = tr.ExtendsTriggerId, IsRefire = tr.IsRefire, ReplacesCardId = tr.Replaces, IsReask = tr.Reask,

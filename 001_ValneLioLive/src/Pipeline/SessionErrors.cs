@@ -1,4 +1,3 @@
-using ValneLio.Live.Engine;
 using ValneLio.Live.Model;
 using ValneLio.Live.Transcript;
 
@@ -33,6 +32,10 @@ public static class SessionErrors
 /// <summary>A session failure carrying its stable kind and code.</summary>
 public sealed class LiveSessionException : Exception
 {
+    /// <summary>Without a code, the kind's snake_case name is the code ("load_failed").</summary>
+    public LiveSessionException(SessionErrorKind kind, string? code = null) : base(kind.ToString())
+        => (Kind, Code) = (kind, code ?? string.Concat(kind.ToString().Select((c, i) => i > 0 && char.IsUpper(c) ? "_" + char.ToLowerInvariant(c) : char.ToLowerInvariant(c).ToString())));
+
     /// <summary>
     /// React by Kind, but report by Code: a code StartRefusal maps to no kind, such as any of the
     /// model lifecycle's, carries its meaning only in Code.

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ValneLio.Live.Answer;
+using ValneLio.Live.Audio;
 using ValneLio.Live.Detection;
 
 namespace ValneLio.Live.Presentation;
@@ -164,7 +165,7 @@ public sealed class LiveAnswerQuestionText
     /// <summary>"You asked" for the microphone, "Colleague asked" for any other source.</summary>
     public string Label => _card.Source switch
     {
-        LiveSourceKind.Microphone => "You asked",
+        SourceId.You => "You asked",
         _ => "Colleague asked",
     };
 

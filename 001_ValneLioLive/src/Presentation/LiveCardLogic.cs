@@ -110,7 +110,7 @@ public static class LiveCardLogic
         switch (state.Kind)
         {
             case LiveStateKind.Preparing:
-                return new LiveCardPhase.Starting(text: LoadingText, progress: null);
+                return new LiveCardPhase.Starting(Text: LoadingText, Progress: null);
 
             case LiveStateKind.Listening:
                 return new LiveCardPhase.Listening();

@@ -1,4 +1,3 @@
-using ValneLio.Live.Services;
 using ValneLio.Live.Session;
 
 namespace ValneLio.Live.Presentation;

@@ -227,7 +227,7 @@ public static class LivePaneLogic
 
     public static IReadOnlyList<RightNowPart> ScreenCaptureRightNow(ActivationMode mode, ScreenCorner corner, double dwellSeconds, HotKey hotKey)
     {
-        if (mode == ActivationMode.Shortcut)
+        if (mode == ActivationMode.Hotkey)
         {
             return
             [
@@ -271,7 +271,7 @@ public static class LivePaneLogic
     public static IReadOnlyList<RightNowPart> OutputRightNow(OutputTarget target, bool keepUntilDismissed, double resultSeconds, bool fallbackToScreen)
     {
         // Every target other than Laptop is described as the phone.
-        if (target != OutputTarget.Laptop)
+        if (target != OutputTarget.Mac)
         {
             return
             [
@@ -326,7 +326,7 @@ public static class LivePaneLogic
     public static string PreviewFooter(bool keepUntilDismissed, double resultSeconds) => keepUntilDismissed ? "Esc to close" : $"Closes in {(int)resultSeconds} s";
 
     // There's nothing to copy on a phone.
-    public static bool ShowsMoreOptions(OutputTarget target) => target == OutputTarget.Laptop;
+    public static bool ShowsMoreOptions(OutputTarget target) => target == OutputTarget.Mac;
 
     /// <summary>
     /// Anything other than Speech or Timed reads as manual.
@@ -526,14 +526,14 @@ public static class LivePaneLogic
     /// the multilingual model. A size of zero or less drops the "(about N MB)" part.
     /// </summary>
     public static string SetupIntroText(LiveModelSlot slot, long bytes, string languageName) =>
-        slot == LiveModelSlot.EnglishQuality
+        slot == LiveModelSlot.English
             ? SetupIntro(bytes)
             : $"{languageName} needs a one-time download of the multilingual speech model" +
               (bytes > 0 ? $" (about {LiveSetup.Megabytes(bytes)} MB)" : "") +
               " and a short setup on this computer.";
 
     public static string SetupTitleFor(LiveModelSlot slot, string languageName) =>
-        slot == LiveModelSlot.EnglishQuality ? SetupTitle : "Set up Live in " + languageName;
+        slot == LiveModelSlot.English ? SetupTitle : "Set up Live in " + languageName;
 
     // The setup banner takes the tab's place only while there is a setup line and no
     // model for another language is installed.
@@ -570,19 +570,19 @@ public static class LivePaneLogic
     {
         // These notes are about hearing the other person, so they show only when the source mixes
         // the mic with call apps.
-        if (settings.AudioSource != AudioSource.BothMixed)
+        if (settings.AudioSource != LiveAudioSource.Meeting)
         {
             return null;
         }
         if (settings.MeetingApps.Count == 0)
         {
-            return new LiveActivationNote(AddMeetingAppHint, Warning: false);
+            return new LiveActivationNote(AddMeetingAppHint, IsCaveat: false);
         }
         // captured is null until the running session reports which apps it captures. An empty list
         // while running means none of the chosen apps is open.
         if (RestartSettingsLocked(state) && captured is not null && captured.Count == 0)
         {
-            return new LiveActivationNote(NoMeetingAppRunningHint, Warning: false);
+            return new LiveActivationNote(NoMeetingAppRunningHint, IsCaveat: false);
         }
         // The browser caveat is the only warning note, and it shows only when no earlier note
         // applied.
@@ -590,13 +590,13 @@ public static class LivePaneLogic
         {
             return null;
         }
-        return new LiveActivationNote(BrowserCaveat, Warning: true);
+        return new LiveActivationNote(BrowserCaveat, IsCaveat: true);
     }
 
     // ---- Headphones -------------------------------------------------------------
 
     public static string? HeadphonesWarning(AudioOutputKind output, LiveSettings settings, LiveState state, bool setUp) =>
-        output == AudioOutputKind.Speakers && settings.AudioSource == AudioSource.BothMixed && setUp && state.Kind != LiveStateKind.Error
+        output == AudioOutputKind.Speakers && settings.AudioSource == LiveAudioSource.Meeting && setUp && state.Kind != LiveStateKind.Error
             ? HeadphonesWarningText
             : null;
 
@@ -939,16 +939,18 @@ public static class LivePaneLogic
     {
         // The with copy leaves the caller's settings untouched. Only the copy's two toggles are
         // set, and Hidden clears both.
-        var updated = live with { };
-        updated.ShowTeleprompter = choice is ShowAnswersIn.Teleprompter or ShowAnswersIn.Both;
-        updated.ShowAnswersPanel = choice is ShowAnswersIn.Panel or ShowAnswersIn.Both;
+        var updated = live with
+        {
+            ShowTeleprompter = choice is ShowAnswersIn.Teleprompter or ShowAnswersIn.Both,
+            ShowAnswersPanel = choice is ShowAnswersIn.Panel or ShowAnswersIn.Both,
+        };
         return updated;
     }
 
     /// <summary>The sub-tab row's status for the Audio sub-tab: which sources are listened to.</summary>
     public static string ListeningStatus(LiveSettings live)
     {
-        if (live.AudioSource != AudioSource.BothMixed)
+        if (live.AudioSource != LiveAudioSource.Meeting)
         {
             return "Microphone only";
         }

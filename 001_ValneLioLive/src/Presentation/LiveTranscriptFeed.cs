@@ -18,7 +18,7 @@ public sealed record LiveCaption(SourceId Source, string Text)
     /// Every source other than Microphone is labelled Them.
     /// </summary>
     public static string SpeakerLabelFor(SourceId source) =>
-        source == SourceId.Microphone ? "You" : "Them";
+        source == SourceId.You ? "You" : "Them";
 
     /// <summary>
     /// Leaves the caption text out of the string form.

@@ -12,7 +12,7 @@ public static class PanelVisibility
     public static bool TeleprompterVisible(
         TeleprompterDisplayMode display, SessionState state, bool hidden) =>
         display == TeleprompterDisplayMode.Teleprompter
-        && state is SessionState.Analyzing or SessionState.Paused
+        && state is SessionState.Running or SessionState.Flushing
         && !hidden;
 
     /// <summary>The AnswersPanel only in Verbose mode.</summary>

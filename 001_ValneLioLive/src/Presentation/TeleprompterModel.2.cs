@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 
 
 using ValneLio.Live.Answer;
+using ValneLio.Live.Audio;
 
 using ValneLio.Live.Config;
 
@@ -741,7 +742,7 @@ public sealed partial class TeleprompterModel : ObservableObject
 
         // Only the question display takes cards.
 
-        if (Settings.Display != TeleprompterDisplay.Question) return;
+        if (Settings.Display != TeleprompterDisplayMode.Teleprompter) return;
 
         // A card with no text and no status is ignored entirely, so it does not even set the
         // language.
@@ -1897,7 +1898,7 @@ public sealed partial class TeleprompterModel : ObservableObject
 
             // Nothing is reported before reading has started.
 
-            if (Settings.Display != TeleprompterDisplay.Question || !_isActive || (!_follower.HasStarted && !_movedManually) || LiveCard is not { } card || _phrases.Count == 0)
+            if (Settings.Display != TeleprompterDisplayMode.Teleprompter || !_isActive || (!_follower.HasStarted && !_movedManually) || LiveCard is not { } card || _phrases.Count == 0)
 
                 return null;
 
@@ -2234,7 +2235,7 @@ public sealed partial class TeleprompterModel : ObservableObject
     {
 
         // Only the mic's own speech is followed.
-        if (u.Key.Source != UtteranceSource.Mic) return;
+        if (u.Key.Source != SourceId.You) return;
 
 
 

@@ -18,19 +18,28 @@ public enum TeleprompterDisplayMode
     BottomOfDesk,
 
     /// <summary>Flipped for the top of the desk.</summary>
-    TopOfDesk
+    TopOfDesk,
+
+    /// <summary>Answers read from the teleprompter strip.</summary>
+    Teleprompter,
+
+    /// <summary>Answers in the full answers panel, no strip.</summary>
+    Verbose
 }
 
 /// <summary>
-/// When the teleprompter moves to the next line: by its own timing, or only when the user presses a key.
+/// When the teleprompter moves to the next line: with the user's speech, by its own timing, or only when the user presses a key.
 /// </summary>
 public enum TeleprompterAdvance
 {
+    /// <summary>Follows the user's speech.</summary>
+    Speech,
+
     /// <summary>Shows each line for its own timing.</summary>
-    Clock,
+    Timed,
 
     /// <summary>Moves forward only on a key press or through the panel's paging buttons.</summary>
-    Keyboard
+    Manual
 }
 
 /// <summary>
@@ -49,19 +58,22 @@ public enum TeleprompterDriftCue
 }
 
 /// <summary>
-/// The desk's three text sizes. Named cases, not a mirrored number, for the same reason
+/// The desk's text sizes. Named cases, not a mirrored number, for the same reason
 /// <see cref="TeleprompterDisplayMode"/> is named.
 /// </summary>
 public enum TeleprompterSize
 {
+    /// <summary>Sized to the answer.</summary>
+    Auto,
+
     /// <summary>Small desk text.</summary>
-    Small,
+    Short,
 
     /// <summary>The starting point.</summary>
     Normal,
 
     /// <summary>Large desk text, for a wide room.</summary>
-    Large
+    Long
 }
 
 /// <summary>
@@ -77,7 +89,7 @@ public sealed record TeleprompterSettings
     public TeleprompterDisplayMode Display { get; init; } = TeleprompterDisplayMode.LeftToRight;
 
     /// <summary>Whether the next line shows by its own timing or only when pressed.</summary>
-    public TeleprompterAdvance Advance { get; init; } = TeleprompterAdvance.Clock;
+    public TeleprompterAdvance Advance { get; init; } = TeleprompterAdvance.Timed;
 
     /// <summary>The desk's text size.</summary>
     public TeleprompterSize Size { get; init; } = TeleprompterSize.Normal;

@@ -21,7 +21,7 @@ public static class TeleprompterStyle
     /// <summary>
     /// The colour of a section's name and border: blue for the summary, purple for the details.
     /// </summary>
-    public static uint SectionHex(PhrasePart p) => p == PhrasePart.Summary ? 0x5AC8FA : 0xBF5AF2;
+    public static uint SectionHex(PhrasePart p) => p == PhrasePart.Summary ? 0x5AC8FAu : 0xBF5AF2u;
 
     /// <summary>The name the teleprompter shows inline before each section's own text.</summary>
     public static string SectionName(PhrasePart p) => p == PhrasePart.Summary ? "Summary" : "Details";

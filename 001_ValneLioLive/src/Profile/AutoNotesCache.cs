@@ -75,7 +75,7 @@ public static class AutoNotesCache
             var truncated = root.TryGetProperty("truncated", out var t)
                 && t.ValueKind == JsonValueKind.True;
 
-            return new AutoNotes(notes, generatedAt, FromCache: true,
+            return new AutoNotes(notes, generatedAt, Cached: true,
                 Int("input_tokens"), Int("output_tokens"), fileName, truncated,
                 AnswerModes.Parse(String("suggested_mode")));
         }

@@ -108,7 +108,7 @@ public static class ExperienceNotes
     /// "; ", and whether any note was left out. If not even the first note fits, it is cut at the limit
     /// and the cut snaps back to the last space before it (when there is one), reported as
     /// truncated.</summary>
-    public static (string Joined, bool Truncated) Fit(IReadOnlyList<string> notes, int limit)
+    public static (string Text, bool Truncated) Fit(IReadOnlyList<string> notes, int limit)
     {
         var joined = "";
         var count = 0;

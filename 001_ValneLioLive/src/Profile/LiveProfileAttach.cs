@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
-using ValneLio.Core.Files;
 using ValneLio.Live.Answer;
 
 namespace ValneLio.Live.Profile;
@@ -76,5 +75,7 @@ public sealed record LiveProfileAttachError(LiveProfileAttachErrorKind Kind, str
 /// A profile attach failure carrying the typed, user-facing error.
 public sealed class LiveProfileAttachException : Exception
 {
+    public LiveProfileAttachException(LiveProfileAttachError error) : base(error.Message) => Error = error;
+
     public LiveProfileAttachError Error { get; }
 }

@@ -192,7 +192,7 @@ public sealed class LiveProfileGenerator
             new ProfileNotes.Section("Role", Distinct(parts.SelectMany(p => p.Roles))),
             new ProfileNotes.Section("Tech stack", Distinct(parts.SelectMany(p => p.Tech))),
             new ProfileNotes.Section("Requirements", Distinct(parts.SelectMany(p => p.Practices)))
-        ], 2000).Text);
+        ], 2000).Sections);
         // Empty text gives no notes, and an earlier warning is kept over the generic no-keywords
         // message.
         return text.Length == 0 ? (null, warning ?? NoKeywordsMessage, requested)

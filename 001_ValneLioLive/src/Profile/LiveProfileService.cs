@@ -455,7 +455,7 @@ public sealed class LiveProfileService : ObservableObject
         }
 
         bool useAI = _settings().UseAINotes;
-        LiveProfileNotesKind kind = useAI ? LiveProfileNotesKind.Ai : LiveProfileNotesKind.Manual;
+        LiveProfileNotesKind kind = useAI ? LiveProfileNotesKind.Ai : LiveProfileNotesKind.Keywords;
         // Edited notes are kept whatever the mode; unedited notes are rebuilt when the AI setting
         // no longer matches their kind.
         if (!force && RoleNotes is { } current && current.FilesHash == hash
@@ -506,6 +506,7 @@ public sealed class LiveProfileService : ObservableObject
 
     /// <summary><c>(processed, total)</c> while prepared answers are being written; <c>null</c> when idle or already written.</summary>
     public (int Done, int Total)? PreparingProgress { get => _preparingProgress; private set { if (SetProperty(ref _preparingProgress, value)) OnPropertyChanged("IsPreparingAnswers"); } }
+    public bool IsPreparingAnswers => PreparingProgress is not null;
 
     /// <summary>The last prepared-answers failure, or <c>null</c> when it ran fine (or none is running). Not a notes failure: whatever else was prepared still applies.</summary>
     public string? PreparedError { get => _preparedError; private set => SetProperty(ref _preparedError, value); }
@@ -822,7 +823,7 @@ public sealed class LiveProfileService : ObservableObject
         LiveProfileStore.DeleteCopy(attachment, dir);
         // An About file removes the generated notes and prepared answers; a role file removes the
         // role bank.
-        if (attachment.Kind == ContextFileKind.About)
+        if (attachment.Kind == ContextFileKind.AboutMe)
         {
             LiveProfileStore.RemoveGenerated(dir);
             LiveProfileStore.RemovePrepared(dir);
@@ -887,7 +888,7 @@ public sealed class LiveProfileService : ObservableObject
         if (accepted == current) return current;
 
         // Typing with no notes yet starts manual notes keyed to the current About files.
-        LiveProfileNotes entry = Notes ?? new LiveProfileNotes("", AboutHash, manual: true);
+        LiveProfileNotes entry = Notes ?? new LiveProfileNotes("", AboutHash, null, Edited: true);
         Notes = entry with { Text = accepted, Edited = true };
         _notesWritePending = true;
 
@@ -988,7 +989,7 @@ public sealed class LiveProfileService : ObservableObject
             // A null client builds the keyword fallback without AI.
             LiveProfileGenerator generator = MakeGenerator(null);
             string? role = RoleNotes?.Notes;
-            return await Task.Run(() => LiveProfileNotesLogic.Result(generator.Keywords(files, hash).Notes, true, role));
+            return await Task.Run(() => LiveProfileNotesLogic.Result(generator.Keywords(files, hash, null).Notes, true, role));
         }
 
         return Result;
@@ -1195,12 +1196,12 @@ public sealed class LiveProfileService : ObservableObject
             // Text is capped at 4000 characters: 5000 folded characters keep the first 4000. The
             // migrated flag is what lets a restart skip straight to clearing the settings.
             SetNotes(new LiveProfileNotes(
-                text:           folded.Length > 4000 ? folded[..4000] : folded,
-                filesHash:      AboutHash,
-                kind:           carriedKind,
-                manual:         manualPart.Length > 0,
-                suggestedMode:  carriedMode,
-                migrated:       true));
+                Text:           folded.Length > 4000 ? folded[..4000] : folded,
+                FilesHash:      AboutHash,
+                Kind:           carriedKind,
+                Edited:         manualPart.Length > 0,
+                SuggestedMode:  carriedMode,
+                Migrated:       true));
         }
 
         // The notes are written before the legacy data and settings are cleared, so a crash in

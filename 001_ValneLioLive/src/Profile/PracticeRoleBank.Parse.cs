@@ -69,7 +69,7 @@ public static partial class PracticeRoleBank
         foreach (JsonElement o in objects)
         {
             if (PreparedJsonScanner.Get(o, "q") is not { } qv) continue;
-            string q = TwoSpacesRx.Replace(ExperienceNotesGenerator.Strip(Str(qv), [.. deny, .. questionDeny]).Item1, " ").Trim();
+            string q = TwoSpacesRx.Replace(ExperienceNotesGenerator.Strip(Str(qv), [.. deny, .. questionDeny]).Text, " ").Trim();
             // Duplicates are matched case-insensitively after stripping, so the first spelling
             // wins. A non-string "q" reads as empty and is skipped.
             if (q.Length == 0 || !seen.Add(q.ToLowerInvariant())) continue;
@@ -139,7 +139,7 @@ public static partial class PracticeRoleBank
         var list = new List<string>();
         foreach (string t in raw)
         {
-            string clean = Clean(ExperienceNotesGenerator.Strip(t, deny).Item1, MaxRequirementChars);
+            string clean = Clean(ExperienceNotesGenerator.Strip(t, deny).Text, MaxRequirementChars);
             if (clean.Length == 0 || !seen.Add(clean.ToLowerInvariant())) continue;
             list.Add(clean);
             if (list.Count == MaxRequirements) break;

@@ -103,11 +103,11 @@ public static partial class PracticeRoleBank
         // Names are stripped as well as texts, since each name is sent in its file's header line.
         // Only the stripped text of each result is kept.
         ProfileNotes.Source[] redacted = sources.Select(s => new ProfileNotes.Source(
-            ExperienceNotesGenerator.Strip(s.Name, denyTerms).Item1,
-            ExperienceNotesGenerator.Strip(s.Text, denyTerms).Item1)).ToArray();
+            ExperienceNotesGenerator.Strip(s.Name, denyTerms).Text,
+            ExperienceNotesGenerator.Strip(s.Text, denyTerms).Text)).ToArray();
         // Null notes stay null here and become an empty string in the request, which adds no notes
         // section.
-        string? redactedNotes = notes is null ? null : ExperienceNotesGenerator.Strip(notes, denyTerms).Item1;
+        string? redactedNotes = notes is null ? null : ExperienceNotesGenerator.Strip(notes, denyTerms).Text;
         string raw;
         try
         {

@@ -211,7 +211,7 @@ public static class ProfileNotes
     {
         var stripped = ExperienceNotesGenerator.Strip(raw, deny);
         // Deny terms are removed before fitting, so the limit applies to the filtered text.
-        var (visible, vio) = Fit(Sections(stripped.Notes, labels), limit);
+        var (visible, vio) = Fit(Sections(stripped.Text, labels), limit);
         return (Render(visible), vio, stripped.Removed);
     }
 
@@ -226,7 +226,7 @@ public static class ProfileNotes
     {
         // File names go through Strip too, because they appear in the header lines.
         var request = Request(
-            sources.Select(s => s with { Name = ExperienceNotesGenerator.Strip(s.Name, denyTerms).Notes, Text = ExperienceNotesGenerator.Strip(s.Text, denyTerms).Notes }).ToArray(),
+            sources.Select(s => s with { Name = ExperienceNotesGenerator.Strip(s.Name, denyTerms).Text, Text = ExperienceNotesGenerator.Strip(s.Text, denyTerms).Text }).ToArray(),
             maxUserChars, maxTokens);
         var (content, usage, stop) = await ExperienceNotesGenerator.CollectAsync(
             request, client, timeout ?? Timeout, cancellationToken).ConfigureAwait(false);

@@ -62,9 +62,7 @@ public static class RoleNotes
             ProfileNotes.UserText(sources, maxUserChars)
                 .Replace("\n\nWrite the notes now.", UserTextSuffix, StringComparison.Ordinal),
             MaxTokens,
-            Effort: "low",
-            WebSearch: false,
-            Path: null)
+            Effort: "low")
         { Purpose = RelayPurpose.Prepare };
 
     /// <summary>Splits the reply into its two parts. The notes part goes through

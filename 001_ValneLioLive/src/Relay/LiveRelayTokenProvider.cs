@@ -159,10 +159,9 @@ public sealed class LiveRelayTokenProvider(
         catch (OperationCanceledException) { throw; }
         catch (AnswerStreamException) { throw; }
         catch (AuthenticationException e) when (e.Failure
-            is AuthFailure.SignedOut
-            or AuthFailure.RefreshFailed
-            or AuthFailure.Unreachable
-            or AuthFailure.EndpointMismatch
+            is AuthFailure.SessionExpired
+            or AuthFailure.Unavailable
+            or AuthFailure.InvalidResponse
             or AuthFailure.Cancelled) { throw LiveRelayFailures.Exception(LiveRelayFailure.SignedOut); }
         catch (Exception) { throw new AnswerStreamException(StreamErrorKind.Transport, null, null, null, "session_refresh_failed"); }
     }

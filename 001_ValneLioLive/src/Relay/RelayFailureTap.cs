@@ -65,15 +65,12 @@ public sealed class RelayFailureTap : IAnswerBackupProviding, IAnswerStreaming, 
             {
                 hasNext = await enumerator.MoveNextAsync().ConfigureAwait(false);
             }
-            catch (AnswerStreamException ex) when (ex.Kind is StreamErrorKind.ApiError
-                or StreamErrorKind.MalformedFrame or StreamErrorKind.Truncated)
+            catch (AnswerStreamException ex) when (LiveRelayFailures.From(ex) is { } failure)
             {
-                // Only these three kinds reach the callback; any other exception passes through
-                // unreported. A status code is passed only for ApiError. An exception thrown by
+                // Only relay failures (sign-in, limits, maintenance, unavailable) reach the
+                // callback; any other exception passes through unreported. An exception thrown by
                 // the callback replaces the original.
-                _onFailure(new LiveRelayFailure(ex.Kind,
-                    ex.Kind == StreamErrorKind.ApiError ? ex.StatusCode : null, ex.Kind.ToString(),
-                    ex.RetryAfterSeconds, ex.AnswerFailure));
+                _onFailure(failure);
                 // A bare throw keeps the original stack trace.
                 throw;
             }

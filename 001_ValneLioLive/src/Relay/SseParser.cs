@@ -58,7 +58,7 @@ public abstract record LiveServerEvent
             {
                 "revoked" => new Revoked(ReadString(root, "reason") ?? "signed_out"),
                 "limit_reached" => new LimitReached(
-                    ReadString(root, "window") == "day" ? UsageWindow.Daily : UsageWindow.Weekly,
+                    ReadString(root, "window") == "day" ? UsageWindow.Day : UsageWindow.Month,
                     ReadString(root, "resets_at") is { } r
                     && DateTimeOffset.TryParse(r, System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.AssumeUniversal, out var dto)

@@ -206,7 +206,7 @@ public sealed class LiveCallCoordinator : ObservableObject
         var policy = _settings().OnCallStart;
         // The app is already marked handled, so a call skipped here is not offered again while it
         // lasts.
-        if (policy == LiveOnCallStart.Never || Prompt is not null) return;
+        if (policy == LiveOnCallStart.Off || Prompt is not null) return;
 
         // Apps already in a call when monitoring starts land here too.
         var gate = _session.CallStartGate(_session.RunningMeetingApps());
@@ -230,7 +230,7 @@ public sealed class LiveCallCoordinator : ObservableObject
                 case LiveCallGateKind.Ok:
                     // Remembered so a later Listening or Error state is reported against this app.
                     _pendingAutoStart = app;
-                    _session.Activate(new LiveSessionOrigin(app, IsCallTriggered: false));
+                    _session.Activate(new LiveSessionOrigin(app, Prompted: false));
                     break;
                 case LiveCallGateKind.MicrophoneDenied:
                     AutoStartFailed(LiveErrors.Message(LiveError.MicDenied));
@@ -262,7 +262,7 @@ public sealed class LiveCallCoordinator : ObservableObject
         CancelPrompt(dismiss: true);
         if (!primary) return;
         if (prompt.Kind == LiveCallPromptKind.Start)
-            _session.Activate(new LiveSessionOrigin(prompt.App, IsCallTriggered: true));
+            _session.Activate(new LiveSessionOrigin(prompt.App, Prompted: true));
         else
             _openMicrophoneSettings();
     }

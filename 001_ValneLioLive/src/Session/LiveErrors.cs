@@ -1,4 +1,3 @@
-using ValneLio.Live.Workers;
 
 namespace ValneLio.Live.Session;
 

@@ -213,7 +213,7 @@ public sealed class LiveHotkeys(ILiveHotkeyRegistrar registrar,
             // change, because Refresh skips unchanged inputs.
             var held = registrar.TryRegister(combo, () => perform(captured));
             if (held is not null) _held[action] = (combo, held);
-            else conflicts.Add(new(LiveHotkeyConflictKind.Unavailable, action, combo));
+            else conflicts.Add(new(LiveHotkeyConflictKind.TakenElsewhere, action, combo));
         }
         // Listeners hear of a change only when the list differs in content or order.
         if (!conflicts.SequenceEqual(Conflicts))

@@ -144,7 +144,7 @@ public sealed class LiveSessionController : ObservableObject, ILiveCodingSession
         {
             CodingRequestOrigin.Offer => SpokenRequestOrigin.Offer,
             CodingRequestOrigin.Model => SpokenRequestOrigin.Model,
-            _ => SpokenRequestOrigin.Deterministic,
+            _ => SpokenRequestOrigin.Rule,
         },
         request.AsksApproach);
 
@@ -501,7 +501,7 @@ public sealed class LiveSessionController : ObservableObject, ILiveCodingSession
             return;
         }
         Start(origin0, LiveStartModes.Resolve(CallInProgress.Invoke(),
-            origin0.IsCallTriggered ? LiveStartTrigger.Call : LiveStartTrigger.Manual));
+            origin0.IsCallTriggered ? LiveStartTrigger.CallStart : LiveStartTrigger.StartButton));
     }
 
     /// Starts the Mock Setup's practice run — always the mock flow, whatever the settings hold. A mock start is
@@ -593,7 +593,7 @@ public sealed class LiveSessionController : ObservableObject, ILiveCodingSession
         var slot = LiveModelSlots.For(live);
         if (_deps.InstalledModel is { } resolve) return resolve(slot);
         // Without a resolver only the reply slot has a model; any other slot reads as not set up.
-        return slot == LiveModelSlot.Reply ? _deps.InstalledModelPath() : null;
+        return slot == LiveModelSlot.English ? _deps.InstalledModelPath() : null;
     }
 
     /// The running meeting apps per settings (manual triggers): process capture targets the user's chosen
@@ -701,7 +701,7 @@ public sealed class LiveSessionController : ObservableObject, ILiveCodingSession
             return;
         }
         IReadOnlyList<string> apps = Array.Empty<string>();
-        if (live.AudioSource == LiveAudioSource.Meetings)
+        if (live.AudioSource == LiveAudioSource.Meeting)
         {
             apps = _deps.RunningMeetingApps(live);
             CapturedMeetingApps = apps;
@@ -1388,7 +1388,7 @@ public sealed class LiveSessionController : ObservableObject, ILiveCodingSession
         }
         // Flushing or Done while listening means the worker ended on its own; during Preparing
         // these states are ignored.
-        if (s is SessionState.Flushing or SessionState.Done && State.Kind == LiveStateKind.Listening)
+        if (s is SessionState.Flushing or SessionState.Finished && State.Kind == LiveStateKind.Listening)
             Fail(LiveError.WorkerFailed);
     }
 
@@ -1441,7 +1441,7 @@ public sealed class LiveSessionController : ObservableObject, ILiveCodingSession
         // Ids are prefixed by side, so "you-7" and "them-7" stay distinct lines on the phone.
         CompanionSink?.LiveLine(
             (you ? "you-" : "them-") + u.Key.Id.ToString(CultureInfo.InvariantCulture),
-            you ? CompanionLiveSpeaker.You : CompanionLiveSpeaker.Them,
+            you ? CompanionLiveSpeaker.You : CompanionLiveSpeaker.Interviewer,
             u.Revision,
             u.Text,
             u.IsFinal);
@@ -1577,7 +1577,7 @@ public sealed class LiveSessionController : ObservableObject, ILiveCodingSession
         ApplySettings(live);
         // With echo limiting off, the prompter starts on one item of content; otherwise it waits
         // for two.
-        Teleprompter.MinContentToStart = live.EchoMode == EchoLimit.Off ? 1 : 2;
+        Teleprompter.MinContentToStart = live.EchoMode == EchoMode.Off ? 1 : 2;
         Teleprompter.Reset();
         Teleprompter.Hidden = false; // the mask's per-session state starts fresh
         Teleprompter.HasMic = true;

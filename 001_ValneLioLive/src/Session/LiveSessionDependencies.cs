@@ -1,7 +1,6 @@
 using ValneLio.Core.Analysis;
 using ValneLio.Live.Answer;
 using ValneLio.Live.Config;
-using ValneLio.Live.Inference;
 using ValneLio.Live.Metrics;
 using ValneLio.Live.Model;
 using ValneLio.Live.Pipeline;

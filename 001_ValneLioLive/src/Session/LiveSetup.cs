@@ -89,8 +89,8 @@ public sealed class LiveSetup : ObservableObject
     /// <summary>Whether any slot's model is on disk.</summary>
     public bool HasAnyInstalledModel => LiveModelSlots.All.Any(IsInstalled);
     /// <summary>One-click switch: the other slot's model is already on disk.</summary>
-    public bool OtherModelInstalled => IsInstalled(Slot == LiveModelSlot.Final
-        ? LiveModelSlot.Multilingual : LiveModelSlot.Final);
+    public bool OtherModelInstalled => IsInstalled(Slot == LiveModelSlot.English
+        ? LiveModelSlot.Multilingual : LiveModelSlot.English);
     /// <summary>What setup still has to download, in one figure.</summary>
     public long DownloadBytes => _engine.PendingDownloadBytes;
     /// <summary>
@@ -112,7 +112,7 @@ public sealed class LiveSetup : ObservableObject
     /// <summary>May Live start? One gate for the Live controls.</summary>
     public bool AllowsStart => State.IsReady && InstalledModelPath != null;
 
-    /// <summary>Switch the speech model to the <see cref="LiveModelSlot.Final"/> or <see
+    /// <summary>Switch the speech model to the <see cref="LiveModelSlot.English"/> or <see
     /// cref="LiveModelSlot.Multilingual"/> slot. Mid-setup: the pending flow stands down and its
     /// downloads are cancelled.</summary>
     public void Select(LiveModelSlot slot)

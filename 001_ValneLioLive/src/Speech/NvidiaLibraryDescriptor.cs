@@ -147,6 +147,10 @@ public sealed partial record NvidiaLibraryDescriptor(
 /// went wrong.
 public sealed class NvidiaLibraryException : Exception
 {
+    public NvidiaLibraryException(NvidiaLibraryErrorKind kind, long? required = null, long? available = null,
+        int? status = null, string? code = null) : base(kind.ToString())
+        => (Kind, Required, Available, Status, Code) = (kind, required, available, status, code);
+
     public NvidiaLibraryErrorKind Kind { get; }
     public long? Required { get; }
     public long? Available { get; }

@@ -203,8 +203,8 @@ public sealed record SpeechSetupProgress(
     /// 0..1 of progress through a download. Without byte counts it is 0 for the stages before
     /// loading and 1 from then on.
     public double Fraction => TotalBytes <= 0
-        ? (Stage is SpeechSetupStage.Checking or SpeechSetupStage.Downloading
-            or SpeechSetupStage.Activating ? 0 : 1)
+        ? (Stage is SpeechSetupStage.Detecting or SpeechSetupStage.DownloadingModel
+            or SpeechSetupStage.DownloadingNvidia ? 0 : 1)
         : Math.Clamp((double)Bytes / TotalBytes, 0, 1);
 }
 

@@ -121,14 +121,14 @@ public sealed class ConversationTimeline
         {
             if (excluding is { } gone && u.Key == gone) continue;
             if (u.Text.Trim().Length == 0) continue;
-            if (u.Key.Source == SourceId.Mic && u.IsFinal)
+            if (u.Key.Source == SourceId.You && u.IsFinal)
             {
                 // Once final, judged once (keyed by revision).
                 var v = _echoVerdicts.TryGetValue(u.Key, out var cached) && cached.Rev == u.Revision ? cached.Echo : echo(u);
                 _echoVerdicts[u.Key] = (u.Revision, v);
                 if (v) continue;
             }
-            var speaker = u.Key.Source == SourceId.Mic ? Speaker.Me : Speaker.Colleague;
+            var speaker = u.Key.Source == SourceId.You ? Speaker.Me : Speaker.Colleague;
             var phrases = Phrases(u);
             for (int i = 0; i < phrases.Count; i++)
             {
@@ -138,7 +138,7 @@ public sealed class ConversationTimeline
                 if (end < horizon) continue;
                 // What the microphone heard while an answer was being read aloud is already in the
                 // context as the reading itself.
-                if (u.Key.Source == SourceId.Mic && OverlapsReading(start, end)) continue;
+                if (u.Key.Source == SourceId.You && OverlapsReading(start, end)) continue;
                 // The id is source/utterance/phrase index, so it stays the same across calls while
                 // the phrase grouping holds. The frozen set matches tail items against it.
                 items.Add(new($"{AudioFormat.WireName(u.Key.Source)}/{u.Key.Id.ToString(CultureInfo.InvariantCulture)}/{i.ToString(CultureInfo.InvariantCulture)}", new(speaker, start, text), end, u.IsFinal));

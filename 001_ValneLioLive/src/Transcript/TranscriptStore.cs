@@ -144,7 +144,7 @@ public sealed class TranscriptStore
             .Where(u => u.IsFinal && u.LastUpdateNs >= sinceNs)
             .Select(u => (u.Key.Source, u.Text.Trim()))
             .Where(x => x.Item2.Length > 0)
-            .Select(x => (x.Source == SourceId.Me ? "Me: " : "Interviewer: ") + x.Item2)];
+            .Select(x => (x.Source == SourceId.You ? "Me: " : "Interviewer: ") + x.Item2)];
     }
 
     /// <summary>
@@ -188,7 +188,7 @@ public sealed class TranscriptStore
         string text = string.Join('\n',
             All
                 .Where(u => u.Key != excluding && u.LastUpdateNs >= cutoff && !string.IsNullOrWhiteSpace(u.Text))
-                .Select(u => (u.Key.Source == SourceId.Me ? "Me" : "Colleague") + ": " + u.Text));
+                .Select(u => (u.Key.Source == SourceId.You ? "Me" : "Colleague") + ": " + u.Text));
 
         // Cut on text-element boundaries so a surrogate pair or combining sequence is never split.
         var elements = System.Globalization.StringInfo.ParseCombiningCharacters(text);

@@ -52,7 +52,7 @@ public sealed class AnalysisClient : IAnalysisService
         _idle = idleTimeout ?? DefaultIdleTimeout;
         _http = handler is not null
             ? new HttpClient(handler, disposeHandler: false) { BaseAddress = baseUrl, Timeout = Timeout.InfiniteTimeSpan }
-            : ValneLioHttp.Create(baseUrl);
+            : ValneLioHttp.Create(baseUrl, null);
     }
 
     public async Task<HealthResponse> HealthAsync(CancellationToken ct)
@@ -115,7 +115,7 @@ public sealed class AnalysisClient : IAnalysisService
         try { return AccessEntitlement.Parse(body); } catch (Exception ex) when (IsParseFailure(ex)) { throw Invalid(); }
     }
 
-    public async Task<AnalysisOutcome> AnalyzeAsync(AnalyzeRequest request, string accessToken, IAnalysisStreamObserver observer, CancellationToken ct)
+    public async Task<AnalysisOutcome> AnalyzeAsync(AnalyzeRequest request, string accessToken, IAnalysisStreamObserver? observer, CancellationToken ct)
     {
         string body = request.ToJson();
         using var http = new HttpRequestMessage(HttpMethod.Post, "v1/analyze");
@@ -151,19 +151,9 @@ public sealed class AnalysisClient : IAnalysisService
                     // Each read must make progress within _idle, however long the whole stream
                     // runs.
                     await using var idle = new IdleTimeoutStream(rawBody, _idle);
-                    StreamProcessResult result = await new FlowStreamProcessor().ProcessAsync(idle, observer, ct).ConfigureAwait(false);
-                    // Only a completed stream yields an outcome. Otherwise the observer still gets
-                    // whatever arrived before the decode failure is thrown.
-                    if (result.Completed is { } final)
-                    {
-                        var snapshot = new AnalysisResult(final.Findings, final.Degraded, final.ProjectLabel);
-                        // Passes no cancellation token, so this call does not depend on ct.
-                        if (observer is not null) await observer.FinishAsync(snapshot, false, default).ConfigureAwait(false);
-                        return new AnalysisOutcome.Completed(snapshot);
-                    }
-                    var partial = new AnalysisResult(result.Snapshot.Findings, result.Snapshot.ProxyOnly, result.Snapshot.ProjectLabel);
-                    if (observer is not null) await observer.FinishAsync(partial, false, default).ConfigureAwait(false);
-                    throw new AnalysisStreamDecodeException(AnalysisStreamErrorCode.MalformedPayload);
+                    // Without an observer the stream is still read to its result frame.
+                    var result = await AnalysisStream.ConsumeAsync(idle, observer ?? NoObserver.Instance, ct).ConfigureAwait(false);
+                    return new AnalysisOutcome(result);
                 }
 
                 // ThrowIfFailed always throws for a status outside 2xx; the throw after it only
@@ -293,6 +283,14 @@ public sealed class AnalysisClient : IAnalysisService
     private static string RequiredString(JsonElement o, string name)
     {
         return o.GetProperty(name).GetString() ?? throw new FormatException("null");
+    }
+
+    private sealed class NoObserver : IAnalysisStreamObserver
+    {
+        public static readonly NoObserver Instance = new();
+        public void OnDelta(string text) { }
+        public void OnAnswer(AnalysisResult answer) { }
+        public void OnDetails(string json) { }
     }
 
     private static ValneLioException Invalid() => new(new ValneLioError.InvalidResponse());

@@ -183,15 +183,3 @@ public sealed record AnalysisFailure(string Title, string Hint, AnalysisFailureA
         }
     }
 }
-
-/// <summary>
-/// Null Action means the failure offers no button, as for rate limits and daily limits.
-/// </summary>
-public enum AnalysisFailureAction {
-    /// <summary>Retry the same capture — clears the error and runs analysis again.</summary>
-    Retry,
-    /// <summary>Open the Account tab.</summary>
-    OpenAccount,
-    /// <summary>Restart the app.</summary>
-    RestartApp,
-}

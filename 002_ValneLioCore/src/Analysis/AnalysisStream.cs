@@ -42,28 +42,29 @@ public static class AnalysisStream {
         try {
             // Passing ct here lets cancellation stop the parser mid-read and reach the catch as
             // OperationCanceledException.
-            await foreach (var sse in parser.ParseAsync(body).WithCancellation(ct).ConfigureAwait(false)) {
+            await foreach (var sse in parser.ReadAsync(body, ct).ConfigureAwait(false)) {
                 if (sse is SseEvent.Meta) continue;
 
-                if (sse is SseEvent.Log l) {
-                    observer.RecordBackendLogLine(l.Line);
-                    continue;
-                }
+                // Backend log lines are diagnostics for the service, not part of the answer.
+                if (sse is SseEvent.Log) continue;
 
                 if (sse is SseEvent.Open) {
                     // A second Open, or an Open after text, is invalid. It ends the stream as a
                     // cut-off with the text so far.
                     if (shape is not (Shape.Coding or Shape.Pending)) throw new ValneLioException(new ValneLioError.InvalidResponse());
                     shape = Shape.Answer;
-                    observer.SetPhase(AnalysisPhase.Streaming);
                     continue;
                 }
 
                 if (sse is SseEvent.Section s) {
-                    if (shape != Shape.Coding) throw new ValneLioException(new ValneLioError.InvalidResponse());
-                    observer.ApplySection(s.Index, s.Approach);
+                    // Reasoning sections follow the result frame; before it they are invalid.
+                    if (terminal is null) throw new ValneLioException(new ValneLioError.InvalidResponse());
+                    observer.OnDetails(s.Data);
                     continue;
                 }
+
+                // After the result frame only reasoning sections are read.
+                if (terminal is not null) continue;
 
                 if (sse is SseEvent.Delta d) {
                     var text = shape switch {
@@ -75,18 +76,20 @@ public static class AnalysisStream {
                     // A delta whose kind doesn't fit the current shape, or whose JSON is
                     // malformed, ends the stream as an invalid response.
                     if (text is null) throw new ValneLioException(new ValneLioError.InvalidResponse());
-                    // The first delta moves the phase to Streaming just as Open would.
-                    if (shape == Shape.Pending) { shape = Shape.Answer; observer.SetPhase(AnalysisPhase.Streaming); }
-                    observer.AppendDelta(text);
+                    // The first delta opens the answer just as Open would.
+                    if (shape == Shape.Pending) shape = Shape.Answer;
+                    observer.OnDelta(text);
                     answer.Append(text);
                     continue;
                 }
 
                 if (sse is SseEvent.Result r) {
+                    // The first result frame is the answer and goes out at once; a malformed one
+                    // still becomes a cut-off through the catch. Reasoning sections may follow
+                    // until the stream ends.
                     terminal = ParseResult(r.Data);
-                    // Stops at the first result frame, so later events are never read. A malformed
-                    // result frame still becomes a cut-off through the catch.
-                    break;
+                    observer.OnAnswer(terminal);
+                    continue;
                 }
 
                 if (sse is SseEvent.Error e) throw new ValneLioException(ParseStreamError(e.Data));
@@ -98,6 +101,8 @@ public static class AnalysisStream {
         } catch (Exception e) {
             // Anything but the caller's own cancellation keeps whatever text had already arrived — whether the stream died mid-delta, ended without its terminal frame, or faulted after a delta — rather than discarding it wholesale. Cancellation still propagates untouched.
             if (e is OperationCanceledException) throw;
+            // A failure while reasoning sections are read keeps the answer that already arrived.
+            if (terminal is not null) return terminal;
             // A ValneLioException keeps its error, so an Error frame's code still reaches Resolve.
             // I/O and parser failures become InvalidResponse.
             var cutOff = e is ValneLioException valneLioException ? valneLioException.Error : new ValneLioError.InvalidResponse();

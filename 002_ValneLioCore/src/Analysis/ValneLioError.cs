@@ -57,7 +57,7 @@ public abstract partial record ValneLioError
     }
 
     /// <summary>A structured failure from the server — <c>{ "error": { "code", "message" } }</c> with a request id.</summary>
-    public sealed record Service(string Code, int StatusCode, string RequestId) : ValneLioError;
+    public sealed record Service(string Code, int StatusCode, string? RequestId = null) : ValneLioError;
 
     /// <summary>The free-account backpressure signal: a capture came while one is already in flight globally.</summary>
     public sealed record AnalysisPaused(string Message, string RequestId) : ValneLioError;
@@ -96,6 +96,9 @@ public abstract partial record ValneLioError
 /// </summary>
 public sealed class ValneLioException : Exception
 {
+    public ValneLioException(ValneLioError error, Exception? inner = null)
+        : base(Summarize(error), inner) => Error = error;
+
     public ValneLioError Error { get; }
 
     private static string Summarize(ValneLioError error)

@@ -5,6 +5,9 @@ namespace ValneLio.Core.Auth;
 /// <summary>A recognized envelope error; the code is for diagnostics and mapping, never display text.</summary>
 public sealed class AuthApiException : Exception
 {
+  public AuthApiException(string code, int status, string? requestId)
+    : base($"Auth request failed ({status}, {code}).") { Code = code; Status = status; RequestId = requestId; }
+
   public string Code { get; }
   public int Status { get; }
   public string? RequestId { get; }

@@ -422,7 +422,7 @@ public sealed class AuthenticationService : ISessionTokenProvider
                 _credentials = response;
                 SetStateLocked(new AuthenticationState.SignedIn(response.User));
             }
-            Log(LogLevel.Info, "auth_refresh_succeeded");
+            Log(LogLevel.Information, "auth_refresh_succeeded");
             return response;
         }
         catch (OperationCanceledException)
@@ -577,12 +577,12 @@ public sealed class AuthenticationService : ISessionTokenProvider
         }
         if (alreadyRunning)
         {
-            Log(LogLevel.Info, "auth_authorize_ignored reason=in_flight");
+            Log(LogLevel.Information, "auth_authorize_ignored reason=in_flight");
             return;
         }
         Notify();
 
-        Log(LogLevel.Info, $"auth_authorize_started provider={AuthWire.Provider(provider)} intent={AuthWire.Intent(intent)}");
+        Log(LogLevel.Information, $"auth_authorize_started provider={AuthWire.Provider(provider)} intent={AuthWire.Intent(intent)}");
         try
         {
             await RunAuthorizationAsync(provider, intent, inviteCode, generation, session, ct)
@@ -669,7 +669,7 @@ public sealed class AuthenticationService : ISessionTokenProvider
         {
             lock (_gate) if (_generation == generation) SetStateLocked(SignedInOrOut());
             Notify();
-            Log(LogLevel.Info, "auth_authorize_cancelled");
+            Log(LogLevel.Information, "auth_authorize_cancelled");
             return;
         }
         catch (Exception ex)
@@ -698,7 +698,7 @@ public sealed class AuthenticationService : ISessionTokenProvider
                 else SetStateLocked(new AuthenticationState.Failed(error.Message));
             }
             Notify();
-            Log(error.Failure == AuthFailure.Cancelled ? LogLevel.Info : LogLevel.Notice,
+            Log(error.Failure == AuthFailure.Cancelled ? LogLevel.Information : LogLevel.Notice,
                 error.InviteIssue is { } issueLog
                     ? $"auth_authorize_refused reason={InviteIssueText.LogName(issueLog)} code={codeName}"
                     : $"auth_authorize_failed code={codeName}");
@@ -1014,7 +1014,7 @@ public sealed class AuthenticationService : ISessionTokenProvider
             SetStateLocked(new AuthenticationState.SigningOut());
         }
         Notify();
-        Log(LogLevel.Info, "auth_sign_out_started");
+        Log(LogLevel.Information, "auth_sign_out_started");
 
         // Logout runs only while the access token is unexpired, and revoke only when a refresh
         // token is known. Both start before the local clear, with values captured beforehand.

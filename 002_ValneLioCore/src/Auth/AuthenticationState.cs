@@ -16,7 +16,10 @@ public abstract record AuthenticationState
     /// Like Restoring, but while a credential refresh is in flight.
     public sealed record Refreshing : AuthenticationState;
 
-    public sealed record SignedIn(UserSummary User) : AuthenticationState;
+    public sealed record SignedIn(UserSummary User) : AuthenticationState
+    {
+        public new UserSummary User { get; } = User;
+    }
 
     /// A newer instance holds this account. Terminal for this instance:
     /// nothing here retries or re-attaches.

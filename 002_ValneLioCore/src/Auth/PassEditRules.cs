@@ -54,7 +54,7 @@ public static class PassEditRules
         // The rule gets the raw draft, not the normalised one. canChangeHandle is passed as true
         // because handleChange already required it.
         if (handleChange &&
-            !HandleEditRules.CanSave(handleDraft ?? "", currentHandle, handleAvailable, canChangeHandle: true))
+            !HandleEditRules.CanSave(handleDraft ?? "", currentHandle, handleAvailable, canChange: true))
         {
             // One changed field that cannot save blocks the whole edit, even if the other field is
             // valid.
@@ -62,7 +62,7 @@ public static class PassEditRules
         }
 
         if (nameChange &&
-            !DisplayNameEditRules.CanSave(nameDraft ?? "", currentName, nameSaving, canChangeName: true))
+            !DisplayNameEditRules.CanSave(nameDraft ?? "", currentName, nameSaving, canChange: true))
         {
             return null;
         }

@@ -8,7 +8,7 @@ namespace ValneLio.Core.Auth;
 public sealed record SessionRecord(
     string RefreshToken,
     DateTimeOffset RefreshExpiresAt,
-    string? PendingRefreshOperationId)
+    string? PendingRefreshOperationId = null)
 {
     public string ToJson()
     {

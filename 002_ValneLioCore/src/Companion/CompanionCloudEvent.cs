@@ -22,7 +22,7 @@ public abstract record CompanionCloudEvent : ICompanionJsonCodable<CompanionClou
     /// </summary>
     public CompanionJsonValue ToJsonValue() =>
         CompanionJsonValue.FromObject(
-            (Payload?.ToJsonValue().AsObject ?? [])
+            (Payload?.ToJsonValue().AsObject ?? new Dictionary<string, CompanionJsonValue>())
             .Append(new KeyValuePair<string, CompanionJsonValue>("type", CompanionJsonValue.FromString(Type))));
 
     public static CompanionCloudEvent FromJsonValue(CompanionJsonValue value)

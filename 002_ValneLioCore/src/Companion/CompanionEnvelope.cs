@@ -53,7 +53,7 @@ public sealed record CompanionEnvelope : ICompanionJsonCodable<CompanionEnvelope
             type,
             reader.Date("ts"),
             reader.OptionalString("sid"),
-            payload is { Kind: not CompanionJsonValueKind.Null } ? payload : null,
+            payload is { Kind: not CompanionJsonKind.Null } ? payload : null,
             reader.Int("v"));
     }
 

@@ -372,7 +372,7 @@ public sealed class CompanionHandshakeResponder
                 throw new CompanionHandshakeException(CompanionHandshakeError.UnknownPeer);
             }
             // The pinned key is validated on every hello rather than trusted from the roster.
-            if (!CompanionIdentityVerifier.IsValidPublicKey(phoneKey))
+            if (!CompanionService.CompanionIdentityKey.IsValidPublicKey(phoneKey))
             {
                 throw new CompanionHandshakeException(CompanionHandshakeError.InvalidPinnedKey);
             }
@@ -632,7 +632,7 @@ public sealed class CompanionHandshakeInitiator
             {
                 throw new CompanionHandshakeException(CompanionHandshakeError.UnknownPeer);
             }
-            if (!CompanionIdentityVerifier.IsValidPublicKey(_pinnedMacPublicKey))
+            if (!CompanionService.CompanionIdentityKey.IsValidPublicKey(_pinnedMacPublicKey))
             {
                 throw new CompanionHandshakeException(CompanionHandshakeError.InvalidPinnedKey);
             }

@@ -10,17 +10,17 @@ public sealed class CompanionHandshakeException : Exception
 {
     public CompanionHandshakeException(
         CompanionHandshakeError error,
-        int frameLength = 0,
-        int version = 0,
-        CompanionMessageType? unexpectedType = null,
-        string? reason = null)
+        int actualBytes = 0,
+        int actualVersion = 0,
+        CompanionMessageType? type = null,
+        string? rejectionReason = null)
         : base($"Companion handshake failed: {error}.")
     {
         Error = error;
-        FrameLength = frameLength;
-        Version = version;
-        UnexpectedType = unexpectedType;
-        Reason = reason;
+        FrameLength = actualBytes;
+        Version = actualVersion;
+        UnexpectedType = type;
+        Reason = rejectionReason;
     }
 
     public CompanionHandshakeError Error { get; }

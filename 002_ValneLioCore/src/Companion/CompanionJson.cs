@@ -184,6 +184,9 @@ public static class CompanionJson
         return truncated.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
     }
 
+    /// <summary>Parses and decodes in one step; a parse or shape failure is a CompanionJsonException.</summary>
+    public static T Decode<T>(ReadOnlySpan<byte> utf8) where T : ICompanionJsonCodable<T> => T.FromJsonValue(Parse(utf8));
+
     public static CompanionJsonValue DateValue(DateTimeOffset date) => CompanionJsonValue.FromString(FormatDate(date));
     public static CompanionJsonValue BytesValue(ReadOnlySpan<byte> bytes) => CompanionJsonValue.FromString(Convert.ToBase64String(bytes));
 
@@ -370,6 +373,9 @@ public sealed class CompanionJsonObjectReader
     /// </summary>
     public byte[] Bytes(string key) => CompanionJson.ParseBase64(String(key))
         ?? throw new CompanionJsonException($"Key '{key}' is not base64.");
+
+    public T Decode<T>(string key) where T : ICompanionJsonCodable<T> => T.FromJsonValue(Required(key));
+    public T? OptionalDecode<T>(string key) where T : class, ICompanionJsonCodable<T> => Optional(key) is { } v ? T.FromJsonValue(v) : null;
 
     public IReadOnlyList<T> Array<T>(string key, Func<CompanionJsonValue, T> element) => AsArray(key, Required(key), element);
     public IReadOnlyList<T>? OptionalArray<T>(string key, Func<CompanionJsonValue, T> element) => Optional(key) is { } v ? AsArray(key, v, element) : null;

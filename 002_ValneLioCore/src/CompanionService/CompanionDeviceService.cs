@@ -779,7 +779,7 @@ namespace ValneLio.Core.CompanionService
             return _socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, ct);
         }
 
-        public async Task<string> ReceiveTextAsync(CancellationToken ct)
+        public async Task<string?> ReceiveTextAsync(CancellationToken ct)
         {
             var buffer = new byte[4096];
             using var message = new MemoryStream();

@@ -545,7 +545,7 @@ public sealed class CompanionPairingManager : ObservableObject
     {
         CompanionApiException { Kind: CompanionApiFailureKind.SignedOut } => CompanionPairingIssue.SignedOut,
         CompanionKeyStoreException => CompanionPairingIssue.KeyStore,
-        _ => CompanionPairingIssue.Unavailable,
+        _ => CompanionPairingIssue.Unreachable,
     };
 
     private void Log(LogLevel level, string message) => _log?.Log(LogCategory.Network, level, message);

@@ -131,17 +131,16 @@ public sealed class CompanionPeerSession
     private async Task<bool> HandshakeAsync()
     {
         using var hello = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
-        hello.CancelAfter(_timings.HelloTimeout);
+        hello.CancelAfter(_timings.HandshakeTimeout);
         var frame = await ReadFrameAsync(hello.Token).ConfigureAwait(false);
         if (frame is null)
             return Fail(CompanionPeerEndReason.HandshakeFailed);
 
-        var responder = new CompanionHandshakeResponder(_identity, _macId, _pins,
-            peerLookupName: "11111111-1111-1111-1111-111111111111", _x25519);
-        HandshakeResponderResult result;
+        var responder = new CompanionHandshakeResponder(_identity, _macId, _pins, _x25519);
+        byte[] serverHello;
         try
         {
-            result = responder.HandleHello(frame);
+            serverHello = responder.ReceiveClientHello(frame);
         }
         catch (CompanionHandshakeException)
         {
@@ -154,10 +153,8 @@ public sealed class CompanionPeerSession
             // after Finish.
             if (_finished)
                 return false;
-            Enqueue(result.ServerHelloFrame);
+            Enqueue(serverHello);
         }
-        if (result is HandshakeRespondNew pairing)
-            _onEvent(this, new CompanionPeerEvent.VerificationProduced(pairing.VerificationCode));
 
         // The client-finish deadline is separate and starts only after the server hello is queued.
         using var finish = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
@@ -166,10 +163,10 @@ public sealed class CompanionPeerSession
         if (clientFinish is null)
             return Fail(CompanionPeerEndReason.HandshakeFailed);
 
-        HandshakeAccepted accepted;
+        CompanionHandshakeResult accepted;
         try
         {
-            accepted = responder.HandleClientFinish(clientFinish);
+            accepted = responder.ReceiveClientFinish(clientFinish);
         }
         catch (CompanionHandshakeException)
         {
@@ -184,12 +181,9 @@ public sealed class CompanionPeerSession
             _sessionId = accepted.SessionId;
             _authenticated = true;
             _sendLimit = CompanionFraming.MaxPayload;
-            Enqueue(accepted.ServerFinishFrame);
+            Enqueue(accepted.AuthOkFrame);
         }
-        _onEvent(this, new CompanionPeerEvent.Authenticated(
-            new CompanionPeerInfo(accepted.PeerPhoneId, accepted.PeerName, accepted.PhonePublicKey,
-                                  accepted.Fingerprint, accepted.Previously),
-            accepted.VerificationCode));
+        _onEvent(this, new CompanionPeerEvent.Authenticated());
         return true;
     }
 

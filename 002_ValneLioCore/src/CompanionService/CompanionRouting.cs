@@ -39,10 +39,10 @@ public static class CompanionAnswerDecision
             CompanionDeliveryKind.Cloud => CompanionAnswerHandling.Nothing,
             CompanionDeliveryKind.Queued => CompanionAnswerHandling.Nothing,
             CompanionDeliveryKind.Local => hasForwardPayload
-                ? CompanionAnswerHandling.Relay
+                ? CompanionAnswerHandling.ForwardLocally
                 : CompanionAnswerHandling.Unavailable,
             _ => hasResult && fallbackToScreen
-                ? CompanionAnswerHandling.ShowOnScreen
+                ? CompanionAnswerHandling.ShowOnThisComputer
                 : CompanionAnswerHandling.Unavailable,
         };
 }

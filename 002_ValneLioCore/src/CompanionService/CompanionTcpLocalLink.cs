@@ -57,6 +57,12 @@ public sealed class CompanionTcpLocalLink : ICompanionLocalLink, IDisposable
     private bool _loggedUnsupported;
     private bool _disposed;
 
+    public CompanionTcpLocalLink(IX25519 x25519, ICompanionServiceAdvertiser advertiser, ILogSink? log = null)
+        : this(x25519, advertiser, log, CompanionPeerTimings.Standard, TimeProvider.System,
+               CompanionLocalSubnet.Machine, () => CompanionSecureChannel.IsSupported, new CompanionHandshakeLimiter())
+    {
+    }
+
     /// <summary>For tests: inject the clock, the socket timings and the candidate limiter, and
     /// say whether the platform supports the listener so its refusal can be exercised.</summary>
     internal CompanionTcpLocalLink(

@@ -157,9 +157,9 @@ public abstract record LiveForwardEvent
         public override CompanionMessageType MessageType => CompanionMessageType.LiveState;
 
         /// <summary>
-        /// There are only two states: Ended true maps to Ended, and anything else is InProgress.
+        /// There are only two states: Ended true maps to Ended, and anything else is Listening.
         /// </summary>
-        private CompanionLiveStateEvent Kit => new(SessionId, Ended ? CompanionLiveState.Ended : CompanionLiveState.InProgress);
+        private CompanionLiveStateEvent Kit => new(SessionId, Ended ? CompanionLiveState.Ended : CompanionLiveState.Listening);
 
         public override ICompanionJsonEncodable ToKitPayload()
         {

@@ -304,7 +304,7 @@ public static class NoticeLogic
             if (entry.Cleared || IsExpired(entry, now)) continue;
 
             visible.Add(new Notice(key, NoticeId.PhoneDisconnected, NoticeStyle.Information,
-                PhoneTitle, PhoneBody, ActionTitle: null, entry.FirstSeen, Progress: null, Byline: null));
+                PhoneTitle, PhoneBody, ActionTitle: null, entry.FirstSeen, Meter: null, Byline: null));
         }
 
         // What needs you first, then the loudest tone, then the newest, with

@@ -57,7 +57,7 @@ internal sealed class AnalysisPipeline
         ICapturedImage image;
         // Cancellation and errors already in ValneLio form pass through. Anything else is logged
         // by type name only and becomes CaptureFailed.
-        try { image = await _d.Capturer.CaptureAsync(monitor, showCursor: true, ct); }
+        try { image = await _d.Capturer.CaptureAsync(monitor, cropToWorkArea: true, ct); }
         catch (Exception e) when (e is not OperationCanceledException and not ValneLioException)
         {
             _d.Log.Log(LogCategory.Capture, LogLevel.Error, $"Capture failed; errorType={e.GetType().Name}");
@@ -93,7 +93,7 @@ internal sealed class AnalysisPipeline
             // character count is 0.
             var screenText = reading.Text is { } r && !string.IsNullOrWhiteSpace(r.Text) ? r : null;
             var screenTextChars = screenText?.Signals.CharCount ?? 0;
-            var mode = AnalysisInputModeExtensions.From(hasImage: true, hasText: screenText is not null);
+            var mode = AnalysisInputModeExtensions.From(hasFrame: true, hasScreenText: screenText is not null);
             var timings = new AnalysisTimings
             {
                 CaptureMs = captureMs,
@@ -158,7 +158,7 @@ internal sealed class AnalysisPipeline
             _d.ClientVersion,
             (timings with { TotalMs = Milliseconds(triggeredAt) }).ToClientMetrics(),
             delivery,
-            VerdictBoard: true,
+            Stream: true,
             IncludeReasoning: includeReasoning).WithSpoken(spoken);
         // The spoken flags come from the finished request, so they show what was actually attached
         // rather than what was passed in.
@@ -169,7 +169,7 @@ internal sealed class AnalysisPipeline
             PreCaptured = frame is not null && preCaptured,
         };
         // A null frame gives a mode with no image and no text.
-        var mode = AnalysisInputModeExtensions.From(hasImage: frame is not null, hasText: frame?.ScreenText is not null);
+        var mode = AnalysisInputModeExtensions.From(hasFrame: frame is not null, hasScreenText: frame?.ScreenText is not null);
         return new Prepared(request, frame?.TextUnreadable ?? false, timings, mode, frame?.ScreenTextChars ?? 0);
     }
 

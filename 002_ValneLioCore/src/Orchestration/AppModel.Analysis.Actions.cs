@@ -29,13 +29,13 @@ public sealed partial class AppModel
         // older run leaves the current run alone.
         if (_openStream is { IsOpen: true } && Owns(_openStreamRunId))
         {
-            Log(LogCategory.Lifecycle, LogLevel.Info, "Answer dismissed while streaming; cancelling the request");
+            Log(LogCategory.Lifecycle, LogLevel.Information, "Answer dismissed while streaming; cancelling the request");
             _runCts?.Cancel();
             return;
         }
         if (_detailsRunId is { } detailsRunId && Owns(detailsRunId))
         {
-            Log(LogCategory.Lifecycle, LogLevel.Info, "Answer dismissed; cancelling the MCQ reasoning stream");
+            Log(LogCategory.Lifecycle, LogLevel.Information, "Answer dismissed; cancelling the MCQ reasoning stream");
             _runCts?.Cancel();
         }
     }
@@ -142,7 +142,7 @@ public sealed partial class AppModel
         }
         if (WriteClipboard(last.Result))
         {
-            Log(LogCategory.Lifecycle, LogLevel.Info, "Copied the last result to the clipboard");
+            Log(LogCategory.Lifecycle, LogLevel.Information, "Copied the last result to the clipboard");
         }
     }
 
@@ -150,7 +150,7 @@ public sealed partial class AppModel
     {
         if (LastAnalysis is not { } last)
         {
-            Log(LogCategory.Overlay, LogLevel.Info, "Show again ignored because there is no result to show");
+            Log(LogCategory.Overlay, LogLevel.Information, "Show again ignored because there is no result to show");
             return;
         }
         if (_d.Monitors.MonitorUnderPointer() is not { } monitor)

@@ -179,13 +179,13 @@ public sealed partial class AppModel
         {
             if (spoken!.LiveSession is null || spoken.LiveSession != LiveCoding.ListeningSession)
             {
-                Log(LogCategory.Lifecycle, LogLevel.Info, "Live coding request dropped; its Live session ended");
+                Log(LogCategory.Lifecycle, LogLevel.Information, "Live coding request dropped; its Live session ended");
                 SettleLiveCard(spoken, runId, LiveCodingOutcome.Cancelled);
                 return;
             }
             if (ManualRunInFlight)
             {
-                Log(LogCategory.Lifecycle, LogLevel.Info, "Live coding request dropped; a capture is in flight");
+                Log(LogCategory.Lifecycle, LogLevel.Information, "Live coding request dropped; a capture is in flight");
                 SettleLiveCard(spoken, runId, LiveCodingOutcome.Fallback);
                 return;
             }
@@ -326,7 +326,7 @@ public sealed partial class AppModel
                         // run must own the screen.
                         if (liveOrigin ? !IsAlive(runId) : !Owns(runId))
                         {
-                            Log(LogCategory.Lifecycle, LogLevel.Info, "Discarding a superseded companion result");
+                            Log(LogCategory.Lifecycle, LogLevel.Information, "Discarding a superseded companion result");
                             return;
                         }
                         if (!liveOrigin)
@@ -368,7 +368,7 @@ public sealed partial class AppModel
                     // Ownership is checked again after the wait.
                     if (!Owns(runId))
                     {
-                        Log(LogCategory.Lifecycle, LogLevel.Info, "Discarding a superseded analysis result");
+                        Log(LogCategory.Lifecycle, LogLevel.Information, "Discarding a superseded analysis result");
                         return;
                     }
                     if (!observer.DeliveredEarly)
@@ -389,7 +389,7 @@ public sealed partial class AppModel
                 }
                 catch (OperationCanceledException)
                 {
-                    Log(LogCategory.Lifecycle, LogLevel.Info, "Analysis cancelled");
+                    Log(LogCategory.Lifecycle, LogLevel.Information, "Analysis cancelled");
                     // A discarded run keeps its discard outcome; a plain cancellation counts as
                     // cancelled.
                     liveOutcome = observer.DiscardOutcome ?? LiveCodingOutcome.Cancelled;
@@ -436,7 +436,7 @@ public sealed partial class AppModel
                     // Live handles its own failures that are not account-level.
                     if (liveOrigin && !LiveRunShowsError(error))
                     {
-                        Log(LogCategory.Lifecycle, LogLevel.Info, "Live coding request failed; Live answers it");
+                        Log(LogCategory.Lifecycle, LogLevel.Information, "Live coding request failed; Live answers it");
                         return;
                     }
                     HandleAnalysisError(error, runId, monitor, textUnreadable);
@@ -483,7 +483,7 @@ public sealed partial class AppModel
                             {
                                 NoteDailyLimitHit();
                             }
-                            Log(LogCategory.Lifecycle, LogLevel.Info, "Live coding request failed; Live answers it");
+                            Log(LogCategory.Lifecycle, LogLevel.Information, "Live coding request failed; Live answers it");
                         }
                         else
                         {

@@ -104,7 +104,7 @@ public sealed partial class AppModel
 
     public void PresentNotifications()
     {
-        Log(LogCategory.Settings, LogLevel.Info, "Opening ValneLio notifications");
+        Log(LogCategory.Settings, LogLevel.Information, "Opening ValneLio notifications");
         NotificationsRequested?.Invoke();
     }
 

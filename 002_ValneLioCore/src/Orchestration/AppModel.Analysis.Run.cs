@@ -40,12 +40,12 @@ public sealed partial class AppModel
         {
             if (spoken.LiveSession is null || spoken.LiveSession != LiveCoding.ListeningSession)
             {
-                Log(LogCategory.Lifecycle, LogLevel.Info, "Live coding request dropped; its Live session ended");
+                Log(LogCategory.Lifecycle, LogLevel.Information, "Live coding request dropped; its Live session ended");
                 return;
             }
             if (ManualRunInFlight)
             {
-                Log(LogCategory.Lifecycle, LogLevel.Info, "Live coding request dropped; a capture is in flight");
+                Log(LogCategory.Lifecycle, LogLevel.Information, "Live coding request dropped; a capture is in flight");
                 SettleLiveCard(spoken, null, LiveCodingOutcome.Fallback);
                 return;
             }
@@ -59,7 +59,7 @@ public sealed partial class AppModel
         }
         if (Settings.Paused)
         {
-            Log(LogCategory.Lifecycle, LogLevel.Info, "Analysis ignored because ValneLio is paused");
+            Log(LogCategory.Lifecycle, LogLevel.Information, "Analysis ignored because ValneLio is paused");
             SettleLiveCard(spoken, null, LiveCodingOutcome.Fallback);
             return;
         }
@@ -67,7 +67,7 @@ public sealed partial class AppModel
         // maintenance can clear.
         if (ServiceUnderMaintenance)
         {
-            Log(LogCategory.Lifecycle, LogLevel.Info, "Analysis ignored because the service is under maintenance");
+            Log(LogCategory.Lifecycle, LogLevel.Information, "Analysis ignored because the service is under maintenance");
             SettleLiveCard(spoken, null, LiveCodingOutcome.Fallback);
             if (!(spoken?.IsLiveOrigin ?? false))
             {
@@ -254,7 +254,7 @@ public sealed partial class AppModel
             }
             if (!_model.PromoteLiveRun(_runId))
             {
-                _model.Log(LogCategory.Lifecycle, LogLevel.Info, "Discarding a superseded Live coding answer");
+                _model.Log(LogCategory.Lifecycle, LogLevel.Information, "Discarding a superseded Live coding answer");
                 // If a manual run won, this is a fallback; otherwise a newer Live run superseded
                 // it.
                 Discard(_model.ManualRunInFlight ? LiveCodingOutcome.Fallback : LiveCodingOutcome.Cancelled);
@@ -407,7 +407,7 @@ public sealed partial class AppModel
                     return;
                 }
                 _detailsDropped = true;
-                _model.Log(LogCategory.Lifecycle, LogLevel.Info, "MCQ reasoning dropped; the run or Live session ended");
+                _model.Log(LogCategory.Lifecycle, LogLevel.Information, "MCQ reasoning dropped; the run or Live session ended");
                 return;
             }
             _model.NotifyLive(sink => sink.CaptureDetails(json));

@@ -829,7 +829,7 @@ public sealed partial class AppModel : ObservableObject
         RefreshUsageInBackground();
     }
 
-    public LiveUsageLimit LiveUsageLimit =>
+    public LiveUsageLimit? LiveUsageLimit =>
         LiveUsageLimit.From(DailyUsageGauge.FromState(Usage, _d.Clock, TimeZoneInfo.Local, CultureInfo.CurrentCulture));
 
     private void SetReportedUsage(DailyUsageState usage)
@@ -973,7 +973,7 @@ public sealed partial class AppModel : ObservableObject
             }
             catch (AuthenticationException error)
             {
-                Log(LogCategory.Lifecycle, LogLevel.Info, $"Live coding request could not get a token; failure={error.Failure}");
+                Log(LogCategory.Lifecycle, LogLevel.Information, $"Live coding request could not get a token; failure={error.Failure}");
                 // Only an expired session is surfaced. Other token failures stay silent and Live
                 // answers the request.
                 if (error.Failure == AuthFailure.SessionExpired)
@@ -1135,7 +1135,7 @@ public sealed partial class AppModel : ObservableObject
         {
             return;
         }
-        Log(LogCategory.Lifecycle, LogLevel.Info, "Live coding request brought no code; the Live answer stands");
+        Log(LogCategory.Lifecycle, LogLevel.Information, "Live coding request brought no code; the Live answer stands");
         _liveSession?.CodingFailed(cardId, session);
     }
 
@@ -1179,12 +1179,12 @@ public sealed partial class AppModel : ObservableObject
         // continues.
         if (_liveOriginRunId != runId)
         {
-            Log(LogCategory.Lifecycle, LogLevel.Info, "Live coding request withdrawn; the capture that carried it runs on");
+            Log(LogCategory.Lifecycle, LogLevel.Information, "Live coding request withdrawn; the capture that carried it runs on");
             LiveCoding.Release(cardId, runId);
             return;
         }
 
-        Log(LogCategory.Lifecycle, LogLevel.Info, "Live coding request withdrawn; stopping its run");
+        Log(LogCategory.Lifecycle, LogLevel.Information, "Live coding request withdrawn; stopping its run");
         // Once a code fence has streamed, the partial answer stays on screen marked as cut off.
         // Before that point, the whole run and its overlays are cleared.
         if (_liveStreamingObserver is { } live && live.Stream is { IsOpen: true } stream && live.Assembled.Contains("```", StringComparison.Ordinal))
@@ -1224,7 +1224,7 @@ public sealed partial class AppModel : ObservableObject
             return;
         }
 
-        Log(LogCategory.Lifecycle, LogLevel.Info, "Live stopped; stopping its coding run");
+        Log(LogCategory.Lifecycle, LogLevel.Information, "Live stopped; stopping its coding run");
         RetireRun();
         if (open)
         {
@@ -1240,7 +1240,7 @@ public sealed partial class AppModel : ObservableObject
         // When confirmations are suppressed this returns null, and the caller discards the run.
         if (LiveCoding.ConfirmationsSuppressed())
         {
-            Log(LogCategory.Lifecycle, LogLevel.Info, "Coding confirmation held back; the Live answer stands");
+            Log(LogCategory.Lifecycle, LogLevel.Information, "Coding confirmation held back; the Live answer stands");
             LiveCoding.EndWriting(runId);
             return null;
         }

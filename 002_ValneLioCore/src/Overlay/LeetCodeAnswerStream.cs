@@ -182,5 +182,5 @@ public static class LiveCodingDecisionExtensions
     public static bool Declines(this LiveCodingDecision decision)
         => decision is LiveCodingDecision.Declined
             or LiveCodingDecision.Superseded
-            or LiveCodingDecision.AutoDismissed;
+            or LiveCodingDecision.Expired;
 }

@@ -34,7 +34,7 @@ public static class GeneralPaneLogic
         // reads "until dismissed" and the seconds are ignored.
         string waited = StayVisible(keepUntilDismissed, resultSeconds);
         // When the answer goes to the phone, the status leaves out how long it stays.
-        return target == OutputTarget.Computer ? "This computer · " + waited : "Your phone";
+        return target == OutputTarget.Mac ? "This computer · " + waited : "Your phone";
     }
 
     public static string UpdatesStatus(string version, bool updateWaiting) =>

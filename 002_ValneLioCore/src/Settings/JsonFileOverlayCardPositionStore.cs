@@ -10,6 +10,8 @@ namespace ValneLio.Core.Settings;
 /// a file that cannot be written or deleted is ignored, and Changed is raised either way.</summary>
 public sealed class JsonFileOverlayCardPositionStore : IOverlayCardPositionStore
 {
+    private readonly string _filePath;
+
     public JsonFileOverlayCardPositionStore(string filePath)
     {
         _filePath = filePath;

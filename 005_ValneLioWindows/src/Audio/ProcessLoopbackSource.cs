@@ -42,7 +42,7 @@ public sealed class ProcessLoopbackSource : ILiveAudioSource
 
     public static bool IsSupported => ProcessLoopback.IsSupported;
 
-    public SourceId SourceId => SourceId.App;
+    public SourceId SourceId => SourceId.Others;
 
     public IReadOnlyList<ProcessEntry> Targets() =>
         MeetingProcesses.CaptureRoots(_processes(), _apps, Environment.ProcessId)
@@ -162,7 +162,7 @@ public sealed class ProcessLoopbackSource : ILiveAudioSource
     private void Run(List<(ProcessEntry process, CaptureStream capture, Process? observed)> clients, TaskCompletionSource ready)
     {
         using var _ = Mmcss.Enter();
-        var timer = System.TimeProvider.System;
+        var timer = global::System.TimeProvider.System;
         var start = AnswerEngine.MonotonicNs(timer);
         var mixer = new LoopbackMixer(clients.Count, start);
         var timelines = clients.Select(_ => new CaptureTimeline(true, 40d, 100d))
@@ -211,7 +211,7 @@ public sealed class ProcessLoopbackSource : ILiveAudioSource
                             }
                         });
                         foreach (var sample in timelines[index]
-                            .Tick(AnswerEngine.MonotonicNs(timer), ref anchor))
+                            .Tick(AnswerEngine.MonotonicNs(timer), out anchor))
                         {
                             mixer.Append(index, sample.Samples, sample.HostNs);
                         }
@@ -322,7 +322,7 @@ public sealed class ProcessLoopbackSource : ILiveAudioSource
             return process.HasExited;
         }
         catch (Exception exception) when (exception is InvalidOperationException
-            or System.ComponentModel.Win32Exception)
+            or global::System.ComponentModel.Win32Exception)
         {
             return false;
         }

@@ -46,7 +46,7 @@ public sealed class CaptureSelector : IScreenCapturer
 
         // Logged once per selector; Interlocked keeps concurrent captures from logging twice.
         if (Interlocked.Exchange(ref _fallbackLogged, 1) == 0)
-            _log.Log(LogCategory.Capture, LogLevel.Info, FallbackLogLine);
+            _log.Log(LogCategory.Capture, LogLevel.Information, FallbackLogLine);
         return await _fallback.CaptureAsync(monitor, cropToWorkArea, ct).ConfigureAwait(false);
     }
 

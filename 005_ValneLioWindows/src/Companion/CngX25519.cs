@@ -215,7 +215,7 @@ public sealed partial class CngX25519 : IX25519
             {
                 // The curve name is passed as null-terminated UTF-16, with the terminator counted
                 // in the length.
-                var curve = System.Text.Encoding.Unicode.GetBytes("curve25519\0");
+                var curve = global::System.Text.Encoding.Unicode.GetBytes("curve25519\0");
                 Check(BCryptSetProperty(handle, "ECCCurveName", curve, curve.Length, 0), "curve");
                 return algorithm;
             }

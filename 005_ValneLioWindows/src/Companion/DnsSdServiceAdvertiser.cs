@@ -118,6 +118,40 @@ public sealed partial class DnsSdServiceAdvertiser : ICompanionServiceAdvertiser
         current.Deregister();
     }
 
+    /// <summary>
+    /// Builds and starts one registration for <paramref name="port"/>. Null when Windows refuses it
+    /// at once; the reason is logged and nothing is left behind.
+    /// </summary>
+    private unsafe Registration? Register(int port)
+    {
+        var instance = DnsServiceConstructInstance(ServiceInstanceName, _hostName(), 0, 0, (ushort)port, 0, 0, 0, null, null);
+        if (instance == 0)
+        {
+            Log(LogLevel.Warning, $"Local link advert not built; error={Marshal.GetLastPInvokeError()}");
+            return null;
+        }
+        var id = (nint)Interlocked.Increment(ref _nextId);
+        var registration = new Registration(id, this) { Instance = instance };
+        var request = (RegisterRequest*)NativeMemory.AllocZeroed((nuint)sizeof(RegisterRequest));
+        request->Version = DnsQueryRequestVersion1;
+        request->ServiceInstance = instance;
+        request->Callback = (nint)(delegate* unmanaged[Stdcall]<uint, nint, nint, void>)&OnComplete;
+        request->QueryContext = id;
+        registration.Request = request;
+        // Listed and counted before the call, since the callback can arrive before it returns.
+        registration.PendingCallbacks = 1;
+        Registrations[id] = registration;
+        var status = DnsServiceRegister(request, 0);
+        if (status != DnsRequestPending)
+        {
+            Log(LogLevel.Warning, $"Local link advert refused; status={status}");
+            registration.PendingCallbacks = 0;
+            registration.Free();
+            return null;
+        }
+        return registration;
+    }
+
     private void Log(LogLevel level, string message) =>
         _log?.Log(LogCategory.Companion, level, message);
 
@@ -211,12 +245,12 @@ public sealed partial class DnsSdServiceAdvertiser : ICompanionServiceAdvertiser
                     }
                     else
                     {
-                        _owner.Log(LogLevel.Info, "Local link advert registered");
+                        _owner.Log(LogLevel.Information, "Local link advert registered");
                     }
                 }
                 else
                 {
-                    _owner.Log(LogLevel.Info, "Local link advert withdrawn");
+                    _owner.Log(LogLevel.Information, "Local link advert withdrawn");
                 }
 
                 // Request memory is freed only once deregistration has started and no callback is

@@ -14,5 +14,5 @@ public sealed class LogMetricsSink : ILiveMetricsSink
     /// Each metric becomes one Info entry in the Live category, with its JSON text appended as is.
     /// </summary>
     public void Record(LiveMetricEvent metric)
-        => _log.Log(LogCategory.Live, LogLevel.Info, "Live metric; " + metric.JsonString);
+        => _log.Log(LogCategory.Live, LogLevel.Information, "Live metric; " + metric.JsonString);
 }

@@ -31,7 +31,7 @@ public static class MicrophonePrivacy
                 return MicrophoneAccess.Denied;
             }
         }
-        catch (Exception e) when (e is UnauthorizedAccessException or System.Security.SecurityException or IOException)
+        catch (Exception e) when (e is UnauthorizedAccessException or global::System.Security.SecurityException or IOException)
         {
             // Not readable -> not known. Never reported as denied.
         }

@@ -73,7 +73,7 @@ public static class WindowsLive
             InstalledModelPath = () => models.InstalledModelPath,
             // A slot that is genuinely absent is not an install failure — the session
             // refuses by name against general until the user loads that model.
-            InstalledModel = slot => slot == LiveModelSlot.General
+            InstalledModel = slot => slot == LiveModelSlot.English
                 ? models.InstalledModelPath
                 : multilingual?.InstalledModelPath,
             Microphone = MicrophonePrivacy.Read,
@@ -96,7 +96,7 @@ public static class WindowsLive
                 // Vulkan with other fields changed does not; clearing the engine to null never
                 // logs.
                 if (engine?.Backend != l.SpeechEngine?.Backend && engine is not null)
-                    log.Log(LogCategory.Live, LogLevel.Info,
+                    log.Log(LogCategory.Live, LogLevel.Information,
                         $"Speech engine changed; backend={SpeechBackends.WireName(engine.Backend)}");
                 // The with expression keeps every other live setting as it was.
                 return l with { SpeechEngine = engine };
@@ -136,7 +136,7 @@ public static class WindowsLive
         SpeechBackend backend, string appDirectory, NvidiaLibraryStore? nvidia, double maxOutstandingSeconds) => new(
         WorkerExecutable(backend, appDirectory) ?? WorkerProcess.BundledExecutablePath(appDirectory),
         MaxOutstandingSeconds: maxOutstandingSeconds,
-        LibraryDirectory: backend == SpeechBackend.Cuda ? nvidia?.LibraryDirectory : null);
+        PathPrefix: backend == SpeechBackend.Cuda ? nvidia?.LibraryDirectory : null);
 
     /// <summary>The worker-resolution inputs the planner decides from — honestly absent pieces stay false.</summary>
     public static SpeechBackendEnvironment SpeechEnvironment(
@@ -174,7 +174,7 @@ public static class WindowsLive
         catch (NvidiaLibraryException)
         {
             // Only a refused pin is logged; an absent one is silent.
-            log.Log(LogCategory.Live, LogLevel.Warn, "NVIDIA library pin refused; CUDA is off");
+            log.Log(LogCategory.Live, LogLevel.Warning, "NVIDIA library pin refused; CUDA is off");
             return null;
         }
     }
@@ -221,13 +221,13 @@ public static class WindowsLive
             new ResumeTextExtractor(),
             () => hasSession() && baseUrl is not null
                 ? new NotesRelayClient(new LiveRelayClient(
-                    baseUrl, new LiveRelayTokenProvider(tokens)), includeCredits: true)
+                    baseUrl, new LiveRelayTokenProvider(tokens)), ownsRelay: true)
                 : null,
-            embeddingSource: embedding,
+            embedding: embedding,
             // Preparation is a one-shot on the credit seam: its client never
             // consumes and never becomes the speak path — a second instance of
             // the same holder, distinguished only by what it is asked.
-            prepareClientFactory: () => hasSession() && baseUrl is not null
+            makePrepareClient: () => hasSession() && baseUrl is not null
                 ? new PrepareRelayClient(new LiveRelayClient(
                     baseUrl, new LiveRelayTokenProvider(tokens)))
                 : null);
@@ -250,7 +250,7 @@ public static class WindowsLive
         // The microphone is always present and always first.
         var sources = new List<ILiveAudioSource>
         {
-            new MicrophoneSource(live.EchoMode == EchoMode.OwnVoice),
+            new MicrophoneSource(live.EchoMode == EchoMode.SoftwareAec),
         };
         // Loopback is added only when at least one chosen app is running. With none, the list
         // holds the microphone alone.
@@ -453,7 +453,7 @@ public static class WindowsLive
         catch (Exception ex) when (ex is global::System.ComponentModel.Win32Exception or InvalidOperationException)
         {
             // Diagnostics discipline: the type name, never the exception text.
-            log.Log(LogCategory.Live, LogLevel.Warn, $"Microphone settings could not be opened; errorType={ex.GetType().Name}");
+            log.Log(LogCategory.Live, LogLevel.Warning, $"Microphone settings could not be opened; errorType={ex.GetType().Name}");
         }
     }
 
@@ -467,11 +467,11 @@ public static class WindowsLive
         catch (Exception ex) when (ex is global::System.ComponentModel.Win32Exception or InvalidOperationException)
         {
             // Only the exception's type name is logged, never its message.
-            log.Log(LogCategory.Live, LogLevel.Warn, $"Sound settings could not be opened; errorType={ex.GetType().Name}");
+            log.Log(LogCategory.Live, LogLevel.Warning, $"Sound settings could not be opened; errorType={ex.GetType().Name}");
         }
     }
 
     /// A finished request: its shape, never anything said.
     private static void LogRelayMetrics(ILogSink log, LiveRelayMetrics m) =>
-        log.Log(LogCategory.Relay, LogLevel.Info, m.LogLine());
+        log.Log(LogCategory.Relay, LogLevel.Information, m.LogLine());
 }

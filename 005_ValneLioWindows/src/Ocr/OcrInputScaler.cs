@@ -157,7 +157,7 @@ internal static partial class TesseractNative
         }
     }
 
-    private static nint Resolve(string libraryName, System.Reflection.Assembly assembly, DllImportSearchPath? searchPath)
+    private static nint Resolve(string libraryName, global::System.Reflection.Assembly assembly, DllImportSearchPath? searchPath)
     {
         // Returning 0 hands the lookup back to the runtime's default search.
         if (libraryName != Library)

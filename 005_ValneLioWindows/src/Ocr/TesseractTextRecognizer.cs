@@ -193,7 +193,7 @@ public sealed class TesseractTextRecognizer : ITextRecognizer, IDisposable
             // Set only after every step above has succeeded; any failure leaves the recogniser
             // unavailable.
             _ready = true;
-            _log.Log(LogCategory.Capture, LogLevel.Info, "ocr_ready engine=tesseract");
+            _log.Log(LogCategory.Capture, LogLevel.Information, "ocr_ready engine=tesseract");
             return true;
         }
     }

@@ -24,7 +24,7 @@ public static class SyntaxPalette
     public static SyntaxColor For(SyntaxToken token) => token switch
     {
         SyntaxToken.Keyword => SyntaxColor.Keyword,
-        SyntaxToken.Builtin or SyntaxToken.Type => SyntaxColor.Builtin,
+        SyntaxToken.Builtin => SyntaxColor.Builtin,
         SyntaxToken.Comment => SyntaxColor.Comment,
         _ => SyntaxColor.Default,
     };

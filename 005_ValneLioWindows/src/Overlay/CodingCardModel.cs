@@ -139,7 +139,7 @@ public sealed class CodingCardModel : ObservableObject, IDisposable
 
             // The parse is told the answer is complete only in Done, so a Cancelled or
             // still-streaming answer is parsed as partial.
-            var solution = CodingSteps.Parse(text, complete: phase == LeetCodeStreamPhase.Done);
+            var solution = CodingSteps.Parse(text, isComplete: phase == LeetCodeStreamPhase.Done);
             _cached = (text, phase, solution);
             return solution;
         }
@@ -219,13 +219,13 @@ public sealed class CodingCardModel : ObservableObject, IDisposable
     /// off, and there is more than one page to go to.
     /// </summary>
     public bool ShowsStepHint => !_stepHintLearned && !_stepHintExpired && _arrowKeysHeld
-                                 && Stream.Phase != LeetCodeStreamPhase.Cancelled
+                                 && Stream.Phase != LeetCodeStreamPhase.CutOff
                                  && AvailableCount >= 2;
 
     /// <summary>
     /// Exactly one foot line, or none. The cut-off notice outranks the keys line.
     /// </summary>
-    public CodingFootStrip? FootStrip => Stream.Phase == LeetCodeStreamPhase.Cancelled ? CodingFootStrip.CutOff
+    public CodingFootStrip? FootStrip => Stream.Phase == LeetCodeStreamPhase.CutOff ? CodingFootStrip.CutOff
         : ShowsStepHint ? CodingFootStrip.StepHint : null;
 
     /// <summary>
@@ -297,8 +297,8 @@ public sealed class CodingCardModel : ObservableObject, IDisposable
     {
         switch (action)
         {
-            case OverlayStepAction.Toward: Previous(); break;
-            case OverlayStepAction.Away: Next(); break;
+            case OverlayStepAction.Previous: Previous(); break;
+            case OverlayStepAction.Next: Next(); break;
             // Up is a negative distance.
             case OverlayStepAction.ScrollUp: ScrollRequested?.Invoke(-ScrollStep); break;
             case OverlayStepAction.ScrollDown: ScrollRequested?.Invoke(ScrollStep); break;
@@ -339,7 +339,7 @@ public sealed class CodingCardModel : ObservableObject, IDisposable
             _stepHintTimer = null;
             _hints.RecordLearnedStepping();
         }
-        _log?.Log(LogCategory.Overlay, LogLevel.Info, $"Coding card step changed; index={index}");
+        _log?.Log(LogCategory.Overlay, LogLevel.Information, $"Coding card step changed; index={index}");
         Changed();
     }
 
@@ -360,7 +360,7 @@ public sealed class CodingCardModel : ObservableObject, IDisposable
     }
 
     private int _lastIndex;
-    private static readonly System.ComponentModel.PropertyChangedEventArgs AllProperties = new(string.Empty);
+    private static readonly global::System.ComponentModel.PropertyChangedEventArgs AllProperties = new(string.Empty);
 
     /// <summary>
     /// Which way the last move went; kept until the next move.

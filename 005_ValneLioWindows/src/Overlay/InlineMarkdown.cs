@@ -27,7 +27,7 @@ public static class InlineMarkdown
         ArgumentNullException.ThrowIfNull(text);
 
         var spans = new List<InlineSpan>();
-        var plain = new System.Text.StringBuilder();
+        var plain = new global::System.Text.StringBuilder();
 
         void Flush()
         {

@@ -7,7 +7,6 @@ using ValneLio.Core.Overlay;
 using ValneLio.Core.Platform;
 using ValneLio.Core.Settings;
 using ValneLio.Core.Text;
-using ValneLio.Windows.Platform;
 
 namespace ValneLio.Windows.Overlay;
 
@@ -265,7 +264,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
 
         var size = MeasuredSize(panel, geometry);
         ResizeCard(panel, geometry, size, animated: true);
-        panel.Surface.Announce(OverlayCardCopy.Announcement(expansion.IsExpanded), polite: false);
+        panel.Surface.Announce(OverlayCardCopy.Announcement(expansion.IsExpanded), assertive: true);
         _log?.Log(LogCategory.Overlay, LogLevel.Debug, $"Overlay card resized; expanded={(expansion.IsExpanded ? "true" : "false")}");
     }
 
@@ -541,7 +540,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
             _log?.Log(LogCategory.Overlay, LogLevel.Warning, "Could not show the confirmation card because the display is unavailable");
             // The question is resolved so whatever waits on it is not left waiting for a card that
             // never appeared.
-            confirmation.Resolve(LiveCodingDecision.Failed);
+            confirmation.Resolve(LiveCodingDecision.Dropped);
             return;
         }
 
@@ -549,10 +548,10 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         // Here escape is true when Esc was acquired. When it was not, the Ignore button still
         // answers.
         bool escape = _escape.Acquire(owner);
-        if (!escape) _log?.Log(LogCategory.Overlay, LogLevel.Info, "Confirmation card Esc not registered; Ignore still works");
+        if (!escape) _log?.Log(LogCategory.Overlay, LogLevel.Information, "Confirmation card Esc not registered; Ignore still works");
         var model = new OverlayPanelModel
         {
-            Kind = OverlayKind.CodingConfirmation,
+            Kind = OverlayKind.CodingConfirm,
             HeaderTitle = "Write code for this?",
             HeaderLabel = null,
             Text = confirmation.Quote,
@@ -571,7 +570,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         };
         var panel = Open(model, geometry, settings.OverlayPosition, owner, size => ConfirmFrame(size, settings.OverlayPosition, geometry));
         // Open has already released the Esc owner when the window could not be created.
-        if (panel is null) { confirmation.Resolve(LiveCodingDecision.Failed); return; }
+        if (panel is null) { confirmation.Resolve(LiveCodingDecision.Dropped); return; }
         panel.Monitor = monitor;
         panel.Confirmation = confirmation;
         panel.Position = settings.OverlayPosition;
@@ -585,7 +584,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         var timer = _scheduler.Every(Countdown.TickInterval, ConfirmTick);
         panel.Timers.Add(timer);
         EnsurePoll();
-        _log?.Log(LogCategory.Overlay, LogLevel.Info, $"Showing the coding confirmation card; escape={escape}");
+        _log?.Log(LogCategory.Overlay, LogLevel.Information, $"Showing the coding confirmation card; escape={escape}");
     }
 
     /// <summary>
@@ -602,18 +601,18 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         _confirmation = null;
         _confirmCountdown = null;
         Close(ref _confirm);
-        confirmation.Resolve(LiveCodingDecision.Failed);
+        confirmation.Resolve(LiveCodingDecision.Dropped);
     }
 
     /// <summary>Answers the open question from a shortcut or one of the card's buttons.</summary>
     public void PressCodingConfirm(bool code) =>
-        ResolveCodingConfirm(code ? LiveCodingDecision.Code : LiveCodingDecision.Ignore);
+        ResolveCodingConfirm(code ? LiveCodingDecision.Code : LiveCodingDecision.Declined);
 
     private void ResolveCodingConfirm(LiveCodingDecision decision)
     {
         var confirmation = _confirmation;
         if (confirmation is null) return;
-        _log?.Log(LogCategory.Overlay, LogLevel.Info, $"Confirmation card answered; decision={decision}");
+        _log?.Log(LogCategory.Overlay, LogLevel.Information, $"Confirmation card answered; decision={decision}");
         confirmation.Resolve(decision);
         ClearCodingConfirm(confirmation);
     }
@@ -651,7 +650,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         // as it is.
         if (_confirm is not { Closed: false } panel || panel.Monitor is not { } monitor || Find(monitor) is not null) return;
         ClearCodingConfirm();
-        _log?.Log(LogCategory.Overlay, LogLevel.Info, "Confirmation card closed: its display went away");
+        _log?.Log(LogCategory.Overlay, LogLevel.Information, "Confirmation card closed: its display went away");
     }
 
     // ---- Display and lifetime --------------------------------------------------
@@ -790,7 +789,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
             if (_workingSlow) return;
             _workingSlow = true;
             _working.Surface.SetStatusText("Still working…", _workingWarmUpStartedAt is null);
-            _log?.Log(LogCategory.Overlay, LogLevel.Info, "Working overlay switched to the slow-response copy");
+            _log?.Log(LogCategory.Overlay, LogLevel.Information, "Working overlay switched to the slow-response copy");
             return;
         }
         OpenWorking(monitor, settings, warmUpStartedAt, slow: true);
@@ -901,7 +900,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
     {
         // A warm-up that reports no seconds remaining is announced as 0.
         int seconds = new TextRecognitionWarmUp.Preparing(startedAt).SecondsRemaining(_clock.UtcNow) ?? 0;
-        panel.Surface.Announce(TextRecognitionWarmUpCopy.OverlayAnnouncement(seconds), polite: false);
+        panel.Surface.Announce(TextRecognitionWarmUpCopy.OverlayAnnouncement(seconds), assertive: true);
     }
 
     private void StartWarmUpTick(Panel panel, DateTimeOffset startedAt)
@@ -954,7 +953,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         }
 
         var kind = OverlayCopy.KindFor(result.Kind);
-        if (kind == OverlayKind.CodingAnswer)
+        if (kind == OverlayKind.Leetcode)
         {
             ShowCodingResult(monitor, geometry, result, settings, holdKeysUntilInteraction);
             return;
@@ -1008,7 +1007,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         InstallCard(panel, settings, (work, zoom) => _measurer is { } measurer
             ? OverlayCardExpansion.ResultCardSize(text, kind, textScale, zoom, hasCountdown, work, measurer)
             : null);
-        _log?.Log(LogCategory.Overlay, LogLevel.Info, $"Showing result overlay; kind={kind} seconds={duration?.TotalSeconds ?? 0:0} escape={_escape.IsHeld} clickThrough={settings.OverlayClickThrough}");
+        _log?.Log(LogCategory.Overlay, LogLevel.Information, $"Showing result overlay; kind={kind} seconds={duration?.TotalSeconds ?? 0:0} escape={_escape.IsHeld} clickThrough={settings.OverlayClickThrough}");
     }
 
     private void ShowCodingResult(MonitorId monitor, MonitorGeometry geometry, AnalysisResult result, AppSettings settings, bool holdKeysUntilInteraction)
@@ -1020,8 +1019,8 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         var panel = OpenCodingCard(monitor, geometry, settings, stream, result.QuestionTitle, writing: false, holdKeysUntilInteraction);
         if (panel is null) return;
         StartLeetCodeCountdown(panel, settings);
-        _log?.Log(LogCategory.Overlay, LogLevel.Info,
-            $"Showing result overlay; kind={OverlayKind.CodingAnswer} seconds={panel.Countdown?.Remaining?.TotalSeconds ?? 0:0} escape={_escape.IsHeld} clickThrough={settings.OverlayClickThrough}");
+        _log?.Log(LogCategory.Overlay, LogLevel.Information,
+            $"Showing result overlay; kind={OverlayKind.Leetcode} seconds={panel.Countdown?.Remaining?.TotalSeconds ?? 0:0} escape={_escape.IsHeld} clickThrough={settings.OverlayClickThrough}");
     }
 
     /// <summary>Builds one coding card panel: the solution model, the card itself, and the surface. Null when the window cannot open.</summary>
@@ -1034,7 +1033,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         // Same inverted sense as in ShowResult: true only when Esc is wanted for an owned card and
         // another holder already has it. With no owner, nothing is acquired here; TakeCardKeys
         // acquires it later.
-        bool escape = owner is not null && OverlayPlan.GlobalEscape(OverlayKind.CodingAnswer, settings) && !_escape.Acquire(owner);
+        bool escape = owner is not null && OverlayPlan.GlobalEscape(OverlayKind.Leetcode, settings) && !_escape.Acquire(owner);
         if (owner is not null)
         {
             // If the step keys cannot be registered, the Esc just acquired is released and the
@@ -1045,12 +1044,12 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         var coding = new CodingCardModel(stream, _stepHints, _scheduler, log: _log) { QuestionTitle = questionTitle, ArrowKeysHeld = owner is not null && _stepKeys.HoldsArrowKeys };
         var model = new OverlayPanelModel
         {
-            Kind = OverlayKind.CodingAnswer,
+            Kind = OverlayKind.Leetcode,
             HeaderTitle = coding.Title,
             HeaderLabel = coding.CurrentLabel,
             LabelTone = CardLabelTone.Accent,
             Text = "",
-            Announcement = writing ? "" : OverlayCopy.Announcement(ResultKind.CodingAnswer, "", coding.ArrowKeysHeld),
+            Announcement = writing ? "" : OverlayCopy.Announcement(ResultKind.Leetcode, "", coding.ArrowKeysHeld),
             Plate = ResultPlate(settings),
             Dark = settings.UseDarkAppearance,
             TextScale = CodingCardMetrics.TextScale(settings.OverlayTextScale),
@@ -1060,7 +1059,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
             Readout = null,
             Footer = OverlayFooter.None,
             ShowsClose = true,
-            EscapeCloses = OverlayPlan.GlobalEscape(OverlayKind.CodingAnswer, settings) && !escape,
+            EscapeCloses = OverlayPlan.GlobalEscape(OverlayKind.Leetcode, settings) && !escape,
             Interactivity = settings.OverlayClickThrough ? OverlayInteractivity.ControlsOnly : OverlayInteractivity.Plate,
             ReduceMotion = _a11y.ReduceMotion,
             Coding = coding,
@@ -1088,12 +1087,12 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         {
             _pendingCardKeys = new PendingCardKeys(
                 panel,
-                OverlayPlan.GlobalEscape(OverlayKind.CodingAnswer, settings));
+                OverlayPlan.GlobalEscape(OverlayKind.Leetcode, settings));
         }
         // Any use, not only a step change, gives the card away: copying a block, scrolling a box, switching
         // between Solution and Approach. The clipboard comes back once no one else is taking it.
         coding.Interacted += () => TakeCardKeys(panel);
-        coding.CurrentIndexChanged += index => { if (!panel.Closed) panel.Surface.Announce(coding.StepAnnouncement(index), polite: false); };
+        coding.CurrentIndexChanged += index => { if (!panel.Closed) panel.Surface.Announce(coding.StepAnnouncement(index), assertive: true); };
 
         SetResult(panel);
         // Mid-stream text already established the panel's height before the finished answer is measured.
@@ -1104,7 +1103,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
             var steps = coding.Solution.Steps;
             // The raw stream text is measured only when no steps were parsed and the answer was
             // not cut off.
-            string? fallback = steps.Count == 0 && coding.Phase != LeetCodeStreamPhase.Cutoff ? coding.Stream.Text : null;
+            string? fallback = steps.Count == 0 && coding.Phase != LeetCodeStreamPhase.CutOff ? coding.Stream.Text : null;
             return CodingCardExpandedSize.Expanded(steps, fallback, textScale, zoom, work, measurer);
         });
         // Every property change asks for a measure, and QueueContentChanged folds them into one
@@ -1137,7 +1136,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         // a card on the missing display.
         if (_activeStream is not null && ReferenceEquals(_activeStream.Panel, _result)) _activeStream = null;
         CloseResult();
-        _log?.Log(LogCategory.Overlay, LogLevel.Info, "Result overlay closed: its monitor went away");
+        _log?.Log(LogCategory.Overlay, LogLevel.Information, "Result overlay closed: its monitor went away");
     }
 
     public void ShowError(MonitorId? monitor, AnalysisFailure failure, AppSettings settings)
@@ -1160,8 +1159,8 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         var model = new OverlayPanelModel
         {
             Kind = OverlayKind.Error,
-            HeaderTitle = OverlayCopy.HeaderTitle(ResultKind.Error, true),
-            HeaderLabel = OverlayCopy.HeaderLabel(ResultKind.Error, true),
+            HeaderTitle = OverlayCopy.HeaderTitle(ResultKind.Text, true),
+            HeaderLabel = OverlayCopy.HeaderLabel(ResultKind.Text, true),
             LabelTone = CardLabelTone.Destructive,
             Text = failure.Title,
             Detail = failure.Hint.Length == 0 ? null : failure.Hint,
@@ -1192,7 +1191,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         panel.Action = failure.Action;
         SetResult(panel);
         InstallCard(panel, settings, null);
-        _log?.Log(LogCategory.Overlay, LogLevel.Info, $"Showing error overlay; code={failure.Code ?? "none"}");
+        _log?.Log(LogCategory.Overlay, LogLevel.Information, $"Showing error overlay; code={failure.Code ?? "none"}");
     }
 
     // ---- Account notices -------------------------------------------------------
@@ -1203,14 +1202,14 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
     /// in again starts a fresh session.
     /// </summary>
     public void ShowAuthenticationRequired(MonitorId? monitor, AppSettings settings) =>
-        ShowNotice(ref _authNotice, OverlayKind.AuthenticationRequired, monitor is { } id ? Find(id) : null, settings,
+        ShowNotice(ref _authNotice, OverlayKind.AuthNotice, monitor is { } id ? Find(id) : null, settings,
             new NoticeCopy("Login required", "Log in to ValneLio to analyze this screen.",
                 "Nothing was captured or sent.", "Log in", "Not now"),
             NoticeAction.LogIn);
 
     /// <summary>Shown after the device-eviction flow logs out. The origin word comes from ConnectionMonitor.EvictedOrigin.</summary>
     public void ShowDeviceEvicted(MonitorId? monitor, AppSettings settings, EvictedOrigin origin) =>
-        ShowNotice(ref _evictedNotice, OverlayKind.DeviceEvicted, monitor is { } id ? Find(id) : null, settings,
+        ShowNotice(ref _evictedNotice, OverlayKind.EvictedNotice, monitor is { } id ? Find(id) : null, settings,
             new NoticeCopy("Signed in elsewhere", "You signed in on another computer.",
                 OverlayCopy.EvictedMessage(origin),
                 "Log in again", "Not now"),
@@ -1218,7 +1217,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
 
     /// <summary>Shown after a manual sign-out. The only signal the user was actually signed out is the tray turned grey.</summary>
     public void ShowSignedOutNotice(AppSettings settings) =>
-        ShowNotice(ref _signedOutNotice, OverlayKind.SignedOut, _monitors.MonitorUnderPointer(), settings,
+        ShowNotice(ref _signedOutNotice, OverlayKind.SignedOutNotice, _monitors.MonitorUnderPointer(), settings,
             new NoticeCopy("Signed out", "You’ve been signed out. Sign in again to keep using ValneLio.", null, "OK", null),
             NoticeAction.Dismiss);
 
@@ -1255,7 +1254,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         panel.Notice = action;
         slot = panel;
         EnsurePoll();
-        _log?.Log(LogCategory.Overlay, LogLevel.Info, $"Showing account notice; kind={kind}");
+        _log?.Log(LogCategory.Overlay, LogLevel.Information, $"Showing account notice; kind={kind}");
     }
 
     private sealed record NoticeCopy(string Label, string Title, string? Message, string Button, string? Secondary);
@@ -1482,7 +1481,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         // An open confirmation question takes Esc first and is answered as Cancelled.
         if (_confirm is { Closed: false } && _confirmation is not null)
         {
-            ResolveCodingConfirm(LiveCodingDecision.Cancelled);
+            ResolveCodingConfirm(LiveCodingDecision.Declined);
             return;
         }
         foreach (var notice in new[] { _authNotice, _evictedNotice, _signedOutNotice })
@@ -1550,7 +1549,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         RaiseCardInteracted(panel);
         // The index counts Solution steps only. Index 1 is the second Solution block even when
         // other kinds of steps come between. An index out of range yields null and copies nothing.
-        var block = coding.Solution.Steps.Where(s => s.Kind == CodingStepKind.Solution).ElementAtOrDefault(index);
+        var block = coding.Solution.Steps.Where(s => s.Kind == CodingStepKind.Code).ElementAtOrDefault(index);
         // A block whose code is still being written is not copied.
         if (block is not { CodeClosed: true }) return;
 
@@ -1562,11 +1561,11 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
             return;
         }
         CopyWritten?.Invoke(observed);
-        _log?.Log(LogCategory.Overlay, LogLevel.Info, $"Copied a code block from the coding card; index={index}");
+        _log?.Log(LogCategory.Overlay, LogLevel.Information, $"Copied a code block from the coding card; index={index}");
 
         if (panel.Closed) return;
         panel.Surface.SetCodeCopyLabel(index, "Copied");
-        panel.Surface.Announce(CodingCardCopy.CopiedCodeName(block.Title), polite: false);
+        panel.Surface.Announce(CodingCardCopy.CopiedCodeName(block.Title), assertive: true);
         // Each code block has its own reset timer, and a new copy replaces that block's earlier
         // timer.
         if (panel.CodeCopyResets.Remove(index, out var old)) old.Dispose();
@@ -1756,7 +1755,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
             _holdKeysUntilInteraction = holdKeysUntilInteraction;
             // The test delay is read when the stream is created. Changing StreamDelay later does
             // not affect a stream already running.
-            _stream = new LeetCodeAnswerStream(owner._clock, streamDelay: owner.StreamDelay);
+            _stream = new LeetCodeAnswerStream(owner._clock, delay: owner.StreamDelay);
             _stream.Published += OnPublished;
             _lastProgress = owner._clock.UtcNow;
         }
@@ -1785,15 +1784,15 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
             _stream.Finish(result.Result);
             // A non-coding result, or a streaming card that is gone, is shown afresh through
             // ShowResult.
-            if (Panel is not { Closed: false } panel || result.Kind != ResultKind.CodingAnswer)
+            if (Panel is not { Closed: false } panel || result.Kind != ResultKind.Leetcode)
             {
                 _owner.ShowResult(_monitor, result, _settings, copied, _holdKeysUntilInteraction);
                 return;
             }
             if (panel.Coding is { } coding) { coding.QuestionTitle = result.QuestionTitle; coding.Refresh(); }
             _owner.StartLeetCodeCountdown(panel, _settings);
-            panel.Surface.Announce(OverlayCopy.Announcement(ResultKind.CodingAnswer, result.Result, panel.Coding?.ArrowKeysHeld ?? false), polite: true);
-            _owner._log?.Log(LogCategory.Overlay, LogLevel.Info, "Streaming coding answer finished");
+            panel.Surface.Announce(OverlayCopy.Announcement(ResultKind.Leetcode, result.Result, panel.Coding?.ArrowKeysHeld ?? false), assertive: false);
+            _owner._log?.Log(LogCategory.Overlay, LogLevel.Information, "Streaming coding answer finished");
         }
 
         public void Fail(string message)
@@ -1805,8 +1804,8 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
             if (Panel is not { Closed: false } panel) return;
             panel.Coding?.Refresh();
             _owner.StartLeetCodeCountdown(panel, _settings);
-            panel.Surface.Announce("The answer was cut off. Try again.", polite: true);
-            _owner._log?.Log(LogCategory.Overlay, LogLevel.Info, "Streaming coding answer was cut off");
+            panel.Surface.Announce("The answer was cut off. Try again.", assertive: false);
+            _owner._log?.Log(LogCategory.Overlay, LogLevel.Information, "Streaming coding answer was cut off");
         }
 
         private void OnPublished(string _)
@@ -1828,7 +1827,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
             if (now - _lastProgress >= OverlayCopy.StreamingProgressEvery)
             {
                 _lastProgress = now;
-                panel.Surface.Announce("Still writing the LeetCode solution", polite: false);
+                panel.Surface.Announce("Still writing the LeetCode solution", assertive: true);
             }
         }
     }
@@ -1858,8 +1857,8 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
         }
         var panel = OpenCodingCard(monitor, geometry, settings, answer, null, writing: true, holdKeysUntilInteraction: holdKeysUntilInteraction);
         if (panel is null) return null;
-        panel.Surface.Announce("Writing the LeetCode solution", polite: false);
-        _log?.Log(LogCategory.Overlay, LogLevel.Info, $"Showing streaming coding overlay; escape={_escape.IsHeld} clickThrough={settings.OverlayClickThrough}");
+        panel.Surface.Announce("Writing the LeetCode solution", assertive: true);
+        _log?.Log(LogCategory.Overlay, LogLevel.Information, $"Showing streaming coding overlay; escape={_escape.IsHeld} clickThrough={settings.OverlayClickThrough}");
         return panel;
     }
 
@@ -1867,7 +1866,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
     {
         // The countdown starts only once the answer is finished or cut off. While it streams, the
         // coding card does not time out.
-        panel.Countdown = new Countdown(OverlayPlan.Duration(OverlayKind.CodingAnswer, settings));
+        panel.Countdown = new Countdown(OverlayPlan.Duration(OverlayKind.Leetcode, settings));
         panel.LastTick = _clock.UtcNow;
         EnsurePoll();
     }

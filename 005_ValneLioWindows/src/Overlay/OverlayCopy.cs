@@ -86,8 +86,8 @@ public static class OverlayCopy
     /// The reassurance that goes with an eviction, worded for where it was noticed.
     public static string EvictedReassurance(EvictedOrigin origin) => origin switch
     {
-        EvictedOrigin.Capture => "Nothing was captured.",
-        EvictedOrigin.ScreenshotText => "The screenshot was not analysed and was not stored.",
+        EvictedOrigin.BeforeCapture => "Nothing was captured.",
+        EvictedOrigin.AfterUpload => "The screenshot was not analysed and was not stored.",
         _ => throw new ArgumentOutOfRangeException(nameof(origin)),
     };
 
@@ -117,11 +117,11 @@ public static class OverlayCopy
     public static string NextTooltip(bool keys) => keys ? "Next (→)" : "Next";
 
     /// Header for a card. An error never claims a result kind.
-    public static string HeaderTitle(ResultKind kind, bool isError)
+    public static string HeaderTitle(ResultKind kind, bool isError = false)
         => isError ? AppTitle
         : kind switch
         {
-            ResultKind.Answer or ResultKind.Choices => "Multiple choice",
+            ResultKind.McAnswer or ResultKind.McPicture => "Multiple choice",
             ResultKind.Leetcode => "LeetCode solution",
             _ => AppTitle,
         };
@@ -130,7 +130,7 @@ public static class OverlayCopy
     /// The spoken label comes from SpokenTitle, not HeaderTitle, so a Choices card shows "Multiple
     /// choice" but is labelled "Answers".
     /// </summary>
-    public static string HeaderLabel(ResultKind kind, bool isError)
+    public static string HeaderLabel(ResultKind kind, bool isError = false)
         => isError ? "Couldn’t answer" : SpokenTitle(kind);
 
     /// <summary>
@@ -138,9 +138,9 @@ public static class OverlayCopy
     /// </summary>
     public static string SpokenTitle(ResultKind kind) => kind switch
     {
-        ResultKind.Answer => "Answer",
+        ResultKind.McAnswer => "Answer",
         ResultKind.Leetcode => "LeetCode",
-        ResultKind.Choices => "Answers",
+        ResultKind.McPicture => "Answers",
         _ => "Result",
     };
 
@@ -166,8 +166,8 @@ public static class OverlayCopy
     /// </summary>
     public static OverlayKind KindFor(ResultKind kind) => kind switch
     {
-        ResultKind.Answer => OverlayKind.Answer,
-        ResultKind.Choices => OverlayKind.MultipleChoice,
+        ResultKind.McAnswer => OverlayKind.Choice,
+        ResultKind.McPicture => OverlayKind.Answers,
         ResultKind.Leetcode => OverlayKind.Leetcode,
         _ => OverlayKind.Text,
     };

@@ -70,7 +70,7 @@ public sealed record OverlayPanelModel
     public string? ActionLabel { get; init; }
 
     /// <summary>Mouse acceptance for the plate and its controls.</summary>
-    public OverlayInteractivity Interactivity { get; init; } = OverlayInteractivity.NeverInteractive;
+    public OverlayInteractivity Interactivity { get; init; } = OverlayInteractivity.None;
 
     /// <summary>Whether the card can take keyboard focus.</summary>
     public bool Focusable { get; init; }

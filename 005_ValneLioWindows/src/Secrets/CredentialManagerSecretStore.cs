@@ -10,7 +10,7 @@ namespace ValneLio.Windows.Secrets;
 
 /// <summary>
 /// An <see cref="ISecretStore"/> backed by the Windows Credential Manager (<c>CredReadW</c> /
-/// <c>CredDeleteW</c>): secrets live in the OS credential store. Targets one generic credential
+/// <c>CredWriteW</c> / <c>CredDeleteW</c>): secrets live in the OS credential store. Targets one generic credential
 /// each, named <c>&lt;Prefix&gt;/&lt;key&gt;</c>. May be used from any thread.
 /// </summary>
 /// <remarks>
@@ -85,6 +85,38 @@ public sealed class CredentialManagerSecretStore : ISecretStore
             // `CREDENTIALW.CredentialBlob` points into memory allocated by CredRead itself;
             // `CredFree` releases it along with the whole credential structure.
             PInvoke.CredFree(credential);
+        }
+    }
+
+    /// <summary>
+    /// Creates or replaces the credential, persisted for this user on this machine. A value over
+    /// <see cref="MaxBlobBytes"/> once encoded throws before any OS call.
+    /// </summary>
+    public unsafe void Write(string key, string value)
+    {
+        ArgumentNullException.ThrowIfNull(value);
+        var target = Target(key);
+        var blob = Encoding.Unicode.GetBytes(value);
+        if (blob.Length > MaxBlobBytes)
+        {
+            throw new ArgumentException($"The value is {blob.Length} bytes; a credential holds at most {MaxBlobBytes}.", nameof(value));
+        }
+
+        fixed (char* targetName = target)
+        fixed (byte* data = blob)
+        {
+            var credential = new CREDENTIALW
+            {
+                Type = CRED_TYPE.CRED_TYPE_GENERIC,
+                TargetName = targetName,
+                CredentialBlobSize = (uint)blob.Length,
+                CredentialBlob = data,
+                Persist = CRED_PERSIST.CRED_PERSIST_LOCAL_MACHINE,
+            };
+            if (!PInvoke.CredWrite(in credential, 0))
+            {
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+            }
         }
     }
 

@@ -25,12 +25,12 @@ public sealed class AppComposition : IDisposable
         // Tri-state launch-at-login answer.
         Func<bool?> installerLaunchAtLoginChoice,
         // Live translation/transcription composition — null when not configured.
-        Live.Session.LiveSessionController? live = null,
-        Live.Session.LiveHotkeys? liveHotkeys = null,
-        Live.Session.LiveCallCoordinator? liveCalls = null,
-        Live.Session.LiveSetup? liveSetup = null,
-        Live.Profile.LiveProfileService? liveProfile = null,
-        Live.Speech.NvidiaLibraryStore? nvidiaLibraries = null)
+        global::ValneLio.Live.Session.LiveSessionController? live = null,
+        global::ValneLio.Live.Session.LiveHotkeys? liveHotkeys = null,
+        global::ValneLio.Live.Session.LiveCallCoordinator? liveCalls = null,
+        global::ValneLio.Live.Session.LiveSetup? liveSetup = null,
+        global::ValneLio.Live.Profile.LiveProfileService? liveProfile = null,
+        global::ValneLio.Live.Speech.NvidiaLibraryStore? nvidiaLibraries = null)
     {
         NvidiaLibraries = nvidiaLibraries;
         this.Live = live;
@@ -69,23 +69,23 @@ public sealed class AppComposition : IDisposable
     public Uri? BaseUrl { get; }
 
     /// <summary>The live session controller — null unless live is configured.</summary>
-    public Live.Session.LiveSessionController? Live { get; }
+    public global::ValneLio.Live.Session.LiveSessionController? Live { get; }
 
     /// <summary>The live session's hotkeys — null unless live is configured.</summary>
-    public Live.Session.LiveHotkeys? LiveHotkeys { get; }
+    public global::ValneLio.Live.Session.LiveHotkeys? LiveHotkeys { get; }
 
     /// <summary>The coordinator joining calls with live sessions — null unless
     /// live is configured.</summary>
-    public Live.Session.LiveCallCoordinator? LiveCalls { get; }
+    public global::ValneLio.Live.Session.LiveCallCoordinator? LiveCalls { get; }
 
     /// <summary>The wired live setup, or null when live is not configured.</summary>
-    public Live.Session.LiveSetup? LiveSetup { get; }
+    public global::ValneLio.Live.Session.LiveSetup? LiveSetup { get; }
 
     /// <summary>The wired profile service, or null when live is not configured.</summary>
-    public Live.Profile.LiveProfileService? LiveProfile { get; }
+    public global::ValneLio.Live.Profile.LiveProfileService? LiveProfile { get; }
 
     /// <summary>The wired NVIDIA-library store, or null when live is not configured.</summary>
-    public Live.Speech.NvidiaLibraryStore? NvidiaLibraries { get; }
+    public global::ValneLio.Live.Speech.NvidiaLibraryStore? NvidiaLibraries { get; }
 
     public void Dispose()
     {

@@ -50,7 +50,7 @@ public sealed class AppLifetime
         // The flag is set before any step runs, so a call made from within a step returns
         // immediately.
         _ran = true;
-        _log.Log(LogCategory.System, LogLevel.Info, "Shutting down");
+        _log.Log(LogCategory.System, LogLevel.Information, "Shutting down");
         Step("updater", () =>
         {
             // The updater is disposed only if the concrete service implements IDisposable.

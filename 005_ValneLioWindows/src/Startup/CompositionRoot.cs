@@ -166,7 +166,7 @@ public static class CompositionRoot
         var model = new AppModel(dependencies);
 
         var modelStore = LiveModelStore.CreateDefault();
-        var ears = LiveModelStore.CreateDefaultOrUnavailable(LiveModelSlot.ListeningSource);
+        var ears = LiveModelStore.CreateDefaultOrUnavailable(LiveModelSlot.English);
         var nvidiaLibrary = WindowsLive.CreateNvidiaLibraryStore(log);
 
         // Runs on the main thread, so reading the current settings and writing the update happen
@@ -181,28 +181,28 @@ public static class CompositionRoot
         // one accepts.
         var profile = WindowsLive.CreateProfile(
             settings: () => LiveSettings.FromJson(model.Settings.Live),
-            applyLive: ApplyLive,
+            change: ApplyLive,
             dataRoot: inputs.DataRoot,
-            signedIn: () => auth.State is not (AuthenticationState.SignedOut or AuthenticationState.SigningOut),
-            auth: auth,
+            hasSession: () => auth.State is not (AuthenticationState.SignedOut or AuthenticationState.SigningOut),
+            tokens: auth,
             baseUrl: baseUrl,
             embedding: WindowsLive.CreateSentenceEmbedding());
         var live = WindowsLive.Create(() => model.Settings.Live,
-            signedIn: () => auth.State is AuthenticationState.SignedIn,
-            auth: auth,
-            baseUrl: baseUrl,
+            isSignedIn: () => auth.State is AuthenticationState.SignedIn,
+            tokens: auth,
+            baseUrl: baseUrl ?? UnavailableAuthApi.PlaceholderOrigin,
             log: log,
             debugBuild: inputs.DebugBuild,
-            models: modelStore,
-            legalAccepted: () => !model.NeedsLegalAcceptance,
+            store: modelStore,
+            termsAccepted: () => !model.NeedsLegalAcceptance,
             profile: profile.ProfileAsync,
-            library: nvidiaLibrary,
-            applyLive: ApplyLive,
-            ears: ears,
-            usage: () => model.LiveUsageLimit,
-            serviceMaintenance: () => model.ServiceUnderMaintenance,
+            nvidia: nvidiaLibrary,
+            changeLive: ApplyLive,
+            multilingual: ears,
+            usageLimit: () => model.LiveUsageLimit,
+            underMaintenance: () => model.ServiceUnderMaintenance,
             // A learned bank turns a repeated question into the answer already worked out.
-            preparedBank: profile.PreparedBankAsync);
+            preparedAnswers: profile.PreparedBankAsync);
         model.WireLiveCoding(live);
 
         var liveSetup = new LiveSetup(
@@ -228,7 +228,7 @@ public static class CompositionRoot
         model.LiveSetUpSource = () => liveSetup.State.IsReady;
         model.OpenMicrophoneSettings = () => WindowsLive.OpenMicrophoneSettings(log);
         model.MicrophoneSource = () => MicrophonePrivacy.Read() is MicrophoneAccess.Denied
-            ? NoticeMicrophone.Blocked : NoticeMicrophone.OK;
+            ? NoticeMicrophone.Denied : NoticeMicrophone.Authorized;
         model.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(AppModel.Settings))
@@ -258,7 +258,7 @@ public static class CompositionRoot
         var liveCalls = new LiveCallCoordinator(live, calls,
             () => LiveSettings.FromJson(model.Settings.Live),
             () => liveSetup.AllowsStart,
-            text => inputs.Notifier.NotifyAsync("ValneLio", text),
+            text => inputs.Notifier.NotifyAsync("ValneLio", text, CancellationToken.None),
             () => WindowsLive.OpenMicrophoneSettings(log),
             null,
             LiveSettingsViewModel.ShortName,
@@ -283,8 +283,8 @@ public static class CompositionRoot
 
         return new AppComposition(model, dependencies, callbacks, false, baseUrl, owned,
             browser, AccountServices.Create(auth, authApi, clock, browser), InstallerLaunchAtLoginChoice.Read,
-            Live: live, LiveHotkeys: hotkeys, LiveCalls: liveCalls, LiveSetup: liveSetup,
-            Profile: profile, LibraryStore: nvidiaLibrary);
+            live: live, liveHotkeys: hotkeys, liveCalls: liveCalls, liveSetup: liveSetup,
+            liveProfile: profile, nvidiaLibraries: nvidiaLibrary);
     }
 
     private static AppComposition BuildUiTesting(UiTestingOptions ui, CompositionInputs inputs, List<IDisposable> owned)
@@ -331,7 +331,7 @@ public static class CompositionRoot
         }
 
         var account = ui.Has("two-logins")
-            ? UiTestingUser with { LinkedProviders = [AuthProvider.Google, AuthProvider.GitHub] }
+            ? UiTestingUser with { LinkedProviders = [AuthProvider.Google, AuthProvider.Github] }
             : UiTestingUser;
 
         var api = new FakeAuthApi(clock, baseUrl) { User = account, ValidInviteCode = ui.InviteCode };
@@ -370,7 +370,7 @@ public static class CompositionRoot
         // when they are combined.
         if (ui.Has("signup-closed"))
         {
-            api.Providers.AlwaysReturns(new ProvidersResponse([AuthProvider.Google, AuthProvider.Apple, AuthProvider.GitHub], SignupMode.Closed));
+            api.Providers.AlwaysReturns(new ProvidersResponse([AuthProvider.Google, AuthProvider.Facebook, AuthProvider.Github], SignupMode.Closed));
         }
 
         if (ui.Has("takeover"))
@@ -396,7 +396,7 @@ public static class CompositionRoot
         // days after today's midnight.
         var usageResetsAt = new DateTimeOffset(clock.UtcNow.UtcDateTime.Date.AddDays(isMonthly ? 15 : 1), TimeSpan.Zero);
         var analysis = new UiTestingAnalysisService(
-            ui, new DailyUsage(usagePercent, usagePercent >= 100, usageResetsAt, isMonthly ? UsageWindow.Monthly : UsageWindow.Daily));
+            ui, new DailyUsage(usagePercent, usagePercent >= 100, usageResetsAt, isMonthly ? UsageWindow.Month : UsageWindow.Day));
 
         var monitors = new Monitors();
         IAccessibilitySettings accessibility = ui.Has("reduce-transparency")
@@ -428,7 +428,7 @@ public static class CompositionRoot
         var model = new AppModel(dependencies);
         // Read once at build time, so the reported microphone state stays fixed for the whole run.
         var micOff = ui.Has("mic-off");
-        model.MicrophoneSource = () => micOff ? NoticeMicrophone.Blocked : NoticeMicrophone.OK;
+        model.MicrophoneSource = () => micOff ? NoticeMicrophone.Denied : NoticeMicrophone.Authorized;
         model.OpenMicrophoneSettings = () => log.Log(LogCategory.Lifecycle, LogLevel.Notice, "UI testing: microphone settings not opened");
         if (ui.Has("phone-ended"))
         {
@@ -554,5 +554,5 @@ public static class CompositionRoot
         public bool ReduceTransparency => true;
     }
 
-    public static UserSummary UiTestingUser { get; } = new("Ada Lovelace", "ada@example.invalid", [AuthProvider.GitHub], "ada", true, true);
+    public static UserSummary UiTestingUser { get; } = new("Ada Lovelace", "ada@example.invalid", [AuthProvider.Github], "ada", true, true);
 }

@@ -1,9 +1,7 @@
 using ValneLio.Core.Models;
 using ValneLio.Core.Platform;
 using ValneLio.Core.Testing;
-using ValneLio.Windows.Hotkeys;
 using ValneLio.Windows.Overlay;
-using ValneLio.Windows.UI;
 
 namespace ValneLio.Windows.Startup;
 
@@ -174,7 +172,7 @@ public sealed class LaunchRouter
         windows.OpenSettings(SettingsTab.Account, banner: SignInExpiredBanner);
     }
 
-    private void Log(string message) => log.Log(LogCategory.Startup, LogLevel.Info, message);
+    private void Log(string message) => log.Log(LogCategory.Startup, LogLevel.Information, message);
 
     public const string SignInExpiredBanner = "Sign-in expired. Try again.";
 

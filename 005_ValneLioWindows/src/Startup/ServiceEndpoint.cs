@@ -48,7 +48,7 @@ public static class ServiceEndpoint
     {
         if (debugBuild)
         {
-            log.Log(LogCategory.Configuration, LogLevel.Info,
+            log.Log(LogCategory.Configuration, LogLevel.Information,
                 reason + "; using the local development service");
             return DevelopmentDefault;
         }

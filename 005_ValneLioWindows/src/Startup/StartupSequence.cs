@@ -48,7 +48,7 @@ public static class StartupSequence
             }
             try
             {
-                log.Log(LogCategory.Startup, LogLevel.Info, "Resetting settings from the command line");
+                log.Log(LogCategory.Startup, LogLevel.Information, "Resetting settings from the command line");
                 // Guard swallows a failed reset, so the process still exits and the finally block
                 // still releases the lease.
                 Guard(host.ResetUserData, "Reset", log);
@@ -63,7 +63,7 @@ public static class StartupSequence
         if (args.UnregisterLoginItem)
         {
             // Just the entry; no lease is taken and no data is removed.
-            log.Log(LogCategory.Startup, LogLevel.Info, "Unregistering launch at sign-in from the command line");
+            log.Log(LogCategory.Startup, LogLevel.Information, "Unregistering launch at sign-in from the command line");
             Guard(host.DisableLaunchAtLogin, "Unregister", log);
             return new EarlyStart(EarlyExit.UnregisteredLoginItem, null);
         }
@@ -73,7 +73,7 @@ public static class StartupSequence
         if (args.RelaunchWaitPid is { } predecessor)
         {
             var exited = host.WaitForExit(predecessor, RelaunchWaitLimit);
-            log.Log(LogCategory.Startup, exited ? LogLevel.Info : LogLevel.Warning,
+            log.Log(LogCategory.Startup, exited ? LogLevel.Information : LogLevel.Warning,
                 "Relaunch wait finished; parentExited=" + (exited ? "true" : "false"));
         }
 
@@ -86,7 +86,7 @@ public static class StartupSequence
         // Even when forwarding fails the answer is Forwarded, so this copy never opens a window of
         // its own.
         var forwarded = host.Forward(argv);
-        log.Log(LogCategory.Startup, forwarded ? LogLevel.Info : LogLevel.Warning,
+        log.Log(LogCategory.Startup, forwarded ? LogLevel.Information : LogLevel.Warning,
             "Another copy is running; forwarded=" + (forwarded ? "true" : "false"));
         return new EarlyStart(EarlyExit.Forwarded, null);
     }

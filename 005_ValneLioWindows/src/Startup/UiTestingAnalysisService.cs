@@ -64,8 +64,14 @@ public sealed class UiTestingAnalysisService : IAnalysisService
     public Task<AccessEntitlement> EntitlementAsync(string? accessToken, CancellationToken ct) =>
         Task.FromResult(
             new AccessEntitlement(
-                HasSubscription: !_options.Has("no-subscription"),
-                HasChatgptToken: true));
+                CanAnalyze: !_options.Has("no-subscription"),
+                Enforced: true));
+
+    /// <summary>UI testing pairs no phone, so no phone asks for an analysis.</summary>
+    public Task<ValneLio.Core.CompanionService.CompanionAnalyzeResponse> AnalyzeForCompanionAsync(AnalyzeRequest request,
+        ValneLio.Core.CompanionService.CompanionAnalyzeFields companion, string accessToken, CancellationToken ct) =>
+        Task.FromException<ValneLio.Core.CompanionService.CompanionAnalyzeResponse>(
+            new ValneLioException(new ValneLioError.ServiceUnavailable()));
 
     public async Task<AnalysisOutcome> AnalyzeAsync(
         AnalyzeRequest request, string? accessToken, IAnalysisStreamObserver? observer, CancellationToken ct)
@@ -89,7 +95,7 @@ public sealed class UiTestingAnalysisService : IAnalysisService
             // shape `LeetcodeFenceExtractor` lifts the two named sections out of.
             return new AnalysisOutcome(
                 new AnalysisResult(
-                    requestId, AnswerText(PrivacyCodingAnswer, request), ResultKind.LeetCode,
+                    requestId, AnswerText(PrivacyCodingAnswer, request), ResultKind.Leetcode,
                     PrivacyTitle, LeetCodeAnswerStatus.BruteForce),
                 StreamedAlready: false);
         }
@@ -108,16 +114,16 @@ public sealed class UiTestingAnalysisService : IAnalysisService
 
                 return new AnalysisOutcome(
                     new AnalysisResult(
-                        requestId, code, ResultKind.LeetCode, "Two Sum", LeetCodeAnswerStatus.Optimised),
+                        requestId, code, ResultKind.Leetcode, "Two Sum", LeetCodeAnswerStatus.Optimised),
                     StreamedAlready: observer is not null);
             case "answers":
-                return Live(AnswerText(DefaultAnswers, request), ResultKind.Answers);
+                return Live(AnswerText(DefaultAnswers, request), ResultKind.McPicture);
             case "text":
                 return Live(AnswerText(DefaultText, request), ResultKind.Text);
             case "leetcode":
-                return Live(AnswerText(DefaultCode, request), ResultKind.LeetCode, "Two Sum", LeetCodeAnswerStatus.Optimised);
+                return Live(AnswerText(DefaultCode, request), ResultKind.Leetcode, "Two Sum", LeetCodeAnswerStatus.Optimised);
             default:
-                return Live(AnswerText(DefaultChoice, request), ResultKind.Multiple);
+                return Live(AnswerText(DefaultChoice, request), ResultKind.McAnswer);
         }
 
         AnalysisOutcome Live(string text, ResultKind kind, string? title=null, LeetCodeAnswerStatus? status=null) =>

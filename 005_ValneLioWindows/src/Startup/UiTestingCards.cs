@@ -123,7 +123,7 @@ public static class UiTestingCards
     /// and the code syntax highlighting appear with no backend behind them.
     /// </summary>
     /// <param name="cutOff">
-    /// With <see cref="OverlayKind.LeetCodeResult"/>, a streaming card holding the
+    /// With <see cref="OverlayKind.Leetcode"/>, a streaming card holding the
     /// opening of <see cref="Leetcode"/> that fails partway through.
     /// </param>
     /// <param name="longAnswer">
@@ -158,23 +158,23 @@ public static class UiTestingCards
 
         switch (kind)
         {
-            case OverlayKind.StillWorking:
-                overlays.ShowStillWorking(monitor, settings);
+            case OverlayKind.Working:
+                overlays.ShowStillWorking(monitor, settings, null);
                 break;
             case OverlayKind.WarmingUp:
                 overlays.ShowWarmingUp(monitor, settings, clock.UtcNow);
                 break;
-            case OverlayKind.SingleChoice:
-                overlays.ShowResult(monitor, Result(Choice, ResultKind.Multiple), settings, streamedAlready: false);
+            case OverlayKind.Choice:
+                overlays.ShowResult(monitor, Result(Choice, ResultKind.McAnswer), settings, copied: false);
                 break;
             case OverlayKind.Answers:
-                overlays.ShowResult(monitor, Result(Answers, ResultKind.Answers), settings, streamedAlready: false);
+                overlays.ShowResult(monitor, Result(Answers, ResultKind.McPicture), settings, copied: false);
                 break;
-            case OverlayKind.TextExplanation:
+            case OverlayKind.Text:
                 overlays.ShowResult(
-                    monitor, Result(longAnswer ? LongText : Text, ResultKind.Text), settings, streamedAlready: false);
+                    monitor, Result(longAnswer ? LongText : Text, ResultKind.Text), settings, copied: false);
                 break;
-            case OverlayKind.LeetCodeResult:
+            case OverlayKind.Leetcode:
                 if (cutOff)
                 {
                     // An open streaming card cut off partway: the body stops inside the
@@ -187,9 +187,9 @@ public static class UiTestingCards
                 {
                     overlays.ShowResult(
                         monitor,
-                        new AnalysisResult("ui-testing", LeetcodeIn(codeLanguage) ?? (longAnswer ? LeetcodeWide : Leetcode), ResultKind.LeetCode, "Two Sum"),
+                        new AnalysisResult("ui-testing", LeetcodeIn(codeLanguage) ?? (longAnswer ? LeetcodeWide : Leetcode), ResultKind.Leetcode, "Two Sum", null),
                         settings,
-                        streamedAlready: false);
+                        copied: false);
                 }
                 break;
             case OverlayKind.Error:
@@ -199,30 +199,30 @@ public static class UiTestingCards
                         new ValneLioError.ServiceUnavailable(), clock, TimeZoneInfo.Utc, CultureInfo.InvariantCulture, false),
                     settings);
                 break;
-            case OverlayKind.AuthenticationRequired:
+            case OverlayKind.AuthNotice:
                 overlays.ShowAuthenticationRequired(monitor, settings);
                 break;
-            case OverlayKind.DeviceEvicted:
-                overlays.ShowDeviceEvicted(monitor, settings);
+            case OverlayKind.EvictedNotice:
+                overlays.ShowDeviceEvicted(monitor, settings, EvictedOrigin.BeforeCapture);
                 break;
             case OverlayKind.SignedOutNotice:
                 overlays.ShowSignedOutNotice(settings);
                 break;
-            case OverlayKind.LiveCodingConfirm:
+            case OverlayKind.CodingConfirm:
                 if (!confirmAlone)
                 {
                     // The solution stays up behind the confirmation.
                     overlays.ShowResult(
                         monitor,
-                        new AnalysisResult("ui-testing", Leetcode, ResultKind.LeetCode, "Two Sum"),
+                        new AnalysisResult("ui-testing", Leetcode, ResultKind.Leetcode, "Two Sum", null),
                         settings,
-                        streamedAlready: false);
+                        copied: false);
                 }
 
-                var context = System.Threading.SynchronizationContext.Current;
+                var context = global::System.Threading.SynchronizationContext.Current;
                 var confirmation = new LiveCodingConfirmation(
                     ConfirmRequest,
-                    onExpired: context is null
+                    post: context is null
                         ? null
                         : action => context.Post(_ => action(), null));
                 overlays.ShowCodingConfirm(
@@ -243,13 +243,13 @@ public static class UiTestingCards
         "So we have an array of integers and a target, and we need two numbers that add up to the target. How would you solve this?";
 
     /// <summary>
-    /// The <see cref="Leetcode"/> prefix a <see cref="OverlayKind.LeetCodeResult"/> cut-off
+    /// The <see cref="Leetcode"/> prefix a <see cref="OverlayKind.Leetcode"/> cut-off
     /// card holds: inside the brute-force code fence, before it closes.
     /// </summary>
     public const int CutOffLength = 420;
 
     private static AnalysisResult Result(string text, ResultKind kind) =>
-        new("ui-testing", text, kind);
+        new("ui-testing", text, kind, null, null);
 
     /// <summary>Six paragraphs: tall enough that the card overflows and shows its
     /// scrollbar.</summary>

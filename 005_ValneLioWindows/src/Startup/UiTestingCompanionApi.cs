@@ -49,7 +49,7 @@ public sealed class UiTestingCompanionApi : ICompanionApi
 
         lock (_gate)
         {
-            _paired = new CompanionDeviceSummary(PhoneId, PhoneName, Pubkey: macIdentityPubkey);
+            _paired = new CompanionDeviceSummary(PhoneId, PhoneName, PhoneIdentityPubkey: macIdentityPubkey);
         }
 
         return Task.FromResult(

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using ValneLio.Core.Analysis;
 using ValneLio.Core.Orchestration;
 using ValneLio.Core.Testing;
+using ValneLio.Core.Testing.Fakes;
 using ValneLio.Live.Audio;
 using ValneLio.Live.Config;
 using ValneLio.Live.Model;
@@ -29,6 +30,46 @@ public sealed class UiTestingLiveFixture
 
     private readonly DrivenMonitor _monitor = new();
     private readonly LiveSettings _settings;
+
+    /// <summary>
+    /// Builds the fixture over <paramref name="model"/>: the meeting app is <see cref="CallApp"/>,
+    /// the model is already installed, the sources are none, and the relay points at the fake
+    /// service origin, which answers nothing. <paramref name="openSettings"/> is where the
+    /// popover's "Open settings" lands.
+    /// </summary>
+    public UiTestingLiveFixture(AppModel model, Action<SettingsTab> openSettings)
+    {
+        ArgumentNullException.ThrowIfNull(model);
+        ArgumentNullException.ThrowIfNull(openSettings);
+        _settings = LiveSettings.Defaults with { AudioSource = LiveAudioSource.Meeting, MeetingApps = [CallApp] };
+        var installed = new InstalledModel();
+        Live = new LiveSessionController(new LiveSessionDependencies
+        {
+            Settings = () => _settings,
+            IsSignedIn = () => true,
+            UsageLimit = () => model.LiveUsageLimit,
+            UnderMaintenance = () => model.ServiceUnderMaintenance,
+            InstalledModelPath = () => installed.InstalledModelPath,
+            InstalledModel = _ => installed.InstalledModelPath,
+            Microphone = () => MicrophoneAccess.Allowed,
+            MakeRelay = () => new LiveRelayClient(FakeAuthApi.DefaultBaseUrl,
+                new LiveRelayTokenProvider((_, _) => Task.FromResult("ui-testing"))),
+            MakeSession = (s, llm, metrics) => new SessionCoordinator(s, llm,
+                () => new ValneLio.Live.Worker.WorkerProcess(ValneLio.Windows.Live.WindowsLive.WorkerOptions(
+                    SpeechBackend.Cpu, AppContext.BaseDirectory, null, s.MaxOutstandingSeconds)), metrics),
+            MakeSources = (_, _) => Array.Empty<ILiveAudioSource>(),
+            RunningMeetingApps = live => live.MeetingApps,
+            AppAudioSupported = () => true,
+        });
+        Setup = new LiveSetup(installed, _ => Task.FromResult(true));
+        var ui = global::System.Threading.SynchronizationContext.Current;
+        Calls = new LiveCallCoordinator(Live, _monitor, () => _settings, () => Setup.AllowsStart,
+            _ => { }, () => openSettings(SettingsTab.Live), null, LiveSettingsViewModel.ShortName,
+            ui is null ? null : action => ui.Post(_ => action(), null));
+        Live.CallInProgress = () => Calls.CallInProgress;
+        Services = new PopoverLiveServices(Live, Setup, Calls, () => true, openSettings);
+        Calls.Refresh();
+    }
 
     public LiveSessionController Live { get; }
     public LiveSetup Setup { get; }

@@ -131,7 +131,7 @@ Requirements
         // Settings live only in this field: nothing is written to disk, and every change completes
         // synchronously.
         Profile = new LiveProfileService(
-            load: () => _settings,
+            settings: () => _settings,
             change: change =>
             {
                 // Each change receives the result of the previous one, so successive changes build
@@ -139,7 +139,7 @@ Requirements
                 _settings = change(_settings);
                 return Task.CompletedTask;
             },
-            profileDir: profile,
+            cacheDirectory: profile,
             // No API is reachable in a ui-testing launch, and the seeded cards
             // are the point. The extractor below only runs on the "Load PDF"
             // and "Load notes file" actions, which the run never presses.
@@ -152,16 +152,16 @@ Requirements
         // have something to show without a real device behind them.
         AudioOutput = new AudioOutputMonitor(
             new FixedAudioOutputWatcher(speakers ? AudioOutputKind.Speakers
-                                                 : AudioOutputKind.Headset));
+                                                 : AudioOutputKind.Headphones));
 
         Services = new LiveSettingsServices(
             this.Live.Setup, this.Live.Live, () => Array.Empty<string>(),
             null,
             null,
             null,
-            profile: Profile,
-            inference: null,
-            audioOutput: AudioOutput);
+            Profile: Profile,
+            GpuAdapters: null,
+            AudioOutput: AudioOutput);
     }
 
     public LiveSettingsServices Services { get; }
@@ -176,44 +176,44 @@ Requirements
     /// </summary>
     public static PreparedBankFile PreparedBank(string filesHash) => new(
         filesHash,
-        PreparedAt: "2026-11-10T09:00:00Z",
-        Bank: new[]
+        CreatedAt: "2026-11-10T09:00:00Z",
+        Points: new[]
         {
             new PreparedPoint(
                 Id: "p1",
-                Title: "Search ranking service",
-                Content: "Built search ranking, 30% faster queries.",
-                SourceLines: new[] { 1 },
-                Questions: new[]
+                Header: "Search ranking service",
+                Detail: "Built search ranking, 30% faster queries.",
+                Sources: new[] { 1 },
+                Qa: new[]
                 {
                     new PreparedQA("p1q1",
                         "How did you make search ranking 30% faster?",
                         "I moved scoring into a precomputed feature store and cached the hot queries.",
-                        Followups: "Profiled the scorer first.\nPrecomputed the heavy features nightly."),
+                        Details: "Profiled the scorer first.\nPrecomputed the heavy features nightly."),
                     new PreparedQA("p1q2",
                         "What is a feature store?",
-                        "It's one place that serves the same features to training and to live scoring."),
+                        "It's one place that serves the same features to training and to live scoring.", Details: ""),
                     new PreparedQA("p1q3",
                         "Why didn't you use Elasticsearch's own ranking?",
-                        "Its scripts couldn't use our behavioural features fast enough.")
+                        "Its scripts couldn't use our behavioural features fast enough.", Details: "")
                 }),
             new PreparedPoint(
                 Id: "p2",
-                Title: "Event streaming migration",
-                Content: "Led the event streaming migration, 4x throughput.",
-                SourceLines: new[] { 2 },
-                Questions: new[]
+                Header: "Event streaming migration",
+                Detail: "Led the event streaming migration, 4x throughput.",
+                Sources: new[] { 2 },
+                Qa: new[]
                 {
                     new PreparedQA("p2q1",
                         "How did you migrate to Kafka without downtime?",
                         "We dual-wrote for two weeks and cut readers over one service at a time.",
-                        Followups: "Compared counts daily.\nRolled back one consumer once."),
+                        Details: "Compared counts daily.\nRolled back one consumer once."),
                     new PreparedQA("p2q2",
                         "How do you size Kafka partitions?",
-                        "From the peak consumer throughput we need, with headroom for a year.")
+                        "From the peak consumer throughput we need, with headroom for a year.", Details: "")
                 })
         },
-        Hints: 3);
+        Version: 3);
 
     /// <summary>
     /// An unknown or empty seed writes nothing, leaving an empty profile folder.
@@ -247,7 +247,7 @@ Requirements
                 // All three files are tagged as Resume, whatever their content.
                 attachments.Add(LiveProfileStore.CopyIn(
                     Write(name, text), attachments, profile,
-                    kind: ContextFileKind.Resume));
+                    kind: ContextFileKind.AboutMe));
             }
             LiveProfileStore.WriteAttachments(attachments, profile);
             // One hash keys the generated text, the notes and the prepared bank, so all three
@@ -257,14 +257,14 @@ Requirements
             // one appended line and the edited flag, which is how the UI can tell a hand edit from
             // a fresh generation.
             LiveProfileStore.WriteGenerated(profile, filesHash, CardsNotes,
-                                            AnswerMode.QA);
+                                            AnswerMode.QA, truncated: false);
             LiveProfileStore.WriteNotes(
                 new LiveProfileNotes(
                     seed == "edited"
                         ? CardsNotes + "\nOther: prefers system design questions"
                         : CardsNotes,
                     filesHash,
-                    LiveProfileNotesKind.Resume,
+                    LiveProfileNotesKind.Keywords,
                     seed == "edited"),
                 profile);
             // The bank is keyed by the same files hash, so it matches the current files.
@@ -276,20 +276,20 @@ Requirements
             // An empty list: the resume is the first attachment.
             var first = LiveProfileStore.CopyIn(
                 resume, Array.Empty<LiveProfileAttachment>(), profile,
-                kind: ContextFileKind.Resume);
+                kind: ContextFileKind.AboutMe);
             if (seed == "job")
             {
                 var job = Write("job.txt", JobText);
                 // Passing the resume means the job file is copied knowing what is already there.
                 var second = LiveProfileStore.CopyIn(
                     job, new[] { first }, profile,
-                    kind: ContextFileKind.Job);
+                    kind: ContextFileKind.Role);
                 // The list is written once, after both copies, holding resume then job.
                 LiveProfileStore.WriteAttachments(new[] { first, second }, profile);
                 // Role notes are keyed by the job file's own hash, not by the resume's.
                 LiveProfileStore.WriteRole(
                     profile,
-                    new LiveRoleNotes(JobNotes, JobAnalysis, second.Sha256));
+                    new LiveRoleNotes(JobNotes, JobAnalysis, second.Sha256, LiveProfileNotesKind.Keywords));
             }
             else
             {
@@ -298,10 +298,10 @@ Requirements
             // Generated text and notes are keyed by the resume's hash alone, so attaching a job
             // file in the "job" seed leaves them unchanged.
             LiveProfileStore.WriteGenerated(
-                profile, first.Sha256, ResumeNotes, AnswerMode.QA);
+                profile, first.Sha256, ResumeNotes, AnswerMode.QA, truncated: false);
             LiveProfileStore.WriteNotes(
                 new LiveProfileNotes(ResumeNotes, first.Sha256,
-                                     LiveProfileNotesKind.Resume),
+                                     LiveProfileNotesKind.Keywords, Edited: false),
                 profile);
         }
         else if (seed == "legacy")

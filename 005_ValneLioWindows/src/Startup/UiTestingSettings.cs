@@ -51,7 +51,7 @@ public static class UiTestingSettings
         {
             settings = settings with { BackgroundOpacity = opacity };
         }
-        if (ui.Has("hotkey")) settings = settings with { ActivationMode = ActivationMode.CustomHotkey };
+        if (ui.Has("hotkey")) settings = settings with { ActivationMode = ActivationMode.Hotkey };
         if (ui.Has("keep")) settings = settings with { KeepUntilDismissed = true };
         if (ui.Has("esc-off")) settings = settings with { DismissWithEscape = false };
         if (ui.Has("click-through-off")) settings = settings with { OverlayClickThrough = false };

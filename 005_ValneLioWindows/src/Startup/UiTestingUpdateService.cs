@@ -36,7 +36,7 @@ public sealed class UiTestingUpdateService : IUpdateService
         var state = flag switch
         {
             "available" => UpdateState.Available,
-            "downloaded" => UpdateState.Downloaded,
+            "downloaded" => UpdateState.ReadyToInstall,
             "failed" => UpdateState.Failed,
             _ => (UpdateState?)null,
         };
@@ -82,9 +82,12 @@ public sealed class UiTestingUpdateService : IUpdateService
 
     public void Install() => InstallCount++;
 
+    public bool InterruptionActive { get; private set; }
+
     public void SetInterruptionActive(bool active)
     {
         // Nothing to defer: the fixture never downloads or installs.
+        InterruptionActive = active;
     }
 
     /// <summary>

@@ -20,4 +20,8 @@ public sealed class UnavailableAnalysisService : IAnalysisService
     public Task<DailyUsage> UsageTodayAsync(string accessToken, CancellationToken ct) => Fail<DailyUsage>();
     public Task<AnalysisOutcome> AnalyzeAsync(AnalyzeRequest request, string accessToken,
         IAnalysisStreamObserver observer, CancellationToken ct) => Fail<AnalysisOutcome>();
+    public Task<AccessEntitlement> EntitlementAsync(string accessToken, CancellationToken ct) => Fail<AccessEntitlement>();
+    public Task<ValneLio.Core.CompanionService.CompanionAnalyzeResponse> AnalyzeForCompanionAsync(AnalyzeRequest request,
+        ValneLio.Core.CompanionService.CompanionAnalyzeFields companion, string accessToken, CancellationToken ct) =>
+        Fail<ValneLio.Core.CompanionService.CompanionAnalyzeResponse>();
 }

@@ -80,7 +80,7 @@ public sealed class AppRelauncher : Core.Platform.IAppRelauncher
         if (!_releaseSingleInstance())
         {
             _log?.Log(
-                Core.Platform.LogCategory.AppLifecycle,
+                Core.Platform.LogCategory.Lifecycle,
                 Core.Platform.LogLevel.Error,
                 "relaunch_release_failed");
         }

@@ -86,7 +86,7 @@ public sealed class ProtocolCallbackSource : IProtocolCallbackSource
 
         if (reason is not null)
         {
-            _log?.Log(LogCategory.Auth, LogLevel.Warn, "auth_callback_ignored reason=" + reason);
+            _log?.Log(LogCategory.Auth, LogLevel.Warning, "auth_callback_ignored reason=" + reason);
         }
 
         return false;

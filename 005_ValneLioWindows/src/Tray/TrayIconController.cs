@@ -107,7 +107,7 @@ public sealed class TrayIconController : IDisposable, ITrayCommands
     public bool Badge => TrayMenu.UpdateOffered(_updates.State);
 
     /// <summary>Live State is Streaming: the small green dot below the glyph.</summary>
-    public bool LiveDot => _live?.State.Kind == LiveStateKind.Streaming;
+    public bool LiveDot => _live?.State.Kind == LiveStateKind.Listening;
 
     /// <summary>The tooltip the icon last carried: the product name, a
     /// separator, and the state in plain words.</summary>
@@ -143,7 +143,7 @@ public sealed class TrayIconController : IDisposable, ITrayCommands
         TrayMenu.Build(_model.Settings, _model.LastAnalysis is not null,
             _updates.State, _live?.State,
             underMaintenance: _model.ServiceUnderMaintenance,
-            showsDailyCap: _model.LiveUsageLimit);
+            liveUsageLimit: _model.LiveUsageLimit);
 
     /// <summary>Show the menu and perform the chosen command. A failure —
     /// constructing or showing it — is logged and dropped: a menu that will not
@@ -261,7 +261,7 @@ public sealed class TrayIconController : IDisposable, ITrayCommands
     {
         if (_disposed) return;
         // The ring also needs the indicator on, so it stops when the icon is hidden.
-        var want = _live?.State.Kind == LiveStateKind.Starting
+        var want = _live?.State.Kind == LiveStateKind.Preparing
             && _model.Settings.ShowInMenuBar;
         // Nothing changes when the wanted state matches, so repeated State notifications do not
         // restart the ring at frame 0.

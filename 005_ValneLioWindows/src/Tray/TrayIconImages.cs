@@ -9,7 +9,7 @@ namespace ValneLio.Windows.Tray;
 ///
 /// Disposing the set frees every icon. Hold it for as long as they are handed to Win32.
 /// </summary>
-public sealed class TrayIconImages : System.IDisposable
+public sealed class TrayIconImages : global::System.IDisposable
 {
     private readonly Dictionary<(TrayFrame frame, bool darkTaskbar, int size), nint> _icons = new();
     private bool _disposed;
@@ -23,7 +23,7 @@ public sealed class TrayIconImages : System.IDisposable
     /// </summary>
     public nint Icon(TrayFrame frame, bool darkTaskbar, int size)
     {
-        System.ObjectDisposedException.ThrowIf(_disposed, this);
+        global::System.ObjectDisposedException.ThrowIf(_disposed, this);
         // The key uses frame.Image, so a capturing frame at blink index 0 and the resting frame
         // share one icon. Every distinct badge, live or ring-span combination is its own key and
         // stays cached.

@@ -480,7 +480,7 @@ public static class TrayIconRenderer
     /// Overlays the notification badge on a rendered mark: a knockout disc that erases the
     /// glyph first, then the accent disc on the clean field.
     /// </summary>
-    public static void ApplyBadge(System.Span<byte> bgra, int size, bool darkTaskbar) =>
+    public static void ApplyBadge(global::System.Span<byte> bgra, int size, bool darkTaskbar) =>
         ApplyDot(bgra, size, BadgeX, BadgeY, BadgeRadius, BadgeKnockoutRadius, TrayPalette.AccentDot(darkTaskbar));
 
     /// <summary>
@@ -488,7 +488,7 @@ public static class TrayIconRenderer
     /// erased with the mark's own alpha, then a solid fill on the clean field. No halo,
     /// no shadow.
     /// </summary>
-    public static void ApplyLive(System.Span<byte> bgra, int size, bool darkTaskbar) =>
+    public static void ApplyLive(global::System.Span<byte> bgra, int size, bool darkTaskbar) =>
         ApplyDot(bgra, size, LiveX, LiveY, LiveRadius, LiveKnockoutRadius, TrayPalette.LiveDot(darkTaskbar));
 
     /// <summary>
@@ -496,7 +496,7 @@ public static class TrayIconRenderer
     /// <paramref name="knockoutRadius"/> — the dot's extent plus a clearance — and the dot
     /// then takes the clean field. KnockoutRadius must therefore exceed radius.
     /// </summary>
-    private static void ApplyDot(System.Span<byte> bgra, int size, double centreX, double centreY, double radius, double knockoutRadius, TrayColor colour)
+    private static void ApplyDot(global::System.Span<byte> bgra, int size, double centreX, double centreY, double radius, double knockoutRadius, TrayColor colour)
     {
         if (size <= 0)
         {

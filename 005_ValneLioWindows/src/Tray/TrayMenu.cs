@@ -52,7 +52,7 @@ public static class TrayMenu
         Core.Models.AppSettings settings,
         bool hasLastResult,
         Core.Platform.UpdateState updateState,
-        Live.Session.LiveState? live = null,
+        global::ValneLio.Live.Session.LiveState? live = null,
         bool underMaintenance = false,
         Core.Analysis.LiveUsageLimit? liveUsageLimit = null,
         bool isSignedIn = true)
@@ -80,7 +80,7 @@ public static class TrayMenu
             var liveTitle = live.IsActive ? StopLiveTitle : exhausted is { } limit ? $"{StartLiveTitle} ({limit.Title.ToLowerInvariant()})" : StartLiveTitle;
             // An active session can always be stopped. Starting is blocked by NeedsAttention,
             // maintenance or a reached limit.
-            var liveEnabled = live.IsActive || (live.Kind != Live.Session.LiveStateKind.NeedsAttention && !underMaintenance && exhausted is null);
+            var liveEnabled = live.IsActive || (live.Kind != global::ValneLio.Live.Session.LiveStateKind.Error && !underMaintenance && exhausted is null);
             items.Add(new TrayMenuItem(TrayCommand.ToggleLive, liveTitle, liveEnabled));
         }
         // The maintenance notice appears only in maintenance, just above the disabled activation
@@ -108,12 +108,12 @@ public static class TrayMenu
     /// Whether an update is available or ready — the menu then offers the install.
     /// </summary>
     public static bool UpdateOffered(Core.Platform.UpdateState state) =>
-        state is Core.Platform.UpdateState.UpdateAvailable or Core.Platform.UpdateState.Ready;
+        state is Core.Platform.UpdateState.Available or Core.Platform.UpdateState.ReadyToInstall;
 
     /// <summary>The activation summary line — which corner, or which shortcut.</summary>
     public static string ActivationTitle(Core.Models.AppSettings settings) => settings.ActivationMode switch
     {
-        Core.Models.ActivationMode.Click => $"Activation: {CornerLabel(settings.Corner)} Corner",
+        Core.Models.ActivationMode.HotCorner => $"Activation: {CornerLabel(settings.Corner)} Corner",
         _ => $"Activation: {ShortcutLabel(settings.HotKey)}",
     };
 

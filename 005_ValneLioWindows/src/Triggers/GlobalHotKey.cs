@@ -79,12 +79,12 @@ public sealed class GlobalHotKey : IHotKeyRegistrar
     internal static (HOT_KEY_MODIFIERS Modifiers, VIRTUAL_KEY Key) OverlayKeyCombo(OverlayStepKey key) =>
         key switch
         {
-            OverlayStepKey.ShrinkWidth => (0, VIRTUAL_KEY.VK_LEFT),
-            OverlayStepKey.GrowWidth => (0, VIRTUAL_KEY.VK_RIGHT),
-            OverlayStepKey.ShrinkHeight => (0, VIRTUAL_KEY.VK_UP),
-            OverlayStepKey.GrowHeight => (0, VIRTUAL_KEY.VK_DOWN),
-            OverlayStepKey.ReduceOffset => (HOT_KEY_MODIFIERS.MOD_SHIFT, VIRTUAL_KEY.VK_UP),
-            OverlayStepKey.ExtendOffset => (HOT_KEY_MODIFIERS.MOD_SHIFT, VIRTUAL_KEY.VK_DOWN),
+            OverlayStepKey.Left => (0, VIRTUAL_KEY.VK_LEFT),
+            OverlayStepKey.Right => (0, VIRTUAL_KEY.VK_RIGHT),
+            OverlayStepKey.Up => (0, VIRTUAL_KEY.VK_UP),
+            OverlayStepKey.Down => (0, VIRTUAL_KEY.VK_DOWN),
+            OverlayStepKey.ShiftUp => (HOT_KEY_MODIFIERS.MOD_SHIFT, VIRTUAL_KEY.VK_UP),
+            OverlayStepKey.ShiftDown => (HOT_KEY_MODIFIERS.MOD_SHIFT, VIRTUAL_KEY.VK_DOWN),
             _ => throw new ArgumentOutOfRangeException(nameof(key)),
         };
 

@@ -54,7 +54,7 @@ public sealed class WindowsTriggerSource : ITriggerSource
         // Any other mode leaves the source idle after Stop.
         switch (config.Mode)
         {
-            case ActivationMode.Corner:
+            case ActivationMode.HotCorner:
                 // Stored so Stop can unsubscribe these exact delegate instances.
                 _cornerFired = id => Deliver(context, generation,
                     () => Triggered?.Invoke(id));
@@ -67,7 +67,7 @@ public sealed class WindowsTriggerSource : ITriggerSource
                     TimeSpan.FromSeconds(config.DwellSeconds),
                     TimeSpan.FromSeconds(config.PollSeconds));
                 break;
-            case ActivationMode.HotKey:
+            case ActivationMode.Hotkey:
                 _hotkey = _hotkeys.Register(
                     config.HotKey, () => Deliver(context, generation, RaiseForPointer));
                 break;

@@ -143,7 +143,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
 
             _prefs = _prefs with { AutomaticChecks = value };
             _store.Save(_prefs);
-            _log.Log(LogCategory.App, LogLevel.Info, $"Automatic update checks {(value ? "on" : "off")}");
+            _log.Log(LogCategory.App, LogLevel.Information, $"Automatic update checks {(value ? "on" : "off")}");
             if (value)
             {
                 // StartSchedule replaces any running loop, so turning checks on works out the
@@ -175,7 +175,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
         _started = true;
         _dialogs = dialogs;
         _quitForInstall = quitForInstall;
-        _log.Log(LogCategory.App, LogLevel.Info,
+        _log.Log(LogCategory.App, LogLevel.Information,
             $"Updater started; enabled={(_sparkle is not null ? "true" : "false")} automatic={(_prefs.AutomaticChecks ? "true" : "false")}");
 
         if (_sparkle is not null)
@@ -212,14 +212,14 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
         {
             // If the state says UpdateAvailable but no offer is kept, this falls through to a new
             // check.
-            case UpdateState.UpdateAvailable when _offer is not null:
+            case UpdateState.Available when _offer is not null:
                 // A dialog was closed without choosing; this is how to come back to it.
                 PromptAvailable();
                 break;
             case UpdateState.Downloading:
                 ShowDialog();
                 break;
-            case UpdateState.Downloaded when _offer is not null && _downloadedPath is not null:
+            case UpdateState.ReadyToInstall when _offer is not null && _downloadedPath is not null:
                 PromptReady();
                 break;
             default:
@@ -229,6 +229,8 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
     }
 
     /// <inheritdoc />
+    public bool InterruptionActive => _interrupted;
+
     public void SetInterruptionActive(bool active)
     {
         if (Environment.CurrentManagedThreadId == _uiThreadId)
@@ -280,7 +282,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
             else
             {
                 // The held quit is past its limit; start the installer afresh.
-                _log.Log(LogCategory.App, LogLevel.Info, "Held update install restarting its helper");
+                _log.Log(LogCategory.App, LogLevel.Information, "Held update install restarting its helper");
                 // InstallNowAsync returns at once while _installing is set, so it is cleared
                 // first. The offer and the downloaded path are still set from the held install.
                 _installing = false;
@@ -318,7 +320,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
         }
 
         // No check starts while an update is being downloaded, is ready, or is being installed.
-        if (_installing || _state is UpdateState.Downloading or UpdateState.Downloaded)
+        if (_installing || _state is UpdateState.Downloading or UpdateState.ReadyToInstall)
         {
             if (userInitiated)
             {
@@ -346,7 +348,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
 
         _checking = true;
         SetState(UpdateState.Checking, _availableVersion);
-        _log.Log(LogCategory.App, LogLevel.Info, $"Update check started; userInitiated={(userInitiated ? "true" : "false")}");
+        _log.Log(LogCategory.App, LogLevel.Information, $"Update check started; userInitiated={(userInitiated ? "true" : "false")}");
 
         UpdateInfo result;
         try
@@ -372,7 +374,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
         }
 
         // An update may have got under way while the feed was being fetched; it wins.
-        if (_installing || _state is UpdateState.Downloading or UpdateState.Downloaded)
+        if (_installing || _state is UpdateState.Downloading or UpdateState.ReadyToInstall)
         {
             _log.Log(LogCategory.App, LogLevel.Debug, "Update check result ignored; an update is already under way");
             return;
@@ -406,14 +408,14 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
                     return;
                 }
 
-                _log.Log(LogCategory.App, LogLevel.Info, "Update found");
-                SetState(UpdateState.UpdateAvailable, DisplayVersion(item));
+                _log.Log(LogCategory.App, LogLevel.Information, "Update found");
+                SetState(UpdateState.Available, DisplayVersion(item));
                 PromptAvailable();
                 break;
             }
             case UpdateStatus.UpdateNotAvailable:
             case UpdateStatus.UserSkipped:
-                _log.Log(LogCategory.App, LogLevel.Info, "No update available");
+                _log.Log(LogCategory.App, LogLevel.Information, "No update available");
                 _offer = null;
                 _offerNotes = null;
                 SetState(UpdateState.Idle, null);
@@ -563,7 +565,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
             primary: null,
             secondary: "Cancel",
             showProgress: true);
-        _log.Log(LogCategory.App, LogLevel.Info, "Update download started");
+        _log.Log(LogCategory.App, LogLevel.Information, "Update download started");
 
         try
         {
@@ -573,7 +575,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
         {
             _log.Log(LogCategory.App, LogLevel.Warning, $"Update download could not start; errorType={ex.GetType().Name}");
             // UpdateAvailable keeps the offer, so Install prompts again instead of checking again.
-            Fail(true, "ValneLio couldn’t download the update", "Check your internet connection and try again later.", UpdateState.UpdateAvailable);
+            Fail(true, "ValneLio couldn’t download the update", "Check your internet connection and try again later.", UpdateState.Available);
         }
     }
 
@@ -615,14 +617,14 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
             if (_cancelRequested)
             {
                 // The download reports completion even when it was cancelled, so the cancel is decided here.
-                SetState(UpdateState.UpdateAvailable, DisplayVersion(item));
+                SetState(UpdateState.Available, DisplayVersion(item));
                 CloseDialog();
                 return;
             }
 
             _downloadedPath = path;
-            _log.Log(LogCategory.App, LogLevel.Info, "Update downloaded and verified");
-            SetState(UpdateState.Downloaded, DisplayVersion(item));
+            _log.Log(LogCategory.App, LogLevel.Information, "Update downloaded and verified");
+            SetState(UpdateState.ReadyToInstall, DisplayVersion(item));
             PromptReady();
         });
     }
@@ -644,8 +646,8 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
 
             if (_cancelRequested)
             {
-                _log.Log(LogCategory.App, LogLevel.Info, "Update download canceled");
-                SetState(UpdateState.UpdateAvailable, DisplayVersion(item));
+                _log.Log(LogCategory.App, LogLevel.Information, "Update download canceled");
+                SetState(UpdateState.Available, DisplayVersion(item));
                 CloseDialog();
                 return;
             }
@@ -662,7 +664,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
             }
 
             _log.Log(LogCategory.App, LogLevel.Warning, $"Update download failed; errorType={exception.GetType().Name}");
-            Fail(true, "ValneLio couldn’t download the update", "Check your internet connection and try again later.", UpdateState.UpdateAvailable);
+            Fail(true, "ValneLio couldn’t download the update", "Check your internet connection and try again later.", UpdateState.Available);
         });
     }
 
@@ -675,8 +677,8 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
                 return;
             }
 
-            _log.Log(LogCategory.App, LogLevel.Info, "Update download canceled");
-            SetState(UpdateState.UpdateAvailable, DisplayVersion(item));
+            _log.Log(LogCategory.App, LogLevel.Information, "Update download canceled");
+            SetState(UpdateState.Available, DisplayVersion(item));
             CloseDialog();
         });
     }
@@ -698,7 +700,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
         Dialog.PrimaryEnabled = false;
         Dialog.SecondaryLabel = null;
 
-        _log.Log(LogCategory.App, LogLevel.Info, "Update install requested");
+        _log.Log(LogCategory.App, LogLevel.Information, "Update install requested");
         try
         {
             // OnInstallerAboutToStart starts the installer through our launcher and returns false, so
@@ -723,7 +725,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
             {
                 // The installer is running; the quit waits until the screen is no longer in use.
                 _quitHeldSince = _options.Clock.UtcNow;
-                _log.Log(LogCategory.App, LogLevel.Info, "Installer started; quit held while the screen is in use");
+                _log.Log(LogCategory.App, LogLevel.Information, "Installer started; quit held while the screen is in use");
                 return;
             }
 
@@ -747,7 +749,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
         _log.Log(LogCategory.App, LogLevel.Warning, $"Installer did not start; reason={_installFailure?.ToString() ?? "LaunchFailed"}");
         Fail(true, "ValneLio couldn’t start the installer",
             "Try again later, or download the newest version from the ValneLio website.",
-            _installFailure is InstallUpdateFailureReason.InstallerNotFound ? UpdateState.UpdateAvailable : UpdateState.Downloaded);
+            _installFailure is InstallUpdateFailureReason.InstallerNotFound ? UpdateState.Available : UpdateState.ReadyToInstall);
         if (_installFailure is InstallUpdateFailureReason.InstallerNotFound)
         {
             _downloadedPath = null;
@@ -756,7 +758,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
 
     private void QuitForInstall()
     {
-        _log.Log(LogCategory.App, LogLevel.Info, "Installer started; quitting for the update");
+        _log.Log(LogCategory.App, LogLevel.Information, "Installer started; quitting for the update");
         _quitForInstall?.Invoke();
     }
 
@@ -891,7 +893,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
     {
         // The available version is kept only for states that still refer to an offer. Failed and
         // Idle clear it.
-        SetState(state, state is UpdateState.UpdateAvailable or UpdateState.Downloaded ? _availableVersion : null);
+        SetState(state, state is UpdateState.Available or UpdateState.ReadyToInstall ? _availableVersion : null);
         if (tellUser)
         {
             SetDialog(UpdateDialogKind.Error, title, message,

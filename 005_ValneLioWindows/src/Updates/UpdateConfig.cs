@@ -147,7 +147,7 @@ public sealed class UpdateConfig
         {
             log.Log(
                 LogCategory.App,
-                debugBuild ? LogLevel.Info : LogLevel.Warning,
+                debugBuild ? LogLevel.Information : LogLevel.Warning,
                 "Updates not configured in this build; update checks are off");
             return Disabled;
         }

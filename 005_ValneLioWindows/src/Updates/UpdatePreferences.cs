@@ -85,7 +85,7 @@ public sealed class UpdatePreferencesStore
                 DateTimeOffset.TryParse(
                     text2,
                     null,
-                    System.Globalization.DateTimeStyles.RoundtripKind,
+                    global::System.Globalization.DateTimeStyles.RoundtripKind,
                     out var parsed))
             {
                 lastChecked = parsed;
@@ -95,7 +95,7 @@ public sealed class UpdatePreferencesStore
         }
         catch (JsonException)
         {
-            _log.Log(LogCategory.Settings, LogLevel.Info, "Update preferences corrupt; using defaults");
+            _log.Log(LogCategory.Settings, LogLevel.Information, "Update preferences corrupt; using defaults");
             return UpdatePreferences.Default;
         }
     }

@@ -28,7 +28,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
     private readonly Func<TimeSpan, CancellationToken, Task> _delay;
     private readonly ILogSink? _log;
     private readonly TimeZoneInfo _timeZone;
-    private readonly System.Globalization.CultureInfo _culture;
+    private readonly global::System.Globalization.CultureInfo _culture;
 
     // Async completions (issue write-back, provider load) are tracked so a
     // test can join them without parking on a real clock (SettleAsync).
@@ -85,7 +85,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
         if (_disposed || _visible == visible) return;
         _visible = visible;
         if (visible) Track(_services.Providers.LoadAsync());
-        else Profile.EndPassEdit(save: true);
+        else Profile.EndPassEdit(revert: false);
         UpdatePolling();
         OnPropertyChanged(nameof(IsVisible));
     }
@@ -98,7 +98,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
         Func<TimeSpan, CancellationToken, Task>? delay = null,
         ILogSink? log = null,
         TimeZoneInfo? timeZone = null,
-        System.Globalization.CultureInfo? culture = null,
+        global::System.Globalization.CultureInfo? culture = null,
         CompanionCardViewModel? companion = null)
     {
         _model = model ?? throw new ArgumentNullException(nameof(model));
@@ -111,7 +111,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
         _delay = delay ?? Task.Delay;
         _log = log;
         _timeZone = timeZone ?? TimeZoneInfo.Local;
-        _culture = culture ?? System.Globalization.CultureInfo.CurrentCulture;
+        _culture = culture ?? global::System.Globalization.CultureInfo.CurrentCulture;
 
         Invite = new InviteViewModel(services.Api, _delay, log);
         Profile = new ProfileViewModel(services, _delay, log);
@@ -120,7 +120,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
         Invite.PropertyChanged += (_, _) => RaiseAll();
         Profile.PropertyChanged += (_, _) => OnPropertyChanged(nameof(Profile));
 
-        RetryRestoreCommand = new AsyncRelayCommand(() => Track(_services.Auth.RetryRestoreAsync()));
+        RetryRestoreCommand = new AsyncRelayCommand(() => Track(_services.Auth.RetryRestoreAsync(CancellationToken.None)));
         CancelSignInCommand = new RelayCommand(CancelSignIn);
         RetryProvidersCommand = new AsyncRelayCommand(() => Track(_services.Providers.LoadAsync(force: true)));
         SignInCommand = new AsyncRelayCommand<AuthProvider>(SignInAsync, CanSignIn);
@@ -178,7 +178,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
 
     // The open invite issue can override the signup mode the directory reports.
     private SignupMode SignupMode =>
-        Invite.Issue is InviteIssue.ContinueWithMember ? SignupMode.InviteRequired
+        Invite.Issue is InviteIssue.Required ? SignupMode.Invite
         : (ProviderState as ProviderDirectoryState.Loaded)?.SignupMode ?? SignupMode.Closed;
 
     public SignedOutView SignedOutView => _inviteMode
@@ -192,7 +192,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
     // unless signup already requires an invite.
     public bool ShowsInviteLink => !_inviteMode
         && DirectoryProviders.Count > 0
-        && SignupMode != SignupMode.InviteRequired;
+        && SignupMode != SignupMode.Invite;
 
     // On the invite screen the provider tiles stay disabled until the typed
     // code is accepted.
@@ -343,16 +343,16 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
             var directory = DirectoryProviders;
             // Rows follow enum order and include any provider that is linked or offered by the
             // directory. Unlink needs at least two linked logins. With only one linked, CanUnlink
-            // is false and IsLastProvider is true.
+            // is false and IsOnlyLogin is true.
             return Enum.GetValues<AuthProvider>()
                 .Where(p => linked.Contains(p) || directory.Contains(p))
                 .Select(p => new LinkedAccountRow(
                     p, AccountCopy.Title(p), linked.Contains(p),
-                    Linkable: !linked.Contains(p) && directory.Contains(p) && _linking is null && !_services.Auth.AuthorizationInFlight,
+                    CanLink: !linked.Contains(p) && directory.Contains(p) && _linking is null && !_services.Auth.AuthorizationInFlight,
                     CanUnlink: linked.Contains(p) && linked.Count > 1 && _linking is null,
-                    LinkInFlight: _linking == p,
+                    IsWaiting: _linking == p,
                     UnlinkHelp: linked.Count > 1 ? AccountCopy.UnlinkHelp(p) : "Your only login. Link another one first.",
-                    IsLastProvider: linked.Contains(p) && linked.Count <= 1))
+                    IsOnlyLogin: linked.Contains(p) && linked.Count <= 1))
                 .ToArray();
         }
     }
@@ -413,11 +413,11 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
         try
         {
             await _services.Profile.UnlinkAsync(provider, CancellationToken.None);
-            _log?.Log(LogCategory.App, LogLevel.Info, "Account: login unlinked; provider=" + AuthWire.Provider(provider));
+            _log?.Log(LogCategory.App, LogLevel.Information, "Account: login unlinked; provider=" + AuthWire.Provider(provider));
         }
         catch (AuthenticationException ex)
         {
-            _log?.Log(LogCategory.App, LogLevel.Info, "Account: unlink refused; code=" + (ex.Code ?? ex.Failure.ToString()));
+            _log?.Log(LogCategory.App, LogLevel.Information, "Account: unlink refused; code=" + (ex.Code ?? ex.Failure.ToString()));
             _actionError = ex.Message;
         }
         Refresh();
@@ -435,8 +435,8 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
                 Percent: state is DailyUsageState.Loaded ? gauge.Percent : double.NaN,
                 Warning: gauge.Warning,
                 Limited: gauge.Limited,
-                Status: gauge.ResetText.Length > 0 ? gauge.ResetText : gauge.StatusText,
-                Accessibility: gauge.AccessibilityText);
+                Footer: gauge.ResetText.Length > 0 ? gauge.ResetText : gauge.StatusText,
+                AccessibilityText: gauge.AccessibilityText);
         }
     }
 
@@ -586,7 +586,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
 
     // The gauge is recomputed on read; re-raise it whenever the model's usage
     // or limit changes.
-    private void OnModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void OnModelChanged(object? sender, global::System.ComponentModel.PropertyChangedEventArgs e)
     {
         // A null or empty name means every property changed, so the gauge is re-raised then too.
         if (e.PropertyName is nameof(AppModel.Usage) or nameof(AppModel.LimitHitUntil) or null or "")
@@ -659,19 +659,3 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
 }
 
 public enum AccountRoot { Progress, SignedOut, RestoreFailed, Takeover, SignedIn }
-
-public sealed record TakeoverDevice(string Name, string Detail);
-
-public sealed record LinkedAccountRow(
-    AuthProvider Provider,
-    string Title,
-    bool Linked,
-    bool Linkable,
-    bool CanUnlink,
-    bool LinkInFlight,
-    string UnlinkHelp,
-    bool IsLastProvider);
-
-public sealed record UsageGaugeState(double Percent, bool Warning, bool Limited, string Status, string Accessibility);
-
-public sealed record ProviderTile(AuthProvider Provider, string Title, bool Enabled, string ActionText, string Detail);

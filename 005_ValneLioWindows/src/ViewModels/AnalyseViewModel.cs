@@ -45,7 +45,7 @@ public sealed class AnalyseViewModel : ObservableObject, IDisposable
     public bool ShowsAdvanced => ShowsAdvancedFor(_model.EffectiveOutputTarget);
 
     /// <summary>The pure rule behind that (§7.1) — one line, pinned in the fixture.</summary>
-    public static bool ShowsAdvancedFor(OutputTarget effective) => effective == OutputTarget.TileWindow;
+    public static bool ShowsAdvancedFor(OutputTarget effective) => effective == OutputTarget.Mac;
 
     private string _ocrStatusText = "";
 

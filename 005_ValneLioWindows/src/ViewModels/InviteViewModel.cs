@@ -192,8 +192,8 @@ public sealed class InviteViewModel : ObservableObject, IDisposable
         // issue and the state are in place.
         _check = issue switch
         {
-            InviteIssue.InvalidCode => InviteCheckState.Invalid,
-            InviteIssue.RateLimited => InviteCheckState.RateLimited,
+            InviteIssue.Invalid => InviteCheckState.Invalid,
+            InviteIssue.TooManyAttempts => InviteCheckState.RateLimited,
             _ => InviteCheckState.Idle,
         };
         RaiseAll();

@@ -1,10 +1,6 @@
 using System.Runtime.CompilerServices;
-using ValneLio.Core.Formats;
-using ValneLio.Core.History;
 using ValneLio.Core.Models;
 using ValneLio.Live.Session;
-using ValneLio.Live.State;
-using ValneLio.Windows.Shell;
 using ValneLio.Windows.Startup;
 
 namespace ValneLio.Windows.ViewModels;

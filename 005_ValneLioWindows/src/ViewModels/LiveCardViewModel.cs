@@ -124,6 +124,12 @@ namespace ValneLio.Windows.ViewModels
         private bool Gated => Gate is not LiveStartGate.Available;
 
         /// <summary>
+        /// The dialog was opened, or the gate is the signed-out one, which asks by itself until it
+        /// is closed by hand.
+        /// </summary>
+        private bool AsksNow => _gateOpen || (Gate is LiveStartGate.SignedOut && !_signedOutAskClosed);
+
+        /// <summary>
         /// Starting is what the gate stops; a setup, a start or a wind-down is
         /// never asked about.
         /// </summary>

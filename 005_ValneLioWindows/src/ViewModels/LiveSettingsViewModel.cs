@@ -179,7 +179,7 @@ public sealed class LiveSettingsViewModel : SettingsSectionViewModel
         // nothing.
         switch (StatusLine?.FixIt)
         {
-            case LiveFixIt.OpenMicrophone:
+            case LiveFixIt.OpenMicrophoneSettings:
                 _openMicrophoneSettings?.Invoke();
                 break;
             case LiveFixIt.TryAgain:
@@ -213,7 +213,7 @@ public sealed class LiveSettingsViewModel : SettingsSectionViewModel
     public bool IsAvailable => _live is not null && _setup is not null;
 
     /// <summary>Whether a session owns the pipeline right now.</summary>
-    public bool IsLocked => _live?.State.Kind is LiveStateKind.Listening or LiveStateKind.Starting or LiveStateKind.ListenerOnly;
+    public bool IsLocked => _live?.State.Kind is LiveStateKind.Listening or LiveStateKind.Preparing;
 
     public LiveSetupState SetupState => _setup?.State ?? LiveSetupState.NotInstalled;
 
@@ -229,7 +229,7 @@ public sealed class LiveSettingsViewModel : SettingsSectionViewModel
     public bool SetupBannerInSettings => SetupLine is not null && !SetupBannerReplacesTab;
 
     public string SetupTitleText
-        => LivePaneLogic.SetupTitleFor(_setup?.Slot ?? LiveModelSlot.Standard, SpeechLanguageName);
+        => LivePaneLogic.SetupTitleFor(_setup?.Slot ?? LiveModelSlot.English, SpeechLanguageName);
 
     public string SpeechLanguageName => Live.SpeechLanguageEntry.EnglishName;
 
@@ -298,7 +298,7 @@ public sealed class LiveSettingsViewModel : SettingsSectionViewModel
         _ => 0d,
     };
 
-    public bool SetupProgressIndeterminate => SetupState.Kind == LiveSetupStateKind.SettingUp;
+    public bool SetupProgressIndeterminate => SetupState.Kind == LiveSetupStateKind.PreparingSpeech;
 
     /// <summary>The setup button's verb: Download before any download has been asked for, Finish setup once it
     /// has.</summary>
@@ -319,9 +319,9 @@ public sealed class LiveSettingsViewModel : SettingsSectionViewModel
     /// </summary>
     public static string SetupIntroText(
         long downloadBytes, long modelBytes, bool finishSetup,
-        LiveModelSlot slot = LiveModelSlot.Standard, string languageName = "English")
+        LiveModelSlot slot = LiveModelSlot.English, string languageName = "English")
     {
-        if (slot == LiveModelSlot.MultilingualGpu && !finishSetup)
+        if (slot == LiveModelSlot.Multilingual && !finishSetup)
         {
             var optimised = downloadBytes > modelBytes && modelBytes > 0;
             return optimised
@@ -362,7 +362,7 @@ public sealed class LiveSettingsViewModel : SettingsSectionViewModel
     /// megabytes), verifying and setting up, or the failure. Null once the model is ready.</summary>
     public static LiveSetupLine? SetupLineFor(
         LiveSetupState setup, long downloadBytes, long modelBytes, bool finishSetup,
-        LiveModelSlot slot = LiveModelSlot.Standard, string languageName = "English")
+        LiveModelSlot slot = LiveModelSlot.English, string languageName = "English")
     {
         switch (setup.Kind)
         {
@@ -380,7 +380,7 @@ public sealed class LiveSettingsViewModel : SettingsSectionViewModel
                     fraction, null, false, true, false, true, false);
             case LiveSetupStateKind.Verifying:
                 return new LiveSetupLine(setup.StageText ?? "Verifying…", 1d, null, false, true, false, true, false);
-            case LiveSetupStateKind.SettingUp:
+            case LiveSetupStateKind.PreparingSpeech:
                 return new LiveSetupLine(setup.StageText ?? "Setting up speech recognition…", null, null, false, false, false, true, false);
             // Failed, and any other kind, shows the failure text, or an empty line when
             // FailureMessage is null.
@@ -395,7 +395,7 @@ public sealed class LiveSettingsViewModel : SettingsSectionViewModel
     /// </summary>
     public string SetupStatusText => SetupState.Kind switch
     {
-        LiveSetupStateKind.Downloading or LiveSetupStateKind.Verifying or LiveSetupStateKind.SettingUp or LiveSetupStateKind.Failed
+        LiveSetupStateKind.Downloading or LiveSetupStateKind.Verifying or LiveSetupStateKind.PreparingSpeech or LiveSetupStateKind.Failed
             => SetupLineFor(SetupState, 0, 0, false)?.Text ?? "",
         LiveSetupStateKind.Ready => _setup?.JustFinished == true ? ReadyText : "",
         _ => "",
@@ -914,12 +914,12 @@ public sealed class LiveSettingsViewModel : SettingsSectionViewModel
             // combination.
             case LiveRecordedKeyKind.ModifiersOnly:
                 return Task.FromResult(false);
-            case LiveRecordedKeyKind.Escape:
+            case LiveRecordedKeyKind.Cancel:
                 CancelRecording();
                 return Task.FromResult(false);
             // An unusable key leaves the recorder on, so the user can try another key straight
             // away.
-            case LiveRecordedKeyKind.Unusable:
+            case LiveRecordedKeyKind.Unsupported:
                 _refusal = (action, "Use a letter, a number or an arrow key, with Ctrl, Alt or Win.");
                 Beep?.Invoke();
                 RaiseAll();
@@ -1318,10 +1318,10 @@ public sealed class LiveSettingsViewModel : SettingsSectionViewModel
 
     public string AreaStatus(LiveSubTab area) => area switch
     {
-        LiveSubTab.Listening => LivePaneLogic.ListeningStatus(Live),
-        LiveSubTab.Answers => LivePaneLogic.AnswersStatus(Live, ResolvedAnswerStyle),
-        LiveSubTab.AboutYou => LivePaneLogic.AboutYouStatus(Attachments.Count),
-        LiveSubTab.ScreenAnalysis => LivePaneLogic.ScreenAnalysisStatus(Settings.ActivationMode),
+        LiveSubTab.Audio => LivePaneLogic.ListeningStatus(Live),
+        LiveSubTab.Responses => LivePaneLogic.AnswersStatus(Live, ResolvedAnswerStyle),
+        LiveSubTab.PersonalContext => LivePaneLogic.AboutYouStatus(Attachments.Count),
+        LiveSubTab.Analyse => LivePaneLogic.ScreenAnalysisStatus(Settings.ActivationMode),
         _ => "",
     };
 

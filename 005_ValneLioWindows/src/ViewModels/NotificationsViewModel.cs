@@ -64,7 +64,7 @@ public sealed class NotificationsViewModel : ObservableObject, IDisposable
     public IReadOnlyList<Notice> Notices => _notices;
 
     /// <summary>Now, fed to every row’s age so a stopped clock never ages a notice off-screen.</summary>
-    public System.DateTimeOffset Now => _clock.UtcNow;
+    public global::System.DateTimeOffset Now => _clock.UtcNow;
 
     public NoticeTone? Tone => NoticeLogic.Tone(_notices.ToList());
 

@@ -304,7 +304,7 @@ public sealed class OnboardingViewModel : ObservableObject, IDisposable
 
         // In Shortcut mode this reads "Press <shortcut label> to try ValneLio.". Otherwise the
         // corner label is lower-cased to sit mid-sentence.
-        return settings.ActivationMode == ActivationMode.Shortcut
+        return settings.ActivationMode == ActivationMode.Hotkey
             ? "Press " + TrayMenu.ShortcutLabel(settings.HotKey) + " to try ValneLio."
             : "Move your pointer to the "
               + TrayMenu.CornerLabel(settings.Corner).ToLowerInvariant() + " corner of your screen to try ValneLio.";

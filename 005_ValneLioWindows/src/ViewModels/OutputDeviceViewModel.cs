@@ -57,11 +57,11 @@ public sealed class OutputDeviceViewModel : SettingsSectionViewModel
     public static IReadOnlyList<OutputTarget> OptionsFor(bool paired) => PopoverOutputLogic.Options(paired);
 
     public static string LabelFor(OutputTarget target) =>
-        target == OutputTarget.Iphone ? PhoneLabel : ComputerLabel;
+        target == OutputTarget.IPhone ? PhoneLabel : ComputerLabel;
 
     /// <summary>The UI tests' probe handle: <c>outputTarget_mac</c> / <c>outputTarget_iphone</c>.</summary>
     public static string AutomationIdFor(OutputTarget target) =>
-        target == OutputTarget.Iphone ? PhoneAutomationId : ComputerAutomationId;
+        target == OutputTarget.IPhone ? PhoneAutomationId : ComputerAutomationId;
 
     /// <summary>
     /// Rebuilt from the current pairing on every read, so OptionLabels, OptionAutomationIds and

@@ -6,7 +6,6 @@ using ValneLio.Core.Models;
 using ValneLio.Core.Overlay;
 using ValneLio.Core.Platform;
 using ValneLio.Core.Settings;
-using ValneLio.Windows.Input;
 
 namespace ValneLio.Windows.ViewModels;
 
@@ -125,11 +124,13 @@ public sealed class OutputViewModel : SettingsSectionViewModel
         {
             // This is a copy, so the overlay below changes only what this getter returns. Settings
             // keeps the committed state.
-            AppSettings shown = Settings with { };
             // Pending is null while no drag is in flight, which leaves the committed value.
-            shown.ResultSeconds = _seconds.Pending ?? Settings.ResultSeconds;
-            shown.BackgroundOpacity = _opacity.Pending ?? Settings.BackgroundOpacity;
-            shown.OverlayTextScale = _textScale.Pending ?? Settings.OverlayTextScale;
+            AppSettings shown = Settings with
+            {
+                ResultSeconds = _seconds.Pending ?? Settings.ResultSeconds,
+                BackgroundOpacity = _opacity.Pending ?? Settings.BackgroundOpacity,
+                OverlayTextScale = _textScale.Pending ?? Settings.OverlayTextScale,
+            };
             return shown;
         }
     }
@@ -150,7 +151,7 @@ public sealed class OutputViewModel : SettingsSectionViewModel
     /// Whether answers are going to a phone right now. The card's preview and summary are both
     /// about computer output, so this view withdraws them.
     /// </summary>
-    public bool IsPhoneOutput => _effectiveTarget() == OutputTarget.Iphone;
+    public bool IsPhoneOutput => _effectiveTarget() == OutputTarget.IPhone;
 
     /// <summary>Phone output shows a summary of where answers go.</summary>
     public bool ShowsPhoneSummary => IsPhoneOutput;
@@ -331,13 +332,13 @@ public sealed class OutputViewModel : SettingsSectionViewModel
     public const string PreviewCopied = "Copied to clipboard";
 
     public string PreviewTitle =>
-        ValneLio.Windows.Overlay.OverlayCopy.HeaderTitle(ResultKind.MultipleChoice, shownByChatGpt: false);
+        ValneLio.Windows.Overlay.OverlayCopy.HeaderTitle(ResultKind.McAnswer, isError: false);
 
     public string PreviewLabel =>
-        ValneLio.Windows.Overlay.OverlayCopy.HeaderLabel(ResultKind.MultipleChoice, shownByChatGpt: false);
+        ValneLio.Windows.Overlay.OverlayCopy.HeaderLabel(ResultKind.McAnswer, isError: false);
 
     /// <summary>The dismiss caption of a computer answer card: <see cref="OverlayPlan.DismissHint"/>.</summary>
-    public string PreviewHint => OverlayPlan.DismissHint(OverlayKind.ComputerAnswer, Settings);
+    public string PreviewHint => OverlayPlan.DismissHint(OverlayKind.Text, Settings);
 
     /// <summary>The card's two states: how long it stays, and how it goes; close button always works; Esc adds Esc; click adds click.</summary>
     public string PreviewSummary    {

@@ -87,7 +87,7 @@ public static class PopoverDropdown
             TrayMenu.ShortcutLabel( settings.HotKey ),
             SpokenShortcut( settings.HotKey ),
             KeyboardShortcutHeader,
-            settings.ActivationMode == ActivationMode.HotKey ) );
+            settings.ActivationMode == ActivationMode.Hotkey ) );
         return items;
     }
 
@@ -103,7 +103,7 @@ public static class PopoverDropdown
 
         if( id == HotKeyId )
         {
-            return settings with { ActivationMode = ActivationMode.HotKey };
+            return settings with { ActivationMode = ActivationMode.Hotkey };
         }
 
         foreach( (ScreenCorner corner, string slug) in Corners )

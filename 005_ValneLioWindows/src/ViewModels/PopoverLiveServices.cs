@@ -1,15 +1,9 @@
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ValneLio.Core.Extraction;
-using ValneLio.Core.Formats;
-using ValneLio.Core.History;
 using ValneLio.Core.Models;
-using ValneLio.Core.Transcribe;
 using ValneLio.Live.Session;
-using ValneLio.Windows.Shell;
 using ValneLio.Windows.Startup;
-using ValneLio.Windows.Transcribe;
 
 namespace ValneLio.Windows.ViewModels;
 

@@ -55,7 +55,7 @@ public static class PopoverOutputLogic
     {
         // This PC always comes first, and the row keeps this order.
         return paired
-            ? new[] { OutputTarget.Mac, OutputTarget.Iphone }
+            ? new[] { OutputTarget.Mac, OutputTarget.IPhone }
             : new[] { OutputTarget.Mac };
     }
 

@@ -23,7 +23,7 @@ namespace ValneLio.Windows.ViewModels;
 /// Commits and status reports that arrive while the popover is hidden land in this same
 /// model, so reopening it shows current rather than frozen state: every change re-reads
 /// the settings, companion, OCR, failure, and update reports before notifying.</summary>
-public sealed class PopoverViewModel : ObservableObject, System.IDisposable
+public sealed class PopoverViewModel : ObservableObject, global::System.IDisposable
 {
     /// <summary>The exact 4.6.0-parity copy for a failed OCR engine — the only actionable
     /// failure the popover surfaces. Recovery is restarting the app.</summary>
@@ -36,7 +36,7 @@ public sealed class PopoverViewModel : ObservableObject, System.IDisposable
     private readonly IUpdateService _updates;
     private readonly ITrayCommands _commands;
     private readonly IClock _clock;
-    private readonly System.Action<System.Action> _post;
+    private readonly global::System.Action<global::System.Action> _post;
     private readonly ILogSink? _log;
     private bool _disposed;
     private bool _failureDismissed;
@@ -69,20 +69,20 @@ public sealed class PopoverViewModel : ObservableObject, System.IDisposable
     public PopoverDropdownController Dropdown { get; } = new();
 
     public PopoverViewModel(AppModel model, IUpdateService updates, ITrayCommands commands,
-        IClock clock, Overlay.IOverlayScheduler scheduler, System.Action<System.Action>? post = null,
+        IClock clock, Overlay.IOverlayScheduler scheduler, global::System.Action<global::System.Action>? post = null,
         ILogSink? log = null, PopoverLiveServices? live = null)
     {
         _live = live;
-        _model = model ?? throw new System.ArgumentNullException(nameof(model));
-        _updates = updates ?? throw new System.ArgumentNullException(nameof(updates));
-        _commands = commands ?? throw new System.ArgumentNullException(nameof(commands));
-        _clock = clock ?? throw new System.ArgumentNullException(nameof(clock));
+        _model = model ?? throw new global::System.ArgumentNullException(nameof(model));
+        _updates = updates ?? throw new global::System.ArgumentNullException(nameof(updates));
+        _commands = commands ?? throw new global::System.ArgumentNullException(nameof(commands));
+        _clock = clock ?? throw new global::System.ArgumentNullException(nameof(clock));
         // Without a poster, callbacks run inline on whatever thread raised the change. With one,
         // update and live reports are marshalled before they touch bound properties.
         _post = post ?? (a => a());
         _log = log;
         WarmUpRow = new WarmUpRowViewModel(model, clock,
-            scheduler ?? throw new System.ArgumentNullException(nameof(scheduler)));
+            scheduler ?? throw new global::System.ArgumentNullException(nameof(scheduler)));
         Notifications = new NotificationsViewModel(model, updates, clock, scheduler, _post);
         WarmUpRow.PropertyChanged += OnWarmUpRowChanged;
 
@@ -136,7 +136,7 @@ public sealed class PopoverViewModel : ObservableObject, System.IDisposable
             // Refresh rebuilds this list on every tick and model change. Comparing element by
             // element keeps an unchanged list from raising PropertyChanged and rebinding the
             // dropdown once a second.
-            if (!System.Linq.Enumerable.SequenceEqual(_triggerItems, value)) SetProperty(ref _triggerItems, value);
+            if (!global::System.Linq.Enumerable.SequenceEqual(_triggerItems, value)) SetProperty(ref _triggerItems, value);
         }
     }
     /// <summary>True when this PC has found the direct companion on the network.
@@ -167,7 +167,7 @@ public sealed class PopoverViewModel : ObservableObject, System.IDisposable
         get => _outputSegments;
         // Same guard as TriggerItems: the segments are rebuilt on every Refresh but only announced
         // when an element differs.
-        private set { if (!System.Linq.Enumerable.SequenceEqual(_outputSegments, value)) SetProperty(ref _outputSegments, value); }
+        private set { if (!global::System.Linq.Enumerable.SequenceEqual(_outputSegments, value)) SetProperty(ref _outputSegments, value); }
     }
     /// <summary>The shared warm-up button and its progress run — the whole
     /// in-flow presentation of the first-launch retry.</summary>
@@ -254,10 +254,10 @@ public sealed class PopoverViewModel : ObservableObject, System.IDisposable
                 break;
             case LiveToggleAction.OpenSetup: // "Open settings <gear>": one discrete route.
                 CloseRequested?.Invoke();
-                // Only a Connection destination opens the Connection tab; every other destination
-                // opens the Assemblyai tab.
-                _live.OpenSettings(state.Destination == LiveFixDestination.Connection
-                    ? SettingsTab.Connection : SettingsTab.Assemblyai);
+                // Only an Account destination opens the Account tab; every other destination
+                // opens the Live tab.
+                _live.OpenSettings(state.Destination == LiveFixDestination.Account
+                    ? SettingsTab.Account : SettingsTab.Live);
                 break;
         }
     }
@@ -284,7 +284,7 @@ public sealed class PopoverViewModel : ObservableObject, System.IDisposable
 
     /// <summary>Raised when the popover should dismiss — by a command, Escape, or focus
     /// leaving it — so the window layer owns closing it.</summary>
-    public event System.Action? CloseRequested;
+    public event global::System.Action? CloseRequested;
 
     /// <summary>Called by the window each time the popover appears: closes the trigger
     /// dropdown, clears a stale error, rechecks companion presence and re-reads the
@@ -318,7 +318,7 @@ public sealed class PopoverViewModel : ObservableObject, System.IDisposable
         var items = TriggerItems;
         // FindIndex returns -1 when no item is selected. Clamping opens the dropdown on the first
         // item instead.
-        var selected = System.Math.Max(0, items.ToList().FindIndex(i => i.IsSelected));
+        var selected = global::System.Math.Max(0, items.ToList().FindIndex(i => i.IsSelected));
         // The callback indexes the list captured at open time, so a Refresh while the dropdown is
         // open cannot shift which item a chosen index means.
         Dropdown.Toggle(items.Count, selected, index =>
@@ -378,7 +378,7 @@ public sealed class PopoverViewModel : ObservableObject, System.IDisposable
         {
             ErrorText = "ValneLio couldn’t save that change. Try again.";
         }
-        catch (System.Exception e)
+        catch (global::System.Exception e)
         {
             // Only the exception type is logged, not its message.
             _log?.Log(LogCategory.Settings, LogLevel.Error,
@@ -437,7 +437,7 @@ public sealed class PopoverViewModel : ObservableObject, System.IDisposable
         IsDark = settings.UseDarkAppearance;
         PauseResumeText = settings.Paused ? "Resume" : "Pause";
         TriggerSummary = TriggerSummaryFor(settings);
-        TriggerSpokenValue = settings.ActivationMode == ActivationMode.HotKey
+        TriggerSpokenValue = settings.ActivationMode == ActivationMode.Hotkey
             ? PopoverDropdown.SpokenShortcut(settings.HotKey)
             : TriggerSummary;
         TriggerItems = PopoverDropdown.TriggerItems(settings);
@@ -470,9 +470,9 @@ public sealed class PopoverViewModel : ObservableObject, System.IDisposable
     /// <summary>The compact trigger label: the shortcut label for the shortcut mode,
     /// the bare corner+seconds summary for hover-corner.</summary>
     public static string TriggerSummaryFor(AppSettings settings)
-        => settings.ActivationMode == ActivationMode.HotKey
+        => settings.ActivationMode == ActivationMode.Hotkey
             ? TrayMenu.ShortcutLabel(settings.HotKey)
-            : $"{TrayMenu.CornerLabel(settings.Corner)} · {settings.DwellSeconds.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)}s";
+            : $"{TrayMenu.CornerLabel(settings.Corner)} · {settings.DwellSeconds.ToString("0.0", global::System.Globalization.CultureInfo.InvariantCulture)}s";
 
     /// <summary>Renders an analysis as the preview card with its relative age.</summary>
     private LastResultCard Card(LastAnalysis last)

@@ -438,7 +438,7 @@ public sealed class ProfileViewModel : ObservableObject, IDisposable
                 HandleCheck.Available => ProfileFieldState.Available,
                 HandleCheck.Taken => ProfileFieldState.Taken,
                 HandleCheck.Reserved => ProfileFieldState.Reserved,
-                HandleCheck.InvalidFormat => ProfileFieldState.InvalidFormat,
+                HandleCheck.Invalid => ProfileFieldState.InvalidFormat,
                 _ => ProfileFieldState.Idle,
             };
         }
@@ -527,18 +527,18 @@ public sealed class ProfileViewModel : ObservableObject, IDisposable
 
             switch (ex.Failure)
             {
-                case AuthFailure.Conflict:
+                case AuthFailure.HandleTaken:
                     // The exact request proved taken or conflicting. Never translate this into availability.
                     _handleDraft = Handle;
                     // The draft reverts, but the state keeps the refused candidate so the field
                     // can name it.
                     HandleState = ProfileFieldState.Conflicted(candidate);
                     break;
-                case AuthFailure.UsernameValidationFailed:
+                case AuthFailure.HandleReserved:
                     // The draft is left as typed so it can be corrected.
                     HandleState = ProfileFieldState.Reserved;
                     break;
-                case AuthFailure.UsernameLocked:
+                case AuthFailure.HandleChangeUsed:
                     // A server-true refusal. The current summary lands through the session, so the
                     // pass and field re-render as a locked fact rather than staying editable.
                     Lock((_services.Auth.PresentedUser ?? user) with { CanChangeHandle = false });
@@ -610,7 +610,7 @@ public sealed class ProfileViewModel : ObservableObject, IDisposable
                 return false;
             }
 
-            if (ex.Failure == AuthFailure.NicknameLocked)
+            if (ex.Failure == AuthFailure.NameChangeUsed)
             {
                 // A server-true refusal. The current summary lands through the session, so the
                 // pass and field re-render as a locked fact rather than staying editable.

@@ -39,9 +39,9 @@ public static class SettingsAttention
     /// </summary>
     public static SettingsAttentionTarget? For(NoticeId id) => id switch
     {
-        NoticeId.SignInDidNotFinish => SettingsAttentionTarget.SignIn,
-        NoticeId.SubscriptionNeedsAttention => SettingsAttentionTarget.AccountDashboard,
-        NoticeId.UpdateReady => SettingsAttentionTarget.Update,
+        NoticeId.SignedOut => SettingsAttentionTarget.SignIn,
+        NoticeId.NoSubscription => SettingsAttentionTarget.AccountDashboard,
+        NoticeId.Update => SettingsAttentionTarget.Update,
         _ => null
     };
 }

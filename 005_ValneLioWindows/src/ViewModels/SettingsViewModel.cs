@@ -69,7 +69,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
         OutputDevice = new OutputDeviceViewModel(model, _sink, log);
         Output = new OutputViewModel(
             _sink, reduceTransparency, log,
-            targetFor: () => model.EffectiveOutputTarget, isPaired: () => model.CompanionPaired,
+            effectiveTarget: () => model.EffectiveOutputTarget, phonePaired: () => model.CompanionPaired,
             cardPositions: model.CardPositions);
         Analyse = new AnalyseViewModel(model, _sink, clock, scheduler, log);
         Account = new AccountViewModel(
@@ -127,7 +127,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
         if (_disposed) return;
         // The update page is set before the tab changes, so the page is already in place when the
         // tab change is raised.
-        if (target == SettingsAttentionTarget.Update) GeneralArea = GeneralArea.UpToDate;
+        if (target == SettingsAttentionTarget.Update) GeneralArea = GeneralArea.Updates;
         SelectedTab = SettingsAttention.Tab(target);
         // SelectedTab raises nothing when the tab is unchanged, so this event is the only signal
         // the window gets on a repeat target.
@@ -195,7 +195,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
         {
             // Analyse and Output are sub-pages of the Live tab: fold each onto the Live tab and
             // select its sub-page.
-            if (value == SettingsTab.Analyse) { LiveSubTab = LiveSubTab.Analysis; value = SettingsTab.Live; }
+            if (value == SettingsTab.Analyse) { LiveSubTab = LiveSubTab.Analyse; value = SettingsTab.Live; }
             if (value == SettingsTab.Output) { LiveSubTab = LiveSubTab.Output; value = SettingsTab.Live; }
             // Read after the fold has moved the sub-page, so LiveSubTabLeft compares against the
             // page shown under the old tab.
@@ -318,7 +318,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
     /// Whether the Live tab is showing the Analysis sub-page.
     /// </summary>
     public bool ShowsLiveAnalyse =>
-        _selectedTab == SettingsTab.Live && ShownLiveSubTab == LiveSubTab.Analysis;
+        _selectedTab == SettingsTab.Live && ShownLiveSubTab == LiveSubTab.Analyse;
 
     /// <summary>
     /// Runs whenever the selection may have left a Live sub-page: releases the recording away from
@@ -332,10 +332,10 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
 
         // This releases the recording whenever Analysis is not on screen, including when another
         // tab is selected. It runs even when recording is already off.
-        if (now != LiveSubTab.Analysis) Analyse.Trigger.SetRecording(false);
+        if (now != LiveSubTab.Analyse) Analyse.Trigger.SetRecording(false);
         // The flush and the preload fire only on a move off or onto Sessions, not on every call.
-        if (before == LiveSubTab.Sessions && now != LiveSubTab.Sessions) Live?.FlushNotes();
-        if (now == LiveSubTab.Sessions && before != LiveSubTab.Sessions) Live?.PreloadProfile();
+        if (before == LiveSubTab.PersonalContext && now != LiveSubTab.PersonalContext) Live?.FlushNotes();
+        if (now == LiveSubTab.PersonalContext && before != LiveSubTab.PersonalContext) Live?.PreloadProfile();
 
         OnPropertyChanged(nameof(ShowsLiveAnalyse));
     }

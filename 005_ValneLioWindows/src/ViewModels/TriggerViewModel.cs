@@ -39,11 +39,11 @@ public sealed class TriggerViewModel : SettingsSectionViewModel
     /// <summary>
     /// Every mode other than Corner maps to index 1, matching the ModeOptions order.
     /// </summary>
-    public int ModeIndex => Mode == ActivationMode.Corner ? 0 : 1;
+    public int ModeIndex => Mode == ActivationMode.HotCorner ? 0 : 1;
 
-    public bool IsCorner => Mode == ActivationMode.Corner;
+    public bool IsCorner => Mode == ActivationMode.HotCorner;
 
-    public bool IsShortcut => Mode == ActivationMode.Shortcut;
+    public bool IsShortcut => Mode == ActivationMode.Hotkey;
 
     public ScreenCorner Corner => Settings.Corner;
 
@@ -64,7 +64,7 @@ public sealed class TriggerViewModel : SettingsSectionViewModel
     /// Any index other than 0 selects Shortcut.
     /// </summary>
     public Task<bool> SetModeIndexAsync(int index) =>
-        SetModeAsync(index == 0 ? ActivationMode.Corner : ActivationMode.Shortcut);
+        SetModeAsync(index == 0 ? ActivationMode.HotCorner : ActivationMode.Hotkey);
 
     public Task<bool> SetModeAsync(ActivationMode mode) =>
         ApplyAsync(settings => settings with { ActivationMode = mode });

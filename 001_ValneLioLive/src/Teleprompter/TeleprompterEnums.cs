@@ -1,0 +1,18 @@
+namespace ValneLio.Live.Teleprompter;
+
+/// <summary>Which part of the answer a phrase belongs to.</summary>
+public enum PhrasePart
+{
+    Lead,
+    Continuation,
+    Summary,
+}
+
+/// <summary>The pause a phrase ends on.</summary>
+public enum PhrasePause
+{
+    None,
+    Dash,
+    Clause,
+    Sentence,
+}

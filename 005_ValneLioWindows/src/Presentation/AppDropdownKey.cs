@@ -1,0 +1,4 @@
+namespace ValneLio.Windows.Presentation;
+
+/// <summary>The keys an open dropdown list handles.</summary>
+public enum AppDropdownKey { Up, Down, Enter, Escape }
