@@ -18,10 +18,10 @@ public sealed class FakeMonitorLocator : IMonitorLocator
         IsPrimary: true,
         PhysicalSizeMm: null);
 
-    public List<MonitorGeometry> Monitors { get; }
+    public List<MonitorGeometry> Monitors { get; } = [DefaultPrimary];
 
     /// <summary>The monitor the pointer is "over".</summary>
-    public MonitorGeometry UnderPointer { get; set; }
+    public MonitorGeometry UnderPointer { get; set; } = DefaultPrimary;
 
     /// <summary>
     /// Returns UnderPointer as set, without checking that it belongs to Monitors.

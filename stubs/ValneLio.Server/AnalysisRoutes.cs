@@ -74,9 +74,19 @@ static partial class AnalysisRoutes
 
             if (body.Bool("stream") != true)
             {
-                // A companion request: one object, and "cloud" delivery when the relay may reach a paired phone.
-                var delivery = body.Bool("companion_relay") == true && paired ? "cloud" : "not_reached";
-                return Results.Json(new { result.request_id, result.result, result.result_kind, result.question_title, companion = new { delivery } });
+                // A companion request: one object. Over the local link the computer forwards the
+                // payload itself; otherwise "cloud" when the relay may reach a paired phone.
+                var triggerId = body.Str("trigger_id");
+                var delivery = body.Bool("companion_local_link") == true ? "local"
+                    : body.Bool("companion_relay") == true && paired ? "cloud" : "not_reached";
+                object companion = delivery == "local"
+                    ? new { delivery, forward_payload = new { trigger_id = triggerId, revision = 1, kind = "text", text = answer, question_title = question } }
+                    : new { delivery };
+                if (triggerId is not null)
+                {
+                    lock (store.Gate) store.CompanionLog.Add("analyze " + JsonSerializer.Serialize(new { trigger_id = triggerId, delivery }));
+                }
+                return Results.Json(new { result.request_id, result.result, result.result_kind, result.question_title, companion });
             }
 
             Wire.StartEvents(context.Response);

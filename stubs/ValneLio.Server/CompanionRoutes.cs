@@ -17,7 +17,7 @@ static class CompanionRoutes
             var session = Wire.Caller(context, store, out var error);
             if (session is null) return error!;
             var body = await Wire.Body(context.Request);
-            var code = (body.Str("code") ?? "").Trim().ToUpperInvariant();
+            var code = TestRoutes.PairingKey(body.Str("code") ?? "");
             Phone phone;
             lock (store.Gate)
             {
@@ -71,7 +71,7 @@ static class CompanionRoutes
             return Wire.Ok();
         });
 
-        // Capture and live reports are kept on the account; they reach a phone only when one is paired.
+        // Capture and live reports are logged in order; they reach a phone only when one is paired.
         foreach (var route in new[] { "captures/started", "captures/failed", "live/events" })
         {
             app.MapPost("/v1/companion/" + route, async (HttpContext context) =>
@@ -81,7 +81,7 @@ static class CompanionRoutes
                 var body = await Wire.Body(context.Request);
                 lock (store.Gate)
                 {
-                    session.Account.CompanionLog.Add(route + " " + body.GetRawText());
+                    store.CompanionLog.Add(route + " " + body.GetRawText());
                     return Results.Json(new { delivered = session.Account.Phones.Count > 0 });
                 }
             });

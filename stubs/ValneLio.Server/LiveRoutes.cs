@@ -1,8 +1,8 @@
 // A plain stand-in of the ValneLio service: the live relay. Capabilities, live sessions
 // (start, heartbeat, end), answers streamed as Anthropic-Messages-style events whose text is
-// taken from the request (the last line of user_text, cut to max_tokens words; no model runs
-// here), and the per-session event stream (revoked, limit_reached, maintenance) that carries what
-// the service or a test's call publishes.
+// computed from the request (LiveReplies; cut to max_tokens words, no model runs here), and the
+// per-session event stream (revoked, limit_reached, maintenance) that carries what the service
+// or a test's call publishes.
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
@@ -64,8 +64,7 @@ static partial class LiveRoutes
                 return Wire.Error(404, "live_session_not_found", "That live session has ended.");
 
             var limit = Math.Clamp(body.Int("max_tokens") ?? MaxTokens[purpose], 1, MaxTokens[purpose]);
-            var line = userText.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.Length > 0) ?? "";
-            var words = Words().Matches(line).Select(m => m.Value).ToList();
+            var words = Words().Matches(LiveReplies.For(purpose, SystemText(body), userText)).Select(m => m.Value).ToList();
             var sent = words.Take(limit).ToList();
             var input = Words().Count(SystemText(body)) + Words().Count(userText);
 

@@ -19,7 +19,6 @@ sealed class Account
     public List<string> Providers { get; } = [];
     public List<DateTimeOffset> Analyses { get; } = [];
     public List<Phone> Phones { get; } = [];
-    public List<string> CompanionLog { get; } = [];
 }
 
 sealed record Phone(string Id, string Name, string PublicKey, string MacKey, DateTimeOffset CreatedAt);
@@ -115,6 +114,8 @@ sealed class Store
     public readonly Dictionary<string, PairingCode> PairingCodes = new();
     public readonly Dictionary<string, LiveSession> LiveSessions = new();
     public readonly List<MacSocket> MacSockets = [];
+    /// <summary>What reached the companion routes, in order: "&lt;route&gt; &lt;raw json&gt;".</summary>
+    public readonly List<string> CompanionLog = [];
 
     // What a test's own call may set (POST /test/state). Unpaid and enforced until then.
     public bool Paid;

@@ -44,10 +44,16 @@ static class TestRoutes
             var body = await Wire.Body(request);
             if (body.Str("phone_identity_pubkey") is not { Length: > 0 } key)
                 return Wire.Error(400, "invalid_request", "phone_identity_pubkey is required.");
-            var code = string.Concat(RandomNumberGenerator.GetBytes(6).Select(b => "ABCDEFGHJKLMNPQRSTUVWXYZ23456789"[b % 32]));
+            // Eight characters of the client's code alphabet, shown grouped as XXXX-XXXX.
+            var code = string.Concat(RandomNumberGenerator.GetBytes(8).Select(b => CodeAlphabet[b % 32]));
             var pairing = new PairingCode(code, body.Str("name") ?? "iPhone", key, store.Now.AddMinutes(10));
             lock (store.Gate) store.PairingCodes[code] = pairing;
-            return Results.Json(new { code, expires_at = Wire.Time(pairing.Expires) });
+            return Results.Json(new { code = code[..4] + "-" + code[4..], expires_at = Wire.Time(pairing.Expires) });
+        });
+
+        app.MapGet("/test/companion/log", () =>
+        {
+            lock (store.Gate) return Results.Json(new { entries = store.CompanionLog.ToArray() });
         });
 
         // {"event": "revoked"|"limit_reached"|"maintenance", "live_session_id"?: id, "data"?: {...}}
@@ -62,6 +68,11 @@ static class TestRoutes
             return Results.Json(new { delivered });
         });
     }
+
+    private const string CodeAlphabet = "0123456789ABCDEFGHJKMNPQRSTVWXYZ";
+
+    /// <summary>A pairing code as stored: upper case, dashes and spaces removed.</summary>
+    public static string PairingKey(string code) => code.Replace("-", "").Replace(" ", "").Trim().ToUpperInvariant();
 
     private static IResult State(Store store)
     {

@@ -32,7 +32,7 @@ public sealed record LiveSessionOrigin(
     /// value equality.
     /// </summary>
     public static LiveSessionOrigin Manual { get; } =
-        new(null);
+        new(CallApp: null);
 
     /// <summary>
     /// This depends on CallApp alone. Prompted does not change it, so a call-triggered origin may

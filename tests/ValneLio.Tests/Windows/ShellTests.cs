@@ -2,7 +2,6 @@ using ValneLio.Core.Models;
 using ValneLio.Core.Orchestration;
 using ValneLio.Core.Platform;
 using ValneLio.Core.Settings;
-using ValneLio.Core.Testing.Fakes;
 using ValneLio.Windows.Startup;
 using ValneLio.Windows.Tray;
 using ValneLio.Windows.ViewModels;
@@ -40,20 +39,24 @@ public class TrayMenuTests
     }
 
     [Fact]
-    public void A_command_chosen_from_the_menu_reaches_the_model_unless_it_is_disabled()
+    public void A_command_chosen_from_the_right_click_menu_reaches_the_model()
     {
         using var composition = UiComposition.Build("configured");
         var model = composition.Model;
         var tray = new MemoryTray { Choice = TrayCommand.TogglePause };
         using var controller = new TrayIconController(model, composition.Dependencies.Updates, tray, tray, tray,
             new ManualScheduler(), composition.Dependencies.Log);
+        var opened = 0;
+        model.OpenSettingsRequested += () => opened++;
 
         tray.Click();
         Assert.True(model.Settings.Paused);
+        Assert.Equal(TrayMenu.PauseTitle, tray.Shown!.Single(i => i.Command == TrayCommand.TogglePause).Title);
 
-        tray.Choice = TrayCommand.CopyLastResult;
+        tray.Choice = TrayCommand.Settings;
         tray.Click();
-        Assert.Null(((FakeClipboard)composition.Dependencies.Clipboard).Text);
+        Assert.Equal(1, opened);
+        Assert.Equal(TrayMenu.ResumeTitle, tray.Shown!.Single(i => i.Command == TrayCommand.TogglePause).Title);
         Assert.True(controller.Visible);
     }
 }

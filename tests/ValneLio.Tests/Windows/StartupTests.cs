@@ -54,6 +54,39 @@ public class StartupArgsTests
     }
 }
 
+public class StartupSequenceTests
+{
+    [Theory]
+    [InlineData("--reset-settings", true, EarlyExit.ResetSettings, "acquire,reset,release")]
+    [InlineData("--reset-settings", false, EarlyExit.ResetSettings, "acquire")]
+    [InlineData("--unregister-login-item", true, EarlyExit.UnregisteredLoginItem, "unregister")]
+    [InlineData("--launched-at-login", true, EarlyExit.None, "acquire")]
+    [InlineData("--launched-at-login", false, EarlyExit.Forwarded, "acquire,forward")]
+    public void Only_the_lease_holder_resets_or_launches_and_a_second_copy_forwards(
+        string flag, bool free, EarlyExit exit, string steps)
+    {
+        var host = new Host(free);
+        var early = StartupSequence.Run(StartupArgs.Parse([flag]), [flag], host, new RecordingLogSink());
+
+        Assert.Equal(exit, early.Exit);
+        Assert.Equal(exit == EarlyExit.None, early.Instance is not null);
+        Assert.Equal(steps, string.Join(",", host.Steps));
+    }
+
+    private sealed class Host(bool free) : IStartupHost, IInstanceLease
+    {
+        public List<string> Steps { get; } = [];
+        public event Action<string[]>? ArgsReceived { add { } remove { } }
+        public IInstanceLease? TryAcquire() { Steps.Add("acquire"); return free ? this : null; }
+        public bool Forward(string[] argv) { Steps.Add("forward"); return true; }
+        public void ResetUserData() => Steps.Add("reset");
+        public void DisableLaunchAtLogin() => Steps.Add("unregister");
+        public bool WaitForExit(int pid, TimeSpan timeout) => true;
+        public bool Release() { Steps.Add("release"); return true; }
+        public void Dispose() { }
+    }
+}
+
 public class LaunchRouterTests
 {
     private readonly ManualScheduler _scheduler = new();
