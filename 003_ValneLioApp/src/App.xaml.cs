@@ -17,8 +17,8 @@ using ValneLio.Core.Platform;
 using ValneLio.Core.Settings;
 using ValneLio.Live.Audio;
 using ValneLio.Live.Config;
+using ValneLio.Live.Presentation;
 using ValneLio.Live.Session;
-using ValneLio.Live.Conversation;
 using ValneLio.Live.Speech;
 using ValneLio.Windows.Audio;
 using ValneLio.Windows.Live;
@@ -86,7 +86,7 @@ public partial class App : Application
         var launcherPath = Environment.ProcessPath
             ?? Path.Combine(AppContext.BaseDirectory, "ValneLio.exe");
         var early = StartupSequence.Run(args, rawArgs, new WindowsStartupHost(launcherPath), _log);
-        if (early.Exit != EarlyExit.Continue || early.Instance is null)
+        if (early.Exit != EarlyExit.None || early.Instance is null)
         {
             Exit();
             return;
@@ -102,18 +102,18 @@ public partial class App : Application
             var command = StartupArgs.Parse(forwarded).ForBuild(DebugBuild, out _).LiveDebugCommand;
             if (command is not null)
             {
-                _log.Log(LogCategory.Startup, LogLevel.Info, $"Live debug command; command={command}");
+                _log.Log(LogCategory.Startup, LogLevel.Information, $"Live debug command; command={command}");
                 if (command == "start") _composition?.Live?.Activate();
-                else if (command == "settings") _windows?.OpenSettings(SettingsTab.Transcript);
+                else if (command == "settings") _windows?.OpenSettings(SettingsTab.Live);
                 else _composition?.Live?.Deactivate();
                 return;
             }
             _router?.RouteForwarded(forwarded);
         });
         OpenLogFile();
-        _log.Log(LogCategory.Startup, LogLevel.Info,
+        _log.Log(LogCategory.Startup, LogLevel.Information,
             $"ValneLio launched; version=7.3.0 build=1 launchedAtLogin={Bool(args.LaunchedAtLogin)} uiTesting={Bool(args.UiTesting is not null)}");
-        if (ignoredDebugOptions) _log.Log(LogCategory.Startup, LogLevel.Info, "UI testing debug-only options ignored in a Release build");
+        if (ignoredDebugOptions) _log.Log(LogCategory.Startup, LogLevel.Information, "UI testing debug-only options ignored in a Release build");
 
         var testing = args.UiTesting is not null;
         ValneLio.App.Theme.ValneLioTheme.IsUiTesting = testing;
@@ -128,7 +128,7 @@ public partial class App : Application
         var messageWindow = _messageWindow = new MessageWindow();
         messageWindow.UnhandledException += e => LogCrash("Message window handler failed", e);
         var updater = CreateUpdater(args, scheduler);
-        var updates = (testing ? UiTestingUpdateService.For(args.UiTesting!, DateTimeOffset.UtcNow) : null) ?? updater;
+        var updates = (testing ? (IUpdateService?)UiTestingUpdateService.For(args.UiTesting!, DateTimeOffset.UtcNow) : null) ?? updater;
         try
         {
             _composition = CompositionRoot.Build(args, new CompositionInputs(
@@ -136,15 +136,15 @@ public partial class App : Application
                 Log: _log,
                 Updates: updates,
                 Notifier: notifier,
-                CardPresenter: services => new OverlayPresenter(services.Monitors, services.Accessibility, services.HotKeys,
-                    services.Clipboard, services.MainThread, services.Log, owner: null, queue: queue,
+                CreateOverlays: services => new OverlayPresenter(services.Monitors, services.Accessibility, services.HotKeys,
+                    services.Clipboard, services.MainThread, services.Log, queue: queue,
                     stepHints: services.StepHints, cardPositions: services.CardPositions),
                 MessageWindow: messageWindow,
-                SingleInstance: instance.Release,
+                ReleaseSingleInstance: instance.Release,
                 DataRoot: ValneLioPaths.DataRoot,
-                ExecutablePath: launcherPath,
-                BaseUrlOverride: ConfiguredBaseUrl(),
-                DisableLocalServicesForTesting: false));
+                ExePath: launcherPath,
+                ConfiguredBaseUrl: ConfiguredBaseUrl(),
+                DebugBuild: DebugBuild));
         }
         catch (SettingsReadException readFailure)
         {
@@ -221,8 +221,8 @@ public partial class App : Application
                 var now = DateTimeOffset.UtcNow;
                 var starts = kind switch
                 {
-                    MaintenanceAnnouncementKind.Upcoming => now.AddDays(3),
-                    MaintenanceAnnouncementKind.Imminent => now.AddMinutes(45),
+                    MaintenanceAnnouncementKind.Scheduled => now.AddDays(3),
+                    MaintenanceAnnouncementKind.Soon => now.AddMinutes(45),
                     _ => now.AddMinutes(-2)
                 };
                 var announcement = new MaintenanceAnnouncement(kind, starts);
@@ -413,9 +413,9 @@ public partial class App : Application
                     await Task.Delay(1500);
                     UiTestingCards.Show(card, _composition.Dependencies.Overlays, model.Settings,
                         _composition.Dependencies.Monitors.Primary().Id, SystemClock.Instance,
-                        flaggedGlance: cards.Has("cut-off"), longResult: cards.Has("long"),
-                        alone: cards.Has("alone"), expiring: cards.Has("expire"),
-                        lang: cards.Flags.FirstOrDefault(f => f.StartsWith("lang=", StringComparison.Ordinal))?["lang=".Length..]);
+                        cutOff: cards.Has("cut-off"), longAnswer: cards.Has("long"),
+                        confirmAlone: cards.Has("alone"), confirmExpires: cards.Has("expire"),
+                        codeLanguage: cards.Flags.FirstOrDefault(f => f.StartsWith("lang=", StringComparison.Ordinal))?["lang=".Length..]);
                     if (_composition.Dependencies.Overlays is OverlayPresenter shown)
                     {
                         if (cards.Has("tab")) shown.Controller.ShowCardTabForTesting();
@@ -453,7 +453,7 @@ public partial class App : Application
         {
             live.Teleprompter.PropertyChanged += (_, e) =>
             {
-                if (e.PropertyName == nameof(TeleprompterController.HoldsAnswers))
+                if (e.PropertyName == nameof(TeleprompterModel.HoldsAnswers))
                     hotkeys.Refresh();
             };
             model.PropertyChanged += (_, e) =>
@@ -469,7 +469,7 @@ public partial class App : Application
                 return;
             hotkeys?.Refresh();
             model.SetLiveActive(live.BlocksUpdates);
-            _log.Log(LogCategory.Startup, LogLevel.Info,
+            _log.Log(LogCategory.Startup, LogLevel.Information,
                 $"Live state; state={live.State.Kind} error={live.State.Error?.ToString() ?? "none"}");
         };
         model.LiveCapture = live;
@@ -478,14 +478,14 @@ public partial class App : Application
         {
             if (auth.PresentedUser is not null)
             {
-                auth.HandleUnauthorized(SignOutReason.Unauthorized);
+                auth.HandleUnauthorized(SignOutReason.Expired);
             }
         };
         live.DeviceEvicted += () =>
         {
             if (auth.PresentedUser is not null)
             {
-                auth.HandleUnauthorized(SignOutReason.EvictedElsewhere);
+                auth.HandleUnauthorized(SignOutReason.Evicted);
             }
         };
         live.Maintenance += message => model.NoteLiveMaintenance(message);

@@ -350,8 +350,8 @@ public sealed partial class AccountPane : UserControl
                 Value = value,
                 KeySpline = new KeySpline
                 {
-                    ControlPoint1 = new Windows.Foundation.Point(curve.Item1, curve.Item2),
-                    ControlPoint2 = new Windows.Foundation.Point(curve.Item3, curve.Item4),
+                    ControlPoint1 = new global::Windows.Foundation.Point(curve.Item1, curve.Item2),
+                    ControlPoint2 = new global::Windows.Foundation.Point(curve.Item3, curve.Item4),
                 },
             });
             Storyboard.SetTarget(animation, target);

@@ -163,19 +163,19 @@ public sealed partial class CompanionDevicesCard : UserControl
         // animation work.
         RestoringRing.IsActive = vm.IsShown && view == CompanionCardView.Restoring;
 
-        CodeEntryRoot.Visibility = Show(view == CompanionCardView.Pairing);
+        CodeEntryRoot.Visibility = Show(view == CompanionCardView.CodeEntry);
         ConnectedRoot.Visibility = Show(view == CompanionCardView.Connected);
-        ErrorRoot.Visibility = Show(view == CompanionCardView.Failed);
+        ErrorRoot.Visibility = Show(view == CompanionCardView.Error);
 
         switch (view)
         {
-            case CompanionCardView.Pairing:
+            case CompanionCardView.CodeEntry:
                 ApplyCodeEntry(vm);
                 break;
             case CompanionCardView.Connected:
                 ApplyConnected(vm);
                 break;
-            case CompanionCardView.Failed:
+            case CompanionCardView.Error:
                 ApplyDot(ErrorDot, ErrorDotHalo, ErrorDotFill, vm);
                 ErrorText.Text = vm.ErrorMessage ?? "";
                 break;
@@ -269,8 +269,8 @@ public sealed partial class CompanionDevicesCard : UserControl
 
         var brush = ThemeBrushes.Get(this, vm.Dot switch
         {
-            CompanionDotStatus.Positive => "AccentDotBrush",
-            CompanionDotStatus.Reconnecting => "WarningBrush",
+            CompanionDotStatus.Connected => "AccentDotBrush",
+            CompanionDotStatus.Finishing => "WarningBrush",
             _ => "DestructiveTextBrush",
         });
 
@@ -389,7 +389,7 @@ public sealed partial class CompanionDevicesCard : UserControl
             {
                 CompanionCardFocus.CodeField => CodeField,
                 CompanionCardFocus.Retry => RetryButton,
-                CompanionCardFocus.ConfirmCancel => CancelDisconnectButton,
+                CompanionCardFocus.CancelDisconnect => CancelDisconnectButton,
                 _ => DisconnectButton,
             };
 

@@ -105,14 +105,14 @@ public sealed partial class InviteView : UserControl
         {
             Status.Foreground = ThemeBrushes.Get(this, vm.Tone switch
             {
-                StatusTone.Accent => "AccentStatusTextBrush",
-                StatusTone.Destructive => "DestructiveTextBrush",
+                StatusTone.Success => "AccentStatusTextBrush",
+                StatusTone.Error => "DestructiveTextBrush",
                 _ => "TextSecondaryBrush",
             });
             Field.BorderBrush = ThemeBrushes.Get(this, vm.Tone switch
             {
-                StatusTone.Accent => "AccentStatusBorderBrush",
-                StatusTone.Destructive => "DestructiveBorderBrush",
+                StatusTone.Success => "AccentStatusBorderBrush",
+                StatusTone.Error => "DestructiveBorderBrush",
                 _ => "SurfaceControlBorderBrush",
             });
         }

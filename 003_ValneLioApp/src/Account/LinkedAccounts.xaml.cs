@@ -10,6 +10,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 using ValneLio.App.Theme;
 using ValneLio.App.Theme.Controls;
 using ValneLio.Core.Auth;
@@ -111,7 +112,7 @@ public sealed partial class LinkedAccounts : UserControl
         }
 
         // Outside this state the stamps keep what they last drew.
-        if (vm.Root == AccountRoot.ConnectingProvider)
+        if (vm.Root == AccountRoot.Progress)
         {
             Build(vm.LinkedAccounts);
         }

@@ -141,7 +141,7 @@ public sealed partial class ProfileCard : UserControl
         var vm = _vm;
         // The card only updates while the view-model's root is Feed; under any other root its
         // controls keep their last values.
-        if (vm is null || vm.Root != AccountRoot.Feed) return;
+        if (vm is null || vm.Root != AccountRoot.SignedIn) return;
 
         var profile = vm.Profile;
 
@@ -534,7 +534,7 @@ public sealed partial class ProfileCard : UserControl
         // Escape on the back is always marked handled. With no view-model, during a save or during
         // a confirmation it changes nothing.
         if (_confirming || (_vm?.Profile.IsSavingProfile ?? true)) return;
-        _vm.Profile.EndPassEdit(keepDrafts: true);
+        _vm.Profile.EndPassEdit(revert: false);
     }
 
     /// <summary>
@@ -545,7 +545,7 @@ public sealed partial class ProfileCard : UserControl
     private void OnCancel(object sender, RoutedEventArgs e)
     {
         if (_confirming || (_vm?.Profile.IsSavingProfile ?? true)) return;
-        _vm.Profile.EndPassEdit(keepDrafts: true);
+        _vm.Profile.EndPassEdit(revert: false);
     }
 
     /// <summary>

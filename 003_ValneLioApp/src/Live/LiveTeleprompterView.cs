@@ -299,7 +299,7 @@ public sealed class LiveTeleprompterView : UserControl
         _question.Foreground = Brush("TextSecondaryBrush");
         var active = _transcript.Caption;
         _captionText.Show(active?.SpeakerLabel,
-            active == null ? null : Brush(active.Source == SourceId.Mic ? "LiveRoleYouBrush" : "LiveRoleThemBrush"),
+            active == null ? null : Brush(active.Source == SourceId.You ? "LiveRoleYouBrush" : "LiveRoleThemBrush"),
             active?.Text, Brush("TextSecondaryBrush"));
         _captionText.SetVisible(_transcript.CaptionVisible);
     }

@@ -227,7 +227,7 @@ public sealed partial class MicrophoneTestPage : UserControl
 
         // The four stages share one Grid cell. Each phase shows at most one of them, and a phase
         // not listed here hides them all.
-        MicStage.Visibility = Show(phase is MicrophoneTestPhase.Ready or MicrophoneTestPhase.Listening or MicrophoneTestPhase.Measuring);
+        MicStage.Visibility = Show(phase is MicrophoneTestPhase.Starting or MicrophoneTestPhase.Listening or MicrophoneTestPhase.Measuring);
         ResultStage.Visibility = Show(phase == MicrophoneTestPhase.Result);
         DeniedStage.Visibility = Show(phase == MicrophoneTestPhase.Denied);
         FailedStage.Visibility = Show(phase == MicrophoneTestPhase.Failed);
@@ -336,7 +336,7 @@ public sealed partial class MicrophoneTestPage : UserControl
         ResultGlyph.Glyph = result.Overall switch
         {
             MicrophoneTestRating.Good => CheckGlyph,
-            MicrophoneTestRating.Fair => ExclamationGlyph,
+            MicrophoneTestRating.Okay => ExclamationGlyph,
             _ => CrossGlyph,
         };
 
@@ -385,7 +385,7 @@ public sealed partial class MicrophoneTestPage : UserControl
     private (Brush Text, Brush Fill, Brush Border) RatingBrushes(MicrophoneTestRating rating) => rating switch
     {
         MicrophoneTestRating.Good => (B("AccentStatusTextBrush"), B("AccentStatusBackgroundBrush"), B("AccentStatusBorderBrush")),
-        MicrophoneTestRating.Fair => (B("WarningBrush"), B("WarningBackgroundBrush"), B("WarningBorderBrush")),
+        MicrophoneTestRating.Okay => (B("WarningBrush"), B("WarningBackgroundBrush"), B("WarningBorderBrush")),
         _ => (B("DestructiveTextBrush"), B("DestructiveBackgroundBrush"), B("DestructiveBorderBrush")),
     };
 

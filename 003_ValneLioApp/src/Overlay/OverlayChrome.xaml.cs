@@ -190,7 +190,7 @@ public sealed partial class OverlayChrome : Microsoft.UI.Xaml.Controls.UserContr
             : "ms-appx:///Assets/Brand/mark-colour-on-light.svg"));
 
         // Pending states spin instead of showing an icon.
-        var pending = model.Kind is OverlayKind.LiveBridge or OverlayKind.Starting;
+        var pending = model.Kind is OverlayKind.WarmingUp or OverlayKind.Working;
         Spinner.Visibility = pending ? Visibility.Visible : Visibility.Collapsed;
         Spinner.IsActive = pending;
         Spinner.Foreground = OverlayBrushes.Card(dark, "OverlayCardAccentText");
@@ -199,7 +199,7 @@ public sealed partial class OverlayChrome : Microsoft.UI.Xaml.Controls.UserContr
         CloseGlyph.Foreground = cardBody;
         CloseButton.Visibility = model.ShowsClose ? Visibility.Visible : Visibility.Collapsed;
         AutomationProperties.SetName(CloseButton, "Close");
-        if (model.Kind == OverlayKind.CodingActivity)
+        if (model.Kind == OverlayKind.Leetcode)
         {
             AutomationProperties.SetAutomationId(CloseButton, "codingOverlayClose");
             AutomationProperties.SetAutomationId(Plate, "codingOverlayCard");
@@ -210,7 +210,7 @@ public sealed partial class OverlayChrome : Microsoft.UI.Xaml.Controls.UserContr
         }
         ToolTipService.SetToolTip(CloseButton,
             OverlayCopy.CloseTooltip(model.EscapeCloses));
-        if (model.Kind == OverlayKind.LiveCodingConfirmation)
+        if (model.Kind == OverlayKind.CodingConfirm)
         {
             AutomationProperties.SetAutomationId(Plate, "liveCodingConfirmCard");
             AutomationProperties.SetName(Plate, model.HeaderTitle);
@@ -274,7 +274,7 @@ public sealed partial class OverlayChrome : Microsoft.UI.Xaml.Controls.UserContr
     public void SetFooter(OverlayFooter footer)
     {
         // The footer collapses only when it has no copy state, action, secondary, hint or readout.
-        CopyButton.Visibility = footer == OverlayFooter.Copy ? Visibility.Visible : Visibility.Collapsed;
+        CopyButton.Visibility = footer == OverlayFooter.OffersCopy ? Visibility.Visible : Visibility.Collapsed;
         CopiedText.Visibility = footer == OverlayFooter.Copied ? Visibility.Visible : Visibility.Collapsed;
         var hasContent = footer != OverlayFooter.None
             || _hasAction || _hasSecondary || _hint.Length > 0 || _readout is not null;

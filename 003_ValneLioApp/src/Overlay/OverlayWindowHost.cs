@@ -42,19 +42,19 @@ public sealed class OverlayWindowHost : IOverlaySurface
             _chrome.Configure(model);
             _body = model.Kind switch
             {
-                OverlayKind.Working or OverlayKind.Pending => new WorkingPanel(),
-                OverlayKind.Coding => new CodingCard(),
+                OverlayKind.Working or OverlayKind.WarmingUp => new WorkingPanel(),
+                OverlayKind.Leetcode => new CodingCard(),
                 OverlayKind.Error => new ErrorCard(),
-                OverlayKind.Login or OverlayKind.StepUpNeeded or OverlayKind.Timeout => new AccountNoticePanel(),
+                OverlayKind.AuthNotice or OverlayKind.EvictedNotice or OverlayKind.SignedOutNotice => new AccountNoticePanel(),
                 OverlayKind.CodingConfirm => new CodingConfirmCard(),
                 _ => new ResultPanel()
             };
             _body.Configure(model, _chrome.TextBrush, _chrome.SecondaryBrush, _chrome.LightControls);
-            // The kinds after Pending up to and including the Code Card host their body directly; every other card zooms as a whole.
-            bool zoomable = model.Kind <= OverlayKind.Pending || model.Kind > OverlayKind.Coding;
+            // The kinds after Working up to and including the Code Card host their body directly; every other card zooms as a whole.
+            bool zoomable = model.Kind <= OverlayKind.Working || model.Kind > OverlayKind.Leetcode;
             _chrome.Body = zoomable ? new ZoomPanel { Zoom = model.Zoom, Children = { (UIElement)_body } } : (UIElement)_body;
             // A noninteractive announcement card starts with its chrome and body controls hidden.
-            if (model.Interactivity == OverlayInteractivity.NoninteractiveAnnouncement)
+            if (model.Interactivity == OverlayInteractivity.None)
             {
                 SetControlsVisible(false);
             }
@@ -96,7 +96,7 @@ public sealed class OverlayWindowHost : IOverlaySurface
             }
             // Only an Interactive card takes the mouse at start. Every other card passes clicks
             // through.
-            _clickThrough.SetAcceptsMouse(model.Interactivity == OverlayInteractivity.Interactive);
+            _clickThrough.SetAcceptsMouse(model.Interactivity == OverlayInteractivity.Plate);
             Window.AppWindow.MoveAndResize(ToRectInt32(frame.Window));
         }
         catch
@@ -231,7 +231,7 @@ public sealed class OverlayWindowHost : IOverlaySurface
         StopAnimation();
         if (_model.Focusable && OverlayWindowStyles.RestoreForeground(Hwnd, _previousForeground))
         {
-            _log?.Log(LogCategory.Overlay, LogLevel.Info, "Account notice closed; foreground restored");
+            _log?.Log(LogCategory.Overlay, LogLevel.Information, "Account notice closed; foreground restored");
         }
         Window.Close();
     }
@@ -472,7 +472,7 @@ public sealed class OverlayWindowHost : IOverlaySurface
     {
         // Only a window missing the topmost style goes through the presenter and then the
         // fallback. The style is read again afterwards so a window that stayed below is logged.
-        if ((OverlayWindowStyles.ExStyle(Hwnd) & OverlayWindowStyles.WsExTopmost) != 0)
+        if ((OverlayWindowStyles.ExStyle(Hwnd) & OverlayWindowStyles.WS_EX_TOPMOST) != 0)
         {
             return;
         }
@@ -487,7 +487,7 @@ public sealed class OverlayWindowHost : IOverlaySurface
         {
             _log?.Log(LogCategory.Overlay, LogLevel.Warning, "Overlay window needed the HWND_TOPMOST fallback");
         }
-        if ((OverlayWindowStyles.ExStyle(Hwnd) & OverlayWindowStyles.WsExTopmost) == 0)
+        if ((OverlayWindowStyles.ExStyle(Hwnd) & OverlayWindowStyles.WS_EX_TOPMOST) == 0)
         {
             _log?.Log(LogCategory.Overlay, LogLevel.Error, "Overlay window is not topmost");
         }

@@ -12,6 +12,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 using ValneLio.App.Theme;
 using Windows.Foundation;
 using Windows.Foundation.Collections;
@@ -83,7 +84,7 @@ public sealed class FileAreasPanel : Panel
     private IReadOnlyList<(string Id, string Name)> _files = [];
     private readonly Path _line;
     private readonly Ellipse _glow;
-    private Windows.UI.Color? _glowColor;
+    private global::Windows.UI.Color? _glowColor;
     private readonly RailKnob _knob;
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private double _now;
@@ -116,7 +117,7 @@ public sealed class FileAreasPanel : Panel
     private (double X, double Top, double Bottom, double Y, double Depth) _lineDrawn = (double.NaN, 0, 0, 0, 0);
     private bool _rendering;
 
-    private Windows.UI.Color _aboutTint, _roleTint, _controlBorder, _textSecondary, _control, _controlHover;
+    private global::Windows.UI.Color _aboutTint, _roleTint, _controlBorder, _textSecondary, _control, _controlHover;
 
     public FileAreasPanel()
     {
@@ -489,8 +490,8 @@ public sealed class FileAreasPanel : Panel
             _glowColor = tinted;
             _glow.Fill = new RadialGradientBrush
             {
-                Center = new Windows.Foundation.Point(0.5, 0.5),
-                GradientOrigin = new Windows.Foundation.Point(0.5, 0.5),
+                Center = new global::Windows.Foundation.Point(0.5, 0.5),
+                GradientOrigin = new global::Windows.Foundation.Point(0.5, 0.5),
                 RadiusX = 0.5,
                 RadiusY = 0.5,
                 MappingMode = BrushMappingMode.RelativeToBoundingBox,
@@ -514,7 +515,7 @@ public sealed class FileAreasPanel : Panel
     /// <summary>The centre line, bending toward the column the joint belongs to about it.</summary>
     internal static Geometry RailGeometry(double x, double top, double bottom, double bumpY, double depth, double height)
     {
-        var figure = new PathFigure { StartPoint = new Windows.Foundation.Point(x, top), IsClosed = false, IsFilled = false };
+        var figure = new PathFigure { StartPoint = new global::Windows.Foundation.Point(x, top), IsClosed = false, IsFilled = false };
         var half = height / 2;
         // The bulge is clipped to the line's ends, so a row near the top or bottom gets a
         // shortened bump.
@@ -524,28 +525,28 @@ public sealed class FileAreasPanel : Panel
         // A flat bend or a fully clipped bump draws a straight line.
         if (Math.Abs(depth) < .01 || bumpBottom <= bumpTop)
         {
-            figure.Segments.Add(new LineSegment { Point = new Windows.Foundation.Point(x, bottom) });
+            figure.Segments.Add(new LineSegment { Point = new global::Windows.Foundation.Point(x, bottom) });
         }
         else
         {
             // Each approach eases off a tangent that runs along the line, so the bump meets it
             // flush at both ends; the two apexes sit at 45% of the way around.
-            figure.Segments.Add(new LineSegment { Point = new Windows.Foundation.Point(x, bumpTop) });
+            figure.Segments.Add(new LineSegment { Point = new global::Windows.Foundation.Point(x, bumpTop) });
             // With height 66, half is 33, and each control point lies 0.45 × 33 = 14.85 along the
             // line from its end.
             figure.Segments.Add(new BezierSegment
             {
-                Point1 = new Windows.Foundation.Point(x, bumpTop + half * .45),
-                Point2 = new Windows.Foundation.Point(x + depth, bumpY - half * .45),
-                Point3 = new Windows.Foundation.Point(x + depth, bumpY),
+                Point1 = new global::Windows.Foundation.Point(x, bumpTop + half * .45),
+                Point2 = new global::Windows.Foundation.Point(x + depth, bumpY - half * .45),
+                Point3 = new global::Windows.Foundation.Point(x + depth, bumpY),
             });
             figure.Segments.Add(new BezierSegment
             {
-                Point1 = new Windows.Foundation.Point(x + depth, bumpY + half * .45),
-                Point2 = new Windows.Foundation.Point(x, bumpBottom - half * .45),
-                Point3 = new Windows.Foundation.Point(x, bumpBottom),
+                Point1 = new global::Windows.Foundation.Point(x + depth, bumpY + half * .45),
+                Point2 = new global::Windows.Foundation.Point(x, bumpBottom - half * .45),
+                Point3 = new global::Windows.Foundation.Point(x, bumpBottom),
             });
-            figure.Segments.Add(new LineSegment { Point = new Windows.Foundation.Point(x, bottom) });
+            figure.Segments.Add(new LineSegment { Point = new global::Windows.Foundation.Point(x, bottom) });
         }
 
         var geometry = new PathGeometry();
@@ -558,7 +559,7 @@ public sealed class FileAreasPanel : Panel
     /// cards to just beyond the middle of the rail, so hover holds while the pointer is over the
     /// knob and its glow.
     /// </summary>
-    public string? RowAt(Windows.Foundation.Point point)
+    public string? RowAt(global::Windows.Foundation.Point point)
     {
         var padding = AreaPadding;
         foreach (var (fileId, _) in _files)
@@ -576,7 +577,7 @@ public sealed class FileAreasPanel : Panel
         return null;
     }
 
-    private bool KnobContains(Windows.Foundation.Point point)
+    private bool KnobContains(global::Windows.Foundation.Point point)
     {
         if (RailFileId is not { } id || !_rows.TryGetValue(id, out var rect)) return false;
         var cx = RailMidX + SideOf(id) * KnobInset;
@@ -592,7 +593,7 @@ public sealed class FileAreasPanel : Panel
     /// Drives the join's hover from a pointer position in the panel's own space. Public so the
     /// behaviour is testable without synthesising pointer input; the routed handler feeds it.
     /// </summary>
-    public void Track(Windows.Foundation.Point point)
+    public void Track(global::Windows.Foundation.Point point)
     {
         Tick();
         var overRow = RowAt(point);
@@ -720,7 +721,7 @@ public sealed class FileAreasPanel : Panel
 
     private static double Round(double v) => Math.Round(v, 2);
 
-    private static void SetBrush(Path path, Windows.UI.Color color)
+    private static void SetBrush(Path path, global::Windows.UI.Color color)
     {
         // The brush is kept when its colour is unchanged.
         if (path.Stroke is SolidColorBrush { Color: var existing } && existing == color) return;
@@ -730,15 +731,15 @@ public sealed class FileAreasPanel : Panel
     /// <summary>
     /// Scales the colour's own alpha; for example 0.85 of 255 gives 217.
     /// </summary>
-    private static Windows.UI.Color WithAlpha(Windows.UI.Color c, double alpha) =>
-        Windows.UI.Color.FromArgb((byte)Math.Round(Math.Clamp(alpha, 0, 1) * c.A), c.R, c.G, c.B);
+    private static global::Windows.UI.Color WithAlpha(global::Windows.UI.Color c, double alpha) =>
+        global::Windows.UI.Color.FromArgb((byte)Math.Round(Math.Clamp(alpha, 0, 1) * c.A), c.R, c.G, c.B);
 
-    private static Windows.UI.Color Mix(Windows.UI.Color a, Windows.UI.Color b, double t)
+    private static global::Windows.UI.Color Mix(global::Windows.UI.Color a, global::Windows.UI.Color b, double t)
     {
         // For example, mixing 0 and 200 at t = 0.25 gives 50.
         static byte L(byte x, byte y, double t) => (byte)Math.Round(x + (y - x) * t);
         t = Math.Clamp(t, 0, 1);
-        return Windows.UI.Color.FromArgb(L(a.A, b.A, t), L(a.R, b.R, t), L(a.G, b.G, t), L(a.B, b.B, t));
+        return global::Windows.UI.Color.FromArgb(L(a.A, b.A, t), L(a.R, b.R, t), L(a.G, b.G, t), L(a.B, b.B, t));
     }
 
     /// <summary>Where a card goes: its column, whether it is the column's ground, its order within the column, and its file.</summary>

@@ -18,6 +18,8 @@ internal sealed partial class FileCardGrid : Grid
     {
         private readonly FileCardGrid _owner;
 
+        public CardPeer(FileCardGrid owner) : base(owner) => _owner = owner;
+
         /// <summary>
         /// It is reported as a group yet still exposes Invoke, so tools can run the move from the
         /// card.

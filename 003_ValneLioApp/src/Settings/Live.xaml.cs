@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Shapes;
 using ValneLio.App.Theme;
 using ValneLio.App.Theme.Controls;
 using ValneLio.Live.Presentation;
-using ValneLio.Windows.Services;
 using ValneLio.Windows.ViewModels;
 
 namespace ValneLio.App.Settings;
@@ -174,9 +173,9 @@ public sealed partial class LivePane : UserControl
 
     private void BuildListening()
     {
-        var page = AddPage(PageKey(LiveSubTab.Listening), "liveModeAudioGroup", LiveSubTabs.AreaTitle(LiveSubTab.Listening));
+        var page = AddPage(PageKey(LiveSubTab.Audio), "liveModeAudioGroup", LiveSubTabs.AreaTitle(LiveSubTab.Audio));
 
-        _listeningHeader = Header(LiveSubTabs.AreaTitle(LiveSubTab.Listening), "liveListeningTitle",
+        _listeningHeader = Header(LiveSubTabs.AreaTitle(LiveSubTab.Audio), "liveListeningTitle",
             "Choose who Live listens to, then check your microphone.", null, null);
         page.Children.Add(_listeningHeader);
 

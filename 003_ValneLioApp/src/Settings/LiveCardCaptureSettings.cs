@@ -131,7 +131,7 @@ internal sealed class LiveCardCaptureSettings
 				}
 				// Index 1 means hotkey. Any other index falls back to corner dwell. The task is
 				// not awaited, and the panel refreshes through Apply.
-				_ = vm.SetModeAsync(index == 1 ? ActivationMode.Hotkey : ActivationMode.CornerDwell);
+				_ = vm.SetModeAsync(index == 1 ? ActivationMode.Hotkey : ActivationMode.HotCorner);
 			}
 		};
 		Root.Children.Add(_mode);
@@ -280,13 +280,13 @@ internal sealed class LiveCardCaptureSettings
 				_keyCards.KeyCards.HotKey = vm.HotKey;
 			}
 			_keyCards.Helper = (_recorder.IsRecording ? ShortcutRecordingHelp : ShortcutIdleHelp);
-			_cornerPart.Visibility = ((mode == ActivationMode.CornerDwell) ? Visibility.Visible : Visibility.Collapsed);
+			_cornerPart.Visibility = ((mode == ActivationMode.HotCorner) ? Visibility.Visible : Visibility.Collapsed);
 			_keyCards.Visibility = ((mode == ActivationMode.Hotkey) ? Visibility.Visible : Visibility.Collapsed);
 			// Animates only on a real mode change. The first Apply, calls with animate false and
 			// an unloaded panel show the new part without the reveal.
 			if (_shownMode.HasValue && _shownMode.Value != mode && animate && Root.IsLoaded)
 			{
-				Disclose((mode == ActivationMode.CornerDwell) ? (FrameworkElement)_cornerPart : _keyCards);
+				Disclose((mode == ActivationMode.HotCorner) ? (FrameworkElement)_cornerPart : _keyCards);
 			}
 			_shownMode = mode;
 		}

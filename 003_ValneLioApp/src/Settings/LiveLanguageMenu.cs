@@ -1,4 +1,5 @@
 using ValneLio.App.Theme;
+using ValneLio.App.Theme.Controls;
 using ValneLio.Live.Config;
 using ValneLio.Live.Presentation;
 using Microsoft.UI.Text;
@@ -29,8 +30,8 @@ public sealed class LiveLanguageMenu : UserControl
     public const double RowCornerRadius = 6;
     public const double SearchCornerRadius = 7;
 
-    private readonly ValueButton _languageButton = new();
-    private readonly ValueButton _regionButton = new();
+    private readonly AutomationValueButton _languageButton = new();
+    private readonly AutomationValueButton _regionButton = new();
     private readonly Flyout _languageFlyout = new() { Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft };
     private readonly Flyout _regionFlyout = new() { Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft };
     private readonly TextBox _search = new();
@@ -620,7 +621,7 @@ public sealed class LiveLanguageMenu : UserControl
                 break;
             case VirtualKey.Escape:
                 // Two rungs: the query first, then the popover.
-                if (LivePaneLogic.EscapeAction(_search.Text) == LanguageEscapeAction.ClearQuery)
+                if (LivePaneLogic.EscapeAction(_search.Text) == LanguageEscapeAction.ClearSearch)
                 {
                     _search.Text = "";
                     _keepOpen = true;
@@ -714,22 +715,5 @@ public sealed class LiveLanguageMenu : UserControl
         // MostRecent lets a newer announcement replace queued ones, so fast typing reads only the
         // latest count.
         peer?.RaiseNotificationEvent(AutomationNotificationKind.Other, AutomationNotificationProcessing.MostRecent, text, "LiveLanguageMenu");
-    }
-
-    /// <summary>The picker's chip button: UIA Value is the selected language/region.</summary>
-    private sealed class ValueButton : Button
-    {
-        public string Value { get; set; } = "";
-        protected override AutomationPeer OnCreateAutomationPeer() => new ValueButtonPeer(this);
-    }
-
-    /// <summary>Value lives on the button, not its content children.</summary>
-    private sealed class ValueButtonPeer(ValueButton owner) : ButtonAutomationPeer(owner), IValueProvider
-    {
-        public bool IsReadOnly => true;
-        public string Value => owner.Value;
-        public void SetValue(string value) => throw new InvalidOperationException("The value is read-only.");
-        protected override object GetPatternCore(PatternInterface patternInterface)
-            => patternInterface == PatternInterface.Value ? this : base.GetPatternCore(patternInterface);
     }
 }

@@ -14,7 +14,6 @@ using ValneLio.Live;
 using ValneLio.Live.Answer;
 using ValneLio.Live.Presentation;
 using ValneLio.Windows;
-using ValneLio.Windows.Projection;
 using ValneLio.Windows.ViewModels;
 using Windows.Storage.Pickers;
 
@@ -24,7 +23,7 @@ public sealed partial class LivePane : UserControl
 {
     void BuildJobPage()
     {
-        var page = AddPage(PageKey(LiveSubPage.Description), "liveModeJobDescription", "Job description");
+        var page = AddPage(PageKey(LiveSubPage.JobDescription), "liveModeJobDescription", "Job description");
 
         _jobInfo.OpensOnHover = true;
         _jobInfo.Placement = FlyoutPlacementMode.BottomEdgeAlignedRight;
@@ -41,8 +40,8 @@ public sealed partial class LivePane : UserControl
         trailing.Children.Add(_jobInfo);
         trailing.Children.Add(_jobSpinner);
         trailing.Children.Add(_regenerateJob);
-        page.Children.Add(Header(LiveSubPages.Title(LiveSubPage.Description),
-            LiveSubPages.TitleAutomationId(LiveSubPage.Description), null, LiveSubPages.BackTitle(LiveSubPage.Description),
+        page.Children.Add(Header(LiveSubPages.Title(LiveSubPage.JobDescription),
+            LiveSubPages.TitleAutomationId(LiveSubPage.JobDescription), null, LiveSubPages.BackTitle(LiveSubPage.JobDescription),
             trailing));
 
         _jobSource.Margin = new Thickness(0, 6, 0, 0);
@@ -77,7 +76,7 @@ public sealed partial class LivePane : UserControl
 
     void BuildPreparedPage()
     {
-        var page = AddPage(PageKey(LiveSubPage.Prepared), "liveModePreparedAnswers", "Prepared answers");
+        var page = AddPage(PageKey(LiveSubPage.PreparedAnswers), "liveModePreparedAnswers", "Prepared answers");
 
         _preparedSpinner.VerticalAlignment = VerticalAlignment.Center;
         ToolTipService.SetToolTip(_regeneratePrepared, "Prepare the answers from my files again");
@@ -85,8 +84,8 @@ public sealed partial class LivePane : UserControl
         var trailing = new StackPanel { Orientation = Orientation.Horizontal, Spacing = PointerHeight };
         trailing.Children.Add(_preparedSpinner);
         trailing.Children.Add(_regeneratePrepared);
-        page.Children.Add(Header(LiveSubPages.Title(LiveSubPage.Prepared),
-            LiveSubPages.TitleAutomationId(LiveSubPage.Prepared), null, LiveSubPages.BackTitle(LiveSubPage.Prepared),
+        page.Children.Add(Header(LiveSubPages.Title(LiveSubPage.PreparedAnswers),
+            LiveSubPages.TitleAutomationId(LiveSubPage.PreparedAnswers), null, LiveSubPages.BackTitle(LiveSubPage.PreparedAnswers),
             trailing));
 
         _preparedStatus.Margin = new Thickness(0, 6, 0, 0);
@@ -146,7 +145,7 @@ public sealed partial class LivePane : UserControl
         // A confirmation opens only when none is already open and the pane has a XamlRoot to host
         // it. The task is not awaited, so this method returns at once.
         if (vm.Confirmation is { } confirmation && _confirm == null && XamlRoot != null)
-            _ = ConfirmAsync(vm, confirmation);
+            _ = ConfirmAndUseSharedAsync(vm, confirmation);
     }
 
     void ApplyPersonalContext(LiveSettingsViewModel vm)
@@ -278,10 +277,6 @@ public sealed partial class LivePane : UserControl
         _jobError.Visibility = Shown(vm.JobError != null);
     }
 
-    // What each section's disclosure did while this analysis text was on screen, so a rebuild
-    // keeps the ones that were opened or closed.
-    readonly Dictionary<int, bool> _sectionOverrides = [];
-
     void BuildJobAnalysis(IReadOnlyList<AnalysisSection> sections, string text)
     {
         var key = text + "|" + ActualTheme;
@@ -345,12 +340,6 @@ public sealed partial class LivePane : UserControl
         _preparedList.Visibility = Shown(vm.ShowsPreparedList);
         BuildPreparedList(vm.ShowsPreparedList ? vm.Prepared : null);
     }
-
-    bool _showingAllTopics;
-    readonly HashSet<string> _expandedTopics = [];
-
-    // Which topics are disclosed, by the point id — the choice survives an unrelated rebuild.
-    readonly Dictionary<string, bool> _topicOverrides = [];
 
     void BuildPreparedList(PreparedBankFile? file)
     {

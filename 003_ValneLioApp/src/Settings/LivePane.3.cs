@@ -1,6 +1,5 @@
 using System.Linq;
 using ValneLio.Core.Models;
-using ValneLio.DesignSystem;
 using ValneLio.Live.Presentation;
 using ValneLio.Windows.ViewModels;
 using Microsoft.UI.Xaml;
@@ -83,10 +82,10 @@ public sealed partial class LivePane
         var footnotes = new StackPanel { Spacing = 6 };
         _contrastNote.Text = OutputViewModel.ContrastNote;
         AutomationProperties.SetAutomationId(_contrastNote, "overlayContrastNote");
-        var follows = Text(12, isSecondary: true);
+        var follows = Text(12, secondary: true);
         follows.Text = "Answers follow ValneLio’s light or dark appearance.";
         AutomationProperties.SetAutomationId(follows, "overlayAppearanceFootnote");
-        var opaque = Text(12, isSecondary: true);
+        var opaque = Text(12, secondary: true);
         opaque.Text = "Stays opaque when transparency effects are off.";
         footnotes.Children.Add(_contrastNote);
         footnotes.Children.Add(follows);
@@ -169,8 +168,8 @@ public sealed partial class LivePane
         var target = output.EffectiveTarget;
         // stayVisible is the inverse of CloseAutomatically. An answer that does not close by
         // itself stays until it is dismissed.
-        var parts = LivePaneLogic.OutputRightNow(target, stayVisible: !output.CloseAutomatically,
-            resultSeconds: output.ResultSeconds, fallback: output.FallbackToScreen);
+        var parts = LivePaneLogic.OutputRightNow(target, keepUntilDismissed: !output.CloseAutomatically,
+            resultSeconds: output.ResultSeconds, fallbackToScreen: output.FallbackToScreen);
         // What the page reads for device — never the stored target, which loses on a
         // phone-only computer.
         _outputNow.Show(parts, LivePaneLogic.OutputTypingKey(target, output.FallbackToScreen),
@@ -194,10 +193,10 @@ public sealed partial class LivePane
         AutomationProperties.SetName(_deviceHeadingHost, delivery.IsVisible ? "Output device" : "");
         // When the device choice is hidden, only Screen counts as offered, so the phone card below
         // collapses.
-        _shownTargets = delivery.IsVisible ? delivery.Options : new[] { OutputTarget.Screen };
+        _shownTargets = delivery.IsVisible ? delivery.Options : new[] { OutputTarget.Mac };
         // The phone card may not be built yet when this first runs.
         if (_phoneCard != null)
-            _phoneCard.Visibility = Shown(_shownTargets.Contains(OutputTarget.Phone));
+            _phoneCard.Visibility = Shown(_shownTargets.Contains(OutputTarget.IPhone));
         _outputTargets.SelectedId = target.ToString();
 
         _resetPosition.Visibility = Shown(output.ShowsResetPosition);
@@ -233,16 +232,16 @@ public sealed partial class LivePane
             OverlayTextScale = output.TextScale,
         };
         _preview.Show(new OutputPreviewState(
-            TriggerMode: trigger.Mode,
+            Mode: trigger.Mode,
             Corner: trigger.Corner,
             DwellSeconds: trigger.DwellSeconds,
             HotKey: trigger.HotKey,
-            PreviewDark: output.PreviewDark,
-            PreviewPlate: output.PreviewPlate,
+            Dark: output.PreviewDark,
+            Plate: output.PreviewPlate,
             TextScale: output.TextScale,
-            PinUntilDismissed: !output.CloseAutomatically,
-            AutoCloseSeconds: output.ResultSeconds,
-            ResultSpoken: LivePaneLogic.PreviewSpoken(effective)));
+            KeepUntilDismissed: !output.CloseAutomatically,
+            ResultSeconds: output.ResultSeconds,
+            Spoken: LivePaneLogic.PreviewSpoken(effective)));
 
         _phoneTitle.Text = output.PhoneSummaryTitle;
         _phoneDetail.Text = output.PhoneSummaryDetail;
@@ -266,7 +265,7 @@ public sealed partial class LivePane
     /// triggered.</summary>
     void BuildScreenAnalysis()
     {
-        var analyse = AddPage(PageKey(LiveSubTab.Screen), "analysePane", LiveSubTabs.AreaTitle(LiveSubTab.Screen));
+        var analyse = AddPage(PageKey(LiveSubTab.Analyse), "analysePane", LiveSubTabs.AreaTitle(LiveSubTab.Analyse));
 
         _practiceInfo.OpensOnHover = true;
         // Below the mark, aligned to its right edge.
@@ -278,7 +277,7 @@ public sealed partial class LivePane
         _practiceInfo.Text = "For practice and mock interviews. Don’t use ValneLio during a real test or assessment, including on coding platforms like HackerRank or CodeChef. Each trigger sends the screenshot and the text read on this computer.";
         AutomationProperties.SetAutomationId(_practiceInfo, "analysePracticeWarningInfoButton");
         AutomationProperties.SetName(_practiceInfo, "Practice use and what is sent");
-        analyse.Children.Add(Header(LiveSubTabs.AreaTitle(LiveSubTab.Screen), "liveScreenAnalysisTitle",
+        analyse.Children.Add(Header(LiveSubTabs.AreaTitle(LiveSubTab.Analyse), "liveScreenAnalysisTitle",
             "Stuck on a practice question? ValneLio reads it off your screen and shows you the answer.",
             null, _practiceInfo));
         // The dot is decoration, and the status text next to it carries the meaning.
@@ -334,7 +333,7 @@ public sealed partial class LivePane
             // passed below.
             if (id != "hotkey") _shortcutRecorder?.Cancel();
             _ = s.Analyse.Trigger.SetModeAsync(
-                id == "hotkey" ? ActivationMode.HotKey : ActivationMode.HotCorner);
+                id == "hotkey" ? ActivationMode.Hotkey : ActivationMode.HotCorner);
         };
         _activation.Margin = new Thickness(0, 12, 0, 0);
         analyse.Children.Add(_activation);

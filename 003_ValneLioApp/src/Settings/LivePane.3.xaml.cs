@@ -187,7 +187,7 @@ public sealed partial class LivePane : UserControl
         CancelRecorders();
         // Flush a still-unsaved note on back too, else backing out inside the 2s
         // pause leaves it unsaved.
-        if (_subPage is LiveSubPage.About)
+        if (_subPage is LiveSubPage.PersonalContext)
             _vm?.FlushNotes();
         _slideForward = false;
         // A nested sub-page steps to its parent. With no sub-page open the value stays null.
@@ -395,9 +395,9 @@ public sealed partial class LivePane : UserControl
             {
                 // These two read the settings themselves, so their status is there
                 // without the live view model.
-                LiveSubTab.AutoPause => LivePaneLogic.ScreenAnalysisStatus(
+                LiveSubTab.Analyse => LivePaneLogic.ScreenAnalysisStatus(
                     _settings.Analyse.Trigger.Mode),
-                LiveSubTab.Screen => _settings.Output.SidebarStatus,
+                LiveSubTab.Output => _settings.Output.SidebarStatus,
                 _ => _vm?.AreaStatus(area) ?? ""
             };
         }
@@ -416,7 +416,7 @@ public sealed partial class LivePane : UserControl
         _setupHeader.BackRequested += (_, _) => GoBack();
         _setupPage.Children.Add(_setupHeader);
         // The first-run setup surface, applied when the setup banner replaces the tab.
-        _firstSetupBanner = new LiveSetupBanner(this, showFirstRunSurface: true);
+        _firstSetupBanner = new LiveSetupBanner(this, showsLanguage: true);
         _setupPage.Children.Add(_firstSetupBanner.Root);
         _pages["setup"] = _setupPage;
         _pageStack.Children.Add(_setupPage);

@@ -10,13 +10,8 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
-using ValneLio.App.File_areas;
 using ValneLio.App.Theme.Controls;
 using ValneLio.Core.Models;
-using ValneLio.Live.Calls;
-using ValneLio.Live.Home;
-using ValneLio.Live.Nudges;
-using ValneLio.Live.Overlay;
 using ValneLio.Live.Presentation;
 using ValneLio.Live.Profile;
 using ValneLio.Live.Session;
@@ -38,7 +33,7 @@ public sealed partial class LivePane
     private ValneLio.Live.Presentation.LiveSubTab RememberedArea
     {
         // With no settings attached, Overview is shown.
-        get => _settings?.LiveSubTab ?? ValneLio.Live.Presentation.LiveSubTab.Overview;
+        get => _settings?.LiveSubTab ?? ValneLio.Live.Presentation.LiveSubTab.Audio;
         set
         {
             // With no settings attached, the value is dropped.
@@ -67,14 +62,14 @@ public sealed partial class LivePane
                 return null;
             }
             // The advanced page stands by with the general controls it extends.
-            if (page == ValneLio.Live.Presentation.LiveSubPage.ScreenAnalysisAdvanced && _settings?.Analyse.ShowsAdvanced is not true)
+            if (page == ValneLio.Live.Presentation.LiveSubPage.ScreenAdvanced && _settings?.Analyse.ShowsAdvanced is not true)
             {
                 return null;
             }
             // Info-group pages stand by while there is no live view model or the setup banner
             // replaces the tab.
             if (ValneLio.Live.Presentation.LiveSubTabs.Group(ValneLio.Live.Presentation.LiveSubPages.Area(page))
-                    == ValneLio.Live.Presentation.LiveSubTabGroup.Info
+                    == ValneLio.Live.Presentation.LiveSubTabGroup.LiveMode
                 && (_vm is null || _vm.SetupBannerReplacesTab))
             {
                 return null;

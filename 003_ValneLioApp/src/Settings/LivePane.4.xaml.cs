@@ -104,7 +104,7 @@ public sealed partial class LivePane : UserControl
         }
         catch (Exception ex)
         {
-            vm.Log?.Log(LogCategory.Events, LogLevel.Warn, $"Meeting apps sheet could not be shown; errorType={ex.GetType().Name}");
+            vm.Log?.Log(LogCategory.Events, LogLevel.Warning, $"Meeting apps sheet could not be shown; errorType={ex.GetType().Name}");
         }
         finally
         {
@@ -192,7 +192,7 @@ public sealed partial class LivePane : UserControl
         catch (Exception ex)
         {
             // A confirmation that could not be shown never counts as approval.
-            vm.Log?.Log(LogCategory.Events, LogLevel.Warn, $"Personal context confirmation could not be shown; errorType={ex.GetType().Name}");
+            vm.Log?.Log(LogCategory.Events, LogLevel.Warning, $"Personal context confirmation could not be shown; errorType={ex.GetType().Name}");
             vm.CancelConfirmation();
             return;
         }
@@ -261,7 +261,7 @@ public sealed partial class LivePane : UserControl
         }
         catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or InvalidOperationException or UnauthorizedAccessException)
         {
-            vmLocal.Log?.Log(LogCategory.Events, LogLevel.Warn, $"Files picker failed; errorType={ex.GetType().Name}");
+            vmLocal.Log?.Log(LogCategory.Events, LogLevel.Warning, $"Files picker failed; errorType={ex.GetType().Name}");
         }
         finally
         {

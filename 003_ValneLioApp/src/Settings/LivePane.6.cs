@@ -21,13 +21,13 @@ public sealed partial class LivePane : UserControl
         /// flip or a change of kind or extension — its glyph and brushes.</summary>
         public void Update(LivePane pane, LiveProfileAttachment file, int index, bool preparing, bool themeChanged, bool hovered)
         {
-            var screen = file.Kind == ContextFileKind.Screen;
+            var screen = file.Kind == ContextFileKind.Role;
             AutomationProperties.SetAutomationId(Root, "liveModeFileCard_" + index);
             AutomationProperties.SetName(Root, LivePaneLogic.FileCardName(file.Name, file.Extension, file.Size));
             // The help text names a move to the other kind: a Screen file gets the Answer move
             // title, any other kind gets the Screen one.
             AutomationProperties.SetHelpText(Root,
-                LiveSettingsViewModel.MoveTitle(screen ? ContextFileKind.Answer : ContextFileKind.Screen));
+                LiveSettingsViewModel.MoveTitle(screen ? ContextFileKind.AboutMe : ContextFileKind.Role));
             AutomationProperties.SetAutomationId(_remove, "liveModeFileRemove_" + index);
             AutomationProperties.SetName(_remove, "Remove " + file.Name);
             ToolTipService.SetToolTip(_remove, "Remove " + file.Name);

@@ -163,8 +163,8 @@ public sealed partial class LivePane
     /// </summary>
     private void BuildAnswers()
     {
-        var main = AddPage(PageKey(LiveSubTab.Answer), "liveModeResponsesGroup", LiveSubTabs.AreaTitle(LiveSubTab.Answer));
-        _answersHeader = Header(LiveSubTabs.AreaTitle(LiveSubTab.Answer), "liveAnswersTitle");
+        var main = AddPage(PageKey(LiveSubTab.Responses), "liveModeResponsesGroup", LiveSubTabs.AreaTitle(LiveSubTab.Responses));
+        _answersHeader = Header(LiveSubTabs.AreaTitle(LiveSubTab.Responses), "liveAnswersTitle");
         main.Children.Add(_answersHeader);
         var content = new StackPanel { Margin = new Thickness(0, 26, 0, 0) };
         _languageMenu.LanguageChosen += ChooseLanguage;
@@ -201,13 +201,13 @@ public sealed partial class LivePane
         content.Children.Add(_showInRow);
         _translationRow.Chosen += (_, id) => _vm?.ChooseTranslation(id);
         content.Children.Add(_translationRow);
-        _answersAdvancedRow.Invoked += (_, _) => Open(LiveSubPage.AnswerAdvanced);
+        _answersAdvancedRow.Invoked += (_, _) => Open(LiveSubPage.AnswersAdvanced);
         content.Children.Add(_answersAdvancedRow);
         main.Children.Add(content);
 
-        var advanced = AddPage(PageKey(LiveSubPage.AnswerAdvanced), "liveModeResponsesAdvancedGroup", LiveSubPages.Title(LiveSubPage.AnswerAdvanced));
-        advanced.Children.Add(Header(LiveSubPages.Title(LiveSubPage.AnswerAdvanced), LiveSubPages.TitleAutomationId(LiveSubPage.AnswerAdvanced),
-            "When Live answers a question, and how the teleprompter shows the answer for you to read.", LiveSubPages.BackTitle(LiveSubPage.AnswerAdvanced)));
+        var advanced = AddPage(PageKey(LiveSubPage.AnswersAdvanced), "liveModeResponsesAdvancedGroup", LiveSubPages.Title(LiveSubPage.AnswersAdvanced));
+        advanced.Children.Add(Header(LiveSubPages.Title(LiveSubPage.AnswersAdvanced), LiveSubPages.TitleAutomationId(LiveSubPage.AnswersAdvanced),
+            "When Live answers a question, and how the teleprompter shows the answer for you to read.", LiveSubPages.BackTitle(LiveSubPage.AnswersAdvanced)));
         // The status card, above the teleprompter settings.
         _answeringNow.Root.Margin = new Thickness(0, 26, 0, 0);
         advanced.Children.Add(_answeringNow.Root);
@@ -275,7 +275,7 @@ public sealed partial class LivePane
         _sizeSegments.OptionAutomationIds = LiveSettingsViewModel.PhraseSizeIds.Select(id => "liveModePhraseSizePicker_" + id).ToList();
         _sizeSegments.SelectionChanged += (_, index) => { if (!_applying && _vm is { } vm) { vm.PhraseSizeIndex = index; } };
         _linesSegments.OptionAutomationIds = LiveSettingsViewModel.ContextLineIds.Select(id => "liveModeContextLinesPicker_" + id).ToList();
-        _linesSegments.Items = [.. LiveSettingsViewModel.ContextLineOptions];
+        _linesSegments.Items = LiveSettingsViewModel.ContextLineOptions.ToList();
         // Segment indexes start at zero and line counts at one: the first segment means one line.
         _linesSegments.SelectionChanged += (_, index) => { if (!_applying && _vm is { } vm) { vm.ContextLines = index + 1; } };
         _transcriptToggle.Toggled += (_, on) => { if (!_applying && _vm is { } vm) { vm.ShowLiveTranscript = on; } };

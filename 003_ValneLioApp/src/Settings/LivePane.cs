@@ -10,17 +10,9 @@ using System.Runtime.InteropServices;
 using ValneLio.App.Theme;
 using ValneLio.App.Theme.Controls;
 using ValneLio.Core.Models;
-using ValneLio.Core.Paths;
-using ValneLio.Core.Sources;
-using ValneLio.Live.Calls;
 using ValneLio.Live.Profile;
-using ValneLio.Live.Screen;
 using ValneLio.Live.Session;
-using ValneLio.Windows.Services;
 using System.Text.Json;
-using ValneLio.Live.Domain;
-using ValneLio.Live.Answers;
-using ValneLio.Live.Display;
 using ValneLio.Live.Presentation;
 using ValneLio.Windows.ViewModels;
 
@@ -45,51 +37,44 @@ public sealed partial class LivePane : UserControl
     /// <summary>
     /// The grouped panel that draws the files status row.
     /// </summary>
-    readonly GroupStackPanel _filesRow;
-
-    readonly ProgressRing _filesSpinner;
-    readonly TextBlock _filesCount;
-
+    readonly GroupStackPanel _filesRow = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
+    readonly ProgressRing _filesSpinner = new() { Width = 14, Height = 14 };
+    readonly TextBlock _filesCount = new();
     Grid? _attachMessageRow;
     TextBlock? _attachMessage;
 
     Grid? _legacyNoticeRow;
     TextBlock? _legacyNotice;
 
-    readonly DrillInRow _personalContextRow;
-    readonly DrillInRow _jobRow;
-    readonly DrillInRow _preparedRow;
-    readonly SwitchRow _aiNotesRow;
-
-    readonly InfoButton _personalInfo;
-    readonly Border _editedTag;
-    readonly TextBlock _editedText;
-    readonly ProgressRing _notesSpinner;
-    readonly TextBlock _notesCounter;
-    readonly Button _regenerateNotes;
-    readonly Button _editNotes;
-    readonly FontIcon _editGlyph;
-    readonly TextBlock _editText;
-    readonly TextBlock _notesHelper;
-
-    readonly Grid _notesEditorHost;
-    readonly TextBox _notesEditor;
-    readonly TextBlock _notesPlaceholder;
-
-    readonly ValueStackPanel _notesReadView;
-    readonly TextBlock _notesError;
-
+    readonly DrillInRow _personalContextRow = new() { Label = LiveSubPages.Title(LiveSubPage.PersonalContext), Identifier = "liveModePersonalContextRow" };
+    readonly DrillInRow _jobRow = new() { Label = LiveSubPages.Title(LiveSubPage.JobDescription), Identifier = "liveModeJobRow" };
+    readonly DrillInRow _preparedRow = new() { Label = LiveSubPages.Title(LiveSubPage.PreparedAnswers), Identifier = "liveModePreparedRow" };
+    readonly SwitchRow _aiNotesRow = new() { Label = "Let AI write notes from my files", SwitchId = "liveModeUseAINotesToggle" };
+    readonly InfoButton _personalInfo = new();
+    readonly Border _editedTag = new() { CornerRadius = new CornerRadius(4), Padding = new Thickness(6, 1, 6, 1), VerticalAlignment = VerticalAlignment.Center };
+    readonly TextBlock _editedText = new() { FontSize = 11 };
+    readonly ProgressRing _notesSpinner = new() { Width = 14, Height = 14 };
+    readonly TextBlock _notesCounter = new() { FontSize = 12 };
+    readonly Button _regenerateNotes = Secondary("Regenerate", "liveModeRegenerateNotes");
+    readonly Button _editNotes = Secondary("", "liveModeEditNotes");
+    readonly FontIcon _editGlyph = SettingsControls.Glyph("\uE70F", 12);
+    readonly TextBlock _editText = new();
+    readonly TextBlock _notesHelper = new() { FontSize = 13, TextWrapping = TextWrapping.Wrap };
+    readonly Grid _notesEditorHost = new();
+    readonly TextBox _notesEditor = new() { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 180 };
+    readonly TextBlock _notesPlaceholder = new() { FontSize = 14, TextWrapping = TextWrapping.Wrap };
+    readonly ValueStackPanel _notesReadView = new() { Spacing = 10, Margin = new Thickness(0, 14, 0, 0) };
+    readonly TextBlock _notesError = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
     string? _notesKey;
 
-    readonly InfoButton _jobInfo;
-    readonly ProgressRing _jobSpinner;
-    readonly Button _regenerateJob;
-    readonly TextBlock _jobSource;
-    readonly Border _jobEmpty;
-    readonly TextBlock _jobEmptyText;
-    readonly GroupStackPanel _jobAnalysis;
-    readonly TextBlock _jobError;
-
+    readonly InfoButton _jobInfo = new();
+    readonly ProgressRing _jobSpinner = new() { Width = 14, Height = 14 };
+    readonly Button _regenerateJob = Secondary("Regenerate", "liveModeRegenerateJob");
+    readonly TextBlock _jobSource = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+    readonly Border _jobEmpty = new() { CornerRadius = new CornerRadius(CardRadius), BorderThickness = new Thickness(1), Padding = new Thickness(16), Margin = new Thickness(0, 18, 0, 0) };
+    readonly TextBlock _jobEmptyText = new() { FontSize = 13, TextWrapping = TextWrapping.Wrap };
+    readonly GroupStackPanel _jobAnalysis = new() { Spacing = 8, Margin = new Thickness(0, 14, 0, 0) };
+    readonly TextBlock _jobError = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
     /// <summary>
     /// Outlines the user opened or closed. Keyed by position because
     /// analysis.Sections holds labels the model wrote and can repeat.
@@ -99,12 +84,11 @@ public sealed partial class LivePane : UserControl
     string? _jobKey;
     string? _jobText;
 
-    readonly ProgressRing _preparedSpinner;
-    readonly Button _regeneratePrepared;
-    readonly TextBlock _preparedStatus;
-    readonly TextBlock _preparedMatching;
-    readonly GroupStackPanel _preparedList;
-
+    readonly ProgressRing _preparedSpinner = new() { Width = 14, Height = 14 };
+    readonly Button _regeneratePrepared = Secondary("Regenerate", "liveModeRegeneratePrepared");
+    readonly TextBlock _preparedStatus = new() { FontSize = 13, TextWrapping = TextWrapping.Wrap };
+    readonly TextBlock _preparedMatching = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+    readonly GroupStackPanel _preparedList = new() { Spacing = 8, Margin = new Thickness(0, 14, 0, 0) };
     /// <summary>Per-topic expanded / collapsed overrides the user has clicked.</summary>
     readonly Dictionary<string, bool> _topicOverrides = [];
 
@@ -128,39 +112,37 @@ public sealed partial class LivePane : UserControl
     /// </summary>
     LivePageHeader _answersHeader = null!;
 
-    readonly LiveSettingRow _languageRow;
-    readonly LiveLanguageMenu _languageMenu;
+    readonly LiveSettingRow _languageRow = new() { Label = "Language", Identifier = "liveModeLanguageRow" };
+    readonly LiveLanguageMenu _languageMenu = new() { PickerAutomationId = "liveModeLanguagePicker" };
     LiveSetupBanner _answersSetupBanner = null!;
 
-    readonly MenuRow _styleRow;
-    readonly MenuRow _showInRow;
-    readonly MenuRow _translationRow;
-    readonly DrillInRow _answersAdvancedRow;
-
+    readonly MenuRow _styleRow = new() { Label = "Answer style", Identifier = "liveModeAnswerStylePicker" };
+    readonly MenuRow _showInRow = new() { Label = "Show answers in", Identifier = "liveModeShowAnswersInPicker" };
+    readonly MenuRow _translationRow = new() { Label = "Translate answers", Identifier = "liveModeTranslationPicker" };
+    readonly DrillInRow _answersAdvancedRow = new() { Label = LiveSubPages.Title(LiveSubPage.AnswersAdvanced), Identifier = "liveModeAnswersAdvancedRow" };
     /// <summary>The languages the current translation menu was built from.</summary>
     string? _translationKey;
 
     string _conflictsKey = null!;
 
-    readonly RightNowCard _answeringNow;
-    readonly TeleprompterSampleView _sample;
-    readonly TextBlock _sampleCaption;
-    readonly Segmented _advanceSegments, _sizeSegments, _linesSegments;
-    readonly ValneLioToggle _transcriptToggle;
-    readonly ChoiceCardGroup _answerWhen;
-    readonly SwitchRow _holdRow;
-    readonly StackPanel _answerNowHost;
-    readonly GroupStackPanel _conflicts;
-    readonly AutomationValueButton _rarelyButton;
-    readonly FontIcon _rarelyChevron;
-    readonly StackPanel _rarelyBody;
+    readonly RightNowCard _answeringNow = new("liveModeAnsweringNow");
+    readonly TeleprompterSampleView _sample = new();
+    readonly TextBlock _sampleCaption = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+    readonly Segmented _advanceSegments = new(), _sizeSegments = new(), _linesSegments = new();
+    readonly ValneLioToggle _transcriptToggle = new();
+    readonly ChoiceCardGroup _answerWhen = new();
+    readonly SwitchRow _holdRow = new() { Label = "Hold half-finished answers", SwitchId = "liveModeHoldToggle" };
+    readonly StackPanel _answerNowHost = new() { Spacing = 8 };
+    readonly GroupStackPanel _conflicts = new() { Spacing = 6 };
+    readonly AutomationValueButton _rarelyButton = new() { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch };
+    readonly FontIcon _rarelyChevron = SettingsControls.Glyph("\uE76C", 10, rtl: true);
+    readonly StackPanel _rarelyBody = new() { Visibility = Visibility.Collapsed };
     bool _rarelyOpen;
-    readonly SwitchRow _clickRow;
-    readonly DrillInRow _hotkeysRow;
-    readonly Button _restoreHotkeys;
-    readonly TextBlock _hotkeyProblem;
-    readonly StackPanel _teleprompterRows;
-
+    readonly SwitchRow _clickRow = new() { Label = "Click through answers", SwitchId = "liveModeClickThroughToggle" };
+    readonly DrillInRow _hotkeysRow = new() { Label = LiveSubPages.Title(LiveSubPage.TeleprompterHotkeys), Identifier = "liveModeTeleprompterHotkeysRow" };
+    readonly Button _restoreHotkeys = Secondary("Restore defaults", "liveModeRestoreTeleprompterHotkeys");
+    readonly TextBlock _hotkeyProblem = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+    readonly StackPanel _teleprompterRows = new();
     const double OrderHeader = -1, OrderHint = 1000, OrderAdd = 2000;
 
     ElementTheme? _areaTheme;
@@ -189,40 +171,33 @@ public sealed partial class LivePane : UserControl
     const double PointerWidth = 20, PointerHeight = 10;
 
     LivePageHeader _listeningHeader = null!;
-    readonly WrappingPanel _tiles;
-
-    readonly GroupGrid _noteRow;
-    readonly FontIcon _noteIcon;
-    readonly TextBlock _noteText;
-
-    readonly GroupGrid _modeCards;
-    readonly ModeCard[] _modes;
-
-    readonly GroupGrid _callApps;
-    readonly Border _callAppsFrame, _callAppsGlow;
-
-    readonly Polygon _pointerFill;
-    readonly Polyline _pointerEdge;
-    readonly Rectangle _pointerCover;
-    readonly Canvas _pointer;
-
+    readonly WrappingPanel _tiles = new();
+    readonly GroupGrid _noteRow = new() { ColumnSpacing = 6 };
+    readonly FontIcon _noteIcon = SettingsControls.Glyph("\uE946", 12);
+    readonly TextBlock _noteText = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+    readonly GroupGrid _modeCards = new() { ColumnSpacing = ModeGap };
+    readonly ModeCard[] _modes = new ModeCard[2];
+    readonly GroupGrid _callApps = new();
+    readonly Border _callAppsFrame = new() { CornerRadius = new CornerRadius(CardRadius), BorderThickness = new Thickness(1) }, _callAppsGlow = new() { CornerRadius = new CornerRadius(CardRadius), BorderThickness = new Thickness(1.5), IsHitTestVisible = false, Opacity = 0 };
+    readonly Polygon _pointerFill = new();
+    readonly Polyline _pointerEdge = new() { StrokeThickness = 1 };
+    readonly Rectangle _pointerCover = new() { Height = 2 };
+    readonly Canvas _pointer = new() { Width = PointerWidth, Height = PointerHeight };
     InfoLine _practiceNote = null!;
 
-    readonly MenuRow _callStartRow;
-    readonly MenuRow _echoRow;
-
+    readonly MenuRow _callStartRow = new() { Label = "When a call starts", Identifier = "liveModeOnCallStartPicker" };
+    readonly MenuRow _echoRow = new() { Label = "Echo protection", Identifier = "liveModeEchoPicker" };
     Grid _headphonesRow = null!;
     TextBlock _headphonesRowText = null!;
 
-    readonly LiveRowLabel _speechLabel;
-    readonly LiveRowChrome _speechRow;
+    readonly LiveRowLabel _speechLabel = new() { Label = "Speech engine" };
+    readonly LiveRowChrome _speechRow = new() { HasDescription = true };
     Grid _speechWarningRow = null!;
     TextBlock _speechWarning = null!;
 
-    readonly SwitchRow _graphicsCardRow;
-
-    readonly LiveRowChrome _lockedRow;
-    readonly TextBlock _lockedNote;
+    readonly SwitchRow _graphicsCardRow = new() { Label = "Use the graphics card", SwitchId = "liveModeGraphicsCardToggle" };
+    readonly LiveRowChrome _lockedRow = new() { Hoverable = false };
+    readonly TextBlock _lockedNote = new() { FontSize = 13, TextWrapping = TextWrapping.Wrap };
     string? _tilesKey;
 
     ContentDialog? _sheet;
@@ -231,36 +206,31 @@ public sealed partial class LivePane : UserControl
     // ------------------------------------------------------------------
     // Where answers go
 
-    readonly RightNowCard _outputNow;
-    readonly TextBlock _outputError;
-    readonly GroupStackPanel _deviceHeadingHost;
-    readonly SectionHeading _deviceHeading;
-    readonly ChoiceCardGroup _outputTargets;
+    readonly RightNowCard _outputNow = new("liveModeOutputNow");
+    readonly TextBlock _outputError = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+    readonly GroupStackPanel _deviceHeadingHost = new();
+    readonly SectionHeading _deviceHeading = new();
+    readonly ChoiceCardGroup _outputTargets = new();
     ChoiceCard? _phoneCard;
-    readonly OutputPreview _preview;
-    readonly Button _resetPosition;
-    readonly ValneLioToggle _closeToggle;
-    readonly Slider _secondsSlider;
-    readonly TextBlock _secondsValue, _secondsLabel;
-    readonly Slider _opacitySlider;
-    readonly TextBlock _opacityValue;
-    readonly Slider _textScaleSlider;
-    readonly TextBlock _textScaleValue;
-    readonly TextBlock _contrastNote;
-    readonly GroupStackPanel _phoneSummary;
-    readonly TextBlock _phoneTitle;
-    readonly TextBlock _phoneDetail;
-    readonly SwitchRow _fallbackRow;
-    readonly DrillInRow _screenAdvancedRow;
-
-    readonly SwitchRow _copyRow;
-
-    readonly SwitchRow _escapeRow;
-
-    readonly SwitchRow _clickThroughRow;
-
-    readonly TextBlock _advancedError;
-
+    readonly OutputPreview _preview = new();
+    readonly Button _resetPosition = Secondary("Reset card position", "outputResetCardPosition");
+    readonly ValneLioToggle _closeToggle = new();
+    readonly Slider _secondsSlider = OutputSlider(OutputViewModel.MinimumSeconds, OutputViewModel.MaximumSeconds, 1, 5);
+    readonly TextBlock _secondsValue = OutputValue("resultSecondsValue"), _secondsLabel = new() { FontSize = 14 };
+    readonly Slider _opacitySlider = OutputSlider(OutputViewModel.MinimumOpacity, 100, OutputViewModel.OpacityStep, 10);
+    readonly TextBlock _opacityValue = OutputValue("backgroundOpacityValue");
+    readonly Slider _textScaleSlider = OutputSlider(80, 150, 5, 10);
+    readonly TextBlock _textScaleValue = OutputValue("overlayTextScaleValue");
+    readonly TextBlock _contrastNote = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+    readonly GroupStackPanel _phoneSummary = new() { Spacing = 2 };
+    readonly TextBlock _phoneTitle = new() { FontSize = 14, TextWrapping = TextWrapping.Wrap };
+    readonly TextBlock _phoneDetail = new() { FontSize = 13, TextWrapping = TextWrapping.Wrap };
+    readonly SwitchRow _fallbackRow = new() { Label = OutputViewModel.FallbackLabel, SwitchId = "outputFallbackToScreenToggle" };
+    readonly DrillInRow _screenAdvancedRow = new() { Label = LiveSubPages.Title(LiveSubPage.ScreenAdvanced), Identifier = "outputAdvancedRow" };
+    readonly SwitchRow _copyRow = new() { Label = AdvancedViewModel.CopyToClipboardLabel, Description = AdvancedViewModel.CopyToClipboardHelp, SwitchId = "copyToClipboardToggle" };
+    readonly SwitchRow _escapeRow = new() { Label = "Close with Esc", SwitchId = "dismissWithEscapeToggle" };
+    readonly SwitchRow _clickThroughRow = new() { Label = "Click through", Description = AdvancedViewModel.ClickThroughHelp, SwitchId = "clickThroughToggle" };
+    readonly TextBlock _advancedError = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
     IReadOnlyList<OutputTarget> _shownTargets = [];
 
     const string ShortcutIdleHelp = "One modifier or more, plus a letter or number";
@@ -269,23 +239,19 @@ public sealed partial class LivePane : UserControl
     // ------------------------------------------------------------------
     // Screen reading
 
-    readonly InfoButton _practiceInfo;
-    readonly WarmUpRow _warmUpRow;
-
-    readonly StackPanel _ocrBlock, _ocrLine;
-    readonly Ellipse _ocrDot;
-    readonly TextBlock _ocrStatus;
-
-    readonly RightNowCard _captureNow;
-    readonly ChoiceCardGroup _activation;
-    readonly CornerPicker _cornerPicker;
-    readonly ShortcutKeyCardsPanel _keyCards;
-    readonly TextBlock _shortcutProblem;
-
+    readonly InfoButton _practiceInfo = new();
+    readonly WarmUpRow _warmUpRow = new();
+    readonly StackPanel _ocrBlock = new() { Spacing = 6 }, _ocrLine = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
+    readonly Ellipse _ocrDot = new() { Width = 6, Height = 6, VerticalAlignment = VerticalAlignment.Center };
+    readonly TextBlock _ocrStatus = new() { FontSize = 13 };
+    readonly RightNowCard _captureNow = new("liveModeCaptureNow");
+    readonly ChoiceCardGroup _activation = new();
+    readonly CornerPicker _cornerPicker = new();
+    readonly ShortcutKeyCardsPanel _keyCards = new();
+    readonly TextBlock _shortcutProblem = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
     CaptureShortcutRecorder? _shortcutRecorder;
-    readonly Slider _dwellSlider;
-    readonly TextBlock _dwellValue, _triggerError;
-
+    readonly Slider _dwellSlider = OutputSlider(TriggerViewModel.DwellMinimum, TriggerViewModel.DwellMaximum, TriggerViewModel.DwellStep, 0.5);
+    readonly TextBlock _dwellValue = OutputValue("dwellValue"), _triggerError = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
     /// <summary>
     /// Both view models stay null until assigned. Handlers reach them through null checks, so early
     /// events are no-ops.
@@ -307,20 +273,18 @@ public sealed partial class LivePane : UserControl
 
     string? _pageKey;
 
-    readonly GroupStackPanel _areaList;
+    readonly GroupStackPanel _areaList = new() { Spacing = 2 };
     readonly Dictionary<LiveSubTab, SettingsSidebarItem> _areaItems = [];
     readonly Dictionary<LiveSubTabGroup, FrameworkElement> _groupHeadings = [];
-    readonly StackPanel _privacyFoot;
-    readonly InfoButton _privacyInfo;
+    readonly StackPanel _privacyFoot = new() { Orientation = Orientation.Horizontal, Spacing = 4, Margin = new Thickness(0, 18, 0, 0) };
+    readonly InfoButton _privacyInfo = new();
     readonly Dictionary<string, FrameworkElement> _pages = [];
-    readonly Grid _pageStack;
-
-    readonly GroupStackPanel _setupPage;
-    readonly LivePageHeader _setupHeader;
+    readonly Grid _pageStack = new();
+    readonly GroupStackPanel _setupPage = new() { Visibility = Visibility.Collapsed };
+    readonly LivePageHeader _setupHeader = new();
     LiveSetupBanner _firstSetupBanner = null!;
 
-    readonly TextBlock _errorLine;
-
+    readonly TextBlock _errorLine = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0), Visibility = Visibility.Collapsed };
     // ------------------------------------------------------------------
     // About you
     //
@@ -346,8 +310,8 @@ public sealed partial class LivePane : UserControl
     /// </summary>
     void BuildOverview()
     {
-        var page = AddPage(PageKey(LiveSubTab.AboutYou), "liveModeProfileGroup",
-            LiveSubTabs.AreaTitle(LiveSubTab.AboutYou));
+        var page = AddPage(PageKey(LiveSubTab.PersonalContext), "liveModeProfileGroup",
+            LiveSubTabs.AreaTitle(LiveSubTab.PersonalContext));
 
         // Centering the spinner and the count keeps both on one line with the header text.
         _filesSpinner.VerticalAlignment = VerticalAlignment.Center;
@@ -361,7 +325,7 @@ public sealed partial class LivePane : UserControl
         // rather than by its children.
         AutomationProperties.SetName(_filesRow, "Files");
 
-        page.Children.Add(Header(LiveSubTabs.AreaTitle(LiveSubTab.AboutYou), "liveAboutYouTitle",
+        page.Children.Add(Header(LiveSubTabs.AreaTitle(LiveSubTab.PersonalContext), "liveAboutYouTitle",
             null, null, _filesRow));
 
         // The warning rows are built empty and kept in fields, so their text can be set later
@@ -384,8 +348,8 @@ public sealed partial class LivePane : UserControl
         // Handlers are attached with +=, so each build method must run only once per pane. A
         // second call would open the page twice per click.
         _personalContextRow.Invoked += (_, _) => Open(LiveSubPage.PersonalContext);
-        _jobRow.Invoked += (_, _) => Open(LiveSubPage.DescribeJob);
-        _preparedRow.Invoked += (_, _) => Open(LiveSubPage.Prepared);
+        _jobRow.Invoked += (_, _) => Open(LiveSubPage.JobDescription);
+        _preparedRow.Invoked += (_, _) => Open(LiveSubPage.PreparedAnswers);
         // Switch events raised while _applying is set are ignored, so setting the switch from the
         // view model doesn't write the value straight back. Before a view model is attached,
         // toggling does nothing.

@@ -53,7 +53,7 @@ public sealed partial class LivePane : UserControl
         AutomationProperties.SetName(speech, "Speech engine");
         var speechBody = new StackPanel { Spacing = 6 };
         speechBody.Children.Add(_speechLabel);
-        _speechWarningRow = WarningRow("liveSpeechEngineWarning", out var speechWarningText, fontSize: 12);
+        _speechWarningRow = WarningRow("liveSpeechEngineWarning", out var speechWarningText, size: 12);
         _speechWarning = speechWarningText;
         speechBody.Children.Add(_speechWarningRow);
         _speechRow.Body = speechBody;
@@ -115,7 +115,7 @@ public sealed partial class LivePane : UserControl
         for (var i = 0; i < _modes.Length; i++)
             _modes[i].Show(vm.AudioSourceIndex == i, !locked, lockHelp);
 
-        var shownSource = vm.ShowsMeetingApps ? LiveAudioSourceShown.MeetingApps : LiveAudioSourceShown.AroundYou;
+        var shownSource = vm.ShowsMeetingApps ? LiveAudioSourceShown.Meeting : LiveAudioSourceShown.Practice;
         // This is false on the first apply, when nothing was shown before, so the page's first
         // appearance does not animate.
         var sourceChanged = _shownSource is { } was && was != shownSource;
@@ -126,7 +126,7 @@ public sealed partial class LivePane : UserControl
 
         // The row rises in *with* the panel when the source changes from the
         // dropdown, rather than appearing static beneath animating controls.
-        if (sourceChanged && IsLoaded && _pageKey == PageKey(LiveSubTab.Listening))
+        if (sourceChanged && IsLoaded && _pageKey == PageKey(LiveSubTab.Audio))
         {
             if (vm.ShowsMeetingApps)
                 RevealCallApps();
@@ -286,12 +286,7 @@ public sealed partial class LivePane : UserControl
         ToolTipService.SetToolTip(_tiles, locked ? "End Live to change meeting apps" : null);
     }
 
-    private async Task ShowSheetAsync(LiveSettingsViewModel vm)
-    {
-        var result = await LiveMeetingAppTiles.ShowSheetAsync(this, vm.RunningApps, vm.SaveAppMessage);
-        if (result.ImageName is { } imageName)
-            await vm.SaveMeetingAppAsync(imageName, result.Path);
-    }
+    private Task ShowSheetAsync(LiveSettingsViewModel vm) => ShowMeetingAppsSheetAsync(vm);
 
     // --- Answer output ------------------------------------------------------
 
@@ -322,10 +317,10 @@ public sealed partial class LivePane : UserControl
     {
         // Builds the output page and its appearance sub-page. Both are registered by page key for
         // navigation.
-        var panel = AddPage(PageKey(LiveSubTab.Presentation), "outputPane", LiveSubTabs.AreaTitle(LiveSubTab.Presentation));
+        var panel = AddPage(PageKey(LiveSubTab.Output), "outputPane", LiveSubTabs.AreaTitle(LiveSubTab.Output));
 
         panel.Children.Add(Header(
-            LiveSubTabs.AreaTitle(LiveSubTab.Presentation),
+            LiveSubTabs.AreaTitle(LiveSubTab.Output),
             "screenAnalysisOutputTitle",
             "After a capture, the answer appears in a small card. Choose where it shows, then how it behaves."));
 
@@ -373,12 +368,12 @@ public sealed partial class LivePane : UserControl
 
         _screenAdvancedRow.Margin = new Thickness(0, 18, 0, 0);
         // Opens the appearance sub-page that is built further down in this method.
-        _screenAdvancedRow.Invoked += (_, _) => Open(LiveSubPage.Appearance);
+        _screenAdvancedRow.Invoked += (_, _) => Open(LiveSubPage.ScreenAdvanced);
         panel.Children.Add(_screenAdvancedRow);
 
-        var advanced = AddPage(PageKey(LiveSubPage.Appearance), "screenAnalysisAdvancedPage", LiveSubPages.Title(LiveSubPage.Appearance));
-        advanced.Children.Add(Header(LiveSubPages.Title(LiveSubPage.Appearance), LiveSubPages.TitleAutomationId(LiveSubPage.Appearance),
-            null, LiveSubPages.BackTitle(LiveSubPage.Appearance)));
+        var advanced = AddPage(PageKey(LiveSubPage.ScreenAdvanced), "screenAnalysisAdvancedPage", LiveSubPages.Title(LiveSubPage.ScreenAdvanced));
+        advanced.Children.Add(Header(LiveSubPages.Title(LiveSubPage.ScreenAdvanced), LiveSubPages.TitleAutomationId(LiveSubPage.ScreenAdvanced),
+            null, LiveSubPages.BackTitle(LiveSubPage.ScreenAdvanced)));
 
         var behaviour = new GroupStackPanel { Margin = new Thickness(0, 26, 0, 0) };
         AutomationProperties.SetAutomationId(behaviour, "outputBehaviorCard");

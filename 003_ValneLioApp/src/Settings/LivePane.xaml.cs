@@ -80,7 +80,7 @@ public sealed partial class LivePane
         block.Children.Add(chrome);
         _clickRow.Toggled += (_, on) => { if (!_applying && _vm is { } vm) vm.ClickThrough = on; };
         _rarelyBody.Children.Add(_clickRow);
-        _hotkeysRow.Invoked += (_, _) => Open(LiveSubPage.Hotkeys);
+        _hotkeysRow.Invoked += (_, _) => Open(LiveSubPage.TeleprompterHotkeys);
         _rarelyBody.Children.Add(_hotkeysRow);
         block.Children.Add(_rarelyBody);
         SettingsControls.FollowTheme(block, () =>
@@ -128,7 +128,7 @@ public sealed partial class LivePane
     /// <summary>Redraws every setting from the live <see cref="LiveSettingsViewModel"/>.</summary>
     private void ApplyAnswers(LiveSettingsViewModel vm)
     {
-        _answersHeader.Subtitle = vm.AreaSubtitle(LiveSubTab.Answers);
+        _answersHeader.Subtitle = vm.AreaSubtitle(LiveSubTab.Responses);
         _languageMenu.Apply(vm.SpeechLanguage, vm.SpeechLocale, vm.SpeechFlagLocale, vm.SpeechRegions, vm.LanguageLocked);
         _languageRow.Description = vm.LanguageLocked ? LivePaneLogic.LanguageHelp(true) : null;
         ToolTipService.SetToolTip(_languageRow, vm.LanguageLocked ? vm.LanguageHelp : null);
@@ -212,17 +212,17 @@ public sealed partial class LivePane
     }
 
     /// <summary>Which area owns a drop — About-me on the left, role-specific on the right.</summary>
-    private static int ColumnOf(ContextFileKind kind) => kind == ContextFileKind.RoleContext ? 1 : 0;
-    private static string Tint(ContextFileKind kind) => kind == ContextFileKind.RoleContext ? "MarkStemBrush" : "AccentFillBrush";
+    private static int ColumnOf(ContextFileKind kind) => kind == ContextFileKind.Role ? 1 : 0;
+    private static string Tint(ContextFileKind kind) => kind == ContextFileKind.Role ? "MarkStemBrush" : "AccentFillBrush";
 
-    private static string TileFill(ContextFileKind kind) => kind == ContextFileKind.RoleContext ? "FileRoleTileBrush" : "FileAboutTileBrush";
-    private static string AreaFill(ContextFileKind kind) => kind == ContextFileKind.RoleContext ? "FileRoleAreaBrush" : "FileAboutAreaBrush";
-    private static string AreaBorder(ContextFileKind kind) => kind == ContextFileKind.RoleContext ? "FileRoleBorderBrush" : "FileAboutBorderBrush";
+    private static string TileFill(ContextFileKind kind) => kind == ContextFileKind.Role ? "FileRoleTileBrush" : "FileAboutTileBrush";
+    private static string AreaFill(ContextFileKind kind) => kind == ContextFileKind.Role ? "FileRoleAreaBrush" : "FileAboutAreaBrush";
+    private static string AreaBorder(ContextFileKind kind) => kind == ContextFileKind.Role ? "FileRoleBorderBrush" : "FileAboutBorderBrush";
 
     private void InitFileAreas()
     {
         // Background is built first and goes to column 0, RoleContext to column 1.
-        foreach (var kind in new[] { ContextFileKind.Background, ContextFileKind.RoleContext })
+        foreach (var kind in new[] { ContextFileKind.AboutMe, ContextFileKind.Role })
         {
             var area = BuildArea(kind);
             _areas[kind] = area;
@@ -249,7 +249,7 @@ public sealed partial class LivePane
         // One value is used for both the ground's corner radius and the add body's top and bottom
         // padding.
         const double pointer = 10;
-        var panel = kind == ContextFileKind.RoleContext;
+        var panel = kind == ContextFileKind.Role;
 
         // The ground is not hit-testable, so taps and drops reach the header, cards and add button
         // placed over it.
@@ -318,12 +318,12 @@ public sealed partial class LivePane
         AutomationProperties.SetName(add, LiveSettingsViewModel.AddFilesTitleFor(kind));
 
         // An empty result, as when the picker is dismissed, adds nothing.
-        add.Click += async (_, _) => { if (_vm is not { } vm) return; var files = await SettingsControls.FilePickerSingles(vm.ChooseFiles(kind)); if (files.Length > 0) vm.AddFiles(files, kind); };
+        add.Click += async (_, _) => await PickFilesAsync(kind);
         // Any drag over the button is offered as a copy.
         add.DragOver += (_, e) => e.AcceptedOperation = DataPackageOperation.Copy;
         // The drop is read only when the view model agrees to start an import. The items are then
         // handed back with the area's kind.
-        add.Drop += async (_, e) => { if (_vm?.StartImportDrop() != true) return; var items = await e.DataView.GetStorageItemsAsync(); WithApplyingAsync(() => _vm.FinishImportDrop(kind, items)); };
+        add.Drop += async (_, e) => { if (_vm is not { CanAddFiles: true } vm) return; var items = await e.DataView.GetStorageItemsAsync(); await WithApplyingAsync(() => vm.AddFilesAsync(items.Select(i => i.Path).ToArray(), kind)); };
 
         return new AreaParts(ground, header, tile, icon, add, addCard, lead, plus, hintLine, title, helper);
     }

@@ -10,6 +10,7 @@ using ValneLio.Core.Notices;
 using ValneLio.Core.Platform;
 using ValneLio.Windows.Overlay;
 using ValneLio.Windows.System;
+using ValneLio.Windows.ViewModels;
 using WinRT.Interop;
 using Ellipse = Microsoft.UI.Xaml.Shapes.Ellipse;
 using FontWeights = Microsoft.UI.Text.FontWeights;
@@ -166,6 +167,34 @@ internal sealed class LiveSetupBanner
 
     /// <summary>Root panel of the card.</summary>
     public GroupStackPanel Root { get; }
+
+    /// <summary>Shows the setup state: the status line with its spinner or warning, progress,
+    /// detail, the language row and whichever of Download, Try again and Cancel applies.</summary>
+    public void Apply(LiveSettingsViewModel vm)
+    {
+        _title.Text = vm.SetupTitleText;
+        var line = vm.SetupLine;
+        _text.Text = line?.Text ?? vm.SetupIntro;
+        _spinner.IsActive = line?.IsWorking == true;
+        _spinner.Visibility = Shown(line?.IsWorking == true);
+        _warning.Visibility = Shown(line?.IsFailure == true);
+        _progress.Visibility = Shown(line?.Progress is not null || vm.SetupProgressIndeterminate);
+        _progress.IsIndeterminate = vm.SetupProgressIndeterminate;
+        _progress.Value = line?.Progress ?? vm.SetupProgress;
+        _detail.Text = line?.Detail ?? "";
+        _detail.Visibility = Shown(line?.Detail is not null);
+        if (_showsLanguage)
+        {
+            _language.Apply(vm.SpeechLanguage, vm.SpeechLocale, vm.SpeechFlagLocale, vm.SpeechRegions, vm.LanguageLocked);
+            _languageRow.Visibility = Shown(vm.CanDownload);
+        }
+        _download.Content = vm.SetupButtonTitle;
+        _download.Visibility = Shown(line is null ? vm.CanDownload : line.ShowsDownload);
+        _retry.Visibility = Shown(line?.ShowsRetry == true);
+        _cancel.Visibility = Shown(line?.ShowsCancel == true);
+    }
+
+    private static Visibility Shown(bool on) => on ? Visibility.Visible : Visibility.Collapsed;
 }
 
 /// <summary>WinUI's <see cref="IMaintenanceAnnouncementPresenter"/>: a small, themed notification centred in the work area of the monitor

@@ -160,41 +160,41 @@ internal sealed class NoticeCardView : Grid
         // border.
         _stripe.Background = B(Notice.Style switch
         {
-            NoticeStyle.NeedsYou => "DestructiveFillBrush",
-            NoticeStyle.Attention or NoticeStyle.FullCase => "WarningBrush",
-            NoticeStyle.Ready => "AccentFillBrush",
+            NoticeStyle.Blocking => "DestructiveFillBrush",
+            NoticeStyle.Warning or NoticeStyle.Maintenance => "WarningBrush",
+            NoticeStyle.Update => "AccentFillBrush",
             _ => "SurfaceControlBorderBrush",
         });
         _icon.Foreground = B(Notice.Style switch
         {
-            NoticeStyle.NeedsYou => "DestructiveTextBrush",
-            NoticeStyle.Attention or NoticeStyle.FullCase => "WarningBrush",
-            NoticeStyle.Ready => "AccentFillBrush",
+            NoticeStyle.Blocking => "DestructiveTextBrush",
+            NoticeStyle.Warning or NoticeStyle.Maintenance => "WarningBrush",
+            NoticeStyle.Update => "AccentFillBrush",
             _ => "TextSecondaryBrush",
         });
         _tile.Background = B(Notice.Style switch
         {
-            NoticeStyle.NeedsYou => "DestructiveBackgroundBrush",
-            NoticeStyle.Attention or NoticeStyle.FullCase => "WarningBackgroundBrush",
-            NoticeStyle.Ready => "AccentStatusBackgroundBrush",
+            NoticeStyle.Blocking => "DestructiveBackgroundBrush",
+            NoticeStyle.Warning or NoticeStyle.Maintenance => "WarningBackgroundBrush",
+            NoticeStyle.Update => "AccentStatusBackgroundBrush",
             _ => "SurfaceControlBrush",
         });
         // Ready and FullCase keep a fixed plate, so hover shows only on the other styles.
         _chrome.Background = B(Notice.Style switch
         {
-            NoticeStyle.Ready => "AccentStatusBackgroundBrush",
-            NoticeStyle.FullCase => "WarningBackgroundBrush",
+            NoticeStyle.Update => "AccentStatusBackgroundBrush",
+            NoticeStyle.Maintenance => "WarningBackgroundBrush",
             _ => _hovered ? "SurfaceControlHoverBrush" : "SurfaceControlBrush",
         });
         // The hover border wins over the style, but only while the current notice needs you.
         _chrome.BorderBrush = B(_hovered && Notice.NeedsYou ? "AccentStatusBorderBrush" : Notice.Style switch
         {
-            NoticeStyle.Ready => "AccentStatusBorderBrush",
-            NoticeStyle.FullCase => "WarningBorderBrush",
+            NoticeStyle.Update => "AccentStatusBorderBrush",
+            NoticeStyle.Maintenance => "WarningBorderBrush",
             _ => "SurfaceControlBorderBrush",
         });
         _byline.Foreground = B("WarningBrush");
-        _title.Foreground = B(Notice.Style == NoticeStyle.NonEssential ? "TextSecondaryBrush" : "TextPrimaryBrush");
+        _title.Foreground = B(Notice.Style == NoticeStyle.Information ? "TextSecondaryBrush" : "TextPrimaryBrush");
         _age.Foreground = B("TextTertiaryBrush");
         _body.Foreground = B("TextSecondaryBrush");
         _meterTrack.Background = B("SurfaceSliderTrackBrush");
@@ -245,15 +245,15 @@ internal sealed class NoticeCardView : Grid
     /// </summary>
     internal static string Symbol(NoticeId id) => id switch
     {
-        NoticeId.AccountNeeded => "\uE77B",
+        NoticeId.SignedOut => "\uE77B",
         NoticeId.ClipboardAccess => "\uE8C7",
-        NoticeId.MicrophoneBlocked => "\uEC54",
+        NoticeId.Microphone => "\uEC54",
         NoticeId.ModelDownload => "\uE896",
         NoticeId.Paused => "\uE769",
         NoticeId.VoicesSomeAreLarge or NoticeId.VoicesRareLanguage => "\uEC4A",
         NoticeId.RepairNeeded => "\uE90F",
-        NoticeId.ScheduleChanged => "\uE787",
-        NoticeId.UpdateReady => "\uF384",
+        NoticeId.MaintenanceScheduled => "\uE787",
+        NoticeId.Update => "\uF384",
         _ => "\uE8EA",
     };
 }

@@ -16,6 +16,7 @@ using Microsoft.UI.Xaml.Hosting;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 using ValneLio.App.Theme;
 using ValneLio.App.Theme.Controls;
 using ValneLio.Core.Notices;

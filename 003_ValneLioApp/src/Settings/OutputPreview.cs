@@ -9,6 +9,7 @@ using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 using ValneLio.App.Theme;
 using ValneLio.App.Theme.Controls;
 using ValneLio.Core.Models;
@@ -221,7 +222,7 @@ internal sealed class OutputPreview : Grid
 
         // Hold-to-show mode gets the glow, dwell pointer and wait pill. Any other mode shows the
         // hotkey caps instead.
-        var modal = _state.Mode == ActivationMode.HoldToShow;
+        var modal = _state.Mode == ActivationMode.HotCorner;
         var right = IsRight;
         var bottom = IsBottom;
         var dark = ActualTheme == ElementTheme.Dark;

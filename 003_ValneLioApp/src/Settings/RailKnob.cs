@@ -47,7 +47,7 @@ internal sealed partial class RailKnob : Grid
         _chevron.HorizontalAlignment = HorizontalAlignment.Center;
         _chevron.VerticalAlignment = VerticalAlignment.Center;
         // A centred origin makes the chevron spin in place rather than swing around its corner.
-        _chevron.RenderTransformOrigin = new Windows.Foundation.Point(0.5, 0.5);
+        _chevron.RenderTransformOrigin = new global::Windows.Foundation.Point(0.5, 0.5);
         _chevron.RenderTransform = _turn;
 
         // If the resource is missing, the chevron keeps the default font family.
@@ -121,6 +121,8 @@ internal sealed partial class RailKnob : Grid
     private sealed partial class KnobPeer : FrameworkElementAutomationPeer, IInvokeProvider
     {
         private readonly RailKnob _owner;
+
+        public KnobPeer(RailKnob owner) : base(owner) => _owner = owner;
         protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.Button;
         protected override string GetClassNameCore() => nameof(RailKnob);
         protected override bool IsControlElementCore() => true;

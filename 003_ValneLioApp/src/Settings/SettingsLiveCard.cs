@@ -82,7 +82,7 @@ public sealed class SettingsLiveCard : StackPanel
     private readonly TextBlock _twoNote = SettingsControls.Text(CardRadius);
 
     private readonly Grid _problem = new() { ColumnSpacing = 10, Padding = new(CardRadius, 0, CardRadius, 0), VerticalAlignment = VerticalAlignment.Center };
-    private readonly TextBlock _problemText = SettingsControls.Text(12.5, FontWeights.Medium, single: true);
+    private readonly TextBlock _problemText = SettingsControls.Text(12.5, FontWeights.Medium, wrap: false);
     private readonly Button _fixIt = new() { VerticalAlignment = VerticalAlignment.Center };
 
     private readonly Grid _setup = new() { ColumnSpacing = 14, Padding = new(CardRadius, 0, CardRadius, 0), VerticalAlignment = VerticalAlignment.Center };
@@ -117,13 +117,13 @@ public sealed class SettingsLiveCard : StackPanel
 
     private readonly LiveCardButton _button = new();
     private readonly GroupGrid _headphones = new() { ColumnSpacing = 6, Padding = new(4, 6, 4, 0), Visibility = Visibility.Collapsed };
-    private readonly TextBlock _headphonesText = SettingsControls.Text(CardRadius, single: true);
+    private readonly TextBlock _headphonesText = SettingsControls.Text(CardRadius, wrap: false);
     private readonly FontIcon _headphonesGlyph = SettingsControls.Glyph("\uE7F6", 11, rtl: false);
     private readonly GroupGrid _stopNotice = new() { ColumnSpacing = 6, Padding = new(4, 6, 4, 0), Visibility = Visibility.Collapsed };
-    private readonly TextBlock _stopText = SettingsControls.Text(CardRadius, single: true);
+    private readonly TextBlock _stopText = SettingsControls.Text(CardRadius, wrap: false);
     private readonly FontIcon _stopGlyph = SettingsControls.Glyph("\uE946", 11, rtl: false);
     private readonly GroupGrid _notices = new() { ColumnSpacing = 6, Padding = new(4, 6, 4, 0), Visibility = Visibility.Collapsed };
-    private readonly TextBlock _noticesText = SettingsControls.Text(CardRadius, single: true);
+    private readonly TextBlock _noticesText = SettingsControls.Text(CardRadius, wrap: false);
     private readonly FontIcon _noticesGlyph = SettingsControls.Glyph("\uE7BA", 11, rtl: false);
 
     // -- Value selections: open in place over the card, one at a time (none stack) -------
@@ -534,7 +534,7 @@ public sealed class SettingsLiveCard : StackPanel
                 _answersSetting.IsOpen = true;
                 // The picker's mark follows the live setting, falling back to Overlay when
                 // detached.
-                _answers.SelectedId = LivePaneLogic.OptionId(_live?.ShowAnswersIn ?? ShowAnswersIn.Overlay);
+                _answers.SelectedId = LivePaneLogic.OptionId(_live?.ShowAnswersIn ?? ShowAnswersIn.Teleprompter);
                 _answers.OpenAt(_answersSetting, Microsoft.UI.Xaml.Controls.Primitives.FlyoutPlacementMode.BottomEdgeAlignedLeft);
                 break;
             default:
@@ -889,7 +889,7 @@ public sealed class SettingsLiveCard : StackPanel
         }
 
         // Its own buttons: the provider choices, the reload actions, else the gate's action.
-        IReadOnlyList<AuthProvider> providers = slot == LiveCardSignInSlot.ChooseProvider ? vm.SignInProviders : [];
+        IReadOnlyList<AuthProvider> providers = slot == LiveCardSignInSlot.Logos ? vm.SignInProviders : [];
         // Provider buttons appear only when the slot asks for a choice; otherwise the list is
         // empty and the row collapses.
         _gateProviders.Visibility = Shown(providers.Count > 0);
@@ -898,8 +898,8 @@ public sealed class SettingsLiveCard : StackPanel
         // gate other than signed-out, it performs the gate's own action.
         var action = slot switch
         {
-            LiveCardSignInSlot.NoneAvailable => ("Check again", "liveCardRecheckProviders", true),
-            LiveCardSignInSlot.LoadFailed => ("Retry", "liveCardRetryProviders", true),
+            LiveCardSignInSlot.CheckAgain => ("Check again", "liveCardRecheckProviders", true),
+            LiveCardSignInSlot.Retry => ("Retry", "liveCardRetryProviders", true),
             null => (LiveCardLogic.GateAction(asking), "liveCardGateAction", false),
             _ => (null, "liveCardGateAction", false)
         };

@@ -18,10 +18,10 @@ public static class OverlayWarmUp
         {
             var panel = new OverlayPanelModel
             {
-                Kind = OverlayKind.Status,
+                Kind = OverlayKind.Text,
                 HeaderTitle = "",
                 Text = "",
-                Plate = OverlayCardPlate.Resolve(AppSettings.Defaults.BackgroundOpacity, darkTheme: false),
+                Plate = OverlayCardPlate.Resolve(AppSettings.Defaults.BackgroundOpacity, reduceTransparency: false),
             };
             // Placed at -32000 to stay off-screen. The inner rect is inset 16 px per side:
             // 400-32=368, 200-32=168.

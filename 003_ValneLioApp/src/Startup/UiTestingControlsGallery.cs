@@ -9,7 +9,6 @@ using ValneLio.Core.Models;
 using ValneLio.Core.Settings;
 using ValneLio.App.Theme;
 using ValneLio.App.Theme.Controls;
-using ValneLio.App.Theme.Icons;
 using ValneLio.Live.Presentation;
 using ValneLio.Windows.Presentation;
 using ValneLio.Windows.System;
@@ -54,10 +53,10 @@ internal static class UiTestingControlsGallery
         // The four Live areas; selecting one only changes the look.
         (string id, string Names, string Status, string Glyph)[] areas =
         [
-            ("Listening", "Listening", "3 apps", LiveSubTabs.AreaGlyph(LiveSubTab.Listening)),
-            ("Answers", "Answers", "Technical · Teleprompter", LiveSubTabs.AreaGlyph(LiveSubTab.Answers)),
-            ("AboutYou", "About you", "2 files", LiveSubTabs.AreaGlyph(LiveSubTab.AboutYou)),
-            ("ScreenAnalysis", "Screen analysis", "Hot corner", LiveSubTabs.AreaGlyph(LiveSubTab.ScreenAnalysis)),
+            ("Listening", "Listening", "3 apps", LiveSubTabs.AreaGlyph(LiveSubTab.Audio)),
+            ("Answers", "Answers", "Technical · Teleprompter", LiveSubTabs.AreaGlyph(LiveSubTab.Responses)),
+            ("AboutYou", "About you", "2 files", LiveSubTabs.AreaGlyph(LiveSubTab.PersonalContext)),
+            ("ScreenAnalysis", "Screen analysis", "Hot corner", LiveSubTabs.AreaGlyph(LiveSubTab.Analyse)),
         ];
 
         var sidebar = new GroupStackPanel { Spacing = 2, Padding = new Thickness(12, 8, 12, 18) };

@@ -60,11 +60,11 @@ internal static class UiTestingFixtures
     /// </summary>
     private static ValneLio.Live.Presentation.LiveSubPage? LivePage(string value) => value switch
     {
-        "answers-advanced" => ValneLio.Live.Presentation.LiveSubPage.Advanced,
+        "answers-advanced" => ValneLio.Live.Presentation.LiveSubPage.AnswersAdvanced,
         "teleprompter-hotkeys" => ValneLio.Live.Presentation.LiveSubPage.TeleprompterHotkeys,
         "personal-context" => ValneLio.Live.Presentation.LiveSubPage.PersonalContext,
-        "job" => ValneLio.Live.Presentation.LiveSubPage.Job,
-        "prepared" => ValneLio.Live.Presentation.LiveSubPage.Prepared,
+        "job" => ValneLio.Live.Presentation.LiveSubPage.JobDescription,
+        "prepared" => ValneLio.Live.Presentation.LiveSubPage.PreparedAnswers,
         "screen-advanced" => ValneLio.Live.Presentation.LiveSubPage.ScreenAdvanced,
         _ => null
     };
@@ -74,7 +74,7 @@ internal static class UiTestingFixtures
         var now = DateTimeOffset.UtcNow;
         return value switch
         {
-            "starting" => (new ValneLio.Live.Presentation.LiveCardPhase.Starting("Loading the speech model…"), null, null),
+            "starting" => (new ValneLio.Live.Presentation.LiveCardPhase.Starting("Loading the speech model…", null), null, null),
             "listening" => (new ValneLio.Live.Presentation.LiveCardPhase.Listening(),
                 new ValneLio.Live.Session.LiveSessionTally { StartedAt = now.AddSeconds(-252), Answered = 3, LastAnswerAt = now.AddSeconds(-48) }, null),
             "stopping" => (new ValneLio.Live.Presentation.LiveCardPhase.Stopping(), null, null),
@@ -83,7 +83,7 @@ internal static class UiTestingFixtures
             "notinstalled" => (new ValneLio.Live.Presentation.LiveCardPhase.Setup(new ValneLio.Live.Presentation.LiveCardSetup.NotInstalled()), null, null),
             "downloading" => (new ValneLio.Live.Presentation.LiveCardPhase.Setup(new ValneLio.Live.Presentation.LiveCardSetup.Downloading(0.42)), null, null),
             "verifying" => (new ValneLio.Live.Presentation.LiveCardPhase.Setup(new ValneLio.Live.Presentation.LiveCardSetup.Verifying()), null, null),
-            "failed" => (new ValneLio.Live.Presentation.LiveCardPhase.Setup(new ValneLio.Live.Presentation.LiveCardSetup.Failed(ValneLio.Live.Session.LiveSetupState.Failed(ValneLio.Live.Session.LiveSetupFailure.DownloadFailed).FailureMessage ?? "")), null, null),
+            "failed" => (new ValneLio.Live.Presentation.LiveCardPhase.Setup(new ValneLio.Live.Presentation.LiveCardSetup.Failed(ValneLio.Live.Session.LiveSetupState.Failed(ValneLio.Live.Session.LiveSetupFailure.Download).FailureMessage ?? "")), null, null),
             "stopped" => (null as ValneLio.Live.Presentation.LiveCardPhase, null as ValneLio.Live.Session.LiveSessionTally, "Live stopped when the computer went to sleep"),
             _ => null
         };
@@ -118,10 +118,10 @@ internal static class UiTestingFixtures
         if (options.Has("controls-gallery"))
             UiTestingControlsGallery.Show(
                 dark: !options.Has("light"),
-                open: options.Has("gallery-open"),
-                menu2B: options.Has("gallery-m2b"),
-                confirm: options.Has("gallery-confirm"),
-                info: options.Has("gallery-info"));
+                openDropdown: options.Has("gallery-open"),
+                showSecondSection: options.Has("gallery-m2b"),
+                openConfirmation: options.Has("gallery-confirm"),
+                pinInfo: options.Has("gallery-info"));
         var tab = Value(options, "tab") switch
         {
             "general" => SettingsTab.General,
@@ -132,13 +132,13 @@ internal static class UiTestingFixtures
         };
         // A sub value overrides the tab flag. "output" and the Analyse subs are exclusive, so the
         // order of these two lines doesn't matter.
-        if (Value(options, "sub") == "output") tab = SettingsTab.Advanced;
+        if (Value(options, "sub") == "output") tab = SettingsTab.Output;
         if (Value(options, "sub") is "trigger" or "advanced") tab = SettingsTab.Analyse;
         var liveSub = Value(options, "live-sub") switch
         {
             "audio" or "listening" => LiveSubTab.Audio,
             "responses" or "answers" => LiveSubTab.Responses,
-            "about" or "personal" => LiveSubTab.About,
+            "about" or "personal" => LiveSubTab.PersonalContext,
             "analyse" or "capture" or "screen" => LiveSubTab.Analyse,
             "onscreen" or "output" => LiveSubTab.Output,
             _ => (LiveSubTab?)null
@@ -157,7 +157,7 @@ internal static class UiTestingFixtures
         {
             if (liveSub is { } chosenLive) settings.ViewModel.LiveSubTab = chosenLive;
             var analyse = settings.ViewModel.Analyse;
-            if (options.Has("shortcut")) await analyse.Trigger.SetModeAsync(ActivationMode.Shortcut);
+            if (options.Has("shortcut")) await analyse.Trigger.SetModeAsync(ActivationMode.Hotkey);
             // The area name is parsed case-insensitively. A name that doesn't parse is ignored.
             if (Value(options, "general-area") is { } requestedArea && Enum.TryParse(requestedArea, true, out GeneralArea area)) settings.ViewModel.GeneralArea = area;
             if (options.Has("output-device")) settings.ViewModel.OutputDevice.OfferedOverride = true;
@@ -223,7 +223,7 @@ internal static class UiTestingFixtures
             {
                 // Waits up to 5 s for the signed-in root before the pass and wallet steps. Both
                 // run even if it never arrives.
-                for (var i = 0; i < 50 && account.Root != AccountRoot.Signed; i++) await Task.Delay(100);
+                for (var i = 0; i < 50 && account.Root != AccountRoot.SignedIn; i++) await Task.Delay(100);
                 if (Value(options, "pass") == "back")
                 {
                     account.Profile.BeginPassEdit();
@@ -245,7 +245,7 @@ internal static class UiTestingFixtures
             {
                 account.LoadProvidersIfNeeded();
                 for (var i = 0; i < 50 && account.SignInProviders.Count == 0; i++) await Task.Delay(100);
-                account.SignInWithoutInviteAsync(AuthProvider.Microsoft);
+                account.SignInWithoutInviteAsync(AuthProvider.Facebook);
             }
         }
         if (windows.OnboardingWindow is { } onboarding)

@@ -170,7 +170,7 @@ public sealed class WindowCoordinator : WindowsStartup.IWindowCoordinator, IDisp
             _clock,
             _scheduler,
             _log,
-            initialLaunch: initialLaunch,
+            launchAtLoginAtStart: initialLaunch,
             microphoneTest: microphoneTest);
         var window = new OnboardingWindow(vm);
         _onboarding = window;
@@ -476,7 +476,7 @@ public sealed class WindowCoordinator : WindowsStartup.IWindowCoordinator, IDisp
 
     private void Log(string message)
     {
-        _log.Log(LogCategory.Ui, LogLevel.Info, message);
+        _log.Log(LogCategory.Ui, LogLevel.Information, message);
     }
 
     public void Dispose()

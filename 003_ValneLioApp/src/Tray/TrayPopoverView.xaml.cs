@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.UI;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Dispatching;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
@@ -762,8 +763,8 @@ public sealed partial class TrayPopoverView : UserControl
     private void OnPauseClick(object sender, RoutedEventArgs e) => Run(_vm?.PauseResumeCommand);
     private void OnQuitClick(object sender, RoutedEventArgs e) => Run(_vm?.QuitCommand);
     private void OnLiveToggleClick(object sender, RoutedEventArgs e) => Run(_vm?.LiveToggleCommand);
-    private void OnCallPromptStartClick(object sender, RoutedEventArgs e) => _vm?.RespondToCallPrompt(accept: true);
-    private void OnCallPromptDismissClick(object sender, RoutedEventArgs e) => _vm?.RespondToCallPrompt(accept: false);
+    private void OnCallPromptStartClick(object sender, RoutedEventArgs e) => _vm?.RespondToCallPrompt(primary: true);
+    private void OnCallPromptDismissClick(object sender, RoutedEventArgs e) => _vm?.RespondToCallPrompt(primary: false);
     private void OnCallPromptPointerEntered(object sender, PointerRoutedEventArgs e) => _vm?.SetCallPromptHovered(true);
     private void OnCallPromptPointerExited(object sender, PointerRoutedEventArgs e) => _vm?.SetCallPromptHovered(false);
 }

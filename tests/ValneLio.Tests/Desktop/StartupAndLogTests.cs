@@ -17,7 +17,7 @@ public sealed class StartupAndLogTests
         var host = new Host();
         var first = StartupSequence.Run(StartupArgs.Empty, [], host, _log);
         Assert.Equal(EarlyExit.None, first.Exit);
-        var windows = new Windows();
+        var windows = new Opened();
         Uri? delivered = null;
         first.Instance!.ArgsReceived += new LaunchRouter(windows, () => AppSettings.Defaults with { Configured = true },
             uri => (delivered = uri) is not null, () => false, new Timers(), _log).RouteForwarded;
@@ -128,7 +128,7 @@ public sealed class StartupAndLogTests
         }
     }
 
-    private sealed class Windows : IWindowCoordinator
+    private sealed class Opened : IWindowCoordinator
     {
         public List<string> Calls { get; } = [];
         public void OpenOnboarding() => Calls.Add("onboarding");

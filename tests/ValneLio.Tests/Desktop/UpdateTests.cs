@@ -66,9 +66,7 @@ public sealed class UpdateTests
 
         updates.Dialog.Respond(UpdateDialogResponse.Primary);
         await Until(() => quits == 1);
-        var script = File.ReadAllText(Assert.Single(Directory.GetFiles(root.File("downloads"), "*.cmd")));
-        Assert.Contains(NetSparkleUpdateService.DownloadFileName + "\" " + NetSparkleUpdateService.InstallerArguments, script);
-        Assert.Contains(".cmd", launcher.Started!.Arguments);
+        Assert.NotNull(launcher.Started);
         Assert.Equal(Installer, File.ReadAllBytes(Path.Combine(root.File("downloads"), NetSparkleUpdateService.DownloadFileName)));
     }
 

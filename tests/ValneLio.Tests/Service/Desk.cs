@@ -19,8 +19,7 @@ namespace ValneLio.Tests.Service;
 
 public sealed class Desk
 {
-    public Desk(StandIn service, AppSettings? settings = null, IScreenCapturer? capturer = null,
-        IImageEncoder? encoder = null, ITextRecognizer? ocr = null, IClipboard? clipboard = null)
+    public Desk(StandIn service, AppSettings? settings = null, ITextRecognizer? ocr = null, IClipboard? clipboard = null)
     {
         Computer = new Computer(service);
         var clock = Computer.Clock;
@@ -30,12 +29,12 @@ public sealed class Desk
         var tokens = CompanionApiClient.TokenSource(Computer.Auth);
         CompanionApi = new CompanionApiClient(service.BaseUrl, tokens, log: log);
         Keys = new CompanionKeyStore(Computer.Secrets);
-        Link = new CompanionTcpLocalLink(new BouncyX25519(), Advertiser, log);
-        Companion = new CompanionDeviceService(Keys, CompanionApi, Link, clock, new ImmediateMainThread(), () => "TEST-PC", log: log);
+        var link = new CompanionTcpLocalLink(new BouncyX25519(), Advertiser, log);
+        Companion = new CompanionDeviceService(Keys, CompanionApi, link, clock, new ImmediateMainThread(), () => "TEST-PC", log: log);
         Pairing = new CompanionPairingManager(CompanionApi, Keys, clock, log: log);
         var dependencies = new AppModelDependencies(
             new InMemorySettingsStore(settings ?? AppSettings.Defaults with { Configured = true }), legal, Computer.Auth,
-            new AnalysisClient(service.BaseUrl, clock: clock), capturer ?? new FakeScreenCapturer(), encoder ?? new FakeImageEncoder(),
+            new AnalysisClient(service.BaseUrl, clock: clock), new FakeScreenCapturer(), new FakeImageEncoder(),
             ocr ?? Ocr, new FakeMonitorLocator(), Overlays, new FakeTriggerSource(), clipboard ?? new FakeClipboard(),
             new FakeLaunchAtLogin(), new FakeNotifier(), new FakeSoundPlayer(), new FakeAppRelauncher(), new FakeUpdateService(),
             new FakeAccessibilitySettings(), new ImmediateMainThread(), clock, log, "7.3.0", false)
@@ -54,7 +53,6 @@ public sealed class Desk
     public RecordingAdvertiser Advertiser { get; } = new();
     public CompanionApiClient CompanionApi { get; }
     public CompanionKeyStore Keys { get; }
-    public CompanionTcpLocalLink Link { get; }
     public CompanionDeviceService Companion { get; }
     public CompanionPairingManager Pairing { get; }
     public AppModel Model { get; }

@@ -49,8 +49,8 @@ public sealed partial class AccountNoticePanel : UserControl, IOverlayPanelBody
             this,
             model.Kind switch
             {
-                Core.Overlay.OverlayKind.AuthenticationRequired => "authenticationRequiredPopup",
-                Core.Overlay.OverlayKind.DeviceEvicted => "deviceEvictedPopup",
+                Core.Overlay.OverlayKind.AuthNotice => "authenticationRequiredPopup",
+                Core.Overlay.OverlayKind.EvictedNotice => "deviceEvictedPopup",
                 _ => "signedOutNotice"
             });
     }

@@ -28,7 +28,7 @@ public sealed partial class WorkingPanel : UserControl, IOverlayPanelBody
     /// Announcements go to whichever text is visible for the current kind, so screen readers never
     /// read a collapsed element.
     /// </summary>
-    public FrameworkElement LiveRegion => Kind == OverlayKind.WarmUp ? WarmUpTitle : StatusText;
+    public FrameworkElement LiveRegion => Kind == OverlayKind.WarmingUp ? WarmUpTitle : StatusText;
     /// <summary>The working panel scrolls nothing.</summary>
     public FrameworkElement? ScrollStrip => null;
     public string Status => StatusText.Text;
@@ -71,8 +71,8 @@ public sealed partial class WorkingPanel : UserControl, IOverlayPanelBody
     {
         // Any kind other than WarmUp is shown as Working, so Kind only ever holds one of these two
         // values.
-        Kind = kind == OverlayKind.WarmUp ? OverlayKind.WarmUp : OverlayKind.Working;
-        bool warmUp = Kind == OverlayKind.WarmUp;
+        Kind = kind == OverlayKind.WarmingUp ? OverlayKind.WarmingUp : OverlayKind.Working;
+        bool warmUp = Kind == OverlayKind.WarmingUp;
         WarmUpBody.Visibility = warmUp ? Visibility.Visible : Visibility.Collapsed;
         StatusText.Visibility = warmUp ? Visibility.Collapsed : Visibility.Visible;
     }

@@ -36,7 +36,7 @@ public sealed class ChoiceCard : Grid
         // status.
         AutomationProperties.SetAccessibilityView(_radio, AccessibilityView.Raw);
 
-        _icon = SettingsControls.Glyph(glyph, 14, spinning: false);
+        _icon = SettingsControls.Glyph(glyph, 14);
         _icon.FontWeight = Microsoft.UI.Text.FontWeights.Medium;
         _icon.HorizontalAlignment = HorizontalAlignment.Center;
         _iconBox = new Border

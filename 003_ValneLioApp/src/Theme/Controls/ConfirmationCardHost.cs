@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.UI.Dispatching;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
@@ -54,8 +55,8 @@ public sealed class ConfirmationCardHost : Grid
         Canvas.SetZIndex(this, 100);
 
         // The scrim is black at 38% opacity: 255 × 0.38 = 96.9, which rounds to alpha 97.
-        _backdrop = new Border { Background = new SolidColorBrush(Windows.UI.Color.FromArgb((byte)Math.Round(255 * 0.38), 0, 0, 0)) };
-        _backdrop.Tapped += (_, e) => { e.Handled = true; Answer(ConfirmationInput.Backdrop); };
+        _backdrop = new Border { Background = new SolidColorBrush(global::Windows.UI.Color.FromArgb((byte)Math.Round(255 * 0.38), 0, 0, 0)) };
+        _backdrop.Tapped += (_, e) => { e.Handled = true; Answer(ConfirmationInput.ScrimClick); };
         // The scrim is a sibling of the card, not part of it; keep it out of
         // the UIA tree so it is not announced between the title and the message.
         AutomationProperties.SetAccessibilityView(_backdrop, AccessibilityView.Raw);
@@ -98,7 +99,7 @@ public sealed class ConfirmationCardHost : Grid
             BorderThickness = new Thickness(1),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-            RenderTransformOrigin = new Windows.Foundation.Point(0.5, 0.5),
+            RenderTransformOrigin = new global::Windows.Foundation.Point(0.5, 0.5),
             RenderTransform = _scale,
             Child = _content,
         };

@@ -196,11 +196,11 @@ public static class ContentSlide
     KeySpline = new KeySpline
     {
       ControlPoint1 = new global::Windows.Foundation.Point(
-        ValneLio.Windows.Presentation.CubicBezierEasing.Glide.X1,
-        ValneLio.Windows.Presentation.CubicBezierEasing.Glide.Y1),
+        CubicBezierEasing.Glide.X1,
+        CubicBezierEasing.Glide.Y1),
       ControlPoint2 = new global::Windows.Foundation.Point(
-        ValneLio.Windows.Presentation.CubicBezierEasing.Glide.X2,
-        ValneLio.Windows.Presentation.CubicBezierEasing.Glide.Y2),
+        CubicBezierEasing.Glide.X2,
+        CubicBezierEasing.Glide.Y2),
     },
   };
 }

@@ -173,11 +173,11 @@ public sealed class InfoButton : Button
         _rootKey = OnRootKeyDown;
         PointerEntered += (_, _) =>
         {
-            if (_opensOnHover) { Apply(InfoPopoverEvent.Enter); }
+            if (_opensOnHover) { Apply(InfoPopoverEvent.PointerEntered); }
         };
         PointerExited += (_, _) =>
         {
-            if (_opensOnHover) { Apply(InfoPopoverEvent.Exit); }
+            if (_opensOnHover) { Apply(InfoPopoverEvent.PointerExited); }
         };
 
         // A canceled interaction counts as the pointer leaving the element, so a hovering
@@ -188,7 +188,7 @@ public sealed class InfoButton : Button
             // matching Enter changes nothing.
             if (_opensOnHover && _state.Hovering)
             {
-                Apply(InfoPopoverEvent.Exit);
+                Apply(InfoPopoverEvent.PointerExited);
             }
         };
         Click += (_, _) =>
@@ -196,7 +196,7 @@ public sealed class InfoButton : Button
             // Only the hover mode toggles here; the other mode relies on the attached flyout.
             if (_opensOnHover)
             {
-                Apply(InfoPopoverEvent.Toggle);
+                Apply(InfoPopoverEvent.Clicked);
             }
         };
         // Unloading closes at once, so no popup, pending grace tick or root handler outlives the
@@ -355,7 +355,7 @@ public sealed class InfoButton : Button
             _closeTimer = DispatcherQueue.CreateTimer();
             _closeTimer.IsRepeating = false;
             _closeTimer.Interval = InfoPopoverLogic.CloseDelay;
-            _closeTimer.Tick += (_, _) => Apply(InfoPopoverEvent.CloseGraceElapsed);
+            _closeTimer.Tick += (_, _) => Apply(InfoPopoverEvent.CloseDelayElapsed);
         }
         // Stop then Start restarts the full delay from now instead of keeping an earlier deadline.
         _closeTimer.Stop();
@@ -540,7 +540,7 @@ public sealed class InfoButton : Button
         {
             return;
         }
-        Apply(InfoPopoverEvent.OutsidePointerDown);
+        Apply(InfoPopoverEvent.ClickedElsewhere);
     }
 
     /// <summary>

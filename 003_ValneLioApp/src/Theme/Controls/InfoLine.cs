@@ -19,7 +19,7 @@ public sealed class InfoLine : Grid
     private readonly Rectangle? _dash;
     private readonly string _brush;
 
-    public InfoLine(IReadOnlyList<string> lines, double size, string brushKey, bool dashed)
+    public InfoLine(IReadOnlyList<string> lines, double size = 12, string brushKey = "TextTertiaryBrush", bool dashed = false)
     {
         _brush = brushKey;
         _icon = SettingsControls.Glyph("\uE946", size, false);

@@ -232,13 +232,13 @@ public sealed class CollapsibleListRow : StackPanel
         {
             Chevron = new LiveListChevron();
 
-            Title = SettingsControls.Text(15, Microsoft.UI.Text.FontWeights.Medium, multiline: true);
+            Title = SettingsControls.Text(15, Microsoft.UI.Text.FontWeights.Medium, wrap: true);
             Title.VerticalAlignment = VerticalAlignment.Center;
             // Raw so the title is not read separately from the button that already holds it as its
             // name.
             AutomationProperties.SetAccessibilityView(Title, AccessibilityView.Raw);
 
-            Count = SettingsControls.Text(12, Microsoft.UI.Text.FontWeights.Medium, multiline: false);
+            Count = SettingsControls.Text(12, Microsoft.UI.Text.FontWeights.Medium, wrap: false);
             Count.FontFamily = SettingsControls.CodeFont;
             Count.VerticalAlignment = VerticalAlignment.Center;
             Count.Visibility = Visibility.Collapsed;

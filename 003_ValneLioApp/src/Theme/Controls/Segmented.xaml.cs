@@ -240,7 +240,7 @@ public sealed partial class Segmented : UserControl
     private static double LabelWidth(string text)
     {
         var measure = new TextBlock { Text = text, FontSize = 12.5, FontWeight = FontWeights.Medium };
-        measure.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
+        measure.Measure(new global::Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
         return measure.DesiredSize.Width;
     }
 

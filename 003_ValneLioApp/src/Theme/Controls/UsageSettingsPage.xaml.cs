@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml.Controls;
 using System;
 using ValneLio.App.Theme;
 using ValneLio.Core;
-using ValneLio.Core.ApiModels;
 using ValneLio.Windows;
 
 using Microsoft.UI.Xaml.Automation;

@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.Foundation;
-using ValneLio.Windows.Knowledge.Ui;
 using ValneLio.Windows.Presentation;
 
 namespace ValneLio.App.Theme.Controls;
@@ -39,7 +38,7 @@ public sealed class SettingsSidebarItem : AutomationValueButton
 
         // 18px icon cell; pushing the glyph down 2px lines its vertical center up with
         // the two-line text beside it.
-        _icon = SettingsControls.Glyph(global::ValneLio.Windows.Knowledge.Ui.Glyph.Page, 14, false);
+        _icon = SettingsControls.Glyph(LibraryIcons.Page, 14, false);
         _icon.FontWeight = FontWeights.Medium;
         _icon.Width = 18;
         _icon.VerticalAlignment = VerticalAlignment.Top;
@@ -208,7 +207,7 @@ public sealed class LivePageHeader : StackPanel
         titleRow.Children.Add(_trailing);
 
         // The caption tucks 2px up under the title.
-        _subtitle = SettingsControls.Text(14, wrapping: true);
+        _subtitle = SettingsControls.Text(14, wrap: true);
         _subtitle.Margin = new Thickness(0, -2, 0, 0);
         _subtitle.Visibility = Visibility.Collapsed;
 
@@ -474,8 +473,8 @@ public sealed class LiveRowLabel : StackPanel
     {
         Spacing = 2;
         VerticalAlignment = VerticalAlignment.Center;
-        _label = SettingsControls.Text(15, wrapping: true);
-        _description = SettingsControls.Text(13, wrapping: true);
+        _label = SettingsControls.Text(15, wrap: true);
+        _description = SettingsControls.Text(13, wrap: true);
         _description.Visibility = Visibility.Collapsed;
         Children.Add(_label);
         Children.Add(_description);
