@@ -1423,7 +1423,7 @@ public sealed partial class SessionCoordinator
     /// <summary>P470/P542: THE SAME EchoGate.IsEcho verdict the timeline reads — never a second implementation.</summary>
     private bool IsEchoTrigger(Trigger f, string said) =>
         // hotkeys are deliberate (T18/isEchoTrigger: their segments can still be ASR-converging)
-        Settings.EchoMode != EchoMode.Off && f.Source == SourceId.Others && f.Kind != TriggerKind.Hotkey
+        Settings.EchoMode != EchoMode.Off && f.Source == SourceId.You && f.Kind != TriggerKind.Hotkey
         && _transcript.Find(f.Key) is { } u
         && EchoGate.IsEcho(u, said, _transcript.NewestFirst(u.FirstSeenNs > 30 * Time.Second ? u.FirstSeenNs - 30 * Time.Second : 0), 300 * Time.Millisecond, _questionRules.Lexicon);
 

@@ -219,8 +219,10 @@ public sealed class LiveSetup : ObservableObject
         {
             result = await _engine.RunAsync(p => Post(() =>
             {
-                // Drops progress from a run that Select, Cancel or a newer Download has replaced.
-                if (generation != _generation) return;
+                // Drops progress from a run that Select, Cancel or a newer Download has replaced,
+                // and a late report (the store raises its statuses on the thread pool) that lands
+                // after the run's final result.
+                if (generation != _generation || !_flowRunning) return;
                 // Failure and cancel wind-down reports are left to the final result below.
                 if (p.Stage is SpeechSetupStage.Failed or SpeechSetupStage.Cancelled) return;
                 State = LiveSetupState.From(p);

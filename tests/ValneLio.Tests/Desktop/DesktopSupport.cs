@@ -44,7 +44,7 @@ internal static class Composed
         {
             Settings = new JsonFileSettingsStore(root.File(CompositionRoot.SettingsFileName)),
             Legal = new LegalAcceptance(root.File(CompositionRoot.LegalFileName)),
-            NoticeLedgerStore = new JsonFileNoticeLedgerStore(root.File("notices.v1.json")),
+            NoticeLedgerStore = new JsonFileNoticeLedgerStore(root.File(ValneLioPaths.NoticeLedgerFileName)),
         });
 }
 

@@ -28,7 +28,7 @@ public sealed class OverlayCardTests
     public void A_coding_card_steps_with_the_step_keys_expands_copies_and_comes_back_where_it_was_dragged()
     {
         using var root = new DataRoot();
-        var positions = root.File("overlay-card-position.v1.json");
+        var positions = root.File(ValneLioPaths.OverlayCardPositionFileName);
         RectI dropped;
         using (var overlay = Controller(new JsonFileOverlayCardPositionStore(positions)))
         {
@@ -64,6 +64,7 @@ public sealed class OverlayCardTests
         Assert.Equal(dropped, _surfaces.Shown[^1].PlateBounds);
     }
 
+#pragma warning disable CS0067 // events the program subscribes to that these doubles never raise
     private sealed class Surfaces : IOverlaySurfaceFactory
     {
         public List<Surface> Shown { get; } = [];

@@ -48,6 +48,7 @@ public sealed class TrayTests
         Assert.Equal(1, notifications);
     }
 
+#pragma warning disable CS0067 // events the program subscribes to that these doubles never raise
     /// <summary>The shell's icon and menu, in memory: the menu answers the set choice.</summary>
     private sealed class Tray : ITrayIconHost, ITrayMenu, ValneLio.Windows.Triggers.ITaskbarCreatedSource
     {

@@ -29,7 +29,6 @@ public sealed class LiveRig : IAsyncDisposable
         Service = service;
         Computer = computer;
         Root = root;
-        Models = models;
         Voice = new TestVoice(SourceId.You);
         var live = LiveSettings.FromJson(null);
         var dependencies = new LiveSessionDependencies
@@ -58,12 +57,10 @@ public sealed class LiveRig : IAsyncDisposable
     public StandIn Service { get; }
     public Computer Computer { get; }
     public string Root { get; }
-    public LiveModelStore Models { get; }
     public TestVoice Voice { get; }
     public LiveSessionController Controller { get; }
     /// <summary>The app folder the worker is resolved under: LiveWorker/speech-worker.exe.</summary>
     public string AppDirectory => Path.Combine(Root, "app");
-    public string ScriptPath => Path.Combine(Root, "utterances.txt");
 
     /// <summary>The stand-in service (paid account, signed in), the worker bundle that reads the utterance
     /// lines in turn, and the model installed through LiveModelStore.</summary>
@@ -82,7 +79,7 @@ public sealed class LiveRig : IAsyncDisposable
     }
 
     /// <summary>The worker process the current session runs on.</summary>
-    public Process WorkerProcess()
+    public Process RunningWorker()
     {
         lock (_workers)
             return Process.GetProcessById(_workers.Last().ProcessId ?? throw new InvalidOperationException("No worker runs."));
@@ -215,7 +212,6 @@ public sealed class TestVoice(SourceId source) : ILiveAudioSource
     private readonly Random _noise = new(7);
     private CancellationTokenSource? _run;
     private Task? _feed;
-    private int _busy;
 
     public SourceId SourceId { get; } = source;
 
@@ -223,12 +219,6 @@ public sealed class TestVoice(SourceId source) : ILiveAudioSource
     public void Say(double seconds, double pause = 2.0)
     {
         lock (_turns) _turns.Enqueue(((long)(seconds * Rate), (long)(pause * Rate)));
-    }
-
-    /// <summary>True once every queued turn has been played.</summary>
-    public bool Quiet
-    {
-        get { lock (_turns) return _turns.Count == 0 && Volatile.Read(ref _busy) == 0; }
     }
 
     public Task StartAsync(Action<float[], ulong> deliver, Action<SourceEvent> onEvent)
@@ -245,7 +235,6 @@ public sealed class TestVoice(SourceId source) : ILiveAudioSource
                 {
                     lock (_turns)
                     {
-                        Volatile.Write(ref _busy, _turns.Count > 0 ? 1 : 0);
                         if (_turns.TryDequeue(out var turn))
                             (turnStart, speechEnd, turnEnd) = (sample, sample + turn.Speech, sample + turn.Speech + turn.Pause);
                     }

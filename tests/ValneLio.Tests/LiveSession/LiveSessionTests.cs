@@ -73,7 +73,7 @@ public sealed class LiveSessionTests
         await using var rig = await LiveRig.StartAsync();
         await rig.ListenAsync();
 
-        rig.WorkerProcess().Kill();
+        rig.RunningWorker().Kill();
 
         await LiveRig.Until(() => rig.Controller.State == LiveState.Failed(LiveError.WorkerFailed));
     }
