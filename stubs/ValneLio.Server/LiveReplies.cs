@@ -1,9 +1,10 @@
 // A plain stand-in of the ValneLio service: the text of a live relay reply. No model runs here;
 // each reply is computed from the request in the shape the client's prompt asks for: an answer
 // is the question as its short lead, "---", then what was said before it (with [[CODE]] and a
-// fenced block when code is wanted, and "===TRANSLATION===" plus the same reply when a
-// translation is asked for); profile notes list the attached files' lines; the prepare calls
-// answer the JSON their system prompt names (points, qa, jobs); other purposes echo the last line.
+// fenced block when code is wanted or the question is about the screen, and "===TRANSLATION==="
+// plus the same reply when a translation is asked for); profile notes list the attached files'
+// lines; the prepare calls answer the JSON their system prompt names (points, qa, jobs); other
+// purposes echo the last line.
 using System.Text.Json;
 
 namespace ValneLio.Server;
@@ -29,7 +30,10 @@ static class LiveReplies
         var said = userText.Split("\n\n").FirstOrDefault(b => b.StartsWith("What was said", StringComparison.Ordinal)) is { } block
             ? string.Join('\n', Lines(block).Skip(1))
             : question;
-        var reply = userText.Contains("They want code", StringComparison.Ordinal) && system.Contains("[[CODE]]", StringComparison.Ordinal)
+        // Code is wanted when the request says so, or when the question is about the screen.
+        var wantsCode = userText.Contains("They want code", StringComparison.Ordinal)
+            || question.Contains("screen", StringComparison.OrdinalIgnoreCase);
+        var reply = wantsCode && system.Contains("[[CODE]]", StringComparison.Ordinal)
             ? $"[[CODE]]{question}\n---\n```\n// {question}\n```"
             : $"{question}\n---\n{said}";
         return system.Contains("===TRANSLATION===", StringComparison.Ordinal) ? $"{reply}\n===TRANSLATION===\n{reply}" : reply;

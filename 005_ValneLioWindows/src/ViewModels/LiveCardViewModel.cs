@@ -438,6 +438,8 @@ namespace ValneLio.Windows.ViewModels
         /// <summary>The provider the pending button is opening in the browser.</summary>
         public AuthProvider? SigningInProvider => _account.SigningInProvider;
 
+        public LiveCardSignInSlot SignInSlot => LiveCardLogic.SignInSlot(_account.ProviderState, SigningInProvider is not null);
+
         /// <summary>
         /// While a provider's browser page is pending, its name replaces the gate's own title.
         /// </summary>

@@ -902,6 +902,18 @@ public sealed class LiveSettingsViewModel : SettingsSectionViewModel
         RaiseAll();
     }
 
+    /// <summary>
+    /// Arms the recorder for one action and tells the host to enter recording mode, through
+    /// _setRecording with true; any earlier refusal is cleared.
+    /// </summary>
+    public void BeginRecording(LiveHotkeyAction action)
+    {
+        _recording = action;
+        _refusal = null;
+        _setRecording?.Invoke(true);
+        RaiseAll();
+    }
+
     public Task<bool> RecordKeyAsync(LiveRecordedKey key)
     {
         // Keys that arrive while no action is being recorded are ignored and report false.
