@@ -1,7 +1,8 @@
 // A plain stand-in of the ValneLio service: health, entitlements, today's usage (counted from the
 // account's analyses) and analysis. No model answers here: the screen text's first line is taken
 // as the question and the remaining lines are sent back as the answer, streamed as the service's
-// "open"/"text"/"result" events, or as one JSON object for a companion request.
+// "open"/"text"/"result" events, or as one JSON object for a companion request; a spoken
+// (coding) request's result is of kind "leetcode", any other "text".
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -70,7 +71,9 @@ static partial class AnalysisRoutes
                 session.Account.Analyses.Add(store.Now);
                 paired = session.Account.Phones.Count > 0;
             }
-            var result = new { request_id = requestId, result = answer, result_kind = "text", question_title = question };
+            // A spoken request (Live's coding lane) asks for code, which the app shows as a coding card.
+            var kind = body.Str("spoken_request") is null ? "text" : "leetcode";
+            var result = new { request_id = requestId, result = answer, result_kind = kind, question_title = question };
 
             if (body.Bool("stream") != true)
             {

@@ -28,8 +28,8 @@ public sealed class TakeoverDialog : UserControl
         AutomationProperties.SetAutomationId(_confirm, "accountTakeoverConfirm");
         AutomationProperties.SetAutomationId(_cancel, "accountTakeoverCancel");
         AutomationProperties.SetHeadingLevel(_title, Microsoft.UI.Xaml.Automation.Peers.AutomationHeadingLevel.Level2);
-        if (Application.Current.Resources.TryGetValue("ValneLioPrimaryButtonStyle", out var primary)) _confirm.Style = (Style)primary;
-        if (Application.Current.Resources.TryGetValue("ValneLioSecondaryButtonStyle", out var secondary)) _cancel.Style = (Style)secondary;
+        _confirm.Style = (Style)Application.Current.Resources["ValneLioPrimaryButtonStyle"];
+        _cancel.Style = (Style)Application.Current.Resources["ValneLioSecondaryButtonStyle"];
         _confirm.Click += (_, _) => _vm?.ConfirmTakeoverCommand.Execute(null);
         _cancel.Click += (_, _) => _vm?.CancelTakeoverCommand.Execute(null);
         _card.Child = new StackPanel

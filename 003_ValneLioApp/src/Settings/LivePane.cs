@@ -38,8 +38,10 @@ public sealed partial class LivePane : UserControl
     /// The grouped panel that draws the files status row.
     /// </summary>
     readonly GroupStackPanel _filesRow = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
+
     readonly ProgressRing _filesSpinner = new() { Width = 14, Height = 14 };
     readonly TextBlock _filesCount = new();
+
     Grid? _attachMessageRow;
     TextBlock? _attachMessage;
 
@@ -50,6 +52,7 @@ public sealed partial class LivePane : UserControl
     readonly DrillInRow _jobRow = new() { Label = LiveSubPages.Title(LiveSubPage.JobDescription), Identifier = "liveModeJobRow" };
     readonly DrillInRow _preparedRow = new() { Label = LiveSubPages.Title(LiveSubPage.PreparedAnswers), Identifier = "liveModePreparedRow" };
     readonly SwitchRow _aiNotesRow = new() { Label = "Let AI write notes from my files", SwitchId = "liveModeUseAINotesToggle" };
+
     readonly InfoButton _personalInfo = new();
     readonly Border _editedTag = new() { CornerRadius = new CornerRadius(4), Padding = new Thickness(6, 1, 6, 1), VerticalAlignment = VerticalAlignment.Center };
     readonly TextBlock _editedText = new() { FontSize = 11 };
@@ -60,11 +63,14 @@ public sealed partial class LivePane : UserControl
     readonly FontIcon _editGlyph = SettingsControls.Glyph("\uE70F", 12);
     readonly TextBlock _editText = new();
     readonly TextBlock _notesHelper = new() { FontSize = 13, TextWrapping = TextWrapping.Wrap };
+
     readonly Grid _notesEditorHost = new();
     readonly TextBox _notesEditor = new() { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 180 };
     readonly TextBlock _notesPlaceholder = new() { FontSize = 14, TextWrapping = TextWrapping.Wrap };
+
     readonly ValueStackPanel _notesReadView = new() { Spacing = 10, Margin = new Thickness(0, 14, 0, 0) };
     readonly TextBlock _notesError = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+
     string? _notesKey;
 
     readonly InfoButton _jobInfo = new();
@@ -75,6 +81,7 @@ public sealed partial class LivePane : UserControl
     readonly TextBlock _jobEmptyText = new() { FontSize = 13, TextWrapping = TextWrapping.Wrap };
     readonly GroupStackPanel _jobAnalysis = new() { Spacing = 8, Margin = new Thickness(0, 14, 0, 0) };
     readonly TextBlock _jobError = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+
     /// <summary>
     /// Outlines the user opened or closed. Keyed by position because
     /// analysis.Sections holds labels the model wrote and can repeat.
@@ -89,6 +96,7 @@ public sealed partial class LivePane : UserControl
     readonly TextBlock _preparedStatus = new() { FontSize = 13, TextWrapping = TextWrapping.Wrap };
     readonly TextBlock _preparedMatching = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
     readonly GroupStackPanel _preparedList = new() { Spacing = 8, Margin = new Thickness(0, 14, 0, 0) };
+
     /// <summary>Per-topic expanded / collapsed overrides the user has clicked.</summary>
     readonly Dictionary<string, bool> _topicOverrides = [];
 
@@ -120,6 +128,7 @@ public sealed partial class LivePane : UserControl
     readonly MenuRow _showInRow = new() { Label = "Show answers in", Identifier = "liveModeShowAnswersInPicker" };
     readonly MenuRow _translationRow = new() { Label = "Translate answers", Identifier = "liveModeTranslationPicker" };
     readonly DrillInRow _answersAdvancedRow = new() { Label = LiveSubPages.Title(LiveSubPage.AnswersAdvanced), Identifier = "liveModeAnswersAdvancedRow" };
+
     /// <summary>The languages the current translation menu was built from.</summary>
     string? _translationKey;
 
@@ -143,6 +152,7 @@ public sealed partial class LivePane : UserControl
     readonly Button _restoreHotkeys = Secondary("Restore defaults", "liveModeRestoreTeleprompterHotkeys");
     readonly TextBlock _hotkeyProblem = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
     readonly StackPanel _teleprompterRows = new();
+
     const double OrderHeader = -1, OrderHint = 1000, OrderAdd = 2000;
 
     ElementTheme? _areaTheme;
@@ -172,21 +182,27 @@ public sealed partial class LivePane : UserControl
 
     LivePageHeader _listeningHeader = null!;
     readonly WrappingPanel _tiles = new();
+
     readonly GroupGrid _noteRow = new() { ColumnSpacing = 6 };
     readonly FontIcon _noteIcon = SettingsControls.Glyph("\uE946", 12);
     readonly TextBlock _noteText = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+
     readonly GroupGrid _modeCards = new() { ColumnSpacing = ModeGap };
     readonly ModeCard[] _modes = new ModeCard[2];
+
     readonly GroupGrid _callApps = new();
     readonly Border _callAppsFrame = new() { CornerRadius = new CornerRadius(CardRadius), BorderThickness = new Thickness(1) }, _callAppsGlow = new() { CornerRadius = new CornerRadius(CardRadius), BorderThickness = new Thickness(1.5), IsHitTestVisible = false, Opacity = 0 };
+
     readonly Polygon _pointerFill = new();
     readonly Polyline _pointerEdge = new() { StrokeThickness = 1 };
     readonly Rectangle _pointerCover = new() { Height = 2 };
     readonly Canvas _pointer = new() { Width = PointerWidth, Height = PointerHeight };
+
     InfoLine _practiceNote = null!;
 
     readonly MenuRow _callStartRow = new() { Label = "When a call starts", Identifier = "liveModeOnCallStartPicker" };
     readonly MenuRow _echoRow = new() { Label = "Echo protection", Identifier = "liveModeEchoPicker" };
+
     Grid _headphonesRow = null!;
     TextBlock _headphonesRowText = null!;
 
@@ -196,6 +212,7 @@ public sealed partial class LivePane : UserControl
     TextBlock _speechWarning = null!;
 
     readonly SwitchRow _graphicsCardRow = new() { Label = "Use the graphics card", SwitchId = "liveModeGraphicsCardToggle" };
+
     readonly LiveRowChrome _lockedRow = new() { Hoverable = false };
     readonly TextBlock _lockedNote = new() { FontSize = 13, TextWrapping = TextWrapping.Wrap };
     string? _tilesKey;
@@ -227,10 +244,15 @@ public sealed partial class LivePane : UserControl
     readonly TextBlock _phoneDetail = new() { FontSize = 13, TextWrapping = TextWrapping.Wrap };
     readonly SwitchRow _fallbackRow = new() { Label = OutputViewModel.FallbackLabel, SwitchId = "outputFallbackToScreenToggle" };
     readonly DrillInRow _screenAdvancedRow = new() { Label = LiveSubPages.Title(LiveSubPage.ScreenAdvanced), Identifier = "outputAdvancedRow" };
+
     readonly SwitchRow _copyRow = new() { Label = AdvancedViewModel.CopyToClipboardLabel, Description = AdvancedViewModel.CopyToClipboardHelp, SwitchId = "copyToClipboardToggle" };
+
     readonly SwitchRow _escapeRow = new() { Label = "Close with Esc", SwitchId = "dismissWithEscapeToggle" };
+
     readonly SwitchRow _clickThroughRow = new() { Label = "Click through", Description = AdvancedViewModel.ClickThroughHelp, SwitchId = "clickThroughToggle" };
+
     readonly TextBlock _advancedError = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+
     IReadOnlyList<OutputTarget> _shownTargets = [];
 
     const string ShortcutIdleHelp = "One modifier or more, plus a letter or number";
@@ -241,17 +263,21 @@ public sealed partial class LivePane : UserControl
 
     readonly InfoButton _practiceInfo = new();
     readonly WarmUpRow _warmUpRow = new();
+
     readonly StackPanel _ocrBlock = new() { Spacing = 6 }, _ocrLine = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
     readonly Ellipse _ocrDot = new() { Width = 6, Height = 6, VerticalAlignment = VerticalAlignment.Center };
     readonly TextBlock _ocrStatus = new() { FontSize = 13 };
+
     readonly RightNowCard _captureNow = new("liveModeCaptureNow");
     readonly ChoiceCardGroup _activation = new();
     readonly CornerPicker _cornerPicker = new();
     readonly ShortcutKeyCardsPanel _keyCards = new();
     readonly TextBlock _shortcutProblem = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+
     CaptureShortcutRecorder? _shortcutRecorder;
     readonly Slider _dwellSlider = OutputSlider(TriggerViewModel.DwellMinimum, TriggerViewModel.DwellMaximum, TriggerViewModel.DwellStep, 0.5);
     readonly TextBlock _dwellValue = OutputValue("dwellValue"), _triggerError = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap };
+
     /// <summary>
     /// Both view models stay null until assigned. Handlers reach them through null checks, so early
     /// events are no-ops.
@@ -280,11 +306,13 @@ public sealed partial class LivePane : UserControl
     readonly InfoButton _privacyInfo = new();
     readonly Dictionary<string, FrameworkElement> _pages = [];
     readonly Grid _pageStack = new();
+
     readonly GroupStackPanel _setupPage = new() { Visibility = Visibility.Collapsed };
     readonly LivePageHeader _setupHeader = new();
     LiveSetupBanner _firstSetupBanner = null!;
 
     readonly TextBlock _errorLine = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0), Visibility = Visibility.Collapsed };
+
     // ------------------------------------------------------------------
     // About you
     //

@@ -282,11 +282,9 @@ public sealed partial class LivePane : UserControl
             // While locked, tiles get no remove action.
             _tiles.Children.Add(LiveMeetingAppTiles.Tile(this, tile, locked ? null : () => vm.RemoveMeetingAppAsync(image)));
         }
-        _tiles.Children.Add(LiveMeetingAppTiles.AddTile(this, locked, () => _ = ShowSheetAsync(vm)));
+        _tiles.Children.Add(LiveMeetingAppTiles.AddTile(this, locked, () => _ = ShowMeetingAppsSheetAsync(vm)));
         ToolTipService.SetToolTip(_tiles, locked ? "End Live to change meeting apps" : null);
     }
-
-    private Task ShowSheetAsync(LiveSettingsViewModel vm) => ShowMeetingAppsSheetAsync(vm);
 
     // --- Answer output ------------------------------------------------------
 

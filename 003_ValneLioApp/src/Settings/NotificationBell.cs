@@ -36,7 +36,7 @@ public sealed class NotificationBell : UserControl
         _button.Height = size;
         _background = backgroundBrushKey;
         AutomationProperties.SetAutomationId(_button, automationId);
-        _button.Click += (_, e) => clicked();
+        _button.Click += (_, _) => clicked();
         Paint();
     }
 

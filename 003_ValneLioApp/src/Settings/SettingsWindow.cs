@@ -69,7 +69,7 @@ public sealed class SettingsWindow : Window
         }
         Grid.SetRowSpan(_notifications, 3);
         _root.Children.Add(_notifications);
-        PaintBackground();
+        SettingsControls.FollowTheme(_root, () => _root.Background = ThemeBrushes.Get(_root, "SurfaceWindowBrush"));
         Content = _root;
 
         vm.PropertyChanged += OnChanged;
@@ -90,9 +90,6 @@ public sealed class SettingsWindow : Window
 
     /// <summary>The window's root element, themed by the coordinator.</summary>
     public FrameworkElement RootElement => _root;
-
-    private void PaintBackground()
-        => SettingsControls.FollowTheme(_root, () => _root.Background = ThemeBrushes.Get(_root, "SurfaceWindowBrush"));
 
     private void OnChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {

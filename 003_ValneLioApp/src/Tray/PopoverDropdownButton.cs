@@ -27,21 +27,15 @@ public sealed class PopoverDropdownButton : AutomationValueButton
 
     protected override AutomationPeer OnCreateAutomationPeer() => new Peer(this);
 
-    private sealed class Peer(PopoverDropdownButton owner) : ButtonAutomationPeer(owner), IExpandCollapseProvider, IValueProvider
+    private sealed class Peer(PopoverDropdownButton owner) : ValueButtonPeer(owner), IExpandCollapseProvider
     {
         public ExpandCollapseState ExpandCollapseState => owner.IsExpanded ? ExpandCollapseState.Expanded : ExpandCollapseState.Collapsed;
         public void Expand() { if (!owner.IsExpanded) Invoke(); }
         public void Collapse() { if (owner.IsExpanded) Invoke(); }
-        public bool IsReadOnly => true;
-        public string Value => owner.Value;
-        public void SetValue(string value) => throw new InvalidOperationException("The value is read-only.");
 
         protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.ComboBox;
 
-        protected override object GetPatternCore(PatternInterface patternInterface) => patternInterface switch
-        {
-            PatternInterface.ExpandCollapse or PatternInterface.Value => this,
-            _ => base.GetPatternCore(patternInterface),
-        };
+        protected override object GetPatternCore(PatternInterface patternInterface)
+            => patternInterface == PatternInterface.ExpandCollapse ? this : base.GetPatternCore(patternInterface);
     }
 }

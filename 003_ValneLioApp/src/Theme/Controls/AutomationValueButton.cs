@@ -12,7 +12,7 @@ public class AutomationValueButton : Button
 
     protected override AutomationPeer OnCreateAutomationPeer() => new ValueButtonPeer(this);
 
-    private sealed class ValueButtonPeer(AutomationValueButton owner) : ButtonAutomationPeer(owner), IValueProvider
+    protected class ValueButtonPeer(AutomationValueButton owner) : ButtonAutomationPeer(owner), IValueProvider
     {
         public bool IsReadOnly => true;
         public string Value => owner.Value;

@@ -36,16 +36,18 @@ public sealed class GroupGrid : Grid
 
     public GroupGridLayoutOrder LayoutOrder { get => (GroupGridLayoutOrder)GetValue(LayoutOrderProperty); set => SetValue(LayoutOrderProperty, value); }
 
+    private bool IsCard => !double.IsNaN(MarkSize) || LayoutOrder == GroupGridLayoutOrder.MarkTitleStatus;
+
     /// <summary>Stacking also applies when children name rows the grid never defined.</summary>
-    private bool Stacks => !double.IsNaN(Spacing) || !double.IsNaN(MarkSize) || LayoutOrder != GroupGridLayoutOrder.Grid
+    private bool Stacks => !double.IsNaN(Spacing) || IsCard
         || (RowDefinitions.Count == 0 && Children.OfType<FrameworkElement>().Any(c => GetRow(c) > 0));
 
-    private double Gap => !double.IsNaN(Spacing) ? Spacing : double.IsNaN(MarkSize) && LayoutOrder == GroupGridLayoutOrder.Grid ? RowSpacing : 6;
+    private double Gap => !double.IsNaN(Spacing) ? Spacing : IsCard ? 6 : RowSpacing;
 
     private List<FrameworkElement> Ordered()
     {
         var shown = Children.OfType<FrameworkElement>().Where(c => c.Visibility == Visibility.Visible).ToList();
-        var card = !double.IsNaN(MarkSize) || LayoutOrder == GroupGridLayoutOrder.MarkTitleStatus;
+        var card = IsCard;
         int Rank(FrameworkElement c) => !card ? GetRow(c) : c switch { Image => 0, Button => 2, _ => 1 };
         return shown.Select((c, i) => (c, i)).OrderBy(p => Rank(p.c)).ThenBy(p => p.i).Select(p => p.c).ToList();
     }
