@@ -1,0 +1,65 @@
+using ValneLio.Core.Models;
+using ValneLio.Live.Config;
+using ValneLio.Live.Detection;
+using ValneLio.Live.Presentation;
+using ValneLio.Live.Session;
+
+namespace ValneLio.Tests.LiveJobs;
+
+[Collection("LiveJobs")]
+public class HotkeyJobTests
+{
+    /// <summary>The system's hotkey table: what is held, and the press of a held combo.</summary>
+    private sealed class Registrar : ILiveHotkeyRegistrar
+    {
+        public readonly Dictionary<LiveKeyCombo, Action> Held = [];
+
+        public IDisposable? TryRegister(LiveKeyCombo combo, Action onPressed)
+        {
+            Held[combo] = onPressed;
+            return new Release(() => Held.Remove(combo));
+        }
+
+        private sealed class Release(Action release) : IDisposable
+        {
+            public void Dispose() => release();
+        }
+    }
+
+    [Fact(Timeout = 60_000)]
+    public async Task ConfiguredCombosAreHeldConflictsReportedAndAPressAnswers()
+    {
+        await using var rig = await LiveRig.StartAsync(["We moved the billing service to Kubernetes last year"]);
+        var capture = new HotKey("L", Control: true, Shift: true);
+        var clash = LiveKeyCombo.FromCaptureShortcut(capture);
+        rig.Settings = LiveSettings.Defaults with { ShowLiveTranscript = true, Hotkeys = LiveHotkeySettings.Defaults with { AnswerNow = clash } };
+        var registrar = new Registrar();
+        // As CompositionRoot joins them.
+        var hotkeys = await rig.Ui.Run(() => new LiveHotkeys(registrar,
+            () => new LiveHotkeyInputs(rig.Live.State.Kind, rig.Settings.ShowTeleprompter, rig.Settings.Hotkeys,
+                rig.Live.Teleprompter.HoldsAnswers, false, LiveKeyCombo.FromCaptureShortcut(capture)),
+            action => LiveHotkeys.Perform(action, rig.Live)));
+        var heard = new List<string>();
+        rig.Live.Caption += c => heard.Add(c.Text);
+
+        await rig.Ui.Run(() => rig.Live.StartPractice());
+        await rig.Listening();
+        await rig.Ui.Run(hotkeys.Refresh);
+        var conflict = Assert.Single(hotkeys.Conflicts);
+        Assert.Equal((LiveHotkeyConflictKind.CaptureShortcut, LiveHotkeyAction.AnswerNow), (conflict.Kind, conflict.Action));
+        Assert.Empty(registrar.Held);
+
+        rig.Settings = rig.Settings with { Hotkeys = LiveHotkeySettings.Defaults };
+        await rig.Ui.Run(hotkeys.Refresh);
+        Assert.Empty(hotkeys.Conflicts);
+        var press = Assert.Single(registrar.Held, h => h.Key == LiveHotkeySettings.Defaults.AnswerNow).Value;
+
+        // A statement fires nothing by itself; the answer-now press answers it.
+        rig.Mic.Speak(2.5);
+        await rig.Until(() => heard.Any(t => t.Contains("Kubernetes")));
+        await Task.Delay(1500);
+        Assert.Empty(await rig.Ui.Run(() => rig.Live.Cards));
+        await rig.Ui.Run(press);
+        await rig.Until(() => rig.Live.Cards.Any(c => c.Kind == TriggerKind.Hotkey && c.Express.Length > 0));
+    }
+}

@@ -1,0 +1,33 @@
+using ValneLio.Live.Answer;
+using ValneLio.Live.Profile;
+using ValneLio.Live.Session;
+
+namespace ValneLio.Tests.LiveJobs;
+
+[Collection("LiveJobs")]
+public class PracticeJobTests
+{
+    [Fact(Timeout = 60_000)]
+    public async Task TheRoleBankIsBuiltThroughTheRelayAndStartPracticeRunsAMockInterview()
+    {
+        const string asked = "How would you approach operating Kafka clusters at scale?";
+        await using var rig = await LiveRig.StartAsync([asked]);
+        var profile = await rig.Ui.Run(() => ProfileJobTests.Profile(rig, Path.Combine(rig.Directory, "data")));
+        var role = Files.Txt(rig.Directory, "job.txt", "Senior Platform Engineer", "Operating Kafka clusters at scale", "On-call for the data platform");
+        await rig.Ui.RunAsync(() => profile.AddFilesAsync([role], ContextFileKind.Role));
+        await rig.Until(() => !profile.IsLoading);
+        await rig.Ui.Run(() => profile.EnsurePracticeRoleBank(force: false));
+        await rig.Until(() => profile.PracticeRoleBank is not null && !profile.IsPreparingPracticeRole);
+        var bank = await rig.Ui.Run(() => profile.PracticeRoleBank!);
+        Assert.Equal("Senior Platform Engineer", Assert.Single(bank.Jobs!).Title);
+        Assert.Contains(bank.Questions, q => string.Equals(q.Question, asked, StringComparison.OrdinalIgnoreCase));
+
+        // The user rehearses a bank question aloud; practice hears only the microphone.
+        await rig.Ui.Run(() => rig.Live.StartPractice());
+        await rig.Listening();
+        Assert.Equal(LiveStartMode.TestLive, await rig.Ui.Run(() => rig.Live.SessionMode));
+        rig.Mic.Speak(3);
+        await rig.Until(() => rig.Live.Cards.Any(c => c.ExpressStatus == PhaseState.Done), 30);
+        Assert.Equal(asked.TrimEnd('?'), (await rig.Ui.Run(() => rig.Live.Cards[0])).Question.TrimEnd('?'), ignoreCase: true);
+    }
+}
