@@ -95,7 +95,7 @@ public sealed class FakeOverlayPresenter : IOverlayPresenter
         // a question-processing card.
         if (startedAt is null && !WorkingSlow) { CloseWorking(); return; }
         WorkingWarmUpStartedAt = startedAt;
-        // Kind follows the anchor: set means TextReading, null means QuestionProcessing.
+        // Kind follows the anchor: set means WarmingUp, null means Working.
         WorkingKind = startedAt is null ? OverlayKind.Working : OverlayKind.WarmingUp;
     }
 

@@ -86,8 +86,6 @@ public enum StreamErrorKind
     Transport,
     Http,
     ApiError,
-    MalformedFrame,
-    Truncated,
     Timeout,
     Stalled,
     Throttled,

@@ -100,7 +100,7 @@ public sealed class LiveCaptureContextBridge(SynchronizationContext? ui)
             (config.TranslationTarget is { } target
                 ? $" Then a line with only {TranslationSplitter.Marker} and the same reply in {target.EnglishName}."
                 : "");
-        var request = new AnswerRequest(system, ask, ExplainMaxTokens, "low", CacheSystem: true, CaptureSystem: "On my screen:\n" + block)
+        var request = new AnswerRequest(system, ask, ExplainMaxTokens, config.EffortSupported ? "low" : null, CacheSystem: true, CaptureSystem: "On my screen:\n" + block)
         {
             Purpose = config.TranslationTarget is null ? RelayPurpose.Explain : RelayPurpose.ExplainTranslated,
         };

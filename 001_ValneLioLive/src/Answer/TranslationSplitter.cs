@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace ValneLio.Live.Answer;
 
@@ -8,7 +7,7 @@ namespace ValneLio.Live.Answer;
 /// it is the answer, the text after it the translation. A tail that may still turn into the marker
 /// is held back until the next chunk or <see cref="Finish"/> decides it.
 /// </summary>
-public sealed partial class TranslationSplitter
+public sealed class TranslationSplitter
 {
     public const string Marker = "===TRANSLATION===";
 
@@ -69,22 +68,15 @@ public sealed partial class TranslationSplitter
     }
 
     /// <summary>
-    /// The translation's lead and continuation, split at its first rule line (three or more
-    /// dashes) as the answer is. While streaming (<paramref name="final"/> false) a last line that
-    /// is still only dashes is left out, since it may be the rule arriving.
+    /// The translation's lead and continuation, split by a <see cref="LeadSplitter"/> as the answer
+    /// is. While streaming (<paramref name="final"/> false) a last line that may still be the rule
+    /// is held back.
     /// </summary>
     public static (string Express, string Advanced) Parse(string text, bool final)
     {
-        var lines = text.Replace("\r\n", "\n").Split('\n').ToList();
-        if (!final && lines.Count > 0 && DashesOnly().IsMatch(lines[^1])) lines.RemoveAt(lines.Count - 1);
-        var rule = lines.FindIndex(l => RuleLine().IsMatch(l));
-        if (rule < 0) return (string.Join("\n", lines).Trim(), "");
-        return (string.Join("\n", lines.Take(rule)).Trim(), string.Join("\n", lines.Skip(rule + 1)).Trim());
+        var splitter = new LeadSplitter();
+        var pieces = splitter.Feed(text).Concat(final ? splitter.Finish() : []).ToList();
+        return (string.Concat(pieces.OfType<AnswerPiece.Lead>().Select(p => p.Text)).Trim(),
+            string.Concat(pieces.OfType<AnswerPiece.Continuation>().Select(p => p.Text)).Trim());
     }
-
-    [GeneratedRegex(@"^[ \t]*-{3,}[ \t]*$")]
-    private static partial Regex RuleLine();
-
-    [GeneratedRegex(@"^[ \t]*-+[ \t]*$")]
-    private static partial Regex DashesOnly();
 }

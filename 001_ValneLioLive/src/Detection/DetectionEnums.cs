@@ -32,7 +32,7 @@ public enum DetectorCancelReason
     HotkeyOverride,
 }
 
-/// <summary>How the user's own voice is kept from triggering answers.</summary>
+/// <summary>How the other side's voice, heard again through the microphone, is kept from triggering answers.</summary>
 public enum EchoMode
 {
     Off,

@@ -34,7 +34,7 @@ public sealed class LiveSessionException : Exception
 {
     /// <summary>Without a code, the kind's snake_case name is the code ("load_failed").</summary>
     public LiveSessionException(SessionErrorKind kind, string? code = null) : base(kind.ToString())
-        => (Kind, Code) = (kind, code ?? string.Concat(kind.ToString().Select((c, i) => i > 0 && char.IsUpper(c) ? "_" + char.ToLowerInvariant(c) : char.ToLowerInvariant(c).ToString())));
+        => (Kind, Code) = (kind, code ?? SessionCoordinator.Snake(kind.ToString()));
 
     /// <summary>
     /// React by Kind, but report by Code: a code StartRefusal maps to no kind, such as any of the

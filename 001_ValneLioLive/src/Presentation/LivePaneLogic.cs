@@ -270,7 +270,7 @@ public static class LivePaneLogic
     // keepUntilDismissed: computer answers close by themselves after resultSeconds, or stay.
     public static IReadOnlyList<RightNowPart> OutputRightNow(OutputTarget target, bool keepUntilDismissed, double resultSeconds, bool fallbackToScreen)
     {
-        // Every target other than Laptop is described as the phone.
+        // Every target other than Mac is described as the phone.
         if (target != OutputTarget.Mac)
         {
             return

@@ -587,12 +587,12 @@ public sealed class LiveSessionController : ObservableObject, ILiveCodingSession
     public const string TermsBlockedMessage = "Agree to the updated terms to use Live";
 
     // The model this device would start with: the injected resolver's answer for the settings'
-    // slot; without a resolver, the installed path serves the reply slot only.
+    // slot; without a resolver, the installed path serves the English slot only.
     string? InstalledModelFor(LiveSettings live)
     {
         var slot = LiveModelSlots.For(live);
         if (_deps.InstalledModel is { } resolve) return resolve(slot);
-        // Without a resolver only the reply slot has a model; any other slot reads as not set up.
+        // Without a resolver only the English slot has a model; any other slot reads as not set up.
         return slot == LiveModelSlot.English ? _deps.InstalledModelPath() : null;
     }
 
@@ -1386,7 +1386,7 @@ public sealed class LiveSessionController : ObservableObject, ILiveCodingSession
             Fail(LiveError.WorkerFailed);
             return;
         }
-        // Flushing or Done while listening means the worker ended on its own; during Preparing
+        // Flushing or Finished while listening means the worker ended on its own; during Preparing
         // these states are ignored.
         if (s is SessionState.Flushing or SessionState.Finished && State.Kind == LiveStateKind.Listening)
             Fail(LiveError.WorkerFailed);

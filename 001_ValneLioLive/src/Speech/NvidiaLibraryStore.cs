@@ -59,7 +59,11 @@ public sealed class NvidiaLibraryStore : INvidiaLibrarySource
 
     public async Task<string> EnsureInstalledAsync()
     {
-        if (IsInstalled) return Set(new NvidiaLibraryStatus.Ready(LibraryDirectory)) ?? LibraryDirectory;
+        if (IsInstalled)
+        {
+            Set(new NvidiaLibraryStatus.Ready(LibraryDirectory));
+            return LibraryDirectory;
+        }
         using var cts = new CancellationTokenSource();
         lock (_gate) _cts = cts;
         try
@@ -83,7 +87,8 @@ public sealed class NvidiaLibraryStore : INvidiaLibrarySource
                 Extract(part, archive);
                 File.Delete(part);
             }
-            return Set(new NvidiaLibraryStatus.Ready(LibraryDirectory)) ?? LibraryDirectory;
+            Set(new NvidiaLibraryStatus.Ready(LibraryDirectory));
+            return LibraryDirectory;
         }
         catch (OperationCanceledException)
         {
@@ -146,9 +151,5 @@ public sealed class NvidiaLibraryStore : INvidiaLibrarySource
         return Convert.ToHexString(SHA256.HashData(stream)).Equals(sha256, StringComparison.OrdinalIgnoreCase);
     }
 
-    private string? Set(NvidiaLibraryStatus status)
-    {
-        StatusChanged?.Invoke(status);
-        return status is NvidiaLibraryStatus.Ready r ? r.Directory : null;
-    }
+    private void Set(NvidiaLibraryStatus status) => StatusChanged?.Invoke(status);
 }

@@ -114,15 +114,14 @@ public sealed class SoftDeadline
 {
     public static readonly TimeSpan DefaultBudget = TimeSpan.FromSeconds(12);
 
-    private readonly IClock _clock;
     private readonly TimeSpan _budget;
     private readonly Func<TimeSpan, CancellationToken, Task> _delay;
     private readonly CancellationTokenSource _cts = new();
     private int _exceeded;
 
+    /// <summary>The budget runs on <paramref name="delay"/>, so a test's delay decides when it is spent.</summary>
     public SoftDeadline(IClock clock, TimeSpan budget, Func<TimeSpan, CancellationToken, Task> delay)
     {
-        _clock = clock;
         _budget = budget;
         _delay = delay;
     }
@@ -188,12 +187,9 @@ public static class BackendStreamEvents
 public abstract record SseEvent(string Data)
 {
     /// <summary>Any event the analysis stream does not act on (also the unnamed "message").</summary>
-    public sealed record Meta(string Event, string Data) : SseEvent(Data);
+    public sealed record Meta(string Data) : SseEvent(Data);
 
-    public sealed record Log(string Data) : SseEvent(Data)
-    {
-        public string Line => Data;
-    }
+    public sealed record Log(string Data) : SseEvent(Data);
 
     public sealed record Open(string Data) : SseEvent(Data);
 
@@ -254,6 +250,6 @@ public sealed class SseParser
         BackendStreamEvents.Delta or BackendStreamEvents.Text => new SseEvent.Delta(name, data),
         BackendStreamEvents.Result => new SseEvent.Result(data),
         BackendStreamEvents.Error => new SseEvent.Error(data),
-        _ => new SseEvent.Meta(name ?? "message", data),
+        _ => new SseEvent.Meta(data),
     };
 }

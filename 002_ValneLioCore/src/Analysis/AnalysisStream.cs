@@ -31,7 +31,7 @@ public static class AnalysisStream {
     /// </summary>
     private enum Shape { Pending, Answer, Coding }
 
-    /// <summary>Reads the answer stream up to its terminal result frame. A stream error, a faulted pipeline or a missing
+    /// <summary>Reads the answer stream to its end: the terminal result frame, then any reasoning sections after it. A stream error, a faulted pipeline or a missing
     /// terminal frame ends it with a <see cref="StreamCutOffException"/> carrying the text received so far.</summary>
     public static async Task<AnalysisResult> ConsumeAsync(Stream body, IAnalysisStreamObserver observer, CancellationToken ct) {
         var parser = new SseParser();

@@ -3,7 +3,12 @@ using System.Text.Json.Serialization;
 namespace ValneLio.Core.Models;
 
 /// <summary>A settings value that fails validation; the message is shown to the person.</summary>
-public sealed class SettingsValidationException(string message) : Exception(message);
+public sealed class SettingsValidationException : Exception
+{
+    public SettingsValidationException(string message) : base(message)
+    {
+    }
+}
 
 /// <summary>
 /// The capture shortcut: modifiers plus one ASCII letter or digit, written "ctrl+alt+shift+win+K".
@@ -11,6 +16,8 @@ public sealed class SettingsValidationException(string message) : Exception(mess
 public sealed record HotKey(string? Key, bool Control = false, bool Alt = false, bool Shift = false, bool Win = false)
 {
     public static HotKey Default { get; } = new("L", Control: true, Shift: true);
+
+    private const string Problem = "Use one letter or digit with Ctrl, Alt, Shift or Win.";
 
     /// <summary>Ctrl+Alt may act as AltGr on some keyboard layouts.</summary>
     [JsonIgnore]
@@ -47,13 +54,13 @@ public sealed record HotKey(string? Key, bool Control = false, bool Alt = false,
                 case "win": win = true; break;
                 default:
                     if (key is not null || raw is not [var one] || !char.IsAsciiLetterOrDigit(one))
-                        throw new SettingsValidationException("Use one letter or digit with Ctrl, Alt, Shift or Win.");
+                        throw new SettingsValidationException(Problem);
                     key = raw.ToUpperInvariant();
                     break;
             }
         }
         if (key is null || !(ctrl || alt || shift || win))
-            throw new SettingsValidationException("Use one letter or digit with Ctrl, Alt, Shift or Win.");
+            throw new SettingsValidationException(Problem);
         return new HotKey(key, ctrl, alt, shift, win);
     }
 }

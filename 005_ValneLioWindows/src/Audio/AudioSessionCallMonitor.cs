@@ -7,8 +7,8 @@ namespace ValneLio.Windows.Audio;
 
 /// <summary>
 /// A watched meeting app is in a call while it, or a process it started, holds an active
-/// capture session on a default microphone (<see cref="MeetingProcesses.AppsInCall"/> decides). Polled once a second; a change in the set is
-/// reported, and the first poll always is.
+/// capture session on a default microphone (<see cref="MeetingProcesses.AppsInCall"/> decides).
+/// Polled once a second; a change in the set is reported, and the first poll always is.
 /// </summary>
 public sealed class AudioSessionCallMonitor : IMeetingCallMonitor, IDisposable
 {

@@ -100,7 +100,9 @@ public sealed class MicrophoneSource : ILiveAudioSource, IDisposable
                     stream.Drain((samples, hostNs, flags) =>
                     {
                         if ((flags & WasapiInterop.BufferFlagsDataDiscontinuity) != 0)
+                        {
                             _onEvent?.Invoke(new SourceEvent.Discontinuity());
+                        }
                         _deliver?.Invoke(samples, hostNs);
                     });
                 }
@@ -109,7 +111,9 @@ public sealed class MicrophoneSource : ILiveAudioSource, IDisposable
             {
                 // An unplugged microphone ends the source; anything else is a capture failure first.
                 if (!WasapiInterop.IsDeviceGone(e))
+                {
                     _onEvent?.Invoke(new SourceEvent.Error(WasapiInterop.Code("microphone_capture", e)));
+                }
                 Ended(WasapiInterop.IsDeviceGone(e) ? "device removed" : "capture failed");
             }
         }
@@ -122,7 +126,9 @@ public sealed class MicrophoneSource : ILiveAudioSource, IDisposable
         {
             DeviceName = AudioEndpoints.Name(device);
             if (!_echoCancellation)
+            {
                 return CaptureStream.Open((IAudioClient)AudioEndpoints.Activate(device, WasapiInterop.IidAudioClient), loopback: false, bigEndian: false);
+            }
             var client = (IAudioClient2)AudioEndpoints.Activate(device, WasapiInterop.IidAudioClient2);
             client.SetClientProperties(new AudioClientProperties
             {

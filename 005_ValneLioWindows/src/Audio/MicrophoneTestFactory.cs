@@ -1,8 +1,10 @@
+using System.Runtime.InteropServices;
 using ValneLio.Core.Platform;
 using ValneLio.Live.Audio;
 using ValneLio.Live.Session;
 using ValneLio.Windows.Live;
 using ValneLio.Windows.Overlay;
+using Windows.Win32.Media.Audio;
 
 namespace ValneLio.Windows.Audio;
 
@@ -48,12 +50,11 @@ public static class MicrophoneTestFactory
         {
             try
             {
-                var device = AudioEndpoints.Default(global::Windows.Win32.Media.Audio.EDataFlow.eCapture,
-                    global::Windows.Win32.Media.Audio.ERole.eConsole);
+                var device = AudioEndpoints.Default(EDataFlow.eCapture, ERole.eConsole);
                 try { return AudioEndpoints.Name(device) ?? "Microphone"; }
-                finally { global::System.Runtime.InteropServices.Marshal.ReleaseComObject(device); }
+                finally { Marshal.ReleaseComObject(device); }
             }
-            catch (global::System.Runtime.InteropServices.COMException)
+            catch (COMException)
             {
                 return "No microphone";
             }

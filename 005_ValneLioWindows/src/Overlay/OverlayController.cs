@@ -1478,7 +1478,7 @@ public sealed class OverlayController : IOverlayPresenter, IDisposable
     private void OnEscapePressed()
     {
         if (!_main.IsCurrent) { _main.Post(OnEscapePressed); return; }
-        // An open confirmation question takes Esc first and is answered as Cancelled.
+        // An open confirmation question takes Esc first and is answered as Declined.
         if (_confirm is { Closed: false } && _confirmation is not null)
         {
             ResolveCodingConfirm(LiveCodingDecision.Declined);

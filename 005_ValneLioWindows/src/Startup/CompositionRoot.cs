@@ -166,7 +166,7 @@ public static class CompositionRoot
         var model = new AppModel(dependencies);
 
         var modelStore = LiveModelStore.CreateDefault();
-        var ears = LiveModelStore.CreateDefaultOrUnavailable(LiveModelSlot.English);
+        var ears = LiveModelStore.CreateDefaultOrUnavailable(LiveModelSlot.Multilingual);
         var nvidiaLibrary = WindowsLive.CreateNvidiaLibraryStore(log);
 
         // Runs on the main thread, so reading the current settings and writing the update happen

@@ -1,4 +1,5 @@
 using ValneLio.Core.Analysis;
+using ValneLio.Core.CompanionService;
 using ValneLio.Core.Models;
 
 namespace ValneLio.Windows.Startup;
@@ -68,9 +69,9 @@ public sealed class UiTestingAnalysisService : IAnalysisService
                 Enforced: true));
 
     /// <summary>UI testing pairs no phone, so no phone asks for an analysis.</summary>
-    public Task<ValneLio.Core.CompanionService.CompanionAnalyzeResponse> AnalyzeForCompanionAsync(AnalyzeRequest request,
-        ValneLio.Core.CompanionService.CompanionAnalyzeFields companion, string accessToken, CancellationToken ct) =>
-        Task.FromException<ValneLio.Core.CompanionService.CompanionAnalyzeResponse>(
+    public Task<CompanionAnalyzeResponse> AnalyzeForCompanionAsync(AnalyzeRequest request,
+        CompanionAnalyzeFields companion, string accessToken, CancellationToken ct) =>
+        Task.FromException<CompanionAnalyzeResponse>(
             new ValneLioException(new ValneLioError.ServiceUnavailable()));
 
     public async Task<AnalysisOutcome> AnalyzeAsync(

@@ -244,7 +244,7 @@ Requirements
                 ("notes.txt", NotesText),
             })
             {
-                // All three files are tagged as Resume, whatever their content.
+                // All three files are tagged as AboutMe, whatever their content.
                 attachments.Add(LiveProfileStore.CopyIn(
                     Write(name, text), attachments, profile,
                     kind: ContextFileKind.AboutMe));

@@ -1,4 +1,5 @@
 using ValneLio.Core.Analysis;
+using ValneLio.Core.CompanionService;
 
 namespace ValneLio.Windows.Startup;
 
@@ -21,7 +22,6 @@ public sealed class UnavailableAnalysisService : IAnalysisService
     public Task<AnalysisOutcome> AnalyzeAsync(AnalyzeRequest request, string accessToken,
         IAnalysisStreamObserver observer, CancellationToken ct) => Fail<AnalysisOutcome>();
     public Task<AccessEntitlement> EntitlementAsync(string accessToken, CancellationToken ct) => Fail<AccessEntitlement>();
-    public Task<ValneLio.Core.CompanionService.CompanionAnalyzeResponse> AnalyzeForCompanionAsync(AnalyzeRequest request,
-        ValneLio.Core.CompanionService.CompanionAnalyzeFields companion, string accessToken, CancellationToken ct) =>
-        Fail<ValneLio.Core.CompanionService.CompanionAnalyzeResponse>();
+    public Task<CompanionAnalyzeResponse> AnalyzeForCompanionAsync(AnalyzeRequest request,
+        CompanionAnalyzeFields companion, string accessToken, CancellationToken ct) => Fail<CompanionAnalyzeResponse>();
 }

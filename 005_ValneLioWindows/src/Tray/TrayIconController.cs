@@ -106,7 +106,7 @@ public sealed class TrayIconController : IDisposable, ITrayCommands
     /// <summary>Mirrors the update offer, like the menu (§20.3).</summary>
     public bool Badge => TrayMenu.UpdateOffered(_updates.State);
 
-    /// <summary>Live State is Streaming: the small green dot below the glyph.</summary>
+    /// <summary>Live State is Listening: the small green dot below the glyph.</summary>
     public bool LiveDot => _live?.State.Kind == LiveStateKind.Listening;
 
     /// <summary>The tooltip the icon last carried: the product name, a

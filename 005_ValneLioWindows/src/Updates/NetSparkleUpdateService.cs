@@ -210,7 +210,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
 
         switch (_state)
         {
-            // If the state says UpdateAvailable but no offer is kept, this falls through to a new
+            // If the state says Available but no offer is kept, this falls through to a new
             // check.
             case UpdateState.Available when _offer is not null:
                 // A dialog was closed without choosing; this is how to come back to it.
@@ -231,6 +231,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
     /// <inheritdoc />
     public bool InterruptionActive => _interrupted;
 
+    /// <inheritdoc />
     public void SetInterruptionActive(bool active)
     {
         if (Environment.CurrentManagedThreadId == _uiThreadId)
@@ -574,7 +575,7 @@ public sealed class NetSparkleUpdateService : IUpdateService, IDisposable
         catch (Exception ex)
         {
             _log.Log(LogCategory.App, LogLevel.Warning, $"Update download could not start; errorType={ex.GetType().Name}");
-            // UpdateAvailable keeps the offer, so Install prompts again instead of checking again.
+            // Available keeps the offer, so Install prompts again instead of checking again.
             Fail(true, "ValneLio couldn’t download the update", "Check your internet connection and try again later.", UpdateState.Available);
         }
     }

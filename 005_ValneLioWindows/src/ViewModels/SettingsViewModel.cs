@@ -333,7 +333,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
         // This releases the recording whenever Analysis is not on screen, including when another
         // tab is selected. It runs even when recording is already off.
         if (now != LiveSubTab.Analyse) Analyse.Trigger.SetRecording(false);
-        // The flush and the preload fire only on a move off or onto Sessions, not on every call.
+        // The flush and the preload fire only on a move off or onto PersonalContext, not on every call.
         if (before == LiveSubTab.PersonalContext && now != LiveSubTab.PersonalContext) Live?.FlushNotes();
         if (now == LiveSubTab.PersonalContext && before != LiveSubTab.PersonalContext) Live?.PreloadProfile();
 
