@@ -5,7 +5,6 @@ using ValneLio.Core.Auth;
 using ValneLio.Core.Companion;
 using ValneLio.Core.Models;
 using ValneLio.Core.Notices;
-using ValneLio.Core.Settings;
 using ValneLio.Core.Testing.Fakes;
 
 namespace ValneLio.Tests.Core;
@@ -13,28 +12,7 @@ namespace ValneLio.Tests.Core;
 public sealed class CoreRulesTests
 {
     [Fact]
-    public void SettingsStoreRoundTripsAndResets()
-    {
-        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "settings.v1.json");
-        var store = new JsonFileSettingsStore(path);
-        var changed = AppSettings.Defaults with
-        {
-            ActivationMode = ActivationMode.Hotkey,
-            HotKey = HotKey.Parse("ctrl+alt+K"),
-            OverlayPosition = OverlayPosition.TopLeft,
-            OutputTarget = OutputTarget.IPhone,
-        };
-
-        store.Save(changed);
-        var loaded = new JsonFileSettingsStore(path).Load();
-        store.Reset();
-
-        Assert.Equal(changed.Normalized(), loaded);
-        Assert.Equal(AppSettings.Defaults.Normalized(), new JsonFileSettingsStore(path).Load());
-    }
-
-    [Fact]
-    public void NoticesNeedingYouComeFirstThenTheLoudest()
+    public void Notices_needing_you_come_first_then_the_loudest()
     {
         var now = new DateTimeOffset(2026, 1, 1, 12, 0, 0, TimeSpan.Zero);
         var inputs = new NoticeInputs { SignedIn = true, Paused = true, LacksSubscription = true, UsageWarning = true, UsagePercent = 85 };
@@ -45,10 +23,9 @@ public sealed class CoreRulesTests
     }
 
     [Theory]
-    [InlineData(50, false, false, false)]
     [InlineData(85, false, true, false)]
     [InlineData(40, true, false, true)]
-    public void UsageGaugeWarnsAndLimitsLive(int percent, bool limited, bool warning, bool liveLimited)
+    public void The_usage_gauge_warns_and_a_reached_limit_stops_live(int percent, bool limited, bool warning, bool liveLimited)
     {
         var clock = new FakeClock();
         var usage = new DailyUsage(percent, limited, clock.UtcNow.AddHours(3), UsageWindow.Day);
@@ -65,7 +42,7 @@ public sealed class CoreRulesTests
     [InlineData("c hris", false, false)]
     [InlineData("Admin", true, true)]
     [InlineData("ab", false, false)]
-    public void HandleRulesNormaliseThenCheck(string typed, bool valid, bool reserved)
+    public void Handles_are_normalised_then_checked_for_format_and_reserved_names(string typed, bool valid, bool reserved)
     {
         var handle = HandleRules.Normalise(typed);
 
@@ -74,7 +51,7 @@ public sealed class CoreRulesTests
     }
 
     [Fact]
-    public async Task AnalysisClientStreamsDeltasThenTheResult()
+    public async Task The_analysis_stream_gives_the_deltas_the_details_and_the_result()
     {
         const string body =
             "event: open\ndata: {}\n\n" +
@@ -95,7 +72,7 @@ public sealed class CoreRulesTests
     }
 
     [Fact]
-    public async Task AnalysisStreamCutOffKeepsTheTextAndTheServiceError()
+    public async Task A_cut_off_analysis_stream_keeps_the_text_and_the_service_error()
     {
         const string body =
             "event: text\ndata: {\"text\":\"partial\"}\n\n" +
@@ -109,7 +86,7 @@ public sealed class CoreRulesTests
     }
 
     [Fact]
-    public void SecureChannelOpensInOrderAndRejectsTamperingAndReplay()
+    public void The_secure_channel_opens_in_order_and_refuses_tampering_and_replay()
     {
         var keys = CompanionSessionKeys.Derive(new byte[32].Select((_, i) => (byte)(i + 1)).ToArray(), new byte[32]);
         using var phone = new CompanionSecureChannel(keys, CompanionChannelRole.Initiator);

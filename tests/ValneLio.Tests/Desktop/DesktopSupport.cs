@@ -1,6 +1,6 @@
-// Test helpers for the desktop-screen jobs: a data root of the test's own, the UI-testing
-// composition the app builds (its fakes stand for the Windows services), and timers that fire
-// only when a test says so.
+// Test helpers for the desktop-screen jobs and the Windows layer's rules: a data root of the test's own,
+// the UI-testing composition the app builds (its fakes stand for the Windows services), timers that fire
+// only when a test says so, the process-level start-up host and a window coordinator that records.
 using ValneLio.Core.Notices;
 using ValneLio.Core.Orchestration;
 using ValneLio.Core.Platform;
@@ -30,10 +30,10 @@ internal sealed class DataRoot : IDisposable
 internal static class Composed
 {
     /// <summary>What App.OnLaunched builds for `--ui-testing,flags`.</summary>
-    public static AppComposition Build(string flags, IUpdateService? updates = null) =>
+    public static AppComposition Build(string flags) =>
         CompositionRoot.Build(
             StartupArgs.Parse([StartupArgs.UiTestingFlag + "," + flags]),
-            new CompositionInputs(new ImmediateMainThread(), new RecordingLogSink(), updates ?? new FakeUpdateService(),
+            new CompositionInputs(new ImmediateMainThread(), new RecordingLogSink(), new FakeUpdateService(),
                 new FakeNotifier(), _ => new FakeOverlayPresenter(), null!, () => true,
                 System.IO.Path.GetTempPath(), null, null, DebugBuild: true));
 
@@ -63,5 +63,73 @@ internal sealed class Timers : IOverlayScheduler
 
     public void Post(Action action) => action();
 
+    public void RunPending()
+    {
+        var due = Pending.ToArray();
+        Pending.Clear();
+        foreach (var (_, action) in due) action();
+    }
+
     private sealed class Handle : IDisposable { public void Dispose() { } }
+}
+
+/// <summary>The process-level host: one lease per "session", forwarding to the lease holder, and the reset
+/// the Windows host does, over a data root and secret store of the test's own.</summary>
+internal sealed class StartupHost : IStartupHost
+{
+    private Lease? _held;
+    public string Root { get; init; } = "";
+    public FakeSecretStore Secrets { get; } = new();
+    public Action? OnWait { get; set; }
+    public (int Pid, TimeSpan Timeout)? Waited { get; private set; }
+    public bool Unregistered { get; private set; }
+
+    public IInstanceLease? TryAcquire()
+    {
+        if (_held is not null) return null;
+        return _held = new Lease(this);
+    }
+
+    public bool Forward(string[] argv)
+    {
+        if (_held is null) return false;
+        _held.Receive(argv);
+        return true;
+    }
+
+    public void ResetUserData() => ResetSupport.ResetUserData(Root, Secrets);
+    public void DisableLaunchAtLogin() => Unregistered = true;
+
+    public bool WaitForExit(int pid, TimeSpan timeout)
+    {
+        Waited = (pid, timeout);
+        OnWait?.Invoke();
+        return _held is null;
+    }
+
+    private sealed class Lease(StartupHost host) : IInstanceLease
+    {
+        public event Action<string[]>? ArgsReceived;
+        public void Receive(string[] argv) => ArgsReceived?.Invoke(argv);
+
+        public bool Release()
+        {
+            if (host._held != this) return false;
+            host._held = null;
+            return true;
+        }
+
+        public void Dispose() => Release();
+    }
+}
+
+/// <summary>The windows the launch router opens, as "onboarding", "settings:tab:banner", "forward"...</summary>
+internal sealed class RecordingWindows : IWindowCoordinator
+{
+    public List<string> Calls { get; } = [];
+    public void OpenOnboarding() => Calls.Add("onboarding");
+    public void OpenSettings(SettingsTab? tab = null, string? banner = null) => Calls.Add($"settings:{tab?.ToString() ?? "-"}:{banner ?? "-"}");
+    public void BringSettingsForward() => Calls.Add("forward");
+    public void OpenUpdatedTerms() => Calls.Add("terms");
+    public void OpenNotifications() => Calls.Add("notifications");
 }

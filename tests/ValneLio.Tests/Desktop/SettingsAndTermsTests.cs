@@ -23,6 +23,7 @@ public sealed class SettingsAndTermsTests
             Assert.True(await settings.Analyse.Advanced.SetClickThroughAsync(false));
             Assert.True(await settings.Analyse.Advanced.SetDismissWithEscapeAsync(false));
             Assert.True(await settings.Analyse.Trigger.SetModeAsync(ActivationMode.Hotkey));
+            Assert.True(await settings.Analyse.Trigger.SetHotKeyAsync(new HotKey("K", Alt: true)));
             Assert.False(await settings.Analyse.Trigger.SetHotKeyAsync(new HotKey("F5", Control: true)));
             Assert.Equal("Use one letter or digit with Ctrl, Alt, Shift or Win.", settings.Analyse.Trigger.ErrorText);
         }
@@ -30,7 +31,7 @@ public sealed class SettingsAndTermsTests
         var next = Composed.Start(composition, root).Settings;
         Assert.Equal((OverlayPosition.TopLeft, 12d, ScreenCorner.TopRight, 0.7, false, false, ActivationMode.Hotkey),
             (next.OverlayPosition, next.ResultSeconds, next.Corner, next.DwellSeconds, next.OverlayClickThrough, next.DismissWithEscape, next.ActivationMode));
-        Assert.Equal(HotKey.Default, next.HotKey);
+        Assert.Equal(new HotKey("K", Alt: true), next.HotKey);
     }
 
     [Fact]

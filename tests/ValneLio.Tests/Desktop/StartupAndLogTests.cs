@@ -14,10 +14,10 @@ public sealed class StartupAndLogTests
     [Fact]
     public void A_second_launch_forwards_its_arguments_to_the_first_and_a_relaunch_waits_for_its_predecessor()
     {
-        var host = new Host();
+        var host = new StartupHost();
         var first = StartupSequence.Run(StartupArgs.Empty, [], host, _log);
         Assert.Equal(EarlyExit.None, first.Exit);
-        var windows = new Opened();
+        var windows = new RecordingWindows();
         Uri? delivered = null;
         first.Instance!.ArgsReceived += new LaunchRouter(windows, () => AppSettings.Defaults with { Configured = true },
             uri => (delivered = uri) is not null, () => false, new Timers(), _log).RouteForwarded;
@@ -40,7 +40,7 @@ public sealed class StartupAndLogTests
     {
         using var root = new DataRoot();
         new JsonFileSettingsStore(root.File(CompositionRoot.SettingsFileName)).Save(AppSettings.Defaults with { Configured = true });
-        var host = new Host { Root = root.Path };
+        var host = new StartupHost { Root = root.Path };
         foreach (var key in ResetSupport.CredentialKeys) host.Secrets.Write(key, "x");
         var reset = StartupArgs.Parse(["--reset-settings"]);
 
@@ -77,64 +77,5 @@ public sealed class StartupAndLogTests
         Assert.Equal(["valnelio-20260320.log", "valnelio-20260321.log"], Directory.GetFiles(logs).Select(Path.GetFileName).Order());
         Assert.Equal("2026-03-20T23:59:00.000Z [startup] INFORMATION first line\n", File.ReadAllText(Path.Combine(logs, "valnelio-20260320.log")));
         Assert.EndsWith("[settings] WARNING second\n", File.ReadAllText(Path.Combine(logs, "valnelio-20260321.log")));
-    }
-
-    /// <summary>The process-level host: one lease per "session", forwarding to the lease holder, and the reset
-    /// the Windows host does, over a data root and secret store of the test's own.</summary>
-    private sealed class Host : IStartupHost
-    {
-        private Lease? _held;
-        public string Root { get; init; } = "";
-        public FakeSecretStore Secrets { get; } = new();
-        public Action? OnWait { get; set; }
-        public (int Pid, TimeSpan Timeout)? Waited { get; private set; }
-
-        public IInstanceLease? TryAcquire()
-        {
-            if (_held is not null) return null;
-            return _held = new Lease(this);
-        }
-
-        public bool Forward(string[] argv)
-        {
-            if (_held is null) return false;
-            _held.Receive(argv);
-            return true;
-        }
-
-        public void ResetUserData() => ResetSupport.ResetUserData(Root, Secrets);
-        public void DisableLaunchAtLogin() { }
-
-        public bool WaitForExit(int pid, TimeSpan timeout)
-        {
-            Waited = (pid, timeout);
-            OnWait?.Invoke();
-            return _held is null;
-        }
-
-        private sealed class Lease(Host host) : IInstanceLease
-        {
-            public event Action<string[]>? ArgsReceived;
-            public void Receive(string[] argv) => ArgsReceived?.Invoke(argv);
-
-            public bool Release()
-            {
-                if (host._held != this) return false;
-                host._held = null;
-                return true;
-            }
-
-            public void Dispose() => Release();
-        }
-    }
-
-    private sealed class Opened : IWindowCoordinator
-    {
-        public List<string> Calls { get; } = [];
-        public void OpenOnboarding() => Calls.Add("onboarding");
-        public void OpenSettings(SettingsTab? tab = null, string? banner = null) => Calls.Add("settings");
-        public void BringSettingsForward() => Calls.Add("forward");
-        public void OpenUpdatedTerms() => Calls.Add("terms");
-        public void OpenNotifications() => Calls.Add("notifications");
     }
 }

@@ -9,7 +9,7 @@ namespace ValneLio.Tests.Desktop;
 public sealed class TrayTests
 {
     [Fact]
-    public async Task Popover_and_tray_menu_copy_and_show_the_last_result_and_change_trigger_and_appearance()
+    public async Task Popover_and_tray_menu_copy_and_show_the_last_result_and_change_trigger_appearance_and_pause()
     {
         using var composition = Composed.Build("configured,signed-in,result=text");
         // The display under the pointer is a Windows service; a fake display stands in for it.
@@ -23,7 +23,9 @@ public sealed class TrayTests
         using var popover = new PopoverViewModel(model, deps.Updates, controller, deps.Clock, timers);
         var overlays = (FakeOverlayPresenter)deps.Overlays;
         var notifications = 0;
+        var closed = 0;
         model.NotificationsRequested += () => notifications++;
+        popover.CloseRequested += () => closed++;
 
         model.AnalyzeCurrentDisplay();
         await model.WhenIdleAsync().WaitAsync(TimeSpan.FromSeconds(10));
@@ -46,6 +48,12 @@ public sealed class TrayTests
         Assert.Equal(model.Settings.UseDarkAppearance, popover.IsDark);
         popover.NotificationsCommand.Execute(null);
         Assert.Equal(1, notifications);
+
+        // Pausing leaves the popover open so its label can flip; copying and the notifications closed it.
+        popover.PauseResumeCommand.Execute(null);
+        Assert.True(model.Settings.Paused);
+        Assert.True(popover.IsPaused);
+        Assert.Equal(2, closed);
     }
 
 #pragma warning disable CS0067 // events the program subscribes to that these doubles never raise

@@ -8,6 +8,7 @@ using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
 using ValneLio.Core.Platform;
 using ValneLio.Core.Testing.Fakes;
+using ValneLio.Tests.Service;
 using ValneLio.Windows.Updates;
 
 namespace ValneLio.Tests.Desktop;
@@ -47,25 +48,25 @@ public sealed class UpdateTests
         updates.Start(dialogs, () => quits++);
 
         updates.CheckNow();
-        await Until(() => updates.State == UpdateState.Available);
+        await Computer.Until(() => updates.State == UpdateState.Available);
         Assert.Equal("7.4.0", updates.AvailableVersion);
         Assert.Equal(UpdateDialogKind.Available, dialogs.Shown);
         updates.Dialog.Respond(UpdateDialogResponse.Primary);
 
         if (!signedRight)
         {
-            await Until(() => updates.State == UpdateState.Failed);
+            await Computer.Until(() => updates.State == UpdateState.Failed);
             Assert.Equal(UpdateCopy.VerifyFailedTitle, updates.Dialog.Title);
             Assert.Null(launcher.Started);
             return;
         }
-        await Until(() => updates.State == UpdateState.ReadyToInstall);
+        await Computer.Until(() => updates.State == UpdateState.ReadyToInstall);
         Assert.Equal(UpdateDialogKind.ReadyToInstall, dialogs.Shown);
         lock (progress) Assert.Equal(1.0, progress[^1]);
         Assert.True(progress.Count > 1);
 
         updates.Dialog.Respond(UpdateDialogResponse.Primary);
-        await Until(() => quits == 1);
+        await Computer.Until(() => quits == 1);
         Assert.NotNull(launcher.Started);
         Assert.Equal(Installer, File.ReadAllBytes(Path.Combine(root.File("downloads"), NetSparkleUpdateService.DownloadFileName)));
     }
@@ -101,12 +102,6 @@ public sealed class UpdateTests
         app.MapGet("/ValneLio-7.4.0.exe", () => Results.Bytes(Installer, "application/octet-stream"));
         await app.StartAsync();
         return app;
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        while (!condition()) await Task.Delay(20, timeout.Token);
     }
 
     private sealed class Launcher : IInstallerLauncher

@@ -1,12 +1,11 @@
 using ValneLio.Live.Capture;
 using ValneLio.Live.Config;
 using ValneLio.Live.Session;
-using ValneLio.Windows.Audio;
 
 namespace ValneLio.Tests.LiveJobs;
 
-[Collection("LiveJobs")]
-public class CallJobTests
+[Collection("Live")]
+public sealed class CallJobTests
 {
     /// <summary>The Windows monitor's decision over a process table the test gives: zoom.exe's child holds the microphone.</summary>
     private sealed class CapturingMonitor : IMeetingCallMonitor
@@ -19,11 +18,8 @@ public class CallJobTests
     }
 
     [Fact(Timeout = 60_000)]
-    public async Task AMeetingAppInACallPromptsAndAcceptingStartsLive()
+    public async Task A_meeting_app_in_a_call_prompts_and_accepting_starts_live()
     {
-        // The program creates the Windows monitor for this seam.
-        Assert.IsAssignableFrom<IMeetingCallMonitor>(new AudioSessionCallMonitor());
-
         await using var rig = await LiveRig.StartAsync(["Tell me about yourself"]);
         rig.Settings = LiveSettings.Defaults with { MeetingApps = ["zoom.exe"], OnCallStart = LiveOnCallStart.Ask };
         rig.Running.Add("Zoom.exe");

@@ -5,11 +5,11 @@ using ValneLio.Live.Config;
 
 namespace ValneLio.Tests.LiveJobs;
 
-[Collection("LiveJobs")]
-public class CodingJobTests
+[Collection("Live")]
+public sealed class CodingJobTests
 {
     [Fact(Timeout = 60_000)]
-    public async Task ASpokenCodingRequestIsConfirmedCapturedAndAnsweredAsACodingCard()
+    public async Task A_spoken_coding_request_is_confirmed_captured_and_answered_as_a_coding_card()
     {
         await using var rig = await LiveRig.StartAsync(["How would you solve the problem on the screen"]);
         rig.Settings = LiveSettings.Defaults with { MeetingApps = ["zoom.exe"] };

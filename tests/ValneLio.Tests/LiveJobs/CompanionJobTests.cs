@@ -7,8 +7,8 @@ using ValneLio.Live.Config;
 
 namespace ValneLio.Tests.LiveJobs;
 
-[Collection("LiveJobs")]
-public class CompanionJobTests
+[Collection("Live")]
+public sealed class CompanionJobTests
 {
     /// <summary>A paired phone's delivery channel: what it was handed.</summary>
     private sealed class PairedPhone : ICompanionDelivery
@@ -31,7 +31,7 @@ public class CompanionJobTests
     }
 
     [Fact(Timeout = 60_000)]
-    public async Task LiveLinesAndSuggestionsReachThePhone()
+    public async Task Live_lines_and_suggestions_reach_the_phone()
     {
         const string question = "How do you handle database migrations in production";
         await using var rig = await LiveRig.StartAsync([question]);

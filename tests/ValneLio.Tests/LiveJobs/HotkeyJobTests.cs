@@ -6,8 +6,8 @@ using ValneLio.Live.Session;
 
 namespace ValneLio.Tests.LiveJobs;
 
-[Collection("LiveJobs")]
-public class HotkeyJobTests
+[Collection("Live")]
+public sealed class HotkeyJobTests
 {
     /// <summary>The system's hotkey table: what is held, and the press of a held combo.</summary>
     private sealed class Registrar : ILiveHotkeyRegistrar
@@ -27,7 +27,7 @@ public class HotkeyJobTests
     }
 
     [Fact(Timeout = 60_000)]
-    public async Task ConfiguredCombosAreHeldConflictsReportedAndAPressAnswers()
+    public async Task Configured_combos_are_held_conflicts_reported_and_a_press_answers()
     {
         await using var rig = await LiveRig.StartAsync(["We moved the billing service to Kubernetes last year"]);
         var capture = new HotKey("L", Control: true, Shift: true);

@@ -1,28 +1,19 @@
 using ValneLio.Core.Testing.Fakes;
 using ValneLio.Live.Audio;
+using ValneLio.Tests.Service;
 using ValneLio.Windows.Audio;
-using ValneLio.Windows.Overlay;
 
 namespace ValneLio.Tests.LiveJobs;
 
-public class MicrophoneJobTests
+public sealed class MicrophoneJobTests
 {
-    /// <summary>The UI-thread timers the onboarding step ticks on.</summary>
-    private sealed class Scheduler(UiThread ui) : IOverlayScheduler
-    {
-        public IDisposable After(TimeSpan delay, Action action) => new Timer(_ => ui.Post(action), null, delay, Timeout.InfiniteTimeSpan);
-
-        public IDisposable Every(TimeSpan interval, Action tick) => new Timer(_ => ui.Post(tick), null, interval, interval);
-
-        public void Post(Action action) => ui.Post(action);
-    }
-
     [Fact(Timeout = 30_000)]
-    public async Task ATakeIsRatedAndPlayedBack()
+    public async Task A_take_is_rated_and_played_back()
     {
         using var ui = new UiThread();
-        // The onboarding page's factory, over its UI-testing microphone (a scripted voice) and silent speakers.
-        var test = await ui.Run(() => MicrophoneTestFactory.Create(uiTesting: true, new Scheduler(ui), new RecordingLogSink()));
+        // The onboarding page's factory, over its UI-testing microphone (a scripted voice) and silent speakers,
+        // its timers ticking on the UI thread.
+        var test = await ui.Run(() => MicrophoneTestFactory.Create(uiTesting: true, new TimerScheduler(ui.Post), new RecordingLogSink()));
         await ui.Run(test.Start);
         await ui.Until(() => test.Phase == MicrophoneTestPhase.Listening && test.Elapsed >= 1.5 && test.Level > 0);
         await ui.Run(test.StopEarly);
@@ -39,10 +30,10 @@ public class MicrophoneJobTests
     }
 
     [Fact(Timeout = 30_000)]
-    public async Task ADeniedMicrophoneLandsInTheDeniedPhase()
+    public async Task A_denied_microphone_lands_in_the_denied_phase()
     {
         using var ui = new UiThread();
-        var test = await ui.Run(() => MicrophoneTestFactory.Create(uiTesting: true, new Scheduler(ui), new RecordingLogSink(), "denied"));
+        var test = await ui.Run(() => MicrophoneTestFactory.Create(uiTesting: true, new TimerScheduler(ui.Post), new RecordingLogSink(), "denied"));
         await ui.Run(test.Start);
         await ui.Until(() => test.Phase == MicrophoneTestPhase.Denied);
         Assert.Null(await ui.Run(() => test.Result));

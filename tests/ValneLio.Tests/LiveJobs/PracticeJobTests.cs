@@ -4,15 +4,15 @@ using ValneLio.Live.Session;
 
 namespace ValneLio.Tests.LiveJobs;
 
-[Collection("LiveJobs")]
-public class PracticeJobTests
+[Collection("Live")]
+public sealed class PracticeJobTests
 {
     [Fact(Timeout = 60_000)]
-    public async Task TheRoleBankIsBuiltThroughTheRelayAndStartPracticeRunsAMockInterview()
+    public async Task The_role_bank_is_built_through_the_relay_and_practice_runs_a_mock_interview()
     {
         const string asked = "How would you approach operating Kafka clusters at scale?";
         await using var rig = await LiveRig.StartAsync([asked]);
-        var profile = await rig.Ui.Run(() => ProfileJobTests.Profile(rig, Path.Combine(rig.Directory, "data")));
+        var profile = await rig.Ui.Run(() => rig.Profile());
         var role = Files.Txt(rig.Directory, "job.txt", "Senior Platform Engineer", "Operating Kafka clusters at scale", "On-call for the data platform");
         await rig.Ui.RunAsync(() => profile.AddFilesAsync([role], ContextFileKind.Role));
         await rig.Until(() => !profile.IsLoading);

@@ -1,14 +1,12 @@
 using System.Net;
 using ValneLio.Live.Answer;
-using ValneLio.Live.Config;
 using ValneLio.Live.Embedding;
 using ValneLio.Live.Session;
-using ValneLio.Windows.Live;
 
 namespace ValneLio.Tests.LiveJobs;
 
-[Collection("LiveJobs")]
-public class PreparedJobTests
+[Collection("Live")]
+public sealed class PreparedJobTests
 {
     /// <summary>
     /// The model download host's part: serves all-MiniLM-L6-v2's ONNX graph and vocabulary as the NuGet package
@@ -28,7 +26,7 @@ public class PreparedJobTests
     [Theory(Timeout = 120_000)]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task PreparedAnswersAreGeneratedSavedAndMatchASpokenQuestion(bool semantic)
+    public async Task Prepared_answers_are_generated_saved_and_match_a_spoken_question(bool semantic)
     {
         const string spoken = "Tell me about the streaming pipelines you built with Kafka and Python";
         // As CompositionRoot hands it on: the session asks the profile for its bank.
@@ -44,10 +42,7 @@ public class PreparedJobTests
             await embedding.Ensuring.WaitAsync(TimeSpan.FromSeconds(60));
             Assert.IsType<OnnxSentenceEmbedder>(embedding.Current);
         }
-        var data = Path.Combine(rig.Directory, "data");
-        var service = await rig.Ui.Run(() => WindowsLive.CreateProfile(() => rig.Settings,
-            change => { rig.Settings = change(rig.Settings); return Task.CompletedTask; },
-            data, () => true, rig.Tokens, rig.BaseUrl, embedding));
+        var service = await rig.Ui.Run(() => rig.Profile(embedding));
         bankSource = service.PreparedBankAsync;
         var resume = Files.Txt(rig.Directory, "resume.txt",
             "Built streaming pipelines with Kafka and Python", "Tuned PostgreSQL queries for the billing service");
@@ -57,7 +52,7 @@ public class PreparedJobTests
         await rig.Ui.Run(service.RegeneratePreparedAnswers);
         await rig.Until(() => service.Prepared is not null && !service.IsPreparingAnswers, 60);
         Assert.Null(await rig.Ui.Run(() => service.PreparedError));
-        Assert.Single(Directory.GetFiles(Path.Combine(data, "Live", "Profile"), "prepared-*.json"));
+        Assert.Single(Directory.GetFiles(Path.Combine(rig.Directory, "data", "Live", "Profile"), "prepared-*.json"));
 
         var bank = (await rig.Ui.RunAsync(service.PreparedBankAsync))!;
         var top = bank.Matches(spoken)[0];

@@ -4,16 +4,11 @@ using ValneLio.Windows.Live;
 
 namespace ValneLio.Tests.LiveJobs;
 
-[Collection("LiveJobs")]
-public class ProfileJobTests
+[Collection("Live")]
+public sealed class ProfileJobTests
 {
-    /// <summary>The profile as WindowsLive.CreateProfile builds it for CompositionRoot, against the rig's relay.</summary>
-    internal static LiveProfileService Profile(LiveRig rig, string dataRoot) => WindowsLive.CreateProfile(
-        () => rig.Settings, change => { rig.Settings = change(rig.Settings); return Task.CompletedTask; },
-        dataRoot, () => true, rig.Tokens, rig.BaseUrl);
-
     [Fact(Timeout = 60_000)]
-    public async Task ResumeFilesGiveTheKeywordProfileThenAiNotesThroughTheRelay()
+    public async Task Resume_files_give_the_keyword_profile_then_AI_notes_through_the_relay()
     {
         await using var rig = await LiveRig.StartAsync([]);
         rig.Settings = LiveSettings.Defaults with { UseAINotes = false };
@@ -24,7 +19,7 @@ public class ProfileJobTests
             Files.Docx(dir, "projects.docx", "Projects", "Provisioned the AWS estate with Terraform"),
             Files.Txt(dir, "notes.txt", "Tuned PostgreSQL queries for the billing service"),
         ];
-        var profile = await rig.Ui.Run(() => Profile(rig, Path.Combine(dir, "data")));
+        var profile = await rig.Ui.Run(() => rig.Profile());
 
         Assert.Equal(3, await rig.Ui.RunAsync(() => profile.AddFilesAsync(files)));
         await rig.Until(() => !profile.IsLoading && profile.Notes is not null);
@@ -45,7 +40,7 @@ public class ProfileJobTests
     [Theory]
     [InlineData("huge.txt", 5 * 1024 * 1024 + 1, "is over 5 MB")]
     [InlineData("photo.png", 100, "use PDF, Word, RTF, text or Markdown")]
-    public async Task AFileOverTheLimitOrOfAnotherKindIsRefused(string name, int bytes, string message)
+    public async Task A_file_over_the_limit_or_of_another_kind_is_refused(string name, int bytes, string message)
     {
         var dir = Directory.CreateTempSubdirectory("lj").FullName;
         var path = Path.Combine(dir, name);

@@ -3,11 +3,11 @@ using ValneLio.Live.Config;
 
 namespace ValneLio.Tests.LiveJobs;
 
-[Collection("LiveJobs")]
-public class TeleprompterJobTests
+[Collection("Live")]
+public sealed class TeleprompterJobTests
 {
     [Fact(Timeout = 60_000)]
-    public async Task TheShownAnswerAdvancesAsTheUserSpeaksIt()
+    public async Task The_shown_answer_advances_as_the_user_speaks_it()
     {
         const string question = "How do you handle database migrations in production";
         // The interviewer asks; then the user reads the answer card aloud (the stand-in relay leads with the question).

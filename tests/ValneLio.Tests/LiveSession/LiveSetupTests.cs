@@ -2,11 +2,13 @@ using ValneLio.Live.Config;
 using ValneLio.Live.Model;
 using ValneLio.Live.Session;
 using ValneLio.Live.Speech;
+using ValneLio.Tests.LiveJobs;
+using ValneLio.Tests.Service;
 using ValneLio.Windows.Live;
 
 namespace ValneLio.Tests.LiveSession;
 
-[Collection(nameof(LiveSessionTests))]
+[Collection("Live")]
 public sealed class LiveSetupTests
 {
     /// <summary>Setup as WindowsLive.CreateSpeechSetup joins it (the engine check and the processor benchmark
@@ -42,7 +44,7 @@ public sealed class LiveSetupTests
             Assert.Equal(LiveSetupState.NotInstalled, setup.State);
 
             setup.Download();
-            await LiveRig.Until(() => !setup.State.IsRunning, 20);
+            await Computer.Until(() => !setup.State.IsRunning, 20);
 
             Assert.Equal(models.Manifest.DownloadUrl, Assert.Single(handler.Requested));
             if (pinMatches)

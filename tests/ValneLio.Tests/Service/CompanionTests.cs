@@ -36,7 +36,8 @@ public sealed class CompanionTests
 
         card.RequestDisconnect();
         await card.ConfirmDisconnectAsync();
-        Assert.Equal(CompanionCardView.CodeEntry, card.View);
+        // The service's device event may start a restore of its own; the card settles on code entry.
+        await Computer.Until(() => card.View == CompanionCardView.CodeEntry);
         Assert.Empty(await desk.CompanionApi.DevicesAsync(default));
         Assert.False(desk.Model.CompanionPaired);
     }

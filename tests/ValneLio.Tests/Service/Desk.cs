@@ -68,7 +68,7 @@ public sealed class Desk
 
     /// <summary>The settings window's view models (account pane with its phone card, notices) as the app builds them.</summary>
     public SettingsViewModel Settings() => new(Model, new FakeUpdateService(), Computer.Clock,
-        AccountServices.Create(Computer.Auth, Computer.Api, Computer.Clock, Computer.Browser), new InlineScheduler(), log: Computer.Log);
+        AccountServices.Create(Computer.Auth, Computer.Api, Computer.Clock, Computer.Browser), new TimerScheduler(), log: Computer.Log);
 }
 
 public sealed class RecordingAdvertiser : ICompanionServiceAdvertiser
@@ -107,12 +107,15 @@ public sealed class BouncyX25519 : IX25519
     }
 }
 
-/// <summary>The overlay scheduler on timers, running posts inline (tests have no UI thread).</summary>
-public sealed class InlineScheduler : ValneLio.Windows.Overlay.IOverlayScheduler
+/// <summary>The overlay scheduler on timers; posted work runs inline, or on the thread whose post is given
+/// (tests have no UI thread of the app's).</summary>
+public sealed class TimerScheduler(Action<Action>? post = null) : ValneLio.Windows.Overlay.IOverlayScheduler
 {
-    public IDisposable After(TimeSpan delay, Action action) => new Timer(_ => action(), null, delay, Timeout.InfiniteTimeSpan);
+    private readonly Action<Action> _post = post ?? (action => action());
 
-    public IDisposable Every(TimeSpan interval, Action tick) => new Timer(_ => tick(), null, interval, interval);
+    public IDisposable After(TimeSpan delay, Action action) => new Timer(_ => _post(action), null, delay, Timeout.InfiniteTimeSpan);
 
-    public void Post(Action action) => action();
+    public IDisposable Every(TimeSpan interval, Action tick) => new Timer(_ => _post(tick), null, interval, interval);
+
+    public void Post(Action action) => _post(action);
 }

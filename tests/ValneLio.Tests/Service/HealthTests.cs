@@ -14,7 +14,7 @@ public sealed class HealthTests
         var desk = new Desk(service);
         var announcer = new RecordingAnnouncer();
         desk.Model.MaintenanceAnnouncer = announcer;
-        using var notices = new NotificationsViewModel(desk.Model, new FakeUpdateService(), desk.Computer.Clock, new InlineScheduler());
+        using var notices = new NotificationsViewModel(desk.Model, new FakeUpdateService(), desk.Computer.Clock, new TimerScheduler());
 
         await desk.Model.CheckHealthAsync();
         Assert.True(desk.Model.ServiceReady);

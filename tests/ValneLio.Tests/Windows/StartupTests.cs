@@ -1,11 +1,12 @@
 using ValneLio.Core.Models;
 using ValneLio.Core.Testing.Fakes;
+using ValneLio.Tests.Desktop;
 using ValneLio.Windows.Startup;
 using ValneLio.Windows.System;
 
 namespace ValneLio.Tests.Windows;
 
-public class StartupArgsTests
+public sealed class StartupArgsTests
 {
     [Fact]
     public void Parse_reads_every_flag_and_the_testing_options()
@@ -54,49 +55,32 @@ public class StartupArgsTests
     }
 }
 
-public class StartupSequenceTests
+public sealed class StartupSequenceTests
 {
-    [Theory]
-    [InlineData("--reset-settings", true, EarlyExit.ResetSettings, "acquire,reset,release")]
-    [InlineData("--reset-settings", false, EarlyExit.ResetSettings, "acquire")]
-    [InlineData("--unregister-login-item", true, EarlyExit.UnregisteredLoginItem, "unregister")]
-    [InlineData("--launched-at-login", true, EarlyExit.None, "acquire")]
-    [InlineData("--launched-at-login", false, EarlyExit.Forwarded, "acquire,forward")]
-    public void Only_the_lease_holder_resets_or_launches_and_a_second_copy_forwards(
-        string flag, bool free, EarlyExit exit, string steps)
+    [Fact]
+    public void Unregistering_the_login_item_takes_no_lease_and_resets_nothing()
     {
-        var host = new Host(free);
-        var early = StartupSequence.Run(StartupArgs.Parse([flag]), [flag], host, new RecordingLogSink());
+        using var root = new DataRoot();
+        var host = new StartupHost { Root = root.Path };
 
-        Assert.Equal(exit, early.Exit);
-        Assert.Equal(exit == EarlyExit.None, early.Instance is not null);
-        Assert.Equal(steps, string.Join(",", host.Steps));
-    }
+        var early = StartupSequence.Run(StartupArgs.Parse(["--unregister-login-item"]), [], host, new RecordingLogSink());
 
-    private sealed class Host(bool free) : IStartupHost, IInstanceLease
-    {
-        public List<string> Steps { get; } = [];
-        public event Action<string[]>? ArgsReceived { add { } remove { } }
-        public IInstanceLease? TryAcquire() { Steps.Add("acquire"); return free ? this : null; }
-        public bool Forward(string[] argv) { Steps.Add("forward"); return true; }
-        public void ResetUserData() => Steps.Add("reset");
-        public void DisableLaunchAtLogin() => Steps.Add("unregister");
-        public bool WaitForExit(int pid, TimeSpan timeout) => true;
-        public bool Release() { Steps.Add("release"); return true; }
-        public void Dispose() { }
+        Assert.Equal(new EarlyStart(EarlyExit.UnregisteredLoginItem, null), early);
+        Assert.True(host.Unregistered);
+        Assert.True(Directory.Exists(root.Path));
+        Assert.NotNull(host.TryAcquire());
     }
 }
 
-public class LaunchRouterTests
+public sealed class LaunchRouterTests
 {
-    private readonly ManualScheduler _scheduler = new();
+    private readonly Timers _scheduler = new();
     private readonly RecordingWindows _windows = new();
     private AppSettings _settings = AppSettings.Defaults with { Configured = true };
-    private bool _delivered;
     private bool _signingIn;
     private bool _termsOutdated;
 
-    private LaunchRouter Router() => new(_windows, () => _settings, _ => _delivered, () => _signingIn,
+    private LaunchRouter Router() => new(_windows, () => _settings, _ => false, () => _signingIn,
         _scheduler, new RecordingLogSink(), () => _termsOutdated);
 
     [Fact]
@@ -126,34 +110,13 @@ public class LaunchRouterTests
     }
 
     [Theory]
-    [InlineData(true, false, "")]
-    [InlineData(false, true, "")]
-    [InlineData(false, false, "settings:Account:" + LaunchRouter.SignInExpiredBanner)]
-    public void A_callback_goes_to_the_waiting_sign_in_else_to_account(bool delivered, bool signingIn, string opened)
+    [InlineData(true, "")]
+    [InlineData(false, "settings:Account:" + LaunchRouter.SignInExpiredBanner)]
+    public void An_undelivered_callback_waits_for_the_sign_in_else_opens_account(bool signingIn, string opened)
     {
-        _delivered = delivered;
         _signingIn = signingIn;
         Router().RouteForwarded([ProtocolRegistration.Scheme + "://callback?transaction_id=t"]);
 
         Assert.Equal(opened, string.Join("|", _windows.Calls));
-    }
-
-    [Fact]
-    public void A_second_launch_brings_settings_forward_at_once()
-    {
-        Router().RouteForwarded([]);
-
-        Assert.Equal(["forward"], _windows.Calls);
-        Assert.Empty(_scheduler.Pending);
-    }
-
-    private sealed class RecordingWindows : IWindowCoordinator
-    {
-        public List<string> Calls { get; } = [];
-        public void OpenOnboarding() => Calls.Add("onboarding");
-        public void OpenSettings(SettingsTab? tab = null, string? banner = null) => Calls.Add($"settings:{tab?.ToString() ?? "-"}:{banner ?? "-"}");
-        public void BringSettingsForward() => Calls.Add("forward");
-        public void OpenUpdatedTerms() => Calls.Add("terms");
-        public void OpenNotifications() => Calls.Add("notifications");
     }
 }
