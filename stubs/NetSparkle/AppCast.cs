@@ -10,7 +10,6 @@ namespace NetSparkleUpdater
     /// <summary>One release in the appcast.</summary>
     public sealed class AppCastItem
     {
-        public string? Title { get; set; }
         public string? Version { get; set; }
         public string? ShortVersion { get; set; }
         public string? DownloadLink { get; set; }
@@ -20,21 +19,20 @@ namespace NetSparkleUpdater
         public string? Description { get; set; }
         public string? ReleaseNotesLink { get; set; }
         public string? ReleaseNotesSignature { get; set; }
-        public DateTime PublicationDate { get; set; }
     }
 
     /// <summary>The result of a check: its status and the newer releases found.</summary>
     public sealed class UpdateInfo(UpdateStatus status, List<AppCastItem>? updates = null)
     {
-        public UpdateStatus Status { get; set; } = status;
-        public List<AppCastItem> Updates { get; set; } = updates ?? [];
+        public UpdateStatus Status { get; } = status;
+        public List<AppCastItem> Updates { get; } = updates ?? [];
     }
 
     /// <summary>
     /// A version as appcasts write them: dot-separated numbers with an optional "-pre.release"
     /// tag and "+build" metadata. A release sorts above its pre-releases; build metadata is ignored.
     /// </summary>
-    public sealed class SemVerLike : IComparable<SemVerLike>, IComparable
+    public sealed class SemVerLike : IComparable<SemVerLike>
     {
         private readonly long[] _numbers;
 
@@ -44,7 +42,7 @@ namespace NetSparkleUpdater
             PreRelease = preRelease;
         }
 
-        public string PreRelease { get; }
+        private string PreRelease { get; }
 
         public static SemVerLike Parse(string? version)
         {
@@ -87,11 +85,6 @@ namespace NetSparkleUpdater
             }
             return mine.Length.CompareTo(theirs.Length);
         }
-
-        public int CompareTo(object? obj) => CompareTo(obj as SemVerLike);
-
-        public override string ToString() =>
-            string.Join('.', _numbers) + (PreRelease.Length > 0 ? "-" + PreRelease : "");
     }
 }
 
@@ -112,7 +105,6 @@ namespace NetSparkleUpdater.AppCastHandlers
                 var notes = element.Element(SparkleNamespace + "releaseNotesLink");
                 items.Add(new AppCastItem
                 {
-                    Title = element.Element("title")?.Value.Trim(),
                     // The version may sit on the enclosure or in its own element.
                     Version = Text(enclosure?.Attribute(SparkleNamespace + "version")?.Value)
                         ?? Text(element.Element(SparkleNamespace + "version")?.Value),
@@ -126,8 +118,6 @@ namespace NetSparkleUpdater.AppCastHandlers
                     Description = element.Element("description")?.Value,
                     ReleaseNotesLink = Text(notes?.Value),
                     ReleaseNotesSignature = Text(notes?.Attribute(SparkleNamespace + "signature")?.Value),
-                    PublicationDate = DateTime.TryParse(element.Element("pubDate")?.Value, CultureInfo.InvariantCulture,
-                        DateTimeStyles.AdjustToUniversal, out var date) ? date : DateTime.MinValue,
                 });
             }
             return items;

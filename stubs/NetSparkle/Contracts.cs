@@ -14,10 +14,6 @@ namespace NetSparkleUpdater.Enums
     /// <summary>Which files must carry a valid signature.</summary>
     public enum SecurityMode
     {
-        /// <summary>Nothing is checked.</summary>
-        Unsafe,
-        /// <summary>Signatures that are present are checked; unsigned files pass.</summary>
-        UseIfPossible,
         /// <summary>Every downloaded installer must carry a valid signature; the appcast need not.</summary>
         OnlyVerifySoftwareDownloads,
     }
@@ -32,8 +28,6 @@ namespace NetSparkleUpdater.Enums
     {
         Valid,
         Invalid,
-        Unchecked,
-        NoSignature,
     }
 
     public enum InstallUpdateFailureReason
@@ -53,11 +47,6 @@ namespace NetSparkleUpdater.Interfaces
     /// <summary>Where the installed version and product details come from.</summary>
     public interface IAssemblyAccessor
     {
-        string AssemblyCompany { get; }
-        string AssemblyCopyright { get; }
-        string AssemblyDescription { get; }
-        string AssemblyTitle { get; }
-        string AssemblyProduct { get; }
         string AssemblyVersion { get; }
     }
 
@@ -68,9 +57,6 @@ namespace NetSparkleUpdater.Interfaces
 
     public interface ISignatureVerifier
     {
-        SecurityMode SecurityMode { get; set; }
-        bool HasValidKeyInformation();
-        ValidationResult VerifySignature(string signature, byte[] dataToVerify);
         ValidationResult VerifySignatureOfFile(string signature, string binaryPath);
         ValidationResult VerifySignatureOfString(string signature, string data);
     }
@@ -84,10 +70,8 @@ namespace NetSparkleUpdater.Interfaces
 
 namespace NetSparkleUpdater.Events
 {
-    public sealed class ItemDownloadProgressEventArgs(int progressPercentage, object? userState, long bytesReceived, long totalBytesToReceive) : EventArgs
+    public sealed class ItemDownloadProgressEventArgs(long bytesReceived, long totalBytesToReceive) : EventArgs
     {
-        public int ProgressPercentage { get; } = progressPercentage;
-        public object? UserState { get; } = userState;
         public long BytesReceived { get; } = bytesReceived;
         /// <summary>Zero or less when the size is unknown.</summary>
         public long TotalBytesToReceive { get; } = totalBytesToReceive;

@@ -13,28 +13,15 @@ public sealed class Ed25519Checker : ISignatureVerifier
 {
     private readonly Ed25519PublicKeyParameters? _key;
 
-    public Ed25519Checker(SecurityMode mode, string? publicKey = null)
-    {
-        SecurityMode = mode;
-        _key = Decode(publicKey);
-    }
-
-    public SecurityMode SecurityMode { get; set; }
+    /// <summary>The one mode there is here checks every file and string it is given.</summary>
+    public Ed25519Checker(SecurityMode mode, string? publicKey) => _key = Decode(publicKey);
 
     /// <summary>True when the public key decoded to 32 bytes.</summary>
     public bool HasValidKeyInformation() => _key is not null;
 
-    public ValidationResult VerifySignature(string signature, byte[] dataToVerify)
+    private ValidationResult VerifySignature(string signature, byte[] dataToVerify)
     {
-        if (SecurityMode == SecurityMode.Unsafe)
-        {
-            return ValidationResult.Unchecked;
-        }
-        if (string.IsNullOrWhiteSpace(signature))
-        {
-            return ValidationResult.NoSignature;
-        }
-        if (_key is null)
+        if (_key is null || string.IsNullOrWhiteSpace(signature))
         {
             return ValidationResult.Invalid;
         }

@@ -29,7 +29,7 @@ public class SparkleUpdater : IDisposable
     }
 
     public ISignatureVerifier SignatureVerifier { get; set; }
-    public IAppCastDataDownloader? AppCastDataDownloader { get; set; }
+    public IAppCastDataDownloader AppCastDataDownloader { get; }
     public Configuration? Configuration { get; set; }
     public ILogger? LogWriter { get; set; }
     /// <summary>The updater's own windows; none are shown by this stand-in.</summary>
@@ -63,8 +63,7 @@ public class SparkleUpdater : IDisposable
         List<AppCastItem> items;
         try
         {
-            var downloader = AppCastDataDownloader ?? new WebRequestAppCastDataDownloader(_http);
-            items = AppCastParser.Parse(await downloader.DownloadAndGetAppCastDataAsync(_appcastUrl).ConfigureAwait(false));
+            items = AppCastParser.Parse(await AppCastDataDownloader.DownloadAndGetAppCastDataAsync(_appcastUrl).ConfigureAwait(false));
         }
         catch (Exception ex)
         {
@@ -133,8 +132,7 @@ public class SparkleUpdater : IDisposable
                 {
                     await target.WriteAsync(buffer.AsMemory(0, read), cts.Token).ConfigureAwait(false);
                     received += read;
-                    var percent = total > 0 ? (int)Math.Min(100, received * 100 / total) : 0;
-                    DownloadMadeProgress?.Invoke(this, item, new ItemDownloadProgressEventArgs(percent, item, received, total));
+                    DownloadMadeProgress?.Invoke(this, item, new ItemDownloadProgressEventArgs(received, total));
                 }
             }
         }
@@ -156,7 +154,7 @@ public class SparkleUpdater : IDisposable
             cts.Dispose();
         }
 
-        if (!IsAcceptable(VerifyFile(item, path)))
+        if (VerifyFile(item, path) != ValidationResult.Valid)
         {
             DownloadedFileIsCorrupt?.Invoke(item, path);
             TryDelete(path);
@@ -191,7 +189,7 @@ public class SparkleUpdater : IDisposable
             InstallUpdateFailed?.Invoke(InstallUpdateFailureReason.InstallerNotFound, path);
             return Task.CompletedTask;
         }
-        if (!IsAcceptable(VerifyFile(item, path)))
+        if (VerifyFile(item, path) != ValidationResult.Valid)
         {
             InstallUpdateFailed?.Invoke(InstallUpdateFailureReason.ValidationFailed, path);
             return Task.CompletedTask;
@@ -265,14 +263,6 @@ public class SparkleUpdater : IDisposable
     private ValidationResult VerifyFile(AppCastItem item, string path) =>
         SignatureVerifier.VerifySignatureOfFile(item.DownloadSignature ?? "", path);
 
-    /// <summary>Only Unsafe lets an unchecked file through, and only UseIfPossible an unsigned one.</summary>
-    private bool IsAcceptable(ValidationResult result) => result switch
-    {
-        ValidationResult.Valid => true,
-        ValidationResult.Unchecked => SignatureVerifier.SecurityMode == SecurityMode.Unsafe,
-        ValidationResult.NoSignature => SignatureVerifier.SecurityMode is SecurityMode.UseIfPossible or SecurityMode.Unsafe,
-        _ => false,
-    };
 
     private static void TryDelete(string path)
     {

@@ -25,10 +25,10 @@ static class CompanionRoutes
                     return Wire.Error(404, "invalid_code", "That pairing code is not valid.");
                 if (session.Account.Phones.Count > 0)
                     return Wire.Error(409, "companion_already_paired", "A phone is already paired.");
-                if (body.Str("mac_identity_pubkey") is not { Length: > 0 } macKey)
+                if (body.Str("mac_identity_pubkey") is not { Length: > 0 })
                     return Wire.Error(400, "invalid_request", "The computer's identity key is missing.");
                 store.PairingCodes.Remove(code);
-                phone = new Phone(Wire.Id("phone"), pairing.Name, pairing.PublicKey, macKey, store.Now);
+                phone = new Phone(Wire.Id("phone"), pairing.Name, pairing.PublicKey, store.Now);
                 session.Account.Phones.Add(phone);
             }
             store.CompanionChanged(session.Account);

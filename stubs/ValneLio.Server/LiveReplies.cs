@@ -3,8 +3,8 @@
 // is the question as its short lead, "---", then what was said before it (with [[CODE]] and a
 // fenced block when code is wanted or the question is about the screen, and "===TRANSLATION==="
 // plus the same reply when a translation is asked for); profile notes list the attached files'
-// lines; the prepare calls answer the JSON their system prompt names (points, qa, jobs); other
-// purposes echo the last line.
+// lines and a mode read from them; the prepare calls answer the JSON their system prompt names
+// (points, qa, jobs); other purposes echo the last line.
 using System.Text.Json;
 
 namespace ValneLio.Server;
@@ -42,8 +42,13 @@ static class LiveReplies
     private static string Notes(string userText)
     {
         var lines = Files(userText).SelectMany(f => f.Lines).ToList();
-        return lines.Count == 0 ? "MODE: technical" : $"Experience: {string.Join("; ", lines)}\nMODE: technical";
+        // Technical when the files name engineering, data, IT or science work, as the prompt asks.
+        var mode = lines.Any(l => TechnicalWords.Any(w => l.Contains(w, StringComparison.OrdinalIgnoreCase))) ? "technical" : "business";
+        return lines.Count == 0 ? $"MODE: {mode}" : $"Experience: {string.Join("; ", lines)}\nMODE: {mode}";
     }
+
+    private static readonly string[] TechnicalWords =
+        ["engineer", "developer", "software", "programm", "data", "technolog", "scien", "research", "devops"];
 
     private static string Points(string userText) => JsonSerializer.Serialize(new
     {

@@ -40,7 +40,7 @@ static partial class LiveRoutes
             var session = Wire.Caller(context, store, out var error);
             if (session is null) return error!;
             if (store.Refusal(session.Account) is { } refusal) return refusal;
-            var live = new LiveSession { Id = Guid.NewGuid().ToString("D"), Owner = session, LastHeartbeat = store.Now };
+            var live = new LiveSession { Id = Guid.NewGuid().ToString("D"), Owner = session };
             lock (store.Gate) store.LiveSessions[live.Id] = live;
             return Results.Json(new { id = live.Id });
         });
@@ -151,10 +151,9 @@ static partial class LiveRoutes
         lock (store.Gate)
         {
             if (!Open(store, session, id)) return Wire.Error(404, "live_session_not_found", "That live session has ended.");
-            var live = store.LiveSessions[id.ToLowerInvariant()];
-            live.LastHeartbeat = store.Now;
             if (end)
             {
+                var live = store.LiveSessions[id.ToLowerInvariant()];
                 live.Ended = true;
                 foreach (var listener in live.Listeners) listener.Writer.TryComplete();
             }

@@ -21,7 +21,7 @@ sealed class Account
     public List<Phone> Phones { get; } = [];
 }
 
-sealed record Phone(string Id, string Name, string PublicKey, string MacKey, DateTimeOffset CreatedAt);
+sealed record Phone(string Id, string Name, string PublicKey, DateTimeOffset CreatedAt);
 
 sealed record Device(string Id, string Name, string Kind, string Os);
 
@@ -70,7 +70,6 @@ sealed class LiveSession
     public required string Id { get; init; }
     public required Session Owner { get; init; }
     public bool Ended { get; set; }
-    public DateTimeOffset LastHeartbeat { get; set; }
     public List<Channel<(string Name, object Data)>> Listeners { get; } = [];
 }
 

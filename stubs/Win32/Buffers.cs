@@ -15,8 +15,6 @@ public struct __char_128
     [UnscopedRef]
     public readonly ReadOnlySpan<char> AsReadOnlySpan() =>
         MemoryMarshal.CreateReadOnlySpan(ref Unsafe.As<ushort, char>(ref Unsafe.AsRef(in _e0)), 128);
-
-    public override readonly string ToString() => AsReadOnlySpan().SliceAtNull().ToString();
 }
 
 [InlineArray(260)]

@@ -8,8 +8,6 @@ namespace Windows.Win32.Graphics.Dxgi;
 [Flags]
 public enum DXGI_ADAPTER_FLAG : uint
 {
-    DXGI_ADAPTER_FLAG_NONE = 0,
-    DXGI_ADAPTER_FLAG_REMOTE = 1,
     DXGI_ADAPTER_FLAG_SOFTWARE = 2,
 }
 
@@ -72,9 +70,4 @@ public interface IDXGIAdapter1
 [ComImport, Guid("54ec77fa-1377-44e6-8c32-88fd5f44c84c"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 public interface IDXGIDevice
 {
-    void SetPrivateData(in Guid name, uint dataSize, nint data);
-    void SetPrivateDataInterface(in Guid name, nint unknown);
-    void GetPrivateData(in Guid name, ref uint dataSize, nint data);
-    void GetParent(in Guid riid, out nint parent);
-    void GetAdapter(out nint adapter);
 }

@@ -12,7 +12,6 @@ public readonly struct HWND : IEquatable<HWND>
     public static HWND Null => default;
     public bool IsNull => Value == 0;
     public static explicit operator HWND(nint value) => new(value);
-    public static implicit operator nint(HWND value) => value.Value;
     public static bool operator ==(HWND left, HWND right) => left.Value == right.Value;
     public static bool operator !=(HWND left, HWND right) => left.Value != right.Value;
     public bool Equals(HWND other) => Value == other.Value;
@@ -20,51 +19,33 @@ public readonly struct HWND : IEquatable<HWND>
     public override int GetHashCode() => Value.GetHashCode();
 }
 
-public readonly struct HANDLE : IEquatable<HANDLE>
+public readonly struct HANDLE
 {
     public readonly nint Value;
     public HANDLE(nint value) => Value = value;
-    public static HANDLE Null => default;
-    public static HANDLE INVALID_HANDLE_VALUE => new(-1);
-    public bool IsNull => Value == 0;
     public static explicit operator HANDLE(nint value) => new(value);
-    public static implicit operator nint(HANDLE value) => value.Value;
-    public static bool operator ==(HANDLE left, HANDLE right) => left.Value == right.Value;
-    public static bool operator !=(HANDLE left, HANDLE right) => left.Value != right.Value;
-    public bool Equals(HANDLE other) => Value == other.Value;
-    public override bool Equals(object? obj) => obj is HANDLE other && Equals(other);
-    public override int GetHashCode() => Value.GetHashCode();
+    public static HANDLE Null => default;
+    public bool IsNull => Value == 0;
 }
 
 public readonly struct HGLOBAL
 {
     public readonly nint Value;
     public HGLOBAL(nint value) => Value = value;
-    public static HGLOBAL Null => default;
     public bool IsNull => Value == 0;
-    public static explicit operator HGLOBAL(nint value) => new(value);
-    public static implicit operator nint(HGLOBAL value) => value.Value;
 }
 
 public readonly struct HINSTANCE
 {
     public readonly nint Value;
     public HINSTANCE(nint value) => Value = value;
-    public static HINSTANCE Null => default;
-    public bool IsNull => Value == 0;
     public static explicit operator HINSTANCE(nint value) => new(value);
-    public static implicit operator nint(HINSTANCE value) => value.Value;
-    public static implicit operator HMODULE(HINSTANCE value) => new(value.Value);
 }
 
 public readonly struct HMODULE
 {
     public readonly nint Value;
     public HMODULE(nint value) => Value = value;
-    public static HMODULE Null => default;
-    public bool IsNull => Value == 0;
-    public static explicit operator HMODULE(nint value) => new(value);
-    public static implicit operator nint(HMODULE value) => value.Value;
 }
 
 /// <summary>The Win32 4-byte boolean.</summary>
@@ -75,19 +56,14 @@ public readonly struct BOOL
     public BOOL(bool value) => Value = value ? 1 : 0;
     public static implicit operator bool(BOOL value) => value.Value != 0;
     public static implicit operator BOOL(bool value) => new(value);
-    public static explicit operator BOOL(int value) => new(value);
 }
 
 public readonly struct HRESULT
 {
     public readonly int Value;
     public HRESULT(int value) => Value = value;
-    public static readonly HRESULT S_OK = new(0);
-    public static readonly HRESULT S_FALSE = new(1);
     public bool Succeeded => Value >= 0;
     public bool Failed => Value < 0;
-    public static implicit operator int(HRESULT value) => value.Value;
-    public static explicit operator HRESULT(int value) => new(value);
     public HRESULT ThrowOnFailure()
     {
         Marshal.ThrowExceptionForHR(Value);
@@ -100,8 +76,6 @@ public readonly struct LRESULT
 {
     public readonly nint Value;
     public LRESULT(nint value) => Value = value;
-    public static implicit operator nint(LRESULT value) => value.Value;
-    public static explicit operator LRESULT(nint value) => new(value);
 }
 
 public readonly struct WPARAM
@@ -109,7 +83,6 @@ public readonly struct WPARAM
     public readonly nuint Value;
     public WPARAM(nuint value) => Value = value;
     public static implicit operator nuint(WPARAM value) => value.Value;
-    public static implicit operator WPARAM(nuint value) => new(value);
 }
 
 public readonly struct LPARAM
@@ -117,7 +90,6 @@ public readonly struct LPARAM
     public readonly nint Value;
     public LPARAM(nint value) => Value = value;
     public static implicit operator nint(LPARAM value) => value.Value;
-    public static implicit operator LPARAM(nint value) => new(value);
 }
 
 /// <summary>A pointer to a constant, null-terminated UTF-16 string.</summary>
@@ -126,8 +98,6 @@ public readonly unsafe struct PCWSTR
     public readonly char* Value;
     public PCWSTR(char* value) => Value = value;
     public static implicit operator PCWSTR(char* value) => new(value);
-    public static implicit operator char*(PCWSTR value) => value.Value;
-    public override string? ToString() => Value is null ? null : new string(Value);
 }
 
 /// <summary>A pointer to a null-terminated UTF-16 string.</summary>
@@ -136,9 +106,6 @@ public readonly unsafe struct PWSTR
     public readonly char* Value;
     public PWSTR(char* value) => Value = value;
     public static implicit operator PWSTR(char* value) => new(value);
-    public static implicit operator char*(PWSTR value) => value.Value;
-    public static implicit operator PCWSTR(PWSTR value) => new(value.Value);
-    public override string? ToString() => Value is null ? null : new string(Value);
 }
 
 public struct RECT
@@ -147,28 +114,12 @@ public struct RECT
     public int top;
     public int right;
     public int bottom;
-    public RECT(int left, int top, int right, int bottom)
-    {
-        this.left = left;
-        this.top = top;
-        this.right = right;
-        this.bottom = bottom;
-    }
-    public readonly int Width => right - left;
-    public readonly int Height => bottom - top;
 }
 
 public enum WIN32_ERROR : uint
 {
-    NO_ERROR = 0,
-    ERROR_SUCCESS = 0,
-    ERROR_FILE_NOT_FOUND = 2,
-    ERROR_ACCESS_DENIED = 5,
     ERROR_INSUFFICIENT_BUFFER = 122,
-    ERROR_ALREADY_EXISTS = 183,
     ERROR_NOT_FOUND = 1168,
-    ERROR_CLASS_ALREADY_EXISTS = 1410,
-    ERROR_HOTKEY_ALREADY_REGISTERED = 1409,
 }
 
 /// <summary>A property key (format id and property id), as IMMNotificationClient reports it.</summary>

@@ -11,42 +11,27 @@ public readonly struct HDC
     public HDC(nint value) => Value = value;
     public static HDC Null => default;
     public bool IsNull => Value == 0;
-    public static explicit operator HDC(nint value) => new(value);
-    public static implicit operator nint(HDC value) => value.Value;
 }
 
 public readonly struct HGDIOBJ
 {
     public readonly nint Value;
     public HGDIOBJ(nint value) => Value = value;
-    public static HGDIOBJ Null => default;
-    public bool IsNull => Value == 0;
-    public static explicit operator HGDIOBJ(nint value) => new(value);
-    public static implicit operator nint(HGDIOBJ value) => value.Value;
 }
 
 public readonly struct HBITMAP
 {
     public readonly nint Value;
     public HBITMAP(nint value) => Value = value;
-    public static HBITMAP Null => default;
     public bool IsNull => Value == 0;
-    public static explicit operator HBITMAP(nint value) => new(value);
-    public static implicit operator nint(HBITMAP value) => value.Value;
     public static implicit operator HGDIOBJ(HBITMAP value) => new(value.Value);
 }
 
-public readonly struct HMONITOR : IEquatable<HMONITOR>
+public readonly struct HMONITOR
 {
     public readonly nint Value;
     public HMONITOR(nint value) => Value = value;
-    public static HMONITOR Null => default;
     public bool IsNull => Value == 0;
-    public static explicit operator HMONITOR(nint value) => new(value);
-    public static implicit operator nint(HMONITOR value) => value.Value;
-    public bool Equals(HMONITOR other) => Value == other.Value;
-    public override bool Equals(object? obj) => obj is HMONITOR other && Equals(other);
-    public override int GetHashCode() => Value.GetHashCode();
 }
 
 public struct BITMAPINFOHEADER
@@ -81,19 +66,15 @@ public struct BITMAPINFO
 public enum DIB_USAGE : uint
 {
     DIB_RGB_COLORS = 0,
-    DIB_PAL_COLORS = 1,
 }
 
 public enum ROP_CODE : uint
 {
     SRCCOPY = 0x00CC0020,
-    CAPTUREBLT = 0x40000000,
 }
 
 public enum MONITOR_FROM_FLAGS : uint
 {
-    MONITOR_DEFAULTTONULL = 0,
-    MONITOR_DEFAULTTOPRIMARY = 1,
     MONITOR_DEFAULTTONEAREST = 2,
 }
 

@@ -90,10 +90,7 @@ public static unsafe partial class PInvoke
     public static extern uint RegisterWindowMessage(string lpString);
 
     [DllImport(User32, ExactSpelling = true, SetLastError = true)]
-    public static extern BOOL ChangeWindowMessageFilterEx(HWND hwnd, uint message, WINDOW_MESSAGE_FILTER_ACTION action, CHANGEFILTERSTRUCT* pChangeFilterStruct);
-
-    public static BOOL ChangeWindowMessageFilterEx(HWND hwnd, uint message, WINDOW_MESSAGE_FILTER_ACTION action) =>
-        ChangeWindowMessageFilterEx(hwnd, message, action, null);
+    public static extern BOOL ChangeWindowMessageFilterEx(HWND hwnd, uint message, WINDOW_MESSAGE_FILTER_ACTION action, nint pChangeFilterStruct = 0);
 
     [DllImport(User32, EntryPoint = "GetMessageW", ExactSpelling = true, SetLastError = true)]
     public static extern BOOL GetMessage(out MSG lpMsg, HWND hWnd, uint wMsgFilterMin, uint wMsgFilterMax);
@@ -117,7 +114,7 @@ public static unsafe partial class PInvoke
     public static extern BOOL GetWindowDisplayAffinity(HWND hWnd, uint* pdwAffinity);
 
     [DllImport(User32, EntryPoint = "MessageBoxW", ExactSpelling = true, SetLastError = true, CharSet = CharSet.Unicode)]
-    public static extern MESSAGEBOX_RESULT MessageBox(HWND hWnd, string lpText, string lpCaption, MESSAGEBOX_STYLE uType);
+    public static extern int MessageBox(HWND hWnd, string lpText, string lpCaption, MESSAGEBOX_STYLE uType);
 
     [DllImport(User32, ExactSpelling = true, SetLastError = true)]
     public static extern BOOL MessageBeep(MESSAGEBOX_STYLE uType);
@@ -287,9 +284,7 @@ public static unsafe partial class PInvoke
     public static extern BOOL CredWrite(in CREDENTIALW Credential, uint Flags);
 
     [DllImport("advapi32.dll", EntryPoint = "CredDeleteW", ExactSpelling = true, SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern BOOL CredDeleteNative(string TargetName, CRED_TYPE Type, uint Flags);
-
-    public static BOOL CredDelete(string TargetName, CRED_TYPE Type) => CredDeleteNative(TargetName, Type, 0);
+    public static extern BOOL CredDelete(string TargetName, CRED_TYPE Type, uint Flags = 0);
 
     [DllImport("advapi32.dll", ExactSpelling = true)]
     public static extern void CredFree(void* Buffer);

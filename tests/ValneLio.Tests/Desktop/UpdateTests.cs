@@ -48,9 +48,9 @@ public sealed class UpdateTests
         updates.Start(dialogs, () => quits++);
 
         updates.CheckNow();
-        await Computer.Until(() => updates.State == UpdateState.Available);
+        // The state changes just before the dialog is shown, so both are waited for.
+        await Computer.Until(() => updates.State == UpdateState.Available && dialogs.Shown == UpdateDialogKind.Available);
         Assert.Equal("7.4.0", updates.AvailableVersion);
-        Assert.Equal(UpdateDialogKind.Available, dialogs.Shown);
         updates.Dialog.Respond(UpdateDialogResponse.Primary);
 
         if (!signedRight)
@@ -60,8 +60,7 @@ public sealed class UpdateTests
             Assert.Null(launcher.Started);
             return;
         }
-        await Computer.Until(() => updates.State == UpdateState.ReadyToInstall);
-        Assert.Equal(UpdateDialogKind.ReadyToInstall, dialogs.Shown);
+        await Computer.Until(() => updates.State == UpdateState.ReadyToInstall && dialogs.Shown == UpdateDialogKind.ReadyToInstall);
         lock (progress) Assert.Equal(1.0, progress[^1]);
         Assert.True(progress.Count > 1);
 
