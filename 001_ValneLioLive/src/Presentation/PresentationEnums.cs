@@ -4,7 +4,6 @@ namespace ValneLio.Live.Presentation;
 public enum LiveRecordedKeyKind
 {
     Combo,
-    Modifier,
     ModifiersOnly,
     Cancel,
     Unsupported,

@@ -140,7 +140,7 @@ public static class LiveKeyRecorder
         if (virtualKey == 0x1B) return new(LiveRecordedKeyKind.Cancel);
         // A modifier pressed alone leaves recording open for the rest of the chord.
         if (virtualKey is >= 0x10 and <= 0x12 or 0x5B or 0x5C or (>= 0xA0 and <= 0xA5))
-            return new(LiveRecordedKeyKind.Modifier);
+            return new(LiveRecordedKeyKind.ModifiersOnly);
         // Letter and digit virtual-key codes match their upper-case characters, so the cast gives
         // the key name.
         var name = virtualKey switch

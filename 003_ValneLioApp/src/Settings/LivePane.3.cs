@@ -21,6 +21,11 @@ public sealed partial class LivePane
         var body = new StackPanel { Spacing = 16, Padding = new Thickness(0, 0, 4, 0) };
 
         body.Children.Add(_preview);
+        // The grid place the next card opens at. Setting Selected from ApplyOutput raises no
+        // SelectionChanged, so only a pick saves.
+        AutomationProperties.SetAutomationId(_position, "outputPositionGrid");
+        _position.SelectionChanged += (_, position) => _ = _settings?.Output.SetPositionAsync(position);
+        body.Children.Add(_position);
         _resetPosition.Visibility = Visibility.Collapsed;
         // The button starts collapsed and ApplyOutput shows it only when the output reports
         // ShowsResetPosition. Without settings the click does nothing.
@@ -199,6 +204,7 @@ public sealed partial class LivePane
             _phoneCard.Visibility = Shown(_shownTargets.Contains(OutputTarget.IPhone));
         _outputTargets.SelectedId = target.ToString();
 
+        _position.Selected = output.Position;
         _resetPosition.Visibility = Shown(output.ShowsResetPosition);
         _closeToggle.IsOn = output.CloseAutomatically;
         _secondsSlider.Value = output.ResultSeconds;

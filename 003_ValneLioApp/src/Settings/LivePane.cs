@@ -230,6 +230,7 @@ public sealed partial class LivePane : UserControl
     readonly ChoiceCardGroup _outputTargets = new();
     ChoiceCard? _phoneCard;
     readonly OutputPreview _preview = new();
+    readonly Grid3x3 _position = new() { Width = 96, Height = 66, HorizontalAlignment = HorizontalAlignment.Left };
     readonly Button _resetPosition = Secondary("Reset card position", "outputResetCardPosition");
     readonly ValneLioToggle _closeToggle = new();
     readonly Slider _secondsSlider = OutputSlider(OutputViewModel.MinimumSeconds, OutputViewModel.MaximumSeconds, 1, 5);

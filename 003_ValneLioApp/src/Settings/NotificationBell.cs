@@ -1,6 +1,8 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using ValneLio.App.Theme;
 using ValneLio.App.Theme.Controls;
@@ -12,18 +14,23 @@ namespace ValneLio.App.Settings;
 /// <summary>
 /// The notifications bell: a bell glyph with a dot coloured by the most pressing notice while
 /// any are waiting. Its automation value and help come from <see cref="NotificationsViewModel"/>.
+/// Each rise in notices pops the glyph once.
 /// </summary>
 public sealed class NotificationBell : UserControl
 {
     private readonly AutomationValueButton _button = new() { Padding = new Thickness(0) };
     private readonly FontIcon _glyph = SettingsControls.Glyph("\uEA8F", 13);
     private readonly Ellipse _dot = new() { Width = 6, Height = 6, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Visibility = Visibility.Collapsed };
+    private readonly ScaleTransform _glyphScale = new();
+    private Storyboard? _pop;
     private string _background = "SurfaceWindowBrush";
     private NotificationsViewModel? _vm;
 
     public NotificationBell()
     {
         _button.Style = SettingsControls.PlainButtonStyle;
+        _glyph.RenderTransformOrigin = new global::Windows.Foundation.Point(0.5, 0.5);
+        _glyph.RenderTransform = _glyphScale;
         _button.Content = new Grid { Children = { _glyph, _dot } };
         Content = _button;
         SettingsControls.FollowTheme(this, Paint);
@@ -45,6 +52,7 @@ public sealed class NotificationBell : UserControl
         Detach();
         _vm = vm;
         vm.PropertyChanged += OnChanged;
+        vm.Arrived += OnArrived;
         Apply();
     }
 
@@ -52,10 +60,31 @@ public sealed class NotificationBell : UserControl
     {
         if (_vm is null) return;
         _vm.PropertyChanged -= OnChanged;
+        _vm.Arrived -= OnArrived;
         _vm = null;
     }
 
     private void OnChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => Apply();
+
+    /// <summary>The one short draw per rise: the glyph grows and settles back. None under Reduce
+    /// Motion, where the dot alone shows the arrival.</summary>
+    private void OnArrived()
+    {
+        if (ValneLioTheme.ReduceMotion) return;
+        // Stops an earlier pop so a quick second rise restarts it rather than fighting it.
+        _pop?.Stop();
+        _glyphScale.ScaleX = _glyphScale.ScaleY = 1.3;
+        var settle = TimeSpan.FromMilliseconds(280);
+        _pop = new Storyboard
+        {
+            Children =
+            {
+                Motion.Ease(_glyphScale, nameof(ScaleTransform.ScaleX), 1, settle, WebsiteMark.House),
+                Motion.Ease(_glyphScale, nameof(ScaleTransform.ScaleY), 1, settle, WebsiteMark.House),
+            },
+        };
+        _pop.Begin();
+    }
 
     private void Apply()
     {

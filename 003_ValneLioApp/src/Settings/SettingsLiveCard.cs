@@ -116,6 +116,7 @@ public sealed class SettingsLiveCard : StackPanel
     private bool _gateActionReloads;
 
     private readonly LiveCardButton _button = new();
+    private readonly LiveCardButton _practice = new();
     private readonly GroupGrid _headphones = new() { ColumnSpacing = 6, Padding = new(4, 6, 4, 0), Visibility = Visibility.Collapsed };
     private readonly TextBlock _headphonesText = SettingsControls.Text(CardRadius, wrap: false);
     private readonly FontIcon _headphonesGlyph = SettingsControls.Glyph("\uE7F6", 11, rtl: false);
@@ -226,10 +227,11 @@ public sealed class SettingsLiveCard : StackPanel
     private void BuildCard()
     {
         // Columns: 0 is identity at a fixed 150, 1 the rule, 2 the middle tracks taking the rest,
-        // and 3 the button at its own width.
+        // 3 the button and 4 Practice, each at its own width.
         _row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(IdentityWidth) });
         _row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         _row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        _row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         _row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         // Identity: tile, then the name stacked over the state word.
@@ -385,15 +387,20 @@ public sealed class SettingsLiveCard : StackPanel
         _gateClose.Click += (_, _) => _vm?.CloseGate();
         Grid.SetColumn(_gateClose, 2);
         _gate.Children.Add(_gateClose);
-        // Columns 2 and 3: while a gate shows, the button is collapsed and the gate takes its
+        // Columns 2 to 4: while a gate shows, the buttons are collapsed and the gate takes their
         // space.
-        Grid.SetColumnSpan(_gate, 2);
+        Grid.SetColumnSpan(_gate, 3);
         AddMiddle(_gate);
 
         // Lists close before the press, so none stays open over the phase the press leads to.
         _button.Click += (_, _) => { CloseLists(); _vm?.Press(); };
         Grid.SetColumn(_button, 3);
         _row.Children.Add(_button);
+        // Practice starts a mock interview; it shows only beside Start.
+        _practice.Click += (_, _) => { CloseLists(); _live?.Practice(); };
+        _practice.SetAutomationId("liveCardPractice");
+        Grid.SetColumn(_practice, 4);
+        _row.Children.Add(_practice);
 
         _group.Children.Add(_row);
         AutomationProperties.SetAutomationId(_group, "liveCard");
@@ -652,8 +659,9 @@ public sealed class SettingsLiveCard : StackPanel
         _setup.Visibility = Shown(asking is null && phase is LiveCardPhase.Setup { State: LiveCardSetup.NotInstalled });
         _gate.Visibility = Shown(asking is not null);
         _button.Visibility = Shown(asking is null);
-        // The gate spans the middle and the button's column.
-        Grid.SetColumnSpan(_gate, 2);
+        _practice.Visibility = Shown(asking is null && vm.ButtonKind == LiveCardButtonKind.Start);
+        // The gate spans the middle and the buttons' columns.
+        Grid.SetColumnSpan(_gate, 3);
 
         // Contents. Off only: the settings strip matches the live selections.
         if (phase is LiveCardPhase.Off && asking is null) ApplySettings(vm, live);
@@ -966,6 +974,7 @@ public sealed class SettingsLiveCard : StackPanel
         };
         _button.Show(vm.ButtonTitle, glyph, look, vm.ButtonEnabled, B);
         _button.SetAutomationId(vm.ButtonAutomationId);
+        _practice.Show("Practice", null, LiveCardButton.Look.Outlined, vm.ButtonEnabled, B);
 
         // Every Start degradation says why and what to do in words.
         var help = vm.ButtonHelp;

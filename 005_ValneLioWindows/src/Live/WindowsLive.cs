@@ -223,6 +223,7 @@ public static class WindowsLive
                 ? new NotesRelayClient(new LiveRelayClient(
                     baseUrl, new LiveRelayTokenProvider(tokens)), ownsRelay: true)
                 : null,
+            preparesAnswers: true,
             embedding: embedding,
             // Preparation is a one-shot on the credit seam: its client never
             // consumes and never becomes the speak path — a second instance of

@@ -173,6 +173,15 @@ public sealed class LiveSettingsViewModel : SettingsSectionViewModel
             ShowAccountRequested?.Invoke();
     }
 
+    /// <summary>Press the Practice button: start a mock interview, asking for sign-in as the primary button does.</summary>
+    public void Practice()
+    {
+        if (_live is null) return;
+        _live.StartPractice();
+        if (LivePaneLogic.NeedsSignIn(_live.State))
+            ShowAccountRequested?.Invoke();
+    }
+
     public void PerformFixIt()
     {
         // Only the microphone and try-again fix-its have an action here; any other value does

@@ -62,4 +62,20 @@ public sealed class HotkeyJobTests
         await rig.Ui.Run(press);
         await rig.Until(() => rig.Live.Cards.Any(c => c.Kind == TriggerKind.Hotkey && c.Express.Length > 0));
     }
+
+    [Fact(Timeout = 60_000)]
+    public async Task The_settings_recorder_saves_a_combo_pressed_one_key_at_a_time()
+    {
+        await using var rig = await LiveRig.StartAsync([]);
+        var page = await rig.PageAsync();
+        // As the Live pane's recorder button passes each key down: Ctrl, then Alt, then K.
+        await rig.Ui.RunAsync(async () =>
+        {
+            page.BeginRecording(LiveHotkeyAction.AnswerNow);
+            await page.RecordKeyAsync(LiveKeyRecorder.Interpret(0x11, true, false, false, false));
+            await page.RecordKeyAsync(LiveKeyRecorder.Interpret(0x12, true, true, false, false));
+            await page.RecordKeyAsync(LiveKeyRecorder.Interpret('K', true, true, false, false));
+        });
+        Assert.Equal(new LiveKeyCombo(true, true, false, false, "K"), await rig.Ui.Run(() => page.CurrentLive.Hotkeys.AnswerNow));
+    }
 }

@@ -29,12 +29,14 @@ using ValneLio.Live.Speech;
 using ValneLio.Live.Worker;
 using ValneLio.Tests.Service;
 using ValneLio.Windows.Live;
+using ValneLio.Windows.ViewModels;
 
 namespace ValneLio.Tests.LiveJobs;
 
 public sealed class LiveRig : IAsyncDisposable
 {
     private readonly List<WorkerProcess> _workers = [];
+    private LiveModelStore _models = null!;
 
     private LiveRig(StandIn service, Computer computer, string dir)
     {
@@ -71,6 +73,7 @@ public sealed class LiveRig : IAsyncDisposable
         WorkerBundle.Write(rig.AppDirectory, scriptFile);
         var models = ModelFiles.Store(Path.Combine(rig.Directory, "models"), ModelFiles.Bytes, ModelFiles.Sha256(ModelFiles.Bytes));
         await models.EnsureModelAsync();
+        rig._models = models;
         var dependencies = new LiveSessionDependencies
         {
             Settings = () => rig.Settings,
@@ -121,6 +124,16 @@ public sealed class LiveRig : IAsyncDisposable
     public LiveProfileService Profile(ISentenceEmbedderSource? embedding = null) => WindowsLive.CreateProfile(
         () => Settings, change => { Settings = change(Settings); return Task.CompletedTask; },
         Path.Combine(Directory, "data"), () => true, Tokens, BaseUrl, embedding);
+
+    /// <summary>The Live settings page as App hands it the rig's controller and the installed model's setup, through
+    /// the settings window's view model over <see cref="ModelAsync"/>.</summary>
+    public async Task<LiveSettingsViewModel> PageAsync()
+    {
+        var model = await ModelAsync(AppSettings.Defaults with { Configured = true });
+        return await Ui.Run(() => new SettingsViewModel(model, new FakeUpdateService(), Computer.Clock,
+            AccountServices.Create(Computer.Auth, Computer.Api, Computer.Clock, Computer.Browser), new TimerScheduler(), log: Computer.Log,
+            live: new LiveSettingsServices(new LiveSetup(_models, _ => Task.FromResult(true)), Live, () => [])).Live!);
+    }
 
     /// <summary>Waits (polling on the UI thread) until the condition holds.</summary>
     public Task Until(Func<bool> condition, int seconds = 20) => Ui.Until(condition, seconds);

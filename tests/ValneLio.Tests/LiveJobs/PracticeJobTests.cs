@@ -22,8 +22,9 @@ public sealed class PracticeJobTests
         Assert.Equal("Senior Platform Engineer", Assert.Single(bank.Jobs!).Title);
         Assert.Contains(bank.Questions, q => string.Equals(q.Question, asked, StringComparison.OrdinalIgnoreCase));
 
-        // The user rehearses a bank question aloud; practice hears only the microphone.
-        await rig.Ui.Run(() => rig.Live.StartPractice());
+        // The user presses Practice and rehearses a bank question aloud; practice hears only the microphone.
+        var page = await rig.PageAsync();
+        await rig.Ui.Run(page.Practice);
         await rig.Listening();
         Assert.Equal(LiveStartMode.TestLive, await rig.Ui.Run(() => rig.Live.SessionMode));
         rig.Mic.Speak(3);

@@ -48,8 +48,7 @@ public sealed class PreparedJobTests
             "Built streaming pipelines with Kafka and Python", "Tuned PostgreSQL queries for the billing service");
 
         await rig.Ui.RunAsync(() => service.AddFilesAsync([resume]));
-        await rig.Until(() => !service.IsLoading);
-        await rig.Ui.Run(service.RegeneratePreparedAnswers);
+        // With AI notes on (the default), adding the files prepares the answers on its own.
         await rig.Until(() => service.Prepared is not null && !service.IsPreparingAnswers, 60);
         Assert.Null(await rig.Ui.Run(() => service.PreparedError));
         Assert.Single(Directory.GetFiles(Path.Combine(rig.Directory, "data", "Live", "Profile"), "prepared-*.json"));
