@@ -678,6 +678,7 @@ public sealed class AnswerEngine
             {
                 if (IsDead(id, token))
                 {
+                    if (_chains.TryGetValue(id, out var owner) && owner.Cts.Token != token) return;
                     MarkFinished(id);
                     return;
                 }
@@ -794,6 +795,7 @@ public sealed class AnswerEngine
                 {
                     if (IsDead(id, token))
                     {
+                        if (_chains.TryGetValue(id, out var owner) && owner.Cts.Token != token) return;
                         FinalizeCall(id, "cancelled");
                         MarkFinished(id);
                         return;
@@ -821,6 +823,7 @@ public sealed class AnswerEngine
             {
                 lock (_gate)
                 {
+                    if (_chains.TryGetValue(id, out var owner) && owner.Cts.Token != token) return;
                     FinalizeCall(id, "cancelled");
                     MarkFinished(id);
                 }
@@ -832,6 +835,7 @@ public sealed class AnswerEngine
             {
                 if (IsDead(id, token))
                 {
+                    if (_chains.TryGetValue(id, out var owner) && owner.Cts.Token != token) return;
                     FinalizeCall(id, "cancelled");
                     MarkFinished(id);
                     return;

@@ -1,4 +1,5 @@
 using System.Text;
+using ValneLio.Live.Answer;
 using ValneLio.Live.Audio;
 using ValneLio.Live.Detection;
 using ValneLio.Live.Transcript;
@@ -20,6 +21,44 @@ public sealed class LiveRulesTests
 
         // A coding probe (a long line that may ask for code) is not a question fire.
         Assert.Contains(actions.OfType<DetectorAction.Fire>(), f => !f.Trigger.Probe);
+    }
+
+    /// <summary>The model's part: the first request waits until it is cancelled; the next answers once that one has ended.</summary>
+    private sealed class RestartedModel : IAnswerStreaming
+    {
+        public TaskCompletionSource FirstStarted { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        private readonly TaskCompletionSource _firstEnded = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        private int _calls;
+
+        public async IAsyncEnumerable<AnswerStreamEvent> StreamAsync(AnswerRequest request,
+            [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            if (Interlocked.Increment(ref _calls) == 1)
+            {
+                FirstStarted.SetResult();
+                try { await Task.Delay(Timeout.Infinite, cancellationToken); }
+                finally { _firstEnded.SetResult(); }
+            }
+            await _firstEnded.Task;
+            await Task.Delay(200, cancellationToken);
+            yield return new AnswerStreamEvent.TextDelta("A mutex is a lock.\n---\nOnly one thread holds it at a time.");
+            yield return new AnswerStreamEvent.MessageStop("end_turn");
+        }
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task A_question_started_again_while_its_first_run_streams_still_gets_its_answer()
+    {
+        var model = new RestartedModel();
+        var engine = new AnswerEngine(model, new AnswerConfig { HedgeAfterSeconds = null, SecondHedgeAfterSeconds = null }, _ => { }, _ => { });
+        var asked = new Trigger(1, new UtteranceKey(SourceId.Others, 1), "What is a mutex?", SourceId.Others, TriggerKind.Confirmed, 0, false);
+        engine.Start(asked, "", []);
+        await model.FirstStarted.Task;
+        engine.Start(asked, "", []);
+
+        // The cancelled first run ends without touching the new run, whose card streams to the end.
+        for (var i = 0; i < 100 && engine.Cards.Single().ExpressStatus.Status != PhaseStatus.Done; i++) await Task.Delay(50);
+        Assert.Equal(PhaseStatus.Done, engine.Cards.Single().ExpressStatus.Status);
     }
 
     [Fact]
