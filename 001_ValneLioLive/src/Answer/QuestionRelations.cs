@@ -292,7 +292,8 @@ public static class QuestionRelations
             // follow-up. Deictic "that"/"this" (bare, or before "of"/"where …") still binds.
             // `it` is exempt: "what is it about?" genuinely refers back to the preceding topic.
             if (Demonstratives.Contains(token) && i + 1 < tokens.Length
-                && !TeleprompterText.IsStopWord(tokens[i + 1]) && !Generic.Contains(tokens[i + 1]))
+                && !TeleprompterText.IsStopWord(tokens[i + 1])
+                && (tokens[i + 1] == "approach" || !Generic.Contains(tokens[i + 1])))
             {
                 continue;
             }
