@@ -111,9 +111,9 @@ public sealed class CodingRequestRule(CodingLexicon lexicon)
             if (nouns.Count == 0 || verbs.Count == 0) { continue; }
             if (anyOrder)
             {
-                // Here only a noun starting after some verb is required; the frame's position is
-                // not checked.
-                if (verbs.Any(v => nouns.Any(n => n.Start > v.Start))) { return true; }
+                // Here only a noun and a verb that do not overlap, in either order, are required;
+                // the frame's position is not checked.
+                if (verbs.Any(v => nouns.Any(n => n.Start >= v.End || v.Start >= n.End))) { return true; }
                 continue;
             }
             foreach (var f in frames)
