@@ -65,7 +65,7 @@ public static class QuestionBinding
         // What we last asked, newest first, unless it is the card the reading above already
         // checked. The one thing we never bind to is a capture of the tick we already asked
         // (the exact repeat of its own anchor) — continuing from ourselves.
-        var prior = asked.LastOrDefault(q => q.Key != fired.Key);
+        var prior = asked.LastOrDefault(q => q.Key != fired.Key && q.Id != reading?.CardId);
         // Skips the card already classified against the reading above, which returned New.
         if (prior is { } && prior.Id != reading?.CardId)
         {
