@@ -88,8 +88,8 @@ public sealed record TeleprompterTranslation
 
         var widths = sentences.Select(Width).ToArray();
 
-        // Widths [10, 20, 30] give WidthFrom(1) = 50 + 1 space = 51.
-        int WidthFrom(int k) => widths.Skip(k).Sum() + widths.Length - k - 1;   // + the joining spaces
+        // Widths [10, 20, 30] give WidthFrom(1, 2) = 50 + 1 space = 51.
+        int WidthFrom(int k, int to) => widths.Skip(k).Take(to - k + 1).Sum() + to - k;   // + the joining spaces
 
         var total = widths.Sum() + sentences.Count - 1;
         // A single sentence is returned whole even over budget, because a sentence is never cut.
@@ -107,9 +107,10 @@ public sealed record TeleprompterTranslation
             if (at > target) { f = i; break; }
             f = i;
         }
-        while (f > 0 && WidthFrom(f - 1) + 2 <= budget) f--;   // the `… ` the join adds
-        // The tail runs from sentence f to the end of the text.
-        var tail = string.Join(" ", sentences.Skip(f));
+        var last = f;                                         // the sentence being spoken
+        while (f > 0 && WidthFrom(f - 1, last) + 2 <= budget) f--;   // the `… ` the join adds
+        // The tail runs from sentence f to the sentence being spoken.
+        var tail = string.Join(" ", sentences.Skip(f).Take(last - f + 1));
         return f > 0 ? "… " + tail : tail;
     }
 

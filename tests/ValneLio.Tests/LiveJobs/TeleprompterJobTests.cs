@@ -1,5 +1,6 @@
 using ValneLio.Live.Answer;
 using ValneLio.Live.Config;
+using ValneLio.Live.Presentation;
 
 namespace ValneLio.Tests.LiveJobs;
 
@@ -27,5 +28,24 @@ public sealed class TeleprompterJobTests
         rig.Mic.Speak(5);
         await rig.Until(() => teleprompter.Index == 1 && teleprompter.CurrentWord > 0);
         Assert.Equal(card.Id, await rig.Ui.Run(() => teleprompter.CardId));
+    }
+
+    [Fact]
+    public void A_long_translation_shows_the_sentences_up_to_the_spoken_one_within_the_budget()
+    {
+        string[] sentences =
+        [
+            "We moved the billing service from virtual machines to Kubernetes last year.",
+            "The first step was packaging every worker and its scheduled jobs as containers.",
+            "Then both stacks ran side by side for a month while we compared their error rates.",
+            "Traffic moved over one region at a time behind a feature flag.",
+            "The old machines were retired once the new cluster matched them.",
+            "Hosting costs fell by about a third after the move.",
+        ];
+
+        // A third of the way through, the second sentence is being spoken.
+        var shown = TeleprompterTranslation.Excerpt(string.Join(" ", sentences), 0.3);
+        Assert.Equal(sentences[0] + " " + sentences[1], shown);
+        Assert.True(TeleprompterTranslation.Width(shown) <= TeleprompterTranslation.ExcerptBudget);
     }
 }
