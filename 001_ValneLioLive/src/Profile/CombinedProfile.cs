@@ -481,7 +481,7 @@ public static class ResumeProfileLoader
             && !prevError.StartsWith(
                 NoClientMessage, StringComparison.Ordinal)
             && prevErrFp == fp)
-            return previous;
+            return Finish(previous, manual, previous.ResumeKeywords);
 
         // The hash is taken only after both fingerprint checks miss. The notes cache is keyed by
         // content, so a touched or renamed file with the same bytes still hits the cache.
