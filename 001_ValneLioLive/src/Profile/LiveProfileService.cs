@@ -295,7 +295,7 @@ public sealed class LiveProfileService : ObservableObject
 
         // Marks the hash as failed so it is not retried automatically; RetryPracticePreparation or
         // a freshly written bank clears the marker.
-        if (labels is null) { _labelFailedHash = hash; return; }
+        if (labels is null) { _labelFailedHash = hash; _relabelledHashes.Remove(hash); return; }
 
         // The user may have removed points while the AI call ran; re-read the current bank and
         // apply labels to whatever is there.

@@ -1,4 +1,5 @@
 using ValneLio.Live.Answer;
+using ValneLio.Live.Config;
 using ValneLio.Live.Profile;
 using ValneLio.Live.Session;
 
@@ -30,5 +31,45 @@ public sealed class PracticeJobTests
         rig.Mic.Speak(3);
         await rig.Until(() => rig.Live.Cards.Any(c => c.ExpressStatus == PhaseState.Done), 30);
         Assert.Equal(asked.TrimEnd('?'), (await rig.Ui.Run(() => rig.Live.Cards[0])).Question.TrimEnd('?'), ignoreCase: true);
+    }
+
+    /// <summary>The model's part in labelling: its replies in turn, the last one from then on.</summary>
+    private sealed class Replies(params string[] replies) : IAnswerStreaming
+    {
+        private int _call;
+
+        public async IAsyncEnumerable<AnswerStreamEvent> StreamAsync(AnswerRequest request,
+            [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            await Task.Yield();
+            yield return new AnswerStreamEvent.TextDelta(replies[Math.Min(_call++, replies.Length - 1)]);
+        }
+    }
+
+    [Fact(Timeout = 60_000)]
+    public async Task Labelling_that_failed_runs_again_when_the_user_retries()
+    {
+        using var ui = new UiThread();
+        var dir = Directory.CreateTempSubdirectory("lj").FullName;
+        var resume = LiveProfileStore.CopyIn(Files.Txt(dir, "resume.txt", "Tuned PostgreSQL queries for the billing service"), [], dir,
+            kind: ContextFileKind.AboutMe);
+        LiveProfileStore.WriteAttachments([resume], dir);
+        // The saved bank's question has no label yet.
+        LiveProfileStore.WritePrepared(dir, new PreparedBankFile(resume.Sha256, LiveProfileStore.IsoNow(),
+            [new PreparedPoint("p1", "Billing queries", "Tuned PostgreSQL queries for the billing service", [1],
+                [new PreparedQA("p1q1", "How did you speed up the billing queries?", "I tuned the slowest queries.", "")])]));
+        // The first reply labels nothing, the retry's labels the question.
+        var model = new Replies("{\"labels\":[]}",
+            "{\"labels\":[{\"id\":\"p1q1\",\"category\":\"technical\",\"tags\":[\"PostgreSQL\"],\"pq\":\"How did you speed up the billing queries?\"}]}");
+        var profile = await ui.Run(() => new LiveProfileService(() => LiveSettings.Defaults, _ => Task.CompletedTask, dir,
+            new ResumeTextExtractor(), () => model, preparesAnswers: true) { PracticeWanted = () => true });
+
+        await ui.Run(profile.PreparePracticeQuestions);
+        await ui.Until(() => !profile.IsLabelingPreparedAnswers);
+        Assert.Null(await ui.Run(() => profile.Prepared!.Points[0].Qa[0].Category));
+
+        await ui.Run(profile.RetryPracticePreparation);
+        await ui.Until(() => !profile.IsLabelingPreparedAnswers);
+        Assert.Equal("technical", await ui.Run(() => profile.Prepared!.Points[0].Qa[0].Category));
     }
 }
