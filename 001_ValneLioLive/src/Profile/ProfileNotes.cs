@@ -236,8 +236,7 @@ public static class ProfileNotes
         {
             // On the token cap, everything after the last "; " or line is dropped, taking any
             // half-written item or bare label with it.
-            var boundary = body.LastIndexOf(';');
-            if (boundary < 0) boundary = body.LastIndexOf('\n');
+            var boundary = Math.Max(body.LastIndexOf(';'), body.LastIndexOf('\n'));
             if (boundary >= 0) body = body[..boundary];
         }
         var (notes, truncated, removed) = Finalize(body, denyTerms);
