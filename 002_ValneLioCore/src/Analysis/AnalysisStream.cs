@@ -69,7 +69,7 @@ public static class AnalysisStream {
                 if (sse is SseEvent.Delta d) {
                     var text = shape switch {
                         // Compatibility: accept the generic delta vocabulary only for text cards. MCQ and coding have explicit partial-section events.
-                        Shape.Pending when d.Event == BackendStreamEvents.Delta => d.Data,
+                        Shape.Pending or Shape.Answer when d.Event == BackendStreamEvents.Delta => d.Data,
                         Shape.Pending or Shape.Answer when d.Event == BackendStreamEvents.Text => ParseDelta(d.Data),
                         _ => null,
                     };

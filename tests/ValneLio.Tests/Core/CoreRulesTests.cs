@@ -72,6 +72,22 @@ public sealed class CoreRulesTests
     }
 
     [Fact]
+    public async Task The_plain_delta_vocabulary_gives_every_delta()
+    {
+        const string body =
+            "event: delta\ndata: Paris is \n\n" +
+            "event: delta\ndata: the capital.\n\n" +
+            "event: result\ndata: {\"request_id\":\"r3\",\"result\":\"Paris is the capital.\",\"result_kind\":\"text\"}\n\n";
+        var client = new AnalysisClient(new Uri("http://127.0.0.1:8787/"), new Reply(HttpStatusCode.OK, body));
+        var observer = new Recorder();
+
+        var outcome = await client.AnalyzeAsync(Request(), "token", observer, CancellationToken.None);
+
+        Assert.Equal(["Paris is ", "the capital."], observer.Deltas);
+        Assert.Equal("Paris is the capital.", outcome.Result.Result);
+    }
+
+    [Fact]
     public async Task A_cut_off_analysis_stream_keeps_the_text_and_the_service_error()
     {
         const string body =
