@@ -152,7 +152,7 @@ public sealed class AuthenticationService : ISessionTokenProvider
 
     /// <summary>User-triggered retry after restore could not settle. Coalesces
     /// concurrent activations, preserves the persisted refresh token, and never
-    /// auto-loops or discards the session without a network verdict.</summary>
+    /// auto-loops or discards an unexpired session without a network verdict.</summary>
     public async Task RetryRestoreAsync(CancellationToken ct)
     {
         Task run;
@@ -223,7 +223,13 @@ public sealed class AuthenticationService : ISessionTokenProvider
             _ = await ValidAccessTokenAsync(TimeSpan.Zero, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) { throw; }
-        catch (AuthenticationException ex) when (ex.Failure == AuthFailure.SessionExpired) { return; }
+        catch (AuthenticationException ex) when (ex.Failure == AuthFailure.SessionExpired)
+        {
+            bool stillRestoring;
+            lock (_gate) stillRestoring = _state is AuthenticationState.Restoring;
+            if (stillRestoring && !ClearLocalSession(SignOutReason.Expired)) SetFailed(ExpiredClearFailedMessage);
+            return;
+        }
         catch (Exception) { return; }
     }
 
@@ -535,6 +541,7 @@ public sealed class AuthenticationService : ISessionTokenProvider
             return State switch
             {
                 AuthenticationState.SignedIn => new SessionRecovery.SignedIn(),
+                AuthenticationState.Authorizing when _credentials is not null => new SessionRecovery.SignedIn(),
                 AuthenticationState.Restoring or AuthenticationState.Refreshing or AuthenticationState.RestoreFailed
                     => new SessionRecovery.Unavailable(),
                 _ => new SessionRecovery.SignedOut(_generation == start ? null : _lastSignOutReason)

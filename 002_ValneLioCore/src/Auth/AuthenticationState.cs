@@ -53,5 +53,5 @@ public abstract record AuthenticationState
 
     /// True when a credential may still exist for this instance.
     public bool MayRecoverSession =>
-        this is Restoring or Refreshing or RestoreFailed or SignedIn;
+        this is Restoring or Refreshing or RestoreFailed or SignedIn or Authorizing;
 }

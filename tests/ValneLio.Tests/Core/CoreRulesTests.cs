@@ -51,6 +51,26 @@ public sealed class CoreRulesTests
     }
 
     [Fact]
+    public async Task A_restore_retry_after_the_saved_session_expired_signs_out()
+    {
+        var clock = new FakeClock();
+        var api = new FakeAuthApi(clock);
+        var secrets = new FakeSecretStore();
+        secrets.Write(AuthenticationService.SessionKey, new SessionRecord("refresh-token", clock.UtcNow.AddDays(1)).ToJson());
+        var auth = new AuthenticationService(api, secrets, new DeviceIdentity(secrets, new FakeDeviceInfo()), new FakeBrowserLauncher(),
+            new FakeProtocolCallbackSource(), clock, new RecordingLogSink(), FakeAuthApi.DefaultBaseUrl);
+        api.Refresh.Throws(new AuthUnavailableException());
+        await auth.RestoreAsync(CancellationToken.None);
+        Assert.IsType<AuthenticationState.RestoreFailed>(auth.State);
+
+        clock.Advance(TimeSpan.FromDays(2));
+        await auth.RetryRestoreAsync(CancellationToken.None);
+
+        Assert.IsType<AuthenticationState.SignedOut>(auth.State);
+        Assert.Null(secrets.Read(AuthenticationService.SessionKey));
+    }
+
+    [Fact]
     public async Task The_analysis_stream_gives_the_deltas_the_details_and_the_result()
     {
         const string body =

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using ValneLio.Core.Auth;
 using ValneLio.Core.Models;
 using ValneLio.Core.Platform;
 using ValneLio.Core.Testing.Fakes;
@@ -29,6 +30,25 @@ public sealed class AnalysisTests
         Assert.Equal("Paris is the capital of France.", card.FinishedResult!.Result);
         Assert.Equal("Which city is the capital of France?", card.FinishedResult.QuestionTitle);
         Assert.Equal("Paris is the capital of France.", clipboard.Text);
+    }
+
+    [Fact]
+    public async Task Screen_text_is_answered_while_another_sign_in_is_being_linked()
+    {
+        await using var service = await StandIn.StartAsync();
+        await service.SetAsync(new { paid = true });
+        var desk = new Desk(service);
+        await desk.Computer.SignInAsync(AuthProvider.Github);
+        desk.Ocr.Fragments = [Line("Which city is the capital of France?", 0.2), Line("Paris is the capital of France.", 0.3)];
+        using var leave = new CancellationTokenSource();
+        var link = desk.Computer.Auth.LinkAsync(AuthProvider.Google, leave.Token);
+        await Computer.Until(() => desk.Computer.Browser.Opened.Count == 2);
+
+        await Analyze(desk);
+
+        Assert.Equal("Paris is the capital of France.", desk.Overlays.LastStreamingResult?.FinishedResult?.Result);
+        leave.Cancel();
+        await link;
     }
 
     [Fact]
