@@ -46,7 +46,7 @@ public static class PassEditRules
         // The draft is compared only after normalising, so a draft that normalises to the current
         // handle proposes nothing. A null draft counts as empty.
         var handle = HandleRules.Normalise(handleDraft ?? "");
-        var handleChange = canChangeHandle && handle != currentHandle;
+        var handleChange = canChangeHandle && handle != (currentHandle ?? "");
         // The name is trimmed before comparing, so " Ann " against a current "Ann" is no change.
         var name = (nameDraft ?? "").Trim();
         var nameChange = canChangeName && name != currentName;
