@@ -140,7 +140,9 @@ public static class CodingSteps
             else if (lower.StartsWith("fully optimi", StringComparison.Ordinal)
                 || lower.StartsWith("optimi", StringComparison.Ordinal) || lower == "optimal")
                 Kind = TierKind.Optimised;
-            else if (lower == "solution") Kind = TierKind.Single;
+            else if (lower == "solution"
+                || (lower.EndsWith(')') && Text.Trim(lower[..Math.Max(lower.IndexOf('('), 0)]) == "solution"))
+                Kind = TierKind.Single;
             else
             {
                 Kind = TierKind.Other;
