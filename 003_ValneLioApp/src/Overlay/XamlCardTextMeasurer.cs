@@ -57,6 +57,12 @@ public sealed class XamlCardTextMeasurer : ICardTextMeasurer
         if (host != null && _probe.Parent != host)
         {
             var probe = NewProbe();
+            probe.FontSize = _probe.FontSize;
+            probe.FontFamily = _probe.FontFamily;
+            probe.FontWeight = _probe.FontWeight;
+            probe.TextWrapping = _probe.TextWrapping;
+            probe.LineHeight = _probe.LineHeight;
+            probe.LineStackingStrategy = _probe.LineStackingStrategy;
             host.Children.Add(probe);
             _probe = probe;
         }
