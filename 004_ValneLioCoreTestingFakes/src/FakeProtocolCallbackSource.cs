@@ -38,8 +38,10 @@ public sealed class FakeProtocolCallbackSource : IProtocolCallbackSource
             if (_ready.Count > 0) return _ready.Dequeue()();
             // Completing from Deliver or Fail does not run the waiter's continuation inline on the
             // test's thread.
-            _pending = new TaskCompletionSource<Uri>(TaskCreationOptions.RunContinuationsAsynchronously);
-            return _pending.Task.WaitAsync(ct);
+            var pending = new TaskCompletionSource<Uri>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _pending = pending;
+            ct.Register(() => { lock (_gate) { if (ReferenceEquals(_pending, pending)) _pending = null; } });
+            return pending.Task.WaitAsync(ct);
         }
     }
 }
