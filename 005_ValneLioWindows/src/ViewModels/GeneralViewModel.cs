@@ -130,6 +130,7 @@ public sealed class GeneralViewModel : SettingsSectionViewModel
             if (_disposed) return;                 // a queued callback may land after closure
             Refresh();
             OnPropertyChanged(nameof(PendingUpdate));
+            OnPropertyChanged(nameof(UpdatesStatus));
             OnPropertyChanged(nameof(AutomaticChecks));
             InstallUpdateCommand.NotifyCanExecuteChanged();
         });
