@@ -257,7 +257,7 @@ public sealed class InviteViewModel : ObservableObject, IDisposable
             if (_check == InviteCheckState.Checking)
                 Check = ok ? InviteCheckState.Valid : InviteCheckState.Invalid;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
             // Superseded by a newer edit or closed: nothing to show.
         }
