@@ -62,6 +62,15 @@ public sealed class SliderCommit
             return;
         }
 
-        await CommitAsync();
+        var value = Pending;
+        try
+        {
+            await CommitAsync();
+        }
+        catch (Exception)
+        {
+            // Keep the value so the next commit can save it again.
+            Pending ??= value;
+        }
     }
 }
