@@ -63,7 +63,7 @@ public static class AnswerModes
     public static AnswerMode? Recommend(string text)
     {
         // Word split rather than EndsWith per blocker: "I work for sales." or "early days,
-        // growth." must not read as a question extension (v8.6.0 review).
+        // growth." must not read as a question extension.
         var words = Regex.Split(text.ToLowerInvariant(), @"[^\p{L}&-]+")
             .Where(w => w.Length > 0)
             .ToArray();

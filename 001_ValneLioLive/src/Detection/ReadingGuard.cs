@@ -6,7 +6,7 @@ namespace ValneLio.Live.Detection;
 
 /// <summary>
 /// Decides whether a fired utterance is the operator reading their own opening words back
-/// (the external-board preface, issue #8). One instance is one fire run: it receives every
+/// (the external-board preface). One instance is one fire run: it receives every
 /// trigger that actually fired's answer text, in order, so the second consumer mention of a
 /// question can be recognised as a replay of the first.
 /// </summary>
@@ -26,7 +26,7 @@ public sealed class ReadingGuard
     /// <summary>
     /// The answers an utterance may be a reading-back of: the last three recorded answers,
     /// newest last. One is not enough — a later mention of a question can arrive fires after
-    /// the answer that preceded it (issue #20), so the window spans several answers.
+    /// the answer that preceded it, so the window spans several answers.
     /// </summary>
     private readonly System.Collections.Generic.List<(int Id, string[] Tokens)> _answers = [];
 
@@ -154,8 +154,7 @@ public sealed class ReadingGuard
 
     /// <summary>
     /// Whether <paramref name="spoken"/> is the operator reading their opening lines aloud —
-    /// the greeting before the question, in the same words and order, recorded earlier
-    /// (issue #19).
+    /// the greeting before the question, in the same words and order, recorded earlier.
     ///
     /// <paramref name="glued"/> identifies on five matching words instead of ten — only when
     /// the recognizer ran the opening straight into the question with no pause between the

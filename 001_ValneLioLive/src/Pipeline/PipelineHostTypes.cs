@@ -5,7 +5,7 @@ using ValneLio.Live.Transcript;
 namespace ValneLio.Live.Pipeline;
 
 /// <summary>
-/// One drafting job (ADR-0002 / P3): the trigger to answer and how it relates to what was asked.
+/// One drafting job (ADR-0002): the trigger to answer and how it relates to what was asked.
 ///</summary>
 public sealed record BoundQuestion(Trigger Trigger, QuestionRelation? Relation)
 {
@@ -17,7 +17,7 @@ public sealed record BoundQuestion(Trigger Trigger, QuestionRelation? Relation)
 }
 
 /// <summary>
-/// The relation → drafting-job mapping (P3 / ADR-0002), extracted out of
+/// The relation → drafting-job mapping (ADR-0002), extracted out of
 /// <see cref="PipelineHost"/> so it's testable without a running pipeline. Every answer
 /// flows through this single mapping so a card and its relation can never diverge —
 /// two screens that get confused lose trust (ADR-0002).

@@ -4,7 +4,7 @@ using System.Runtime.ExceptionServices;
 namespace ValneLio.Live.Pipeline;
 
 /// <summary>
-/// FIFO serial-drain queue (P8): items are processed strictly in arrival order by one
+/// FIFO serial-drain queue: items are processed strictly in arrival order by one
 /// dedicated background thread.
 /// </summary>
 /// <remarks>

@@ -10,13 +10,13 @@ using ValneLio.Live.Worker;
 
 namespace ValneLio.Live.Pipeline;
 
-/// <summary>T20b/T26/T35/T50c.3a-b: the hot in-memory session. macOS SessionCoordinator.swift, primary lane
-/// only (T19 finding 4 classified the dual-source half dormant).
+/// <summary>The hot in-memory session. macOS SessionCoordinator.swift, primary lane
+/// only (the dual-source half is dormant).
 ///
 /// One pipeline queue: source callbacks, worker events, detector ticks, answer results and UI commands all
-/// serialize through it. AnswerEngine's callbacks hop back onto it. U1: the detector timer measures elapsed
+/// serialize through it. AnswerEngine's callbacks hop back onto it. The detector timer measures elapsed
 /// monotonic time with a 1-s prune loop, so an App Nap pause cannot fire stale utterances or skew LiveTiming.
-/// T50c.3b: an in-memory-only lane -- no audio/transcript/prompt/TTS durability, no degraded recovery. Late
+/// An in-memory-only lane -- no audio/transcript/prompt/TTS durability, no degraded recovery. Late
 /// worker events from an older session are stale and dropped, never correlated with a new one.</summary>
 public sealed partial class SessionCoordinator
 {
@@ -44,7 +44,7 @@ public sealed partial class SessionCoordinator
     private ReadyEvent? _ready;
     private TaskCompletionSource<ReadyEvent>? _loadWaiter;
     private ITimer? _loadTimer;
-    /// <summary>T61.3b: nonfatal load failure observed while launch/Load write is still in flight; used once
+    /// <summary>Nonfatal load failure observed while launch/Load write is still in flight; used once
     /// Load ownership is established so no waiter is left unresolved.</summary>
     private Exception? _earlyLoadFailure;
 
@@ -76,7 +76,7 @@ public sealed partial class SessionCoordinator
     private QuietSpeechMonitor _quiet = new();
     private TopicTracker _topics = new();
     private readonly AskedBook _book = new();
-    /// <summary>Card id → how long (ms) Red Flags held that card's bubble (D13) — recorded from the engine's
+    /// <summary>Card id → how long (ms) Red Flags held that card's bubble — recorded from the engine's
     /// promote result and stamped onto the card's <c>session_metrics</c> row.</summary>
     private Dictionary<int, int> _heldByCard = new();
     private Dictionary<int, (ulong T, bool Complete)> _notedAt = new();
@@ -93,7 +93,7 @@ public sealed partial class SessionCoordinator
     /// <summary>Latest top-level answer — the referent of a follow-up question.</summary>
     private (int Id, string Question, ulong Ns)? _lastAnswer;
     private int _triggerCount;
-    /// <summary>P570: this launch's usage records. Per-launch by design.</summary>
+    /// <summary>This launch's usage records. Per-launch by design.</summary>
     private List<CallUsageRecord> _loggedUsage = new();
     private string? _invalidReason;
     private string? _interruptReason;
@@ -106,22 +106,22 @@ public sealed partial class SessionCoordinator
     private int _staleEvents;
     private Dictionary<SourceId, ulong> _lastLevelNs = new();
     private Dictionary<SourceId, SourceStatus> _sourceStatus = new();
-    /// <summary>T26: ids of cards that ran an Advanced phase, captured for session_metrics.
-    /// Rich-answer completion is Express's terminal status per T28b.</summary>
+    /// <summary>Ids of cards that ran an Advanced phase, captured for session_metrics.
+    /// Rich-answer completion is Express's terminal status.</summary>
     private HashSet<int> _advancedStarted = new();
     private void CodingMark(int id, string name)
     {
         Log(new Dictionary<string, object?> { ["kind"] = "mark", ["trigger_id"] = id, ["name"] = name, ["t_ns"] = NowNs, ["detail"] = null });
     }
 
-    /// <summary>P577b: the Coding lane, by card id. It runs NEXT TO the Answer lane — started, cancelled and
+    /// <summary>The Coding lane, by card id. It runs NEXT TO the Answer lane — started, cancelled and
     /// counted independently — except where the STRICT gate makes one contingent on the other: the instant
     /// Answer arms a STRICT request its Coding turn is torn down. Everything else that tears a card down
     /// (ordinary cancel, supersede, extend, shutdown) goes through the Answer engine and so brings this lane
     /// down with it.</summary>
     private Dictionary<int, CodingLane> _codingCards = new();
 
-    /// <summary>Coding only runs on an explicit non-English language — auto keeps the answer language (P569).</summary>
+    /// <summary>Coding only runs on an explicit non-English language — auto keeps the answer language.</summary>
     private string? CodingLanguage =>
         LiveLanguages.IsEnglish(Settings.Language) ? null : Settings.Language;
 
@@ -134,7 +134,7 @@ public sealed partial class SessionCoordinator
         ExtendsCardId = tr.ExtendsTriggerId, IsRefire = tr.IsRefire, ReplacesCardId = tr.Replaces, IsReask = tr.Reask,
     };
 
-    /// <summary>P577c: the LOOSE request (P577a). Server-gated upstream — it exists only because the server's
+    /// <summary>The LOOSE request. Server-gated upstream — it exists only because the server's
     /// <c>detect_and_respond</c> returned <c>should_respond</c>. There is no detector trigger to hang it on and
     /// none is wanted: this is a request for code, not an answer to a question.</summary>
     private void StartProbe(Trigger fired)
@@ -163,8 +163,8 @@ public sealed partial class SessionCoordinator
         CodingMark(tr.Id, "coding_probe");
     }
 
-    /// <summary>P577b: the same contract as Answer, for code. One request per moment — no scripted
-    /// express/advanced (P572), and STRICT where the Answer lane is LOOSE, because a swallowed request is
+    /// <summary>The same contract as Answer, for code. One request per moment — no scripted
+    /// express/advanced, and STRICT where the Answer lane is LOOSE, because a swallowed request is
     /// worse than a mispredicted explanation.</summary>
     private void StartCoding(Trigger tr)
     {
@@ -186,18 +186,18 @@ public sealed partial class SessionCoordinator
         EmitCodingRequest(tr.Id);
     }
 
-    /// <summary>D25: a detected <c>coding_request</c> trigger. The detector already required the answer
+    /// <summary>A detected <c>coding_request</c> trigger. The detector already required the answer
     /// marker in the same final ASR as the LIVE intent sentence; MAYBE_CODING_REQUEST confirms the same
     /// preceding words are likely a reference to a request (for example, "here's the coding problem" after
     /// "I'll give you another coding project"), while leaving reported past tense alone. Neither score creates
-    /// intent by itself. P577c dropped the PredictCoding gate: the server now decides what is a coding
+    /// intent by itself. There is no PredictCoding gate: the server decides what is a coding
     /// request, through detect_and_respond.</summary>
     private void CodeMarkerSeen(Trigger tr, TriggerKind kind)
     {
         if (!Settings.CodingRequests || CurrentState is not (SessionState.Running or SessionState.Flushing)) return;
         if (_codingCards.ContainsKey(tr.Id) || tr.Bridge != null) return;   // one card per trigger, never a bridge, never a server card
         // SoloSpeaker admits a HOTKEY beyond the sole speaker (23e86bd5), and the probe is perfectly willing
-        // to follow a deliberate request (D-20260717-1). A hotkey says the question/request IS THE USER'S.
+        // to follow a deliberate request. A hotkey says the question/request IS THE USER'S.
         if (tr.Source != SourceId.Others && tr.Kind != TriggerKind.Hotkey && !Settings.Detector.SoloSpeaker) return;
         if (_detector is not { } d) return;
         d.PinTrigger(tr.Id);        // a Coding card is never retired with nothing on it
@@ -205,12 +205,12 @@ public sealed partial class SessionCoordinator
         // fresh request otherwise.
         var t = tr with { Coding = d.HasRecentCodingCard(NowNs) ? CodingIntent.FollowUp : CodingIntent.Request };
         _codingCards[t.Id] = new CodingLane(LaneCard(t, kind), t, CodingRequestOrigin.Model);
-        // Classification only on an existing card — every Coding card starts LOOSE (D25).
+        // Classification only on an existing card — every Coding card starts LOOSE.
         _engine?.SetCardKind(t.Id, AnswerCardKind.Coding);
         EmitCodingRequest(t.Id);
     }
 
-    /// <summary>STRICT arrived after LOOSE — express + advanced cards now follow (P571b D25). This just
+    /// <summary>STRICT arrived after LOOSE — express + advanced cards now follow. This just
     /// re-emits the request; the sidecar's coalescing path (already built) handles making a started LOOSE run
     /// produce express+advanced rather than starting a second one.</summary>
     private void PromoteCoding(int id)
@@ -237,7 +237,7 @@ public sealed partial class SessionCoordinator
             LiveCodingConfidence.IsQuestionAboutApproach(l.Trigger.Text, CodingLanguage);
         OnCodingRequest?.Invoke(new CodingRequest(id, question, CodingLanguage, l.Trigger.Source,
             l.Trigger.Coding == CodingIntent.FollowUp, loose, l.Origin, confident));
-        if (loose) return;   // P577b1: LOOSE is demand only — no user-visible claim without delivery evidence.
+        if (loose) return;   // LOOSE is demand only — no user-visible claim without delivery evidence.
         CodingMark(id, "coding_request_sent");
     }
 
@@ -261,7 +261,7 @@ public sealed partial class SessionCoordinator
 
     /// <summary>One ready payload from the Coding sidecar updates its standalone card (Answers off); called on
     /// the sidecar's stdout reader, it hops onto the pipeline queue. A payload means SOME code, claimed with
-    /// either confidence — verifiability is capture-prior context, never a bar (P577f).</summary>
+    /// either confidence — verifiability is capture-prior context, never a bar.</summary>
     public void UpdateCodingCard(int id, string? express, string? advanced, bool done) => _queue.Post(() =>
     {
         // Payloads only update standalone cards (engine null). Loose cards and finished lanes
@@ -289,7 +289,7 @@ public sealed partial class SessionCoordinator
         NoteShown(c);
     });
 
-    /// <summary>A known Coding request produced NO payload (P577f3): nothing is claimed. With Answers on the
+    /// <summary>A known Coding request produced NO payload: nothing is claimed. With Answers on the
     /// card falls back to ordinary Answer mode; with Answers off the Coding card is closed and marked
     /// unavailable.</summary>
     public void CodingFailed(int id) => _queue.Post(() =>
@@ -326,7 +326,7 @@ public sealed partial class SessionCoordinator
         _engine?.Cancel(id, "coding_cancelled");
     });
 
-    /// <summary>P577c2: the first CODE of a coding whisper — the whisper gets the SHORT fuse (P574). The
+    /// <summary>The first CODE of a coding whisper — the whisper gets the SHORT fuse. The
     /// server still judges whether it may sustain; this only re-arms the local fuse for a card it judged.</summary>
     public void NoteCodingFirstCode(int id) => _queue.Post(() =>
     {
@@ -374,20 +374,20 @@ public sealed partial class SessionCoordinator
     public Action<AnswerCard>? OnCard { get; set; }
     public Action<UsageTotals>? OnUsage { get; set; }
     public Action<ResourceSample>? OnResources { get; set; }
-    /// <summary>Input level in dBFS per source (-120 for silence), throttled to ≤10 Hz per source (D50).</summary>
+    /// <summary>Input level in dBFS per source (-120 for silence), throttled to ≤10 Hz per source.</summary>
     public Action<SourceId, float>? OnLevel { get; set; }
-    /// <summary>T61.2a: per-source lifecycle into the app (level-0 pull on permission denial). D21: also
+    /// <summary>Per-source lifecycle into the app (level-0 pull on permission denial). Also
     /// the document store's reset signal — closed documents do not survive either.</summary>
     public Action<SourceId, SourceEvent>? OnSourceEvent { get; set; }
-    /// <summary>T50c.3b: advisory UI hint (e.g. "speaker too quiet") — app-logged only.</summary>
+    /// <summary>Advisory UI hint (e.g. "speaker too quiet") — app-logged only.</summary>
     public Action<SourceId>? OnHint { get; set; }
-    /// <summary>T28c/T50c.4a: a <c>start</c> the worker refused, by contract kind.</summary>
+    /// <summary>A <c>start</c> the worker refused, by contract kind.</summary>
     public Action<SessionErrorKind>? OnStartRefused { get; set; }
-    /// <summary>P568 (D25): one coding request per detected coding-request trigger. The app rebinds the
+    /// <summary>One coding request per detected coding-request trigger. The app rebinds the
     /// sidecar's card file and sends the sidecar
     /// Cancel/Request — the coding requests remain out-of-band from the Answer lane above.</summary>
     public Action<CodingRequest>? OnCodingRequest { get; set; }
-    /// <summary>P571: the coding card this trigger owned is over (a newer turn replaced it); the app cancels
+    /// <summary>The coding card this trigger owned is over (a newer turn replaced it); the app cancels
     /// that id's coding request out-of-band so the sidecar stops producing for a retired turn.</summary>
     public Action<int>? OnCodingCancel { get; set; }
 
@@ -455,7 +455,7 @@ public sealed partial class SessionCoordinator
 
     // ===================== load lane =====================
 
-    /// <summary>wire_name values are fixed by the Svelte state types (T33a), never inferred — these match
+    /// <summary>wire_name values are fixed by the Svelte state types, never inferred — these match
     /// QuestionDetector.swift's hotkeyBlocker wire names too.</summary>
     internal static string Wire(SessionState s) => s.ToString().ToLowerInvariant();
 
@@ -703,7 +703,7 @@ public sealed partial class SessionCoordinator
 
     private AnswerEngine MakeEngine(int gen)
     {
-        // Both concrete clients vend their own runtime's backup (A7/G9); a custom test double vends none.
+        // Both concrete clients vend their own runtime's backup; a custom test double vends none.
         var backupProvider = _llm as IAnswerBackupProviding;
         var coding = Settings.CodingRequests ? Settings.Answer with { CodingMarker = true } : Settings.Answer;
         return new AnswerEngine(
@@ -715,8 +715,8 @@ public sealed partial class SessionCoordinator
                 if (_generation != gen) return;
                 OnCard?.Invoke(card);
                 NoteShown(card);
-                // P570c: the model produced nothing at all — the guard's record of a shown question and
-                // its trigger must not keep short-circuiting the next take (machine-7 law: the same
+                // The model produced nothing at all — the guard's record of a shown question and
+                // its trigger must not keep short-circuiting the next take (the same
                 // transcript again is a NEW trigger).
                 if (QuestionBinding.FailedWithoutAnswer(card))
                     _detector?.ForgetQuestion(card.Id);
@@ -732,7 +732,7 @@ public sealed partial class SessionCoordinator
             (record, totals) => _queue.Post(() =>
             {
                 if (_generation != gen) return;
-                // G2/GAP-3: every model call writes a usage row (01-I43) — here, where terminal,
+                // Every model call writes a usage row — here, where terminal,
                 // superseded, cancelled, skipped and blocked calls all pass, before the card byte-match
                 // path can return early (preconditions-first wire order).
                 Log(UsageEvent(record));
@@ -740,7 +740,7 @@ public sealed partial class SessionCoordinator
                 OnUsage?.Invoke(totals);
             }),
             _time,
-            // A code marker in the answer hands the trigger to the Coding lane (D25).
+            // A code marker in the answer hands the trigger to the Coding lane.
             (trigger, kind) => _queue.Post(() =>
             {
                 if (_generation != gen) return;
@@ -765,7 +765,7 @@ public sealed partial class SessionCoordinator
                     ["outcome"] = run.Ok ? "done" : "failed", ["seq"] = run.Index, ["line_count"] = run.Lines,
                     ["first_token_ms"] = MsSince(run.FirstTokenNs, run.StartedNs),
                     ["duration_ms"] = MsSince(run.EndedNs, run.StartedNs), ["t_ns"] = run.EndedNs });
-                // G2/GAP-3: recap calls are model calls like any other (01-I43). A run whose usage is
+                // Recap calls are model calls like any other. A run whose usage is
                 // not reported at all is not recorded.
                 var u = run.Usage;
                 // A run that reports neither input nor output tokens writes no usage row at all,
@@ -806,8 +806,8 @@ public sealed partial class SessionCoordinator
         };
     }
 
-    /// <summary>The configured answer provider's WIRE name, plus every connection setting it vended a card from (T50c.3d
-    /// F18) — without this, two launches that differ only in <c>VALNELIO_OPENAI_BASE_URL</c> /
+    /// <summary>The configured answer provider's WIRE name, plus every connection setting it vended a card from —
+    /// without this, two launches that differ only in <c>VALNELIO_OPENAI_BASE_URL</c> /
     /// <c>VALNELIO_CLAUDE_BASE_URL</c> / model id are indistinguishable after the fact. A test double vends none,
     /// so only the wire name is logged. Keys mirror macOS's presence-gated logging (<c>80417ad</c>): omitted, not
     /// null, when unset, so the JSONL a reader sees never lies about configuration it didn't have.</summary>
@@ -847,7 +847,7 @@ public sealed partial class SessionCoordinator
         _ => "software",
     };
 
-    /// <summary>F38a: the usage SUMMARY's <c>model</c> — what the chain ACTUALLY exercised over this
+    /// <summary>The usage SUMMARY's <c>model</c> — what the chain ACTUALLY exercised over this
     /// session, not what primary/fallbacks claim to offer (<c>IAnswerBackupProviding.UsageModelName</c>).</summary>
     private string UsageModelName => (_llm as IAnswerBackupProviding)?.UsageModelName ?? Settings.LlmKind;
 
@@ -919,11 +919,11 @@ public sealed partial class SessionCoordinator
     {
         // With no sink configured, nothing is built or queued.
         if (!_metricsEnabled) return;
-        // Session resources are emitted by SampleResources() with the pinned T49 row shape.
+        // Session resources are emitted by SampleResources() with the pinned row shape.
         _metricsQueue.Post(() => _metrics.Record(_allowlist.Event(obj)));
     }
 
-    /// <summary>P573: keeps the answer cache warm while the session runs; each prewarm call is logged as an
+    /// <summary>Keeps the answer cache warm while the session runs; each prewarm call is logged as an
     /// <c>llm</c> row for the current session only.</summary>
     private void StartPrewarm(int gen)
     {
@@ -985,7 +985,7 @@ public sealed partial class SessionCoordinator
         });
     }
 
-    /// <summary>Per-source input meter used by the polling RPC (D50): dBFS, ≤10 Hz.</summary>
+    /// <summary>Per-source input meter used by the polling RPC: dBFS, ≤10 Hz.</summary>
     private void EmitLevel(SourceId source, float[] samples)
     {
         var cb = OnLevel;
@@ -1128,13 +1128,13 @@ public sealed partial class SessionCoordinator
                 Handle(d.OnSpeechEnd(se.Source, now));
                 // Settle work the tick declined, now that the answer's own speech has ended: a bridge
                 // held while the speaker talked waits no longer than that, and a follow-up after a
-                // late answer is not waiting for the next utterance's update (machine 9 S3).
+                // late answer is not waiting for the next utterance's update.
                 if (se.Source == SourceId.Others &&
                     _transcript.Latest(SourceId.Others) is { } last)
                     ResolveFollowUp(last, d);
                 break;
 
-            // U28: async worker diagnostics carry the reader queue's own session_id (swift machine 3 F2).
+            // Async worker diagnostics carry the reader queue's own session_id.
             case WorkerErrorEvent err when err.SessionId is { } errSession && errSession != _sessionId:
                 _staleEvents++;
                 Log(new() { ["kind"] = "stale_worker_event", ["type"] = "error", ["stage"] = err.Stage, ["t_ns"] = now });
@@ -1263,7 +1263,7 @@ public sealed partial class SessionCoordinator
 
     // ===================== trigger handling =====================
 
-    /// <summary>GAP-9: routes each detector action on its TYPE.</summary>
+    /// <summary>Routes each detector action on its TYPE.</summary>
     private void Handle(IReadOnlyList<DetectorAction> actions)
     {
         foreach (var action in actions)
@@ -1279,7 +1279,7 @@ public sealed partial class SessionCoordinator
                     // The hold time is kept only when the detector reports one. Cards without it
                     // get 0 in their row.
                     if (held is { } hm) _heldByCard[p.TriggerId] = hm;
-                    // P571: a promote that lands while the Coding lane holds the turn promotes its request too.
+                    // A promote that lands while the Coding lane holds the turn promotes its request too.
                     if (_codingCards.ContainsKey(p.TriggerId)) PromoteCoding(p.TriggerId);
                     _engine?.Promote(p.TriggerId);
                     _book.Promoted(p.TriggerId);
@@ -1299,7 +1299,7 @@ public sealed partial class SessionCoordinator
                     var deferred = x.Reason is DetectorCancelReason.Superseded or DetectorCancelReason.Replaced;
                     Log(new() { ["kind"] = "detector", ["action"] = "cancel", ["trigger_id"] = x.TriggerId,
                         ["reason"] = reason, ["t_ns"] = NowNs, ["deferred"] = deferred });
-                    // P571: the SAME detector event tears the coding card down too — one card per trigger
+                    // The SAME detector event tears the coding card down too — one card per trigger
                     // id, never a second request for an id replaced upstream, and the sidecar is told so
                     // it stops producing for a retired turn.
                     if (_codingCards.ContainsKey(x.TriggerId)) CancelCoding(x.TriggerId, reason, notify: true);
@@ -1313,7 +1313,7 @@ public sealed partial class SessionCoordinator
 
     private void HandleFire(Trigger fired)
     {
-        // P577c: the only trigger the server gates strictly. It has no transcript fragment to reconcile,
+        // The only trigger the server gates strictly. It has no transcript fragment to reconcile,
         // no Reading judgment and no card — take the detector's timestamp and go.
         if (fired.Probe)
         {
@@ -1321,14 +1321,14 @@ public sealed partial class SessionCoordinator
             return;
         }
         _triggerCount++;
-        // P559d: classify EVERYTHING, so the JSONL tells the larger calibration story.
+        // Classify EVERYTHING, so the JSONL tells the larger calibration story.
         var relevance = fired.Kind == TriggerKind.Hotkey ? WorkRelevance.Work
             : WorkRelevanceRules.Classify(fired.Text, _questionRules.Lexicon);
         // Whole-utterance check: the receiving end of a cross-utterance join has no standalone text.
         var worded = fired.Kind == TriggerKind.Hotkey || _questionRules.IsWordedQuestion(fired.Text);
         // A speaker quoting Reading's words BACK ("read me the part about the governess") has named a
         // section too — the quote is the reference, so it is the same kind of question as "tell me about
-        // the cook" (D13).
+        // the cook".
         var cont = QuestionBinding.Relate(fired, worded, _reading, _book.Live(fired.FiredAtNs), _questionRules.Lexicon);
         var f = cont.Trigger;                            // the SPOKEN text, never the internal bridge context
         var spoken = f.Text;
@@ -1347,15 +1347,15 @@ public sealed partial class SessionCoordinator
         if (d.DroppedReason == FireDropReason.Echo) _detector?.ForgetEcho(ft.Id);
         if (d.DroppedReason == FireDropReason.Reading) _detector?.ForgetDropped(ft.Id);
         if (ft.Bridge is { } br && !d.Dropped) _bridgeSaid[ft.Id] = br.SaidSoFar;
-        var coded = ft.Coding is not null && Settings.CodingRequests && !d.Dropped;   // P571: every kind, STRICT or LOOSE
+        var coded = ft.Coding is not null && Settings.CodingRequests && !d.Dropped;   // every kind, STRICT or LOOSE
         if (coded) StartCoding(ft);
-        // A dropped, unanswered, bridged or coded trigger keeps its card's id pinned (P571b).
+        // A dropped, unanswered, bridged or coded trigger keeps its card's id pinned.
         if ((d.Dropped || !Settings.AnswersEnabled || ft.Bridge is not null) | coded) _detector?.PinTrigger(ft.Id);
         if (Settings.AnswersEnabled && !d.Dropped &&
             _engine is { } eng)
         {
-            // P568: a follow-up coding turn needs the recent conversation so the answer lands the
-            // anchor problem (live run #1, turn 2); a cooled card (F7) carries none.
+            // A follow-up coding turn needs the recent conversation so the answer lands the
+            // anchor problem; a cooled card carries none.
             var replaces = Settings.CodingRequests && (_detector?.HasRecentCodingCard(NowNs) ?? false);
             var ctx = ContextAssembler.Assemble(
                 ft, NowNs, _transcript, _topics, _book.Asked, Settings.ContextMode,
@@ -1375,8 +1375,8 @@ public sealed partial class SessionCoordinator
             ["skip_allowed"] = ft.SkipAllowed, ["relevance"] = relevance.ToString().ToLowerInvariant(),
             ["dropped"] = d.Dropped, ["dropped_reason"] = d.DroppedReason?.ToString().ToLowerInvariant(),
             ["bridge_of"] = ft.Bridge?.CardId,
-            // D54c: a continuation (or refiring, or correction) shares its turn, and a REASK says exactly
-            // which card it asks about (P570b)
+            // A continuation (or refiring, or correction) shares its turn, and a REASK says exactly
+            // which card it asks about
             ["extends"] = ft.ExtendsTriggerId, ["refire"] = ft.IsRefire,
             ["replaces"] = ft.Replaces, ["reask"] = ft.Reask,
             ["soft"] = soft,
@@ -1402,32 +1402,32 @@ public sealed partial class SessionCoordinator
         });
     }
 
-    /// <summary>P574: the timeline's view for THIS trigger, with echo segments filtered out when echo
+    /// <summary>The timeline's view for THIS trigger, with echo segments filtered out when echo
     /// handling is on. Null when no timeline is loaded.</summary>
     private ConversationTimeline.Context? TimelineContext(UtteranceKey key)
     {
         if (_timeline is not { } tl) return null;
         var store = _transcript;
         var lex = _questionRules.Lexicon;
-        var filters = Settings.EchoMode != EchoMode.Off;   // THE SAME flag that samples utterances gates the marks (T23)
+        var filters = Settings.EchoMode != EchoMode.Off;   // THE SAME flag that samples utterances gates the marks
         // When echo handling is off, no utterance is filtered out.
         return tl.ContextFor(store, NowNs, key, u =>
         {
-            if (!filters) return false;                  // ON/OFF as ONE flag (T23) — filter-off appends every mark
-            // P574b: the same two-step shape the fire path uses — the 30 s story cap bounds the owner scan too
+            if (!filters) return false;                  // ON/OFF as ONE flag — filter-off appends every mark
+            // The same two-step shape the fire path uses — the 30 s story cap bounds the owner scan too
             var since = u.FirstSeenNs > 30 * Time.Second ? u.FirstSeenNs - 30 * Time.Second : 0UL;
             return EchoGate.IsEcho(u, u.Text, store.NewestFirst(since), 300 * Time.Millisecond, lex);
         });
     }
 
-    /// <summary>P470/P542: THE SAME EchoGate.IsEcho verdict the timeline reads — never a second implementation.</summary>
+    /// <summary>THE SAME EchoGate.IsEcho verdict the timeline reads — never a second implementation.</summary>
     private bool IsEchoTrigger(Trigger f, string said) =>
-        // hotkeys are deliberate (T18/isEchoTrigger: their segments can still be ASR-converging)
+        // hotkeys are deliberate (isEchoTrigger: their segments can still be ASR-converging)
         Settings.EchoMode != EchoMode.Off && f.Source == SourceId.You && f.Kind != TriggerKind.Hotkey
         && _transcript.Find(f.Key) is { } u
         && EchoGate.IsEcho(u, said, _transcript.NewestFirst(u.FirstSeenNs > 30 * Time.Second ? u.FirstSeenNs - 30 * Time.Second : 0), 300 * Time.Millisecond, _questionRules.Lexicon);
 
-    /// <summary>D21: the ⌘E path (X42a) — cancel-and-replace Express on the newest utterance.</summary>
+    /// <summary>The ⌘E path — cancel-and-replace Express on the newest utterance.</summary>
     public void Hotkey() => _queue.Post(() =>
     {
         if (_state != SessionState.Running || _detector is not { } det) return;
@@ -1441,13 +1441,13 @@ public sealed partial class SessionCoordinator
         _ = engine.PrimeCaptureCacheAsync();
     });
 
-    /// <summary>D16: the app's FTS snippets for the utterances still on screen (android machine 12 F4). The
+    /// <summary>The app's FTS snippets for the utterances still on screen. The
     /// text comes from the app, never from Live's own store: Live prunes utterances the window no longer
     /// needs, and a reference to them must still be answerable while the document is open.</summary>
     public void SetReading(Detection.ReadingState? reading) => _queue.Post(() => _reading = reading);
 
-    /// <summary>Record a UI mark (D16 F6: <c>coding_tapped</c>, <c>on_screen</c>) into the session's own
-    /// JSONL (T50c.3f). Without a session there is no JSONL to write to.</summary>
+    /// <summary>Record a UI mark (<c>coding_tapped</c>, <c>on_screen</c>) into the session's own
+    /// JSONL. Without a session there is no JSONL to write to.</summary>
     public void RecordUIMark(int triggerId, string name)
     {
         var now = NowNs;
@@ -1490,7 +1490,7 @@ public sealed partial class SessionCoordinator
         });
 
         // Stop capture off the pipeline queue: a source's join awaits its finish OPERATION, on which the
-        // queue's own completion callback also runs (T25d/U20).
+        // queue's own completion callback also runs.
         foreach (var source in review.Sources)
         {
             try { await source.StopAsync().ConfigureAwait(false); }
@@ -1604,7 +1604,7 @@ public sealed partial class SessionCoordinator
                 m["kind"] = "card";
                 Log(m);
             }
-            // T56: InterruptReason wins over InvalidReason (EndSessionFailure). One status vocabulary.
+            // InterruptReason wins over InvalidReason (EndSessionFailure). One status vocabulary.
             var status = _interruptReason != null ? SessionState.Interrupted
                        : _invalidReason != null ? SessionState.Invalid
                        : cancel ? SessionState.Cancelled : SessionState.Finished;
@@ -1634,7 +1634,7 @@ public sealed partial class SessionCoordinator
         });
     }
 
-    /// <summary>T56 card_metrics row. Express and Advanced deliberately remain separate.
+    /// <summary>The card_metrics row. Express and Advanced deliberately remain separate.
     /// stamp's no-regression guard is enforced here: a phase that never started (the detector wiped everything
     /// before an engine ran) is not_started, never badged cancelled.</summary>
     public static string StatusString(PhaseState s) => s.Status == PhaseStatus.Failed
@@ -1644,7 +1644,7 @@ public sealed partial class SessionCoordinator
     public static Dictionary<string, object?> CardMetrics(AnswerCard c, bool advancedStarted,
         UsageTotals? usage = null, int holdMs = 0)
     {
-        // T28b: Express and Advanced are independent terminal statuses. A turn whose Advanced
+        // Express and Advanced are independent terminal statuses. A turn whose Advanced
         // task never ran records not_started, NOT cancelled.
         var advanced = c.AdvancedUnavailable ? "not_available"
             : c.AdvancedStatus.Status == PhaseStatus.Cancelled && !advancedStarted ? "not_started"
@@ -1663,7 +1663,7 @@ public sealed partial class SessionCoordinator
         return row;
     }
 
-    /// <summary>T30d: clear session material after an unsafe ASR error; process restart supplies a clean worker.</summary>
+    /// <summary>Clear session material after an unsafe ASR error; process restart supplies a clean worker.</summary>
     public void Shutdown() => _queue.Run(() =>
     {
         AbortActiveSessionLocked();
@@ -1749,7 +1749,7 @@ public sealed partial class SessionCoordinator
         _latestSummary = null;
     }
 
-    /// <summary>T47b lifecycle audit: NAMED retained-state counts, so a cycle test can assert "empty after
+    /// <summary>Lifecycle audit: NAMED retained-state counts, so a cycle test can assert "empty after
     /// EVERY exit" remotely rather than once in-process.</summary>
     public sealed record RetainedCounts(int Transcript, int Topics, int Asked, int Bridge, int FollowUps,
         int Finalized, int Noted, int Packetizers, bool Reading, bool LastAnswer, bool Detector, bool Engine,
@@ -1768,7 +1768,7 @@ public sealed partial class SessionCoordinator
         _reading is not null, _lastAnswer is not null, _detector is not null, _engine is not null,
         _latestSummary is not null, _summarizer?.IsActive ?? false, _codingCards.Count));
 
-    /// <summary>P577d: one independent Coding lane, keyed by card id like <c>AskedBook</c>. Finish-once is the
+    /// <summary>One independent Coding lane, keyed by card id like <c>AskedBook</c>. Finish-once is the
     /// answer engine's contract restated for its sidecar: the turn ends on its first "done" (a second
     /// would rewrite a card that has already been shown), and a card that already spoke is never taken
     /// back — a late cancel cannot retire it.</summary>
@@ -1777,7 +1777,7 @@ public sealed partial class SessionCoordinator
         public AnswerCard Card;
         public readonly Trigger Trigger;
         public bool Finished;
-        /// <summary>First CODE reported — the whisper gets the SHORT fuse (P574) from here on.</summary>
+        /// <summary>First CODE reported — the whisper gets the SHORT fuse from here on.</summary>
         public bool FirstCode;
         public readonly CodingRequestOrigin Origin;
         public CodingLane(AnswerCard card, Trigger trigger, CodingRequestOrigin origin) { Card = card; Trigger = trigger; Origin = origin; }
