@@ -5,7 +5,7 @@ namespace ValneLio.Core.Analysis;
 /// <summary>
 /// Today's free-tier usage, as the server reports it.
 ///
-/// Ported from <c>ValneLioFeatures/DailyUsage.swift</c> (slice 15, C6 manual usage check).
+/// Ported from <c>ValneLioFeatures/DailyUsage.swift</c> (the manual usage check).
 ///
 /// Two rules carry over verbatim:
 ///

@@ -691,8 +691,8 @@ namespace ValneLio.Core.CompanionService
     }
 
     /// <summary>
-    /// Closes, reconnect timing and wanted-state for the account event link
-    /// (#55). Kept static so the backoff can be tested without a socket.
+    /// Closes, reconnect timing and wanted-state for the account event link.
+    /// Kept static so the backoff can be tested without a socket.
     /// </summary>
     public static class CompanionEventLinkPolicy
     {

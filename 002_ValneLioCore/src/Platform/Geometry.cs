@@ -10,8 +10,7 @@ public readonly record struct RectI(int X, int Y, int Width, int Height);
 /// Stable, opaque handle for one monitor. <c>Handle</c> must be STABLE WITHIN A RUN only
 /// — e.g. the monitor HMONITOR handle on Windows, which could be reused after a
 /// monitor is unplugged or the OS DPI context changes.
-/// Do not persist it or compare across app restarts (docs/knownissues.md
-/// risk R7).
+/// Do not persist it or compare across app restarts.
 /// </summary>
 public readonly record struct MonitorId(long Handle);
 

@@ -5,8 +5,7 @@ namespace ValneLio.Core.Settings;
 
 /// <summary>
 /// The production store — one one-field file of its own, in the shared data directory
-/// (the hint is not platform-specific); never the credential-bearing settings file
-/// (<c>docs/knownissues.md</c> #1.4.1).
+/// (the hint is not platform-specific); never the credential-bearing settings file.
 /// </summary>
 public sealed class JsonFileOverlayStepHintStore : IOverlayStepHintStore
 {

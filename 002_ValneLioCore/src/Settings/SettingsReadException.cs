@@ -4,7 +4,7 @@ namespace ValneLio.Core.Settings;
 /// <c>settings.json</c> exists but cannot be read (I/O failure, not a JSON syntax
 /// problem). Distinguished from a syntax failure because an I/O failure is
 /// transient: recovering by rewriting defaults would silently destroy a valid
-/// settings file (plan.md R6; FR-026).
+/// settings file (FR-026).
 /// </summary>
 public sealed class SettingsReadException : Exception
 {

@@ -3,7 +3,7 @@ using ValneLio.Core.Overlay;
 namespace ValneLio.Core.Settings;
 
 /// <summary>
-/// Per-platform data directory (plan.md D6). <c>ValneLio.Core</c> can use
+/// Per-platform data directory. <c>ValneLio.Core</c> can use
 /// <c>System.OperatingSystem</c> / <c>SpecialFolder</c> (BCL, not UI). Only this
 /// class owns the policy — no other code hard-codes a path.
 /// </summary>
