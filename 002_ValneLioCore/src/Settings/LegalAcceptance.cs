@@ -1,9 +1,6 @@
 using System.Globalization;
-using Allboarding = System.Text.Json;
-using LegalJsonArray = System.Text.Json.Nodes.JsonArray;
-using LegalJsonNode = System.Text.Json.Nodes.JsonNode;
-using LegalJsonObject = System.Text.Json.Nodes.JsonObject;
-using LegalJsonValue = System.Text.Json.Nodes.JsonValue;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using ValneLio.Core.Models;
 using ValneLio.Core.Platform;
 
@@ -44,12 +41,12 @@ public sealed class LegalAcceptance
                 // CurrentVersion reads as false. That includes a literal null, an array, or a
                 // numeric version.
                 return json is not null
-                    && LegalJsonNode.Parse(json) is LegalJsonObject root
-                    && root["version"] is LegalJsonValue version
+                    && JsonNode.Parse(json) is JsonObject root
+                    && root["version"] is JsonValue version
                     && version.TryGetValue<string>(out string? value)
                     && value == CurrentVersion;
             }
-            catch (Exception e) when (e is Allboarding.JsonException || DataFile.IsReadFailure(e))
+            catch (Exception e) when (e is JsonException || DataFile.IsReadFailure(e))
             {
                 // An unreadable record reads as not accepted.
                 return false;
@@ -60,14 +57,14 @@ public sealed class LegalAcceptance
     public void Accept(IClock clock)
     {
         // Unlike the other stores, a failed write here is not caught and reaches the caller.
-        var record = new LegalJsonObject
+        var record = new JsonObject
         {
             ["version"] = CurrentVersion,
             ["acceptedAt"] = clock.UtcNow.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
         };
         // The write goes through a temporary file that replaces the target, so a reader sees
         // either the previous record or the new one.
-        DataFile.WriteAtomically(_filePath, record.ToJsonString(new Allboarding.JsonSerializerOptions { WriteIndented = true }));
+        DataFile.WriteAtomically(_filePath, record.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }
 
     /// <summary>The published documents the Terms view links to.</summary>
