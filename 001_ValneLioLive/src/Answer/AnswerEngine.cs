@@ -469,7 +469,7 @@ public sealed class AnswerEngine
         int? next = old;
         while (next is int current)
         {
-            next = _replacing.Remove(current, out var older) ? (int?)older : null;
+            next = _replacing.Remove(current, out var older) ? older : null;
             var reason = _superseded.Remove(current, out var why) ? why : "turn_resumed";
             RemoveReplacementsOf(current);
             CancelLocked(current, reason);

@@ -256,7 +256,7 @@ public static class RelayRequestBody
 
         // A single uncached part stays a plain string. Caching forces a one-block array because
         // cache_control sits on a block.
-        return request.CacheSystem ? (object)new object[] { Block(request.System) } : request.System;
+        return request.CacheSystem ? new object[] { Block(request.System) } : request.System;
     }
 
     /// <summary>

@@ -251,10 +251,10 @@ public sealed class CodingLexicon
         CaptureBlockers = U("captureBlockers");
 
         Unit[][] Plain(IEnumerable<string> xs) => xs
-            .Select((Func<string, Unit[]?>)(x => Pattern(x, code, false, false))).OfType<Unit[]>().ToArray();
+            .Select(x => Pattern(x, code, false, false)).OfType<Unit[]>().ToArray();
         Unit[][] FromQuestions(string k) => Split(
                 QuestionLexiconData.RawLists.TryGetValue(code, out var q) ? q.GetValueOrDefault(k) : null)
-            .Select((Func<string, Unit[]?>)(e => Pattern(e, code, unspaced, arabic))).OfType<Unit[]>().ToArray();
+            .Select(e => Pattern(e, code, unspaced, arabic)).OfType<Unit[]>().ToArray();
         void Widen(string? list)
         {
             foreach (string e in Split(list))
@@ -267,11 +267,11 @@ public sealed class CodingLexicon
             }
         }
         Unit[][] U(string k) => Split(raw.GetValueOrDefault(k))
-            .Select((Func<string, Unit[]?>)(e => Pattern(e, code, unspaced, arabic))).OfType<Unit[]>().ToArray();
+            .Select(e => Pattern(e, code, unspaced, arabic)).OfType<Unit[]>().ToArray();
         // Kept as the surface text rather than folded into a Unit pattern, so a multi-word
         // phrase is matched as a whole substring.
         string[] D(string k) => Split(raw.GetValueOrDefault(k))
-            .Select((Func<string, string?>)(e =>
+            .Select(e =>
             {
                 string n = Normalized(e.Replace("*", "", StringComparison.Ordinal), code);
                 // The leading space anchors a phrase at a word start. Against SubstringForm's
@@ -281,7 +281,7 @@ public sealed class CodingLexicon
                 // An entry that folds to nothing leaves just the added space, or an empty string,
                 // and IsBlank drops it.
                 return IsBlank(n) ? null : n;
-            }))
+            })
             .OfType<string>().ToArray();
     }
 

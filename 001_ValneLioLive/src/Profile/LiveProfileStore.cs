@@ -230,7 +230,7 @@ public static class LiveProfileStore
                 {
                     "ai" => LiveProfileNotesKind.Ai,
                     "keywords" => LiveProfileNotesKind.Keywords,
-                    _ => (LiveProfileNotesKind?)null,
+                    _ => null,
                 },
                 Bool(doc.RootElement, "edited") ?? true,               // unreadable stamp ⇒ treat as Edited
                 AnswerModes.Parse(Str(doc.RootElement, "suggested_mode")),

@@ -52,7 +52,7 @@ public static partial class PracticeRoleBank
             // dropped. A later entry for a number already taken is dropped too.
             if (!PreparedJsonScanner.Get(o, "q").HasValue &&
                 (PreparedJsonScanner.Get(o, "requirements").HasValue || PreparedJsonScanner.Get(o, "title").HasValue) &&
-                (JobIndex(PreparedJsonScanner.Get(o, "job"), ref state) ?? (state.names.Count == 1 ? 1 : (int?)null)) is { } n &&
+                (JobIndex(PreparedJsonScanner.Get(o, "job"), ref state) ?? (state.names.Count == 1 ? 1 : null)) is { } n &&
                 !jobs.Any(j => j.Index == n - 1))
             {
                 string title = Clean(ExperienceNotesGenerator.Strip(Str(PreparedJsonScanner.Get(o, "title")), deny).Item1, MaxTitleChars);
@@ -99,7 +99,7 @@ public static partial class PracticeRoleBank
         jobs = [.. jobs.OrderBy(j => j.Index)];
         for (int i = 0; i < questions.Count; i++)
         {
-            int? k = assignments[i] is { } n ? n - 1 : (int?)null;
+            int? k = assignments[i] is { } n ? n - 1 : null;
             // A missing number, or one without a job, falls back to the sole job; with several
             // jobs the question keeps none.
             if (k is null || !jobs.Any(j => j.Index == k)) k = jobs.Count == 1 ? jobs[0].Index : null;

@@ -766,7 +766,7 @@ namespace ValneLio.Core.CompanionService
         /// <summary>
         /// Null until the socket has seen a close status.
         /// </summary>
-        public int? CloseCode => _socket.CloseStatus is { } status ? (int)status : (int?)null;
+        public int? CloseCode => _socket.CloseStatus is { } status ? (int)status : null;
 
         public Task ConnectAsync(Uri uri, CancellationToken ct)
         {

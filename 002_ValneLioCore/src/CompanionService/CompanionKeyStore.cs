@@ -165,7 +165,7 @@ public sealed class CompanionIdentityKey
         {
             64 => key,
             65 when key[0] == 0x04 => key[1..],
-            _ => (ReadOnlySpan<byte>)[],
+            _ => [],
         };
         if (raw.Length != 64) return null;
 

@@ -173,7 +173,7 @@ public sealed class CompanionPairingManager : ObservableObject
     public void CodeEntryDidChange() => EntryError = EntryError switch
     {
         CompanionCodeEntryError.WrongCode => null,
-        CompanionCodeEntryError.RateLimited rl when RemainingWaitSeconds(_clock.UtcNow) == 0 => null,
+        CompanionCodeEntryError.RateLimited when RemainingWaitSeconds(_clock.UtcNow) == 0 => null,
         _ => EntryError,
     };
 
