@@ -11,7 +11,7 @@ public static class AudioFormat
     /// <summary>
     /// 1_000_000_000 / 16000 = 62_500 ns per sample, so a 320-sample packet spans 20 ms.
     /// </summary>
-    public const ulong NanosecondsPerSample = 1_000_000_000UL / SampleRate;
+    public const ulong NanosecondsPerSample = Time.Second / SampleRate;
 
     /// <summary>The wire name of a source.</summary>
     public static string WireName(this SourceId source) => source switch

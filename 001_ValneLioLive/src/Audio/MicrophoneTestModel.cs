@@ -112,7 +112,7 @@ public sealed class MicrophoneTestModel : ObservableObject, IDisposable
     public string DeviceName { get => _deviceName; private set => SetProperty(ref _deviceName, value); }
 
     /// <summary>How long the recorded take is, in seconds.</summary>
-    public double RecordingDuration => _recording.Count / 16000.0;
+    public double RecordingDuration => _recording.Count / MicrophoneTestAnalysis.SampleRate;
 
     public string StatusText => _phase switch
     {
@@ -189,7 +189,7 @@ public sealed class MicrophoneTestModel : ObservableObject, IDisposable
         if (_result == null || _recording.Count == 0) return;
 
         bool started;
-        try { started = _services.Player.Play(_recording.ToArray(), 16000.0); }
+        try { started = _services.Player.Play(_recording.ToArray(), MicrophoneTestAnalysis.SampleRate); }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             _log?.Log(LogCategory.System, LogLevel.Error, $"Microphone test: playback failed; errorType={ex.GetType().Name}");
@@ -339,7 +339,7 @@ public sealed class MicrophoneTestModel : ObservableObject, IDisposable
 
         // The cap is one second past Duration, since a take finishes on the first tick after time
         // is up. A 5 second take holds at most 96000 samples.
-        int limit = (int)(16000.0 * (Duration + 1));
+        int limit = (int)(MicrophoneTestAnalysis.SampleRate * (Duration + 1));
         int room = Math.Max(0, limit - _recording.Count);
         _recording.AddRange(room >= samples.Length ? samples : samples.AsSpan(0, room).ToArray());
 

@@ -20,7 +20,7 @@ public readonly record struct TimedSamples(float[] Samples, ulong HostNs);
 public sealed class CaptureTimeline
 {
     /// 16 kHz mono. The one rate the whole product shares.
-    public const ulong NsPerSample = 1_000_000_000UL / 16000;
+    public const ulong NsPerSample = Time.Second / AudioFormat.SampleRate;
 
     /// <summary>
     /// A hole bigger than this is treated as a delivery stall, not

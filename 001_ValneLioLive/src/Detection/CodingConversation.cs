@@ -86,7 +86,7 @@ public static class CodingConversation
             QuestionRules.ForLanguage(language, QuestionPatterns.Defaults));
         var codingRequests = CodingRequestRule.ForLanguage(language);
         // A local clock in nanoseconds.
-        var nowNs = 1_000_000_000ul;
+        var nowNs = Time.Second;
         var seq = new Dictionary<SourceId, int>
         {
             [SourceId.You] = 0, [SourceId.Others] = 0,
@@ -105,7 +105,7 @@ public static class CodingConversation
                 case Turn.Pause pause:
                     // Negative pauses count as zero, so the clock never runs backwards. 1.5 s adds
                     // 1_500_000_000 ns.
-                    nowNs += (ulong)(Math.Max(0, pause.Seconds) * 1_000_000_000d);
+                    nowNs += (ulong)(Math.Max(0, pause.Seconds) * Time.Second);
                     results.Add(new Result(
                         Outcome.None, detector.HasRecentCodingCard(nowNs), false));
                     break;

@@ -298,7 +298,7 @@ public sealed partial class QuestionDetector
             _failedNorms.RemoveAt(failed);
             return Dedupe.Reask;
         }
-        var window = (ulong)_config.DedupeSeconds * 1_000_000_000UL;
+        var window = (ulong)_config.DedupeSeconds * Time.Second;
         // The newest matching fire inside the dedupe window. The now >= AtNs guard keeps a future
         // stamp from underflowing.
         var last = _recent.LastOrDefault(r => now >= r.AtNs && now - r.AtNs < window && SameQuestion(r.Norm, norm));
@@ -348,7 +348,7 @@ public sealed partial class QuestionDetector
 
     private void Housekeeping(ulong now)
     {
-        var window = (ulong)_config.DedupeSeconds * 1_000_000_000UL;
+        var window = (ulong)_config.DedupeSeconds * Time.Second;
         // Uses the same window as CheckDedupe, which matches on < window, so expiry and matching
         // never overlap.
         _recent.RemoveAll(r => now >= r.AtNs && now - r.AtNs >= window);
@@ -974,7 +974,7 @@ public sealed partial class QuestionDetector
         {
             // How long the held text stayed unchanged, in ms, clamped to int.MaxValue.
             if (track.HoldNorm == norm && now >= track.HoldStartNs)
-                _heldMs[same] = ((int)Math.Min((now - track.HoldStartNs) / 1_000_000UL, int.MaxValue), now);
+                _heldMs[same] = ((int)Math.Min((now - track.HoldStartNs) / Time.Millisecond, int.MaxValue), now);
             actions.Add(new DetectorAction.Promote(same, now));
             track.ConfirmedId = same;
             track.PendingReplace = null;

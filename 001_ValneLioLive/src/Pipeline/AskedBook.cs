@@ -23,7 +23,7 @@ public sealed class AskedBook
     /// <summary>Ten minutes of stream time — old enough that a card on screen
     /// rights itself, short enough that a topic from the opening chatter does
     /// not follow the whole conversation around.</summary>
-    public const ulong ExpiryNs = 10UL * 60 * 1_000_000_000;
+    public const ulong ExpiryNs = 10 * 60 * Time.Second;
 
     private readonly List<AskedQuestion> _asked = new();
 

@@ -273,7 +273,7 @@ public static class ProcessorBenchmark
                                 sended[i],
                                 chunk.AsSpan(0, count),
                                 (ulong)sended[i]
-                                    * (1_000_000_000UL / SampleRate));
+                                    * (Time.Second / SampleRate));
                             if (!b.Worker.SendAudio(packet, b.Session))
                             {
                                 return ProcessorBenchmarkResult.Failed;

@@ -20,8 +20,8 @@ public sealed class ConversationTimeline
 
     public sealed record Config
     {
-        public ulong WindowNs { get; init; } = 15UL * 60 * 1_000_000_000;
-        public ulong CutNs { get; init; } = 60UL * 1_000_000_000;
+        public ulong WindowNs { get; init; } = 15 * 60 * Time.Second;
+        public ulong CutNs { get; init; } = 60 * Time.Second;
         public int PhraseGapMs { get; init; } = 250;
         public int MaxBlockChars { get; init; } = 16_000;
         public int MaxTailChars { get; init; } = 4_000;
@@ -206,7 +206,7 @@ public sealed class ConversationTimeline
     }
 
     /// <summary>Slack around a reading's estimated span for capture and recognition delay.</summary>
-    private const ulong DelayNs = 1_000_000_000;
+    private const ulong DelayNs = Time.Second;
 
     // ── [mm:ss] since the session's origin ──
 
@@ -215,7 +215,7 @@ public sealed class ConversationTimeline
         var origin = _originNs ?? ns;
         // Minutes do not wrap: 3725 s renders as 62:05. Before any origin, every time renders as
         // 00:00.
-        var sec = ns > origin ? (long)((ns - origin) / 1_000_000_000) : 0;
+        var sec = ns > origin ? (long)((ns - origin) / Time.Second) : 0;
         return string.Create(CultureInfo.InvariantCulture, $"{sec / 60:00}:{sec % 60:00}");
     }
 

@@ -46,12 +46,12 @@ public sealed class WorkerProcess : ILiveWorker, IDisposable
         get { Process? process; lock (_gate) { process = _process; return process is null || process.HasExited ? null : process.Id; } }
     }
     public long OutstandingSamples(SourceId source) { lock (_gate) return _session.Outstanding(source); }
-    public long OutstandingLimitSamples => (long)(_options.MaxOutstandingSeconds * 16_000d);
+    public long OutstandingLimitSamples => (long)(_options.MaxOutstandingSeconds * AudioFormat.SampleRate);
     private WorkerSessionGate NewGate()
     {
         // The ceiling is 16_000 samples per second, so the default 2 seconds allows 32_000
         // outstanding samples.
-        var gate = new WorkerSessionGate((long)(_options.MaxOutstandingSeconds * 16_000d));
+        var gate = new WorkerSessionGate((long)(_options.MaxOutstandingSeconds * AudioFormat.SampleRate));
         gate.Failed += failure =>
         {
             // Any gate failure other than an invalid acknowledgement is reported as an Overflow.

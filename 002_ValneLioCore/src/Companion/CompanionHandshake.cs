@@ -83,7 +83,7 @@ internal class CompanionHandshakeEntropy
     /// <summary>
     /// 32 bytes, matching HandshakeWire.NonceLength, which the receiving side enforces.
     /// </summary>
-    public virtual byte[] Nonce() => RandomNumberGenerator.GetBytes(32);
+    public virtual byte[] Nonce() => RandomNumberGenerator.GetBytes(HandshakeWire.NonceLength);
 
     /// <summary>Uppercase — the same spelling the rest of the envelope traffic uses.</summary>
     public virtual string MessageId() => Guid.NewGuid().ToString().ToUpperInvariant();
