@@ -164,7 +164,7 @@ public partial class App : Application
         {
             _audioOutput = new AudioOutputMonitor(
                 _composition.UiTesting
-                    ? (IAudioOutputWatcher)new FixedAudioOutputWatcher(args.UiTesting?.Has("live-speakers") == true
+                    ? new FixedAudioOutputWatcher(args.UiTesting?.Has("live-speakers") == true
                         ? AudioOutputKind.Speakers
                         : AudioOutputKind.Headphones)
                     : new CoreAudioOutputWatcher(),

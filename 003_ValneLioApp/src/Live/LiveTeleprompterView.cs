@@ -353,8 +353,8 @@ public sealed class LiveTeleprompterView : UserControl
             _hintText.Text = shown; AutomationProperties.SetName(_hintCapsule, shown);
             _hintCapsule.Visibility = Visibility.Visible;
             // From 0 restarts the fade-in even if a fade-out was still running.
-            Fade(sb, _hintCapsule, "Opacity", (double?)0, 1, m.Duration);
-            if (m.Slides) Fade(sb, st, "Y", (double?)-4, 0, m.Duration);
+            Fade(sb, _hintCapsule, "Opacity", 0, 1, m.Duration);
+            if (m.Slides) Fade(sb, st, "Y", -4, 0, m.Duration);
         }
         else
         {
@@ -389,8 +389,8 @@ public sealed class LiveTeleprompterView : UserControl
         if (text != null)
         {
             _lineKeysCapsule.Visibility = Visibility.Visible;
-            Fade(sb, _lineKeysCapsule, "Opacity", (double?)0, 1, m.Duration);
-            if (m.Slides) Fade(sb, st, "Y", (double?)-4, 0, m.Duration);
+            Fade(sb, _lineKeysCapsule, "Opacity", 0, 1, m.Duration);
+            if (m.Slides) Fade(sb, st, "Y", -4, 0, m.Duration);
         }
         else
         {

@@ -354,7 +354,7 @@ public sealed partial class LivePane : UserControl
         _preparedList.Children.Clear();
         if (file == null) return;
         // Until "more" is clicked, only the first two topics are listed.
-        var points = _showingAllTopics ? (IReadOnlyList<PreparedPoint>)file.Points : [.. file.Points.Take(2)];
+        var points = _showingAllTopics ? file.Points : [.. file.Points.Take(2)];
 
         for (var index = 0; index < points.Count; index++)
         {

@@ -121,8 +121,8 @@ public sealed partial class LivePane : UserControl
         var sourceChanged = _shownSource is { } was && was != shownSource;
         _shownSource = shownSource;
 
-        ((UIElement)_callApps).Visibility = Shown(vm.ShowsMeetingApps);
-        ((UIElement)_practiceNote).Visibility = Shown(!vm.ShowsMeetingApps);
+        _callApps.Visibility = Shown(vm.ShowsMeetingApps);
+        _practiceNote.Visibility = Shown(!vm.ShowsMeetingApps);
 
         // The row rises in *with* the panel when the source changes from the
         // dropdown, rather than appearing static beneath animating controls.
@@ -138,14 +138,14 @@ public sealed partial class LivePane : UserControl
 
         if (vm.ActivationNote is { } note)
         {
-            ((UIElement)_noteRow).Visibility = Visibility.Visible;
+            _noteRow.Visibility = Visibility.Visible;
             _noteIcon.Glyph = note.IsCaveat ? "\uE774" : "\uE946";
             _noteText.Text = note.Text;
         }
         else
-            ((UIElement)_noteRow).Visibility = Visibility.Collapsed;
+            _noteRow.Visibility = Visibility.Collapsed;
 
-        ((UIElement)_callStartRow).Visibility = Shown(vm.ShowsCallStartRow);
+        _callStartRow.Visibility = Shown(vm.ShowsCallStartRow);
         // Options are filled once. Later applies only move the selection, so the titles are
         // assumed not to change.
         if (_callStartRow.Options.Count == 0) _callStartRow.Options = Options(LiveSettingsViewModel.OnCallStartIds, vm.OnCallStartOptions);
@@ -160,14 +160,14 @@ public sealed partial class LivePane : UserControl
 
         var engine = vm.SpeechEngine;
         _speechLabel.Description = engine.Status;
-        ((UIElement)_speechWarningRow).Visibility = Shown(engine.Warning is not null);
+        _speechWarningRow.Visibility = Shown(engine.Warning is not null);
         // When there is no warning, its row collapses and the text is emptied.
         _speechWarning.Text = engine.Warning ?? "";
-        ((UIElement)_graphicsCardRow).Visibility = Shown(engine.ShowsToggle);
+        _graphicsCardRow.Visibility = Shown(engine.ShowsToggle);
         _graphicsCardRow.IsOn = engine.UseGraphicsCard;
         _graphicsCardRow.RowEnabled = !locked;
         _graphicsCardRow.Help = locked ? "End Live to change the speech engine" : null;
-        ((UIElement)_lockedRow).Visibility = Shown(locked);
+        _lockedRow.Visibility = Shown(locked);
     }
 
     /// <summary>Fades the meetings card in with a small settle, then sends a

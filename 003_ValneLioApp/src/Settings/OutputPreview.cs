@@ -263,7 +263,7 @@ internal sealed class OutputPreview : Grid
         // the far corner and the card side stays clear.
         _fade.Fill = new LinearGradientBrush
         {
-            StartPoint = new((float)(right ? 0 : 1), (float)(bottom ? 0 : 1)),
+            StartPoint = new(right ? 0 : 1, bottom ? 0 : 1),
             EndPoint = new(0.5, 0.5),
             GradientStops =
             {

@@ -84,7 +84,7 @@ internal static class UiTestingFixtures
             "downloading" => (new ValneLio.Live.Presentation.LiveCardPhase.Setup(new ValneLio.Live.Presentation.LiveCardSetup.Downloading(0.42)), null, null),
             "verifying" => (new ValneLio.Live.Presentation.LiveCardPhase.Setup(new ValneLio.Live.Presentation.LiveCardSetup.Verifying()), null, null),
             "failed" => (new ValneLio.Live.Presentation.LiveCardPhase.Setup(new ValneLio.Live.Presentation.LiveCardSetup.Failed(ValneLio.Live.Session.LiveSetupState.Failed(ValneLio.Live.Session.LiveSetupFailure.Download).FailureMessage ?? "")), null, null),
-            "stopped" => (null as ValneLio.Live.Presentation.LiveCardPhase, null as ValneLio.Live.Session.LiveSessionTally, "Live stopped when the computer went to sleep"),
+            "stopped" => (null, null, "Live stopped when the computer went to sleep"),
             _ => null
         };
     }

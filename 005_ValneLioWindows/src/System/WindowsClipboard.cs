@@ -131,7 +131,7 @@ public sealed class WindowsClipboard : IClipboard, IDisposable
     /// The number changes on every clipboard content change. Callers use it to tell whether their
     /// write is still the latest.
     /// </summary>
-    public long CurrentSequence => (long)PInvoke.GetClipboardSequenceNumber();
+    public long CurrentSequence => PInvoke.GetClipboardSequenceNumber();
 
     public long WriteText(string text)
     {
@@ -173,7 +173,7 @@ public sealed class WindowsClipboard : IClipboard, IDisposable
             PInvoke.CloseClipboard();
         }
 
-        return (long)PInvoke.GetClipboardSequenceNumber();
+        return PInvoke.GetClipboardSequenceNumber();
     }
 
     public bool ClearIfUnchanged(long sequence)
@@ -183,7 +183,7 @@ public sealed class WindowsClipboard : IClipboard, IDisposable
         {
             // Compares the sequence and empties while the clipboard is open, so no writer can slip
             // in between. Returns false if the sequence changed or EmptyClipboard failed.
-            return (long)PInvoke.GetClipboardSequenceNumber() == sequence && PInvoke.EmptyClipboard();
+            return PInvoke.GetClipboardSequenceNumber() == sequence && PInvoke.EmptyClipboard();
         }
         finally
         {

@@ -514,7 +514,7 @@ public sealed class AccountViewModel : ObservableObject, IDisposable
                     (AccountRoot.RestoreFailed, null),
                 AuthenticationState.DeviceTakeover =>
                     (AccountRoot.Takeover, null),
-                _ => (AccountRoot.SignedOut, (string?)null),
+                _ => (AccountRoot.SignedOut, null),
             };
         }
         // Profile only ever receives the user while the root is SignedIn, so it shows nothing

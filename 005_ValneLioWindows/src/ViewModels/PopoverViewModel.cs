@@ -451,7 +451,7 @@ public sealed class PopoverViewModel : ObservableObject, global::System.IDisposa
         OcrUnavailable = !_model.OcrReady && !_model.OcrWarmUpPending && !WarmUpRow.IsVisible;
         // Rebuilt on each Refresh, and the one-second Tick keeps the relative age on the card
         // moving.
-        LastResult = _model.LastAnalysis is { } last ? Card(last) : (LastResultCard?)null;
+        LastResult = _model.LastAnalysis is { } last ? Card(last) : null;
         Update = BuildUpdate();
         UnderMaintenance = _model.ServiceUnderMaintenance;
         MaintenanceMessage = MaintenanceBanner.Message(_model.MaintenanceMessage);
