@@ -476,7 +476,7 @@ public sealed class LiveAnswersView : UserControl
     /// <summary>
     /// Renders text with inline emphasis and code spans, one line break per source newline.
     /// </summary>
-    RichTextBlock Details(string text, double size = 14, bool muted = false)
+    RichTextBlock Details(string text, double size = DetailsSize, bool muted = false)
     {
         var paragraph = new Paragraph();
         // CRLF is turned into LF first so no stray "\r" is left on a line. Each line is parsed on
@@ -516,7 +516,7 @@ public sealed class LiveAnswersView : UserControl
         return find;
     }
 
-    InlineUIContainer CodeChip(string text, double size = 14)
+    InlineUIContainer CodeChip(string text, double size = DetailsSize)
     {
         var chip = new InlineUIContainer
         {

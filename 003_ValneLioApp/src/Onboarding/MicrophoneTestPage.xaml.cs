@@ -427,7 +427,7 @@ public sealed partial class MicrophoneTestPage : UserControl
             var meter = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
-                Spacing = 2,
+                Spacing = ZoneGap,
                 Height = 6,
                 Width = MeterWidth,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -476,7 +476,7 @@ public sealed partial class MicrophoneTestPage : UserControl
             _root.Value = $"{meter.Value}, {MicrophoneTestRatings.Word(meter.Rating).ToLowerInvariant()}";
 
             // Two 2px gaps sit between three zones, so scale to what remains.
-            var width = Math.Max(0, MeterWidth - 2 * (meter.Zones.Count - 1));
+            var width = Math.Max(0, MeterWidth - ZoneGap * (meter.Zones.Count - 1));
             for (var i = 0; i < _zones.Length; i++)
             {
                 // Zones past the meter's count are collapsed, not removed, so a later meter with

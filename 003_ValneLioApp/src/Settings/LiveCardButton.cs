@@ -64,7 +64,7 @@ namespace ValneLio.App.Settings;
         /// All visible colour lives on this Border. The host Button's style keeps the Button
         /// transparent, unpadded and borderless, so _chrome is what users see.
         /// </summary>
-        private readonly Border _chrome = new() { CornerRadius = new CornerRadius(8), MinWidth = 104, Height = 30, Padding = new Thickness(14, 0, 14, 0) };
+        private readonly Border _chrome = new() { CornerRadius = new CornerRadius(8), MinWidth = SettingsLiveCard.ButtonMinWidth, Height = 30, Padding = new Thickness(14, 0, 14, 0) };
         private readonly FontIcon _glyph = SettingsControls.Glyph(GlyphFont.Utility, 9.5, true);
         private readonly TextBlock _title = SettingsControls.Text(13, FontWeights.SemiBold, wrap: false);
         private Look _look;

@@ -228,7 +228,7 @@ public sealed partial class LivePane
             _areas[kind] = area;
             var column = ColumnOf(kind);
             FileAreas.Add(area.Ground, new FileAreasPanel.Slot(column, true, 0, null));
-            FileAreas.Add(area.Header, new FileAreasPanel.Slot(column, false, -1, null));
+            FileAreas.Add(area.Header, new FileAreasPanel.Slot(column, false, OrderHeader, null));
             FileAreas.Add(area.Add, new FileAreasPanel.Slot(column, false, OrderAdd, null));
         }
         BuildHint();

@@ -29,7 +29,7 @@ internal sealed partial class RailKnob : Grid
     {
         _shadowHost = new Grid();
         _face = new Ellipse { StrokeThickness = 1 };
-        _ring = new Ellipse { Width = 20, Height = 20, StrokeThickness = 1 };
+        _ring = new Ellipse { Width = FileAreasPanel.KnobInner, Height = FileAreasPanel.KnobInner, StrokeThickness = 1 };
         _chevron = new FontIcon
         {
             Glyph = "\uE76C", // ChevronRight
@@ -38,7 +38,7 @@ internal sealed partial class RailKnob : Grid
         };
         _turn = new RotateTransform();
 
-        Width = Height = 32;
+        Width = Height = FileAreasPanel.KnobSize;
         // Pointer input passes through to whatever lies beneath, so the only way to raise Invoked
         // is the automation invoke.
         IsHitTestVisible = false;

@@ -213,7 +213,7 @@ public sealed class TesseractTextRecognizer : ITextRecognizer, IDisposable
         {
             return TesseractNative.TessBaseAPIInit5(
                 _api, data, model.Length, Language,
-                3, 0, 0, 0, 0, 0, 0);
+                TesseractNative.OemDefault, 0, 0, 0, 0, 0, 0);
         }
     }
 

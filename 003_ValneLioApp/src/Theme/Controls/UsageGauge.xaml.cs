@@ -140,7 +140,7 @@ public sealed partial class UsageGauge : UserControl
         // For example, a diameter of 120 gives a stroke of 10.2; small gauges keep a stroke of at
         // least 4.
         double diameter = Math.Max(16, Diameter);
-        double lineWidth = Math.Max(4, diameter * LineWidthRatio);
+        double lineWidth = Math.Max(MinimumLineWidth, diameter * LineWidthRatio);
         double fraction = FillFraction(Percent);
         bool unknown = double.IsNaN(Percent);
         bool alert = Warning || Limited;
