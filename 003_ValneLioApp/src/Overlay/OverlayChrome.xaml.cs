@@ -434,8 +434,7 @@ public sealed partial class OverlayChrome : Microsoft.UI.Xaml.Controls.UserContr
         if (brush is not SolidColorBrush solid) return brush;
         // A new brush, so the shared accent is left untouched. An accent at opacity 1 gives a tint
         // at 0.12.
-        var faded = new SolidColorBrush(solid.Color) { Opacity = solid.Opacity * opacity };
-        return faded;
+        return new SolidColorBrush(solid.Color) { Opacity = solid.Opacity * opacity };
     }
 
     double _titleMaxWidth = 220; // the coding overlay unclamps this at configure time

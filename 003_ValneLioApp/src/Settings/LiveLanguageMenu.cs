@@ -73,12 +73,11 @@ public sealed class LiveLanguageMenu : UserControl
             // If the app resource is missing, the chip keeps the default Button style.
             if (Application.Current?.Resources.TryGetValue("ValneLioSecondaryButtonStyle", out var style) == true)
                 button.Style = (Style)style;
-            var hoverTarget = button;
-            button.PointerEntered += (_, _) => { _hoveredButton = hoverTarget; ApplyChrome(); };
+            button.PointerEntered += (_, _) => { _hoveredButton = button; ApplyChrome(); };
             // Only the chip that set the hover may clear it. An exit from one chip that arrives
             // after the pointer entered the other would otherwise wipe the new hover.
-            button.PointerExited += (_, _) => { if (ReferenceEquals(_hoveredButton, hoverTarget)) _hoveredButton = null; ApplyChrome(); };
-            button.PointerCaptureLost += (_, _) => { if (ReferenceEquals(_hoveredButton, hoverTarget)) _hoveredButton = null; ApplyChrome(); };
+            button.PointerExited += (_, _) => { if (ReferenceEquals(_hoveredButton, button)) _hoveredButton = null; ApplyChrome(); };
+            button.PointerCaptureLost += (_, _) => { if (ReferenceEquals(_hoveredButton, button)) _hoveredButton = null; ApplyChrome(); };
             button.Padding = new Thickness(13, 0, 13, 0);
             button.Height = 29;
             button.VerticalAlignment = VerticalAlignment.Center;

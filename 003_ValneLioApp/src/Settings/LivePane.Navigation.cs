@@ -330,8 +330,7 @@ public sealed partial class LivePane : UserControl
                     Glyph = LiveSubTabs.AreaGlyph(area)
                 };
                 AutomationProperties.SetAutomationId(item, $"liveSubTab_{LiveSubTabs.AreaId(area)}");
-                var chosen = area;
-                item.Click += (_, _) => SelectArea(chosen);
+                item.Click += (_, _) => SelectArea(area);
                 _areaItems[area] = item;
                 _areaList.Children.Add(item);
             }

@@ -49,10 +49,9 @@ internal static class UiTestingFixtures
         // flag like "table=x".
         var flag = options.Flags.FirstOrDefault(f => f.StartsWith(key + "=", StringComparison.Ordinal));
         if (flag is null) return null;
-        var raw = flag;
         var prefix = key.Length + 1;
         // For key "tab", prefix is 4, so "tab=live" yields "live".
-        return (raw)[prefix..];
+        return flag[prefix..];
     }
 
     /// <summary>

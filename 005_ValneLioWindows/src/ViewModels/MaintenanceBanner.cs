@@ -12,15 +12,14 @@ public static class MaintenanceBanner
 
     public static string? Message(string? maintenanceMessage)
     {
-        var message = maintenanceMessage;
         // A blank message, or one that only repeats the title, yields null so the banner never
         // says the title twice.
-        if (string.IsNullOrWhiteSpace(message) || message.Trim() == Title)
+        if (string.IsNullOrWhiteSpace(maintenanceMessage) || maintenanceMessage.Trim() == Title)
         {
             return null;
         }
 
-        return message.Trim();
+        return maintenanceMessage.Trim();
     }
 
     public static string AccessibleName(string? maintenanceMessage)
