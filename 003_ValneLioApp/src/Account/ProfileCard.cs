@@ -197,7 +197,7 @@ public sealed partial class ProfileCard : UserControl
         ApplyField(profile.CanChangeHandle, HandleBox, HandleField, HandleStatus, HandleProgress,
             HandleGlyph, HandleLocked, HandleLockedNote, profile.HandleState,
             "@" + profile.Handle, "Username", detail: true);
-        ApplyField(profile.CanChangeDisplayName, NameBox2, NameField, NameStatus, NameProgress,
+        ApplyField(profile.CanChangeDisplayName, NameFieldBox, NameField, NameStatus, NameProgress,
             NameGlyph, NameLocked, NameLockedNote, profile.DisplayNameState,
             profile.DisplayName, "Display name", detail: false);
 

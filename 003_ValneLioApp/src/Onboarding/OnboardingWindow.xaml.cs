@@ -44,7 +44,7 @@ public sealed partial class OnboardingWindow : Window
         Heading.Text = "Set up ValneLio";
         WelcomeFooter.Text = OnboardingViewModel.WelcomeFooter;
         Welcome.Attach(vm);
-        Page2.Attach(vm.MicrophoneTest);
+        MicrophoneTest.Attach(vm.MicrophoneTest);
         Agreement.Attach(vm);
         AllSet.Attach(vm);
         WarmUpRow.Attach(vm.WarmUpRow);
@@ -72,7 +72,7 @@ public sealed partial class OnboardingWindow : Window
         Root.KeyDown -= OnRootKeyDown;
         Activated -= OnActivated;
         Welcome.Detach();
-        Page2.Detach();
+        MicrophoneTest.Detach();
         Agreement.Detach();
         AllSet.Detach();
         WarmUpRow.Detach();

@@ -21,9 +21,9 @@ public sealed class ZoomPanel : Panel
         {
             // Zero, negative, NaN and infinite zoom fall back to 1, so the divisions in layout
             // never divide by zero.
-            var value2 = value > 0 && double.IsFinite(value) ? value : 1;
-            if (Math.Abs(value2 - _zoom) < 1e-9) return;
-            _zoom = value2;
+            var zoom = value > 0 && double.IsFinite(value) ? value : 1;
+            if (Math.Abs(zoom - _zoom) < 1e-9) return;
+            _zoom = zoom;
             InvalidateMeasure();
         }
     }

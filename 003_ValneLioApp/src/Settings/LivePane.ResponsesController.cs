@@ -229,14 +229,14 @@ public sealed partial class LivePane
         };
         hotkeys.Children.Add(Header(LiveSubPages.Title(LiveSubPage.TeleprompterHotkeys), LiveSubPages.TitleAutomationId(LiveSubPage.TeleprompterHotkeys),
             "Active while answers are showing. Esc cancels recording.", LiveSubPages.BackTitle(LiveSubPage.TeleprompterHotkeys), _restoreHotkeys));
-        var content2 = new StackPanel { Margin = new Thickness(0, 26, 0, 0) };
+        var hotkeysContent = new StackPanel { Margin = new Thickness(0, 26, 0, 0) };
         _hotkeyProblem.Margin = new Thickness(0, 0, 0, 12);
         AutomationProperties.SetAutomationId(_hotkeyProblem, "liveModeTeleprompterHotkeyProblem");
         // Polite makes screen readers announce a new problem message without interrupting.
         AutomationProperties.SetLiveSetting(_hotkeyProblem, AutomationLiveSetting.Polite);
-        content2.Children.Add(_hotkeyProblem);
-        content2.Children.Add(_teleprompterRows);
-        hotkeys.Children.Add(content2);
+        hotkeysContent.Children.Add(_hotkeyProblem);
+        hotkeysContent.Children.Add(_teleprompterRows);
+        hotkeys.Children.Add(hotkeysContent);
     }
 
     /// <summary>

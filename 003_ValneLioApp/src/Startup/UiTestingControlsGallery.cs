@@ -216,11 +216,11 @@ internal static class UiTestingControlsGallery
 
         var shortcut = new ShortcutKeyCardsPanel { Helper = "One modifier or more, plus a letter or number" };
         shortcut.KeyCards.Caps = ["Ctrl", "Alt", "E"];
-        var record2 = new Button { Content = "Record" };
-        if (Application.Current.Resources.TryGetValue("ValneLioSecondaryButtonStyle", out var rs2)) record2.Style = (Style)rs2;
-        AutomationProperties.SetAutomationId(record2, "recordShortcut");
-        record2.Click += (_, _) => lastEvent.Text = "record";
-        shortcut.Trailing = record2;
+        var recordShortcut = new Button { Content = "Record" };
+        if (Application.Current.Resources.TryGetValue("ValneLioSecondaryButtonStyle", out var shortcutStyle)) recordShortcut.Style = (Style)shortcutStyle;
+        AutomationProperties.SetAutomationId(recordShortcut, "recordShortcut");
+        recordShortcut.Click += (_, _) => lastEvent.Text = "record";
+        shortcut.Trailing = recordShortcut;
 
         var activation = new ChoiceCardGroup { Identifier = "activationMode", AccessibleName = "How ValneLio fires" };
         activation.Add("corner", "activationMode_corner", "Hot corner", "Rest the pointer in a corner of the screen", "\uE962", corner);

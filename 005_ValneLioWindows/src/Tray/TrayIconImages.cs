@@ -33,9 +33,9 @@ public sealed class TrayIconImages : global::System.IDisposable
             return icon;
         }
 
-        var icon2 = NativeIcon.FromBgra(TrayIconRenderer.Render(frame.Image, darkTaskbar, size), size);
-        _icons[key] = icon2;
-        return icon2;
+        var created = NativeIcon.FromBgra(TrayIconRenderer.Render(frame.Image, darkTaskbar, size), size);
+        _icons[key] = created;
+        return created;
     }
 
     public void Dispose()

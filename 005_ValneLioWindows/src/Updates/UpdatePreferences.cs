@@ -81,9 +81,9 @@ public sealed class UpdatePreferencesStore
             // An unusable lastChecked becomes null without discarding the automaticChecks value
             // read above.
             if (node["lastChecked"] is JsonValue lc &&
-                lc.TryGetValue<string>(out var text2) &&
+                lc.TryGetValue<string>(out var stamp) &&
                 DateTimeOffset.TryParse(
-                    text2,
+                    stamp,
                     null,
                     global::System.Globalization.DateTimeStyles.RoundtripKind,
                     out var parsed))
