@@ -1,4 +1,4 @@
-// Stand-in for NetSparkleUpdater's enums, interfaces and event arguments, as 005's
+// Stand-in for NetSparkleUpdater's enums, interfaces and event arguments, as ValneLio.Windows's
 // NetSparkleUpdateService uses them (the package is not served here).
 namespace NetSparkleUpdater.Enums
 {

@@ -1,5 +1,5 @@
 // Stand-in for CsWin32's generated Windows.Win32.PInvoke class: the user32, gdi32, kernel32,
-// comctl32, dwmapi, wtsapi32, advapi32, shcore and dxgi functions and constants 005 calls, as
+// comctl32, dwmapi, wtsapi32, advapi32, shcore and dxgi functions and constants ValneLio.Windows calls, as
 // DllImport declarations with the friendly overloads callers use (string for PCWSTR, a SafeHandle
 // snapshot, a generic CreateDXGIFactory1). They only run on Windows.
 using System.Runtime.InteropServices;

@@ -103,7 +103,7 @@ public sealed class LiveRig : IAsyncDisposable
     public FakeOverlayPresenter Overlays { get; } = new();
     public FakeTextRecognizer Ocr { get; } = new();
 
-    /// <summary>The app model as CompositionRoot builds it, on the rig's UI thread, against the stand-in, with the 004 fakes
+    /// <summary>The app model as CompositionRoot builds it, on the rig's UI thread, against the stand-in, with the ValneLio.Core.Testing fakes
     /// where the Windows hosts stand (screen, OCR, overlay...).</summary>
     public Task<AppModel> ModelAsync(AppSettings settings, ICompanionDelivery? companion = null) => Ui.Run(() =>
     {

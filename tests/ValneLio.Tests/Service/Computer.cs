@@ -1,5 +1,5 @@
 // Test helper: one computer's sign-in parts joined as CompositionRoot.BuildReal joins them
-// (AuthApiClient and AuthenticationService against the stand-in, the system clock), with the 004
+// (AuthApiClient and AuthenticationService against the stand-in, the system clock), with the ValneLio.Core.Testing
 // fakes where the Windows hosts stand (secret store, device info, browser, protocol callback).
 using ValneLio.Core.Auth;
 using ValneLio.Core.Platform;

@@ -1,5 +1,5 @@
 // Test helper: the app model and the companion parts joined as CompositionRoot.BuildReal joins
-// them, pointed at the stand-in, with the 004 fakes where the Windows hosts stand (screen, OCR,
+// them, pointed at the stand-in, with the ValneLio.Core.Testing fakes where the Windows hosts stand (screen, OCR,
 // overlay, triggers, clipboard...), a BouncyCastle X25519 in place of the Windows CNG one, and
 // an advertiser that only records the port the local link listens on.
 using Org.BouncyCastle.Security;
