@@ -581,7 +581,7 @@ public sealed class LiveTeleprompterView : UserControl
     }
 
     private Brush SectionBrush(PhrasePart part, double opacity = 1) =>
-        Brush(part == PhrasePart.Lead ? "LiveSectionLeadBrush" : "LiveSectionDetailsBrush", opacity);
+        Brush(part == PhrasePart.Summary ? "LiveSectionLeadBrush" : "LiveSectionDetailsBrush", opacity);
 
     private Brush Brush(string key, double opacity = 1)
     {

@@ -2032,7 +2032,7 @@ public sealed partial class TeleprompterModel : ObservableObject
 
 
 
-        var output = Build(PhrasePart.Lead, expWords, expEnds, expDone, prev is not null && Terminal(prev.ExpressStatus));
+        var output = Build(PhrasePart.Summary, expWords, expEnds, expDone, prev is not null && Terminal(prev.ExpressStatus));
 
         // The continuation is chunked only after the express phase is terminal, so lead phrases
         // always come first.

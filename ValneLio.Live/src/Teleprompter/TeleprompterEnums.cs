@@ -3,9 +3,8 @@ namespace ValneLio.Live.Teleprompter;
 /// <summary>Which part of the answer a phrase belongs to.</summary>
 public enum PhrasePart
 {
-    Lead,
-    Continuation,
     Summary,
+    Continuation,
 }
 
 /// <summary>The pause a phrase ends on.</summary>

@@ -23,6 +23,8 @@ public sealed class TeleprompterJobTests
         var teleprompter = rig.Live.Teleprompter;
         var card = await rig.Ui.Run(() => rig.Live.Cards[0]);
         Assert.Equal((card.Id, 0, 2), await rig.Ui.Run(() => (teleprompter.CardId, teleprompter.Index, teleprompter.Phrases.Count)));
+        // The card's first section is read under the summary's name and colour, the second under the details'.
+        Assert.Equal(["Summary", "Details"], await rig.Ui.Run(() => teleprompter.Phrases.Select(p => TeleprompterStyle.SectionName(p.Part)).ToArray()));
 
         // Live hears the user's own voice on the microphone and the prompter follows it into the second phrase.
         rig.Mic.Speak(5);
