@@ -374,13 +374,16 @@ public sealed class LiveRelayClient : IAnswerBackupProviding, IAnswerStreaming, 
         }
     }
 
-    private async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, HttpCompletionOption option, CancellationToken ct)
+    // callerToken, when given, is the caller's own token under ct's per-attempt budget: only its
+    // cancellation passes through, and the budget running out is a request_timeout.
+    private async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, HttpCompletionOption option, CancellationToken ct,
+        CancellationToken? callerToken = null)
     {
         try
         {
             return await _http.SendAsync(request, option, ct).ConfigureAwait(false);
         }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        catch (OperationCanceledException) when ((callerToken ?? ct).IsCancellationRequested)
         {
             throw;
         }
@@ -686,7 +689,7 @@ public sealed class LiveRelayClient : IAnswerBackupProviding, IAnswerStreaming, 
             clock.Restart();
             // ResponseContentRead buffers the whole body within the attempt's budget. The `using`
             // disposes each attempt's response when the loop continues.
-            using var response = await SendAsync(request, HttpCompletionOption.ResponseContentRead, cts.Token).ConfigureAwait(false);
+            using var response = await SendAsync(request, HttpCompletionOption.ResponseContentRead, cts.Token, cancellationToken).ConfigureAwait(false);
             metrics.TtfbMs = clock.Elapsed.TotalMilliseconds;
             metrics.Status = (int)response.StatusCode;
 

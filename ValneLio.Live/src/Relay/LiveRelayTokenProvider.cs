@@ -71,6 +71,8 @@ public sealed class LiveRelayTokenProvider(
         // Bumping the generation stops any running refresh from storing. This path fetches on its
         // own, outside _inFlight.
         Invalidate();
+        int gen;
+        lock (_gate) gen = _generation;
         // The first fetch is bounded by the normal validity floor, but when it hands back the very
         // token the server already rejected, retry once with the validity bound lifted.
         var token = await Mapped(() => _fetch(MinimumValidity, cancellationToken)).ConfigureAwait(false);
@@ -78,8 +80,6 @@ public sealed class LiveRelayTokenProvider(
         // Both fetches returned the rejected token, so the session cannot supply a new one.
         if (token == rejected) throw LiveRelayFailures.Exception(LiveRelayFailure.AuthenticationRequired);
 
-        int gen;
-        lock (_gate) gen = _generation;
         Store(token, gen, _now(), finished: null);
         return token;
     }

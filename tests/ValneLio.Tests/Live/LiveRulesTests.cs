@@ -1,7 +1,10 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using ValneLio.Live.Answer;
 using ValneLio.Live.Audio;
 using ValneLio.Live.Detection;
+using ValneLio.Live.Relay;
 using ValneLio.Live.Transcript;
 using ValneLio.Live.Worker;
 
@@ -59,6 +62,33 @@ public sealed class LiveRulesTests
         // The cancelled first run ends without touching the new run, whose card streams to the end.
         for (var i = 0; i < 100 && engine.Cards.Single().ExpressStatus.Status != PhaseStatus.Done; i++) await Task.Delay(50);
         Assert.Equal(PhaseStatus.Done, engine.Cards.Single().ExpressStatus.Status);
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task A_session_start_the_relay_never_answers_fails_as_a_request_timeout()
+    {
+        // A loopback port that takes the connection and never answers.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var relay = new LiveRelayClient(new Uri($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/"),
+            new LiveRelayTokenProvider((_, _) => Task.FromResult("token")));
+
+        var failure = await Assert.ThrowsAsync<AnswerStreamException>(() => relay.StartLiveSessionAsync(CancellationToken.None));
+        Assert.Equal("request_timeout", failure.ServiceCode);
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task A_sign_out_during_a_forced_token_refresh_leaves_no_token_cached()
+    {
+        var fetched = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var tokens = new LiveRelayTokenProvider((_, _) => fetched.Task);
+        var refresh = tokens.RefreshedBearerTokenAsync("rejected", CancellationToken.None);
+
+        tokens.Invalidate();
+        fetched.SetResult("fresh");
+
+        Assert.Equal("fresh", await refresh);
+        Assert.Null(tokens.CachedAge);
     }
 
     [Fact]
