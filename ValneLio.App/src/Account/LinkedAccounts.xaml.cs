@@ -112,7 +112,7 @@ public sealed partial class LinkedAccounts : UserControl
         }
 
         // Outside this state the stamps keep what they last drew.
-        if (vm.Root == AccountRoot.Progress)
+        if (vm.Root == AccountRoot.SignedIn)
         {
             Build(vm.LinkedAccounts);
         }
