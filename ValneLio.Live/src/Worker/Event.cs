@@ -12,7 +12,7 @@ public sealed record WordTiming(string Text, int StartMs, int EndMs)
 }
 
 /// <summary>
-/// `{"event":"ready",...}` — sent once, after the model is loaded and
+/// `{"type":"ready",...}` — sent once, after the model is loaded and
 /// warmed. Nothing else may be sent before this.
 /// </summary>
 public sealed record ReadyEvent(
@@ -59,7 +59,7 @@ public sealed record ReadyEvent(
 }
 
 /// <summary>
-/// `{"event":"ack",...}` — the worker has processed a batch. <c>ProcessedNs</c>
+/// `{"type":"ack",...}` — the worker has processed a batch. <c>ProcessedNs</c>
 /// is its own monotonic clock, for measuring worker-side work; it is not
 /// comparable to anything else and never needs to be.
 /// </summary>
@@ -82,7 +82,7 @@ public sealed record AckEvent(
 }
 
 /// <summary>
-/// `{"event":"transcript",...}`. <c>Revision</c> increments every time the
+/// `{"type":"transcript",...}`. <c>Revision</c> increments every time the
 /// same utterance's text changes, so a reconciler can always take the
 /// latest one; <c>IsFinal</c> rides on the last revision of an utterance.
 /// <c>Words</c> is empty for any worker that cannot produce alignments.
